@@ -1,0 +1,7 @@
+using UnityEngine;
+namespace Forge.Core.Attributes
+{
+    public class SpeciesIdAttribute : PropertyAttribute
+    {
+    }
+}

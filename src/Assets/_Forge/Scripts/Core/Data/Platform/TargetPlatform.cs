@@ -1,0 +1,12 @@
+using Forge.Core.Data.Enums;
+namespace Forge.Core.Data.Platform
+{
+    public enum TargetPlatform
+    {
+        Offline,
+        Steam,
+        Firebase,
+        EpicGames,
+        NintendoSwitch
+    }
+}

@@ -1,0 +1,9 @@
+namespace Forge.Core.InputManagement
+{
+    public enum BoardNavMode
+    {
+        Inspecting,
+        MovingUnit,
+        PlacingCard
+    }
+}

@@ -1,0 +1,4 @@
+namespace Forge.Core.Systems.Combat
+{
+    public enum ElementalRelation { Neutral, Strong, Weak }
+}

@@ -1,0 +1,11 @@
+namespace Forge.Core.Systems.Combat
+{
+    public enum CombatPhase
+    {
+        Idle,
+        Engagement,
+        Combat,
+        Cleanup,
+        Ended
+    }
+}

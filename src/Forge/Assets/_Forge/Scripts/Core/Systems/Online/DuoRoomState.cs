@@ -1,0 +1,14 @@
+namespace Forge.Core.Systems.Online
+{
+    public enum DuoRoomState
+    {
+        Idle,
+        CreatingRoom,
+        WaitingForPartner,
+        PartnerJoined,
+        Ready,
+        InGame,
+        Expired,
+        Cancelled
+    }
+}

@@ -1,0 +1,8 @@
+namespace Forge.Core.Systems.Online
+{
+    public enum RankedQueue
+    {
+        Solo = 0,
+        Duo = 1
+    }
+}

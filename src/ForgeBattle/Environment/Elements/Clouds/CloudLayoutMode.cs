@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace ForgeBattle.Environment
+{
+    public enum CloudLayoutMode
+    {
+        SeaOfCloudsGrid,
+        RandomClusters
+    }
+}

@@ -1,0 +1,13 @@
+using UnityEngine;
+
+namespace Forge.View.Animation
+{
+    public enum AnimationPersonality
+    {
+        Balanced,
+        Aggressive,
+        Calm,
+        Energetic,
+        Heavy
+    }
+}

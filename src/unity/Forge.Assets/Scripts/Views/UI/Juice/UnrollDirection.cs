@@ -1,0 +1,9 @@
+namespace Forge.View.UI.Juice
+{
+    public enum UnrollDirection
+    {
+        Center,
+        LeftToRight,
+        RightToLeft
+    }
+}
