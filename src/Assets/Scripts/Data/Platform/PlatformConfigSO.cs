@@ -1,5 +1,4 @@
 using UnityEngine;
-using Forge.Core.Platform;
 
 namespace Forge.Core.Data.Platform
 {

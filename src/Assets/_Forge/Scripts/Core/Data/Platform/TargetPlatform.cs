@@ -1,4 +1,3 @@
-using Forge.Core.Data.Enums;
 namespace Forge.Core.Data.Platform
 {
     public enum TargetPlatform

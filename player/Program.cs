@@ -1,0 +1,74 @@
+// The start: plays Unity's part for the game. It points Resources and the data folder at their places, builds the scene
+// that Unity would load first, runs the frames and maps typed lines on standard input to the player's input.
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+namespace Forge.Player
+{
+    public static class Program
+    {
+        const string Help = "commands: click <path> | down <path> | drag <path> | up <path> | key <KeyCode> | wait <seconds> | screen | help | quit";
+
+        public static int Main(string[] args)
+        {
+            int seed = 0;
+            string scene = Scenes.First;
+            for (int i = 0; i + 1 < args.Length; i++)
+            {
+                if (args[i] == "--seed") seed = int.Parse(args[i + 1]);
+                if (args[i] == "--scene") scene = args[i + 1];
+            }
+            Start(seed, Environment.GetEnvironmentVariable("FORGE_DATA") ?? Path.Combine(Directory.GetCurrentDirectory(), "data"));
+            Engine.LoadScene(scene);
+            Engine.Step(2);
+            Console.WriteLine(Help);
+            string line;
+            while (!Engine.QuitRequested && (line = Console.ReadLine()) != null)
+                if (!Execute(line)) break;
+            return 0;
+        }
+
+        /// <summary>Points the stand-in at the game's data and this run's save folder; used by the tests too.</summary>
+        public static void Start(int seed, string dataPath)
+        {
+            Engine.ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
+            Engine.DataPath = dataPath;
+            Engine.SceneBuilder = Scenes.Build;
+            Engine.Reset(seed);
+        }
+
+        /// <summary>Runs one typed command; false on quit.</summary>
+        public static bool Execute(string line)
+        {
+            var parts = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0 || parts[0].StartsWith("#")) return true;
+            string arg = parts.Length > 1 ? parts[1].Trim() : "";
+            Console.WriteLine("> " + line.Trim());
+            switch (parts[0].ToLowerInvariant())
+            {
+                case "quit": case "exit": return false;
+                case "help": Console.WriteLine(Help); break;
+                case "wait": Engine.RunSeconds(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture)); break;
+                case "key":
+                    if (Enum.TryParse(arg, true, out KeyCode key)) { Engine.PressKey(key); Engine.Step(2); }
+                    else Console.WriteLine("unknown key: " + arg);
+                    break;
+                case "click": case "down": case "drag": case "up":
+                {
+                    var go = Engine.FindByPath(arg, false);
+                    if (go == null) { Console.WriteLine("no active object at: " + arg); break; }
+                    bool handled = parts[0] == "click" ? Engine.Click(go) : parts[0] == "down" ? Engine.PointerDown(go) : parts[0] == "drag" ? Engine.PointerDrag(go) : Engine.PointerUp(go);
+                    if (!handled) Console.WriteLine("nothing took the " + parts[0] + " on " + arg);
+                    Engine.Step(2);
+                    break;
+                }
+                case "screen": Console.Write(ScreenText.Describe()); break;
+                default: Console.WriteLine("unknown command. " + Help); break;
+            }
+            return !Engine.QuitRequested;
+        }
+    }
+}

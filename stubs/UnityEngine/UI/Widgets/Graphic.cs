@@ -1,0 +1,270 @@
+// Stand-in for Unity's Graphic, MaskableGraphic, IMeshModifier and BaseMeshEffect (UnityEngine.UI): drawing settings are plain holders; raycast targeting and draw order are real.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4, MaxUpdateValue = 5 }
+
+    public interface IMeshModifier
+    {
+        void ModifyMesh(VertexHelper verts);
+    }
+
+    [DisallowMultipleComponent]
+    [RequireComponent(typeof(RectTransform))]
+    [RequireComponent(typeof(CanvasRenderer))]
+    public abstract class Graphic : UIBehaviour
+    {
+        static readonly List<Graphic> s_Enabled = new List<Graphic>();
+        static Material s_DefaultUI;
+
+        [SerializeField] protected Material m_Material;
+        [SerializeField] Color m_Color = Color.white;
+        [SerializeField] bool m_RaycastTarget = true;
+        [SerializeField] Vector4 m_RaycastPadding;
+
+        [NonSerialized] bool m_VertsDirty, m_MaterialDirty, m_LayoutDirty;
+
+        protected Graphic() { }
+
+        /// <summary>The material a Graphic uses when none is set ("Default UI Material").</summary>
+        public static Material defaultGraphicMaterial
+        {
+            get
+            {
+                if (s_DefaultUI == null)
+                {
+                    var shader = Shader.Find("UI/Default");
+                    if (shader != null) s_DefaultUI = new Material(shader) { name = "Default UI Material" };
+                }
+                return s_DefaultUI;
+            }
+        }
+
+        public virtual Color color { get => m_Color; set { if (m_Color == value) return; m_Color = value; SetVerticesDirty(); } }
+        public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
+        public Vector4 raycastPadding { get => m_RaycastPadding; set => m_RaycastPadding = value; }
+
+        public virtual Material defaultMaterial => defaultGraphicMaterial;
+        public virtual Material material
+        {
+            get => m_Material != null ? m_Material : defaultMaterial;
+            set { if (m_Material == value) return; m_Material = value; SetMaterialDirty(); }
+        }
+        public virtual Material materialForRendering => material;
+        /// <summary>The texture drawn (none: the stand-in draws nothing).</summary>
+        public virtual Texture mainTexture => null;
+
+        public RectTransform rectTransform => transform as RectTransform;
+
+        /// <summary>The nearest active and enabled Canvas on this object or above.</summary>
+        public Canvas canvas
+        {
+            get
+            {
+                for (var t = transform; t != null; t = t.parent)
+                    foreach (var c in t.GetComponents<Canvas>())
+                        if (c.isActiveAndEnabled) return c;
+                return null;
+            }
+        }
+
+        /// <summary>The CanvasRenderer on this object (added if missing, as Unity does).</summary>
+        public CanvasRenderer canvasRenderer
+        {
+            get
+            {
+                var r = GetComponent<CanvasRenderer>();
+                if (r == null && gameObject != null) r = gameObject.AddComponent<CanvasRenderer>();
+                return r;
+            }
+        }
+
+        /// <summary>The draw order of this graphic under its canvas (later is on top); -1 when it is not drawn.</summary>
+        public int depth
+        {
+            get
+            {
+                if (!IsActive()) return -1;
+                var c = canvas;
+                if (c == null) return -1;
+                return DepthsUnder(c).TryGetValue(this, out var d) ? d : -1;
+            }
+        }
+
+        // ── Dirty flags and the mesh ──
+        public virtual void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); SetMaterialDirty(); }
+        public virtual void SetLayoutDirty() => m_LayoutDirty = true;
+        public virtual void SetVerticesDirty() => m_VertsDirty = true;
+        public virtual void SetMaterialDirty() => m_MaterialDirty = true;
+
+        public virtual void Rebuild(CanvasUpdate update)
+        {
+            if (update != CanvasUpdate.PreRender) return;
+            if (m_VertsDirty) { UpdateGeometry(); m_VertsDirty = false; }
+            if (m_MaterialDirty) { UpdateMaterial(); m_MaterialDirty = false; }
+        }
+        public virtual void LayoutComplete() { }
+        public virtual void GraphicUpdateComplete() { }
+
+        protected virtual void UpdateMaterial() { }
+
+        /// <summary>Fills a VertexHelper through OnPopulateMesh and the mesh modifiers on this object (the result is not drawn).</summary>
+        protected virtual void UpdateGeometry()
+        {
+            using (var vh = new VertexHelper())
+            {
+                var r = rectTransform;
+                if (r != null && r.rect.width >= 0f && r.rect.height >= 0f) OnPopulateMesh(vh);
+                else vh.Clear();
+                foreach (var m in GetComponents<IMeshModifier>())
+                    if (!(m is Behaviour b) || b.isActiveAndEnabled) m.ModifyMesh(vh);
+            }
+        }
+
+        /// <summary>Unity's default: one quad covering the rect, in this graphic's colour.</summary>
+        protected virtual void OnPopulateMesh(VertexHelper vh)
+        {
+            var r = GetPixelAdjustedRect();
+            Color32 c = color;
+            vh.Clear();
+            vh.AddVert(new Vector3(r.xMin, r.yMin), c, new Vector4(0f, 0f, 0f, 0f));
+            vh.AddVert(new Vector3(r.xMin, r.yMax), c, new Vector4(0f, 1f, 0f, 0f));
+            vh.AddVert(new Vector3(r.xMax, r.yMax), c, new Vector4(1f, 1f, 0f, 0f));
+            vh.AddVert(new Vector3(r.xMax, r.yMin), c, new Vector4(1f, 0f, 0f, 0f));
+            vh.AddTriangle(0, 1, 2);
+            vh.AddTriangle(2, 3, 0);
+        }
+
+        internal static void RebuildDirtyGraphics()
+        {
+            foreach (var g in s_Enabled.ToArray())
+            {
+                if (g == null || !g.IsActive()) continue;
+                try { g.Rebuild(CanvasUpdate.PreRender); }
+                catch (Exception e) { StandIn.Engine.ReportException(e, g); }
+            }
+        }
+
+        public virtual void SetNativeSize() { }
+        public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : Rect.zero;
+        public Vector2 PixelAdjustPoint(Vector2 point) => point;
+
+        // ── Colour fades act on the CanvasRenderer (not on color), at once: nothing is drawn in between ──
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true);
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB)
+        {
+            var cr = canvasRenderer;
+            if (cr == null || (!useRGB && !useAlpha)) return;
+            var c = cr.GetColor();
+            if (useRGB) { c.r = targetColor.r; c.g = targetColor.g; c.b = targetColor.b; }
+            if (useAlpha) c.a = targetColor.a;
+            cr.SetColor(c);
+        }
+        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => CrossFadeColor(new Color(1f, 1f, 1f, alpha), duration, ignoreTimeScale, true, false);
+
+        /// <summary>Whether a raycast at the point may hit this graphic: walks up through the ICanvasRaycastFilters (CanvasGroups,
+        /// masks, the game's filters) as Unity does, stopping at a canvas that overrides sorting.</summary>
+        public virtual bool Raycast(Vector2 sp, Camera eventCamera)
+        {
+            if (!isActiveAndEnabled) return false;
+            bool ignoreParentGroups = false;
+            for (var t = transform; t != null;)
+            {
+                bool continueTraversal = true;
+                foreach (var comp in t.GetComponents<Component>())
+                {
+                    if (comp is Canvas cv && cv.overrideSorting) continueTraversal = false;
+                    if (!(comp is ICanvasRaycastFilter filter)) continue;
+                    bool valid = true;
+                    if (comp is CanvasGroup group)
+                    {
+                        if (!group.enabled) continue;
+                        if (!ignoreParentGroups && group.ignoreParentGroups)
+                        {
+                            ignoreParentGroups = true;
+                            valid = filter.IsRaycastLocationValid(sp, eventCamera);
+                        }
+                        else if (!ignoreParentGroups) valid = filter.IsRaycastLocationValid(sp, eventCamera);
+                    }
+                    else valid = filter.IsRaycastLocationValid(sp, eventCamera);
+                    if (!valid) return false;
+                }
+                t = continueTraversal ? t.parent : null;
+            }
+            return true;
+        }
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            if (!s_Enabled.Contains(this)) s_Enabled.Add(this);
+            SetAllDirty();
+        }
+
+        protected override void OnDisable()
+        {
+            s_Enabled.Remove(this);
+            base.OnDisable();
+        }
+
+        protected override void OnRectTransformDimensionsChange() { if (gameObject.activeInHierarchy) { SetVerticesDirty(); SetLayoutDirty(); } }
+        protected override void OnTransformParentChanged() { base.OnTransformParentChanged(); SetAllDirty(); }
+        protected override void OnDidApplyAnimationProperties() => SetAllDirty();
+
+        /// <summary>The enabled graphics drawn by this canvas, with their draw order: depth-first through the hierarchy,
+        /// leaving out inactive objects and whatever sits under another Canvas (nested, or disabled and so hidden).</summary>
+        internal static Dictionary<Graphic, int> DepthsUnder(Canvas canvas)
+        {
+            var result = new Dictionary<Graphic, int>();
+            if (canvas == null || !canvas.isActiveAndEnabled) return result;
+            int next = 0;
+            void Walk(Transform t, bool isRoot)
+            {
+                if (!t.gameObject.activeInHierarchy) return;
+                if (!isRoot && t.GetComponent<Canvas>() != null) return;
+                foreach (var g in t.GetComponents<Graphic>())
+                    if (g.isActiveAndEnabled) result[g] = next++;
+                for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i), false);
+            }
+            Walk(canvas.transform, true);
+            return result;
+        }
+    }
+
+    public abstract class MaskableGraphic : Graphic
+    {
+        [Serializable] public class CullStateChangedEvent : UnityEvent<bool> { }
+
+        [SerializeField] bool m_Maskable = true;
+        [SerializeField] CullStateChangedEvent m_OnCullStateChanged = new CullStateChangedEvent();
+        [NonSerialized] bool m_IsMaskingGraphic;
+
+        protected MaskableGraphic() { }
+
+        public bool maskable { get => m_Maskable; set { if (m_Maskable == value) return; m_Maskable = value; SetMaterialDirty(); } }
+        public bool isMaskingGraphic { get => m_IsMaskingGraphic; set => m_IsMaskingGraphic = value; }
+        public CullStateChangedEvent onCullStateChanged { get => m_OnCullStateChanged; set => m_OnCullStateChanged = value; }
+
+        public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
+        public virtual void Cull(Rect clipRect, bool validRect) { }
+        public virtual void SetClipRect(Rect clipRect, bool validRect) { }
+        public virtual void RecalculateClipping() { }
+        public virtual void RecalculateMasking() => SetMaterialDirty();
+    }
+
+    [ExecuteAlways]
+    public abstract class BaseMeshEffect : UIBehaviour, IMeshModifier
+    {
+        public Graphic graphic => GetComponent<Graphic>();
+
+        protected override void OnEnable() { base.OnEnable(); if (graphic != null) graphic.SetVerticesDirty(); }
+        protected override void OnDisable() { if (graphic != null) graphic.SetVerticesDirty(); base.OnDisable(); }
+        protected override void OnDidApplyAnimationProperties() { if (graphic != null) graphic.SetVerticesDirty(); base.OnDidApplyAnimationProperties(); }
+
+        public abstract void ModifyMesh(VertexHelper vh);
+    }
+}
