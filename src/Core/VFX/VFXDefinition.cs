@@ -91,7 +91,7 @@ namespace Forge.Core.VFX
         /// </summary>
         public Vector3 GetScaleForRange(float abilityRange)
         {
-            if (ScaleMode == VFXScaleMode.None || BaseRange <= 0) return Vector3.one * ScaleMultiplier;
+            if (ScaleMode == VFXScaleMode.Fixed || BaseRange <= 0) return Vector3.one * ScaleMultiplier;
             
             float ratio = (abilityRange / BaseRange) * ScaleMultiplier;
             

@@ -149,7 +149,7 @@ namespace Forge.Core.Data.Online
             int delta = 0;
 
             // ── RP BASE por trofeus conquistados ──────────────────────────
-            if (trophiesClaimed >= 8 || endReason == RankedEndReason.Victory)
+            if (trophiesClaimed >= 8 || endReason == RankedEndReason.TrophiesReached)
                 delta = 35;
             else if (trophiesClaimed == 7)
                 delta = 25;

@@ -85,7 +85,7 @@ namespace Forge.Core.InputManagement
 
             if (previous != _isUsingGamepad)
             {
-                _currentDeviceType = _isUsingGamepad ? InputDeviceType.Gamepad : InputDeviceType.Keyboard;
+                _currentDeviceType = _isUsingGamepad ? InputDeviceType.Gamepad : InputDeviceType.MouseKeyboard;
                 OnDeviceChanged?.Invoke(_currentDeviceType);
             }
         }

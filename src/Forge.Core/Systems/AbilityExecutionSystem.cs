@@ -201,7 +201,7 @@ namespace Forge.Core.Abilities
                     }
                     catch (System.Exception e)
                     {
-                        Debug.LogError($"[AbilityExecutionSystem] Error executing scheduled ability: {e.Message}");
+                        UnityEngine.Debug.LogError($"[AbilityExecutionSystem] Error executing scheduled ability: {e.Message}");
                     }
                 }
             }
@@ -236,7 +236,7 @@ namespace Forge.Core.Abilities
                     }
                     catch (System.Exception e)
                     {
-                        Debug.LogError($"[AbilityExecutionSystem] Error executing scheduled effect: {e.Message}");
+                        UnityEngine.Debug.LogError($"[AbilityExecutionSystem] Error executing scheduled effect: {e.Message}");
                     }
                 }
             }

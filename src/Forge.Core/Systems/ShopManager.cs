@@ -637,7 +637,7 @@ namespace Forge.Core.Systems
                                     u.EvolutionStage,
                                     isUnit: true,
                                     cost: u.ShopCost,
-                                    themeColor: themeColor
+                                    stageColor: themeColor
                                 ));
                             }
                         }
@@ -657,7 +657,7 @@ namespace Forge.Core.Systems
                             stage: EvolutionStage.Baby, // Fallback position for non-units in sorting pool
                             isUnit: false,
                             cost: c.EffectiveCost,
-                            themeColor: new Color(1f, 0.65f, 0.2f)
+                            stageColor: new Color(1f, 0.65f, 0.2f)
                         ));
                     }
                 }

@@ -6,25 +6,6 @@ using UnityEngine;
 namespace Forge.View.CameraSystems
 {
     /// <summary>
-    /// Represents the behaviors that define how the camera moves during a cinematic shot.
-    /// </summary>
-    public enum CinematicShotType
-    {
-        /// <summary>Camera moves forward towards the subject or combat center.</summary>
-        DollyIn,
-        /// <summary>Camera moves backward away from the subject or combat center.</summary>
-        DollyOut,
-        /// <summary>Camera slides horizontally to the right.</summary>
-        TrackingLateralRight,
-        /// <summary>Camera slides horizontally to the left.</summary>
-        TrackingLateralLeft,
-        /// <summary>Camera drifts diagonally over the combat center.</summary>
-        AerialPan,
-        /// <summary>Camera locks focus and follows an active unit.</summary>
-        UnitFocus
-    }
-
-    /// <summary>
     /// Data structure holding cinematic shot production parameters.
     /// </summary>
     [System.Serializable]

@@ -79,7 +79,7 @@ namespace Forge.Core.Systems
             foreach (var collider in Physics.OverlapSphere(worldPosition, _mergeDetectionRadius, _unitLayer))
             {
                 UnitEntity unit = collider.GetComponent<UnitEntity>() ?? collider.GetComponentInParent<UnitEntity>();
-                if (unit != null && !unit.IsDead && unit.Team == TeamType.Player)
+                if (unit != null && !unit.IsDead && unit.Team == Team.Player)
                 {
                     float dist = Vector3.Distance(worldPosition, unit.transform.position);
                     if (dist < closestDistance)

@@ -102,7 +102,7 @@ namespace Forge.Core.Data
             }
             if (profile == null) profile = ScriptableObject.CreateInstance<HonorDifficultyConfigSO>();
 
-            PlayerData aiData = new PlayerData(-1, "Adversario de Honra", isLocal: false, startingGold: 10, startingHealth: 0);
+            PlayerData aiData = new PlayerData(-1, "Adversario de Honra", isHuman: false, startingGold: 10, startingHealth: 0);
 
             string rolledTeamCosmetic = RollTeamCosmetic(runSeed, currentWave);
 

@@ -8,7 +8,6 @@ using Forge.Core.Systems.Combat;
 using Forge.Core.Systems.Events;
 using Forge.Core.VFX;
 using Forge.Core.Abilities.VFX;
-using Forge.Core.Abilities.Visual;
 using Forge.Core.Abilities.Debug;
 
 namespace Forge.Core.Abilities

@@ -2,7 +2,6 @@ using System.Collections;
 using UnityEngine;
 using Forge.Core.Logic;
 using Forge.Core.Enums;
-using Forge.Core.Utils;
 
 namespace Forge.Core.Abilities.VFX
 {

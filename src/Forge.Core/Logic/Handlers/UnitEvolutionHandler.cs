@@ -94,7 +94,7 @@ namespace Forge.Core.Logic.Handlers
 
         public void AbsorbUnit(UnitEntity sacrifice, Action onComplete)
         {
-            _owner.SetMergeHoverAura(false, clearBomb: true);
+            _owner.SetMergeHoverAura(false, isValid: true);
             
             if (sacrifice != null && sacrifice.IsShiny)
             {
@@ -131,7 +131,7 @@ namespace Forge.Core.Logic.Handlers
 
         public void AbsorbCard(UnitStatsSO cardStats, Action onComplete, SavedUnit cardState = null)
         {
-            _owner.SetMergeHoverAura(false, clearBomb: true);
+            _owner.SetMergeHoverAura(false, isValid: true);
             
             UnitStatsSO currentStats = _getStats();
             if (currentStats == null) return;
@@ -901,7 +901,7 @@ namespace Forge.Core.Logic.Handlers
             
             if (_owner != null)
             {
-                _owner.SetMergeHoverAura(false, clearBomb: true);
+                _owner.SetMergeHoverAura(false, isValid: true);
             }
         }
 

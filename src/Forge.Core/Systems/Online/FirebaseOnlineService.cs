@@ -290,7 +290,7 @@ namespace Forge.Core.Systems.Online
                     int projectedRP = currentData.RP + rpDelta;
 
                     // DemotionMode restriction (Tier Floors)
-                    if (rankConfig != null && rankConfig.DemotionMode == DemotionBehavior.BlockedAtTierFloor && systemConfig != null)
+                    if (rankConfig != null && rankConfig.DemotionMode == DemotionProtectionMode.TierFloor && systemConfig != null)
                     {
                         int floorRP = systemConfig.GetTierFloorRP(oldTier);
                         if (projectedRP < floorRP && oldTier > RankTier.Bronze3)

@@ -1,7 +1,5 @@
 using UnityEngine;
 using Forge.Core.Logic;
-using Forge.Core.Logic.VFX;
-using Forge.Core.Combat;
 
 namespace Forge.Core.StatusEffects
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Forge.Core.Logic;
-using Forge.Core.Logic.AI;
 
 namespace Forge.Core.StatusEffects
 {

@@ -344,7 +344,7 @@ namespace Forge.Core.Abilities
                 }
                 catch (Exception e)
                 {
-                    Debug.LogError($"[Ability] Error applying effect: {e.Message}\n{e.StackTrace}");
+                    UnityEngine.Debug.LogError($"[Ability] Error applying effect: {e.Message}\n{e.StackTrace}");
                 }
             }
         }

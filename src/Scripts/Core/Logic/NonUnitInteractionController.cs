@@ -7,7 +7,6 @@ using Forge.View.UI.Shop;
 using Forge.Core.Infrastructure.Cursor;
 using Forge.Core.InputManagement;
 using Forge.Core.Systems;
-using Forge.View.FeedbackJuice;
 using Forge.Core.Data;
 using Forge.Core.Localization;
 

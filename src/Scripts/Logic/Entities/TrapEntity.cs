@@ -5,7 +5,6 @@ using Forge.Core.Systems;
 using Forge.Core.Systems.Bench;
 using Forge.Core.Systems.Events;
 using Forge.Core.Abilities;
-using Forge.Core.Board;
 using Forge.Core.Localization;
 using Forge.View.UI;
 

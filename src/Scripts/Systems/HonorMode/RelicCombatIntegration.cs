@@ -144,7 +144,7 @@ namespace Forge.Core.Systems.HonorMode
             {
                 if (effect.Trigger == RelicTrigger.OnPickup || effect.Trigger == RelicTrigger.ConditionalPassive)
                 {
-                    if (effect.TargetElement == Element.None || effect.TargetElement == unit.Element)
+                    if (effect.TargetElement == ElementType.None || effect.TargetElement == unit.Element)
                     {
                         string statName = effect.Type switch
                         {
@@ -187,7 +187,7 @@ namespace Forge.Core.Systems.HonorMode
             {
                 if (effect.Trigger == RelicTrigger.OnPickup || effect.Trigger == RelicTrigger.ConditionalPassive)
                 {
-                    if (effect.TargetElement == Element.None || effect.TargetElement == unit.Element)
+                    if (effect.TargetElement == ElementType.None || effect.TargetElement == unit.Element)
                     {
                         string statName = effect.Type switch
                         {

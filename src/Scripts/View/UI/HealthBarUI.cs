@@ -124,7 +124,7 @@ namespace Forge.View.UI
             _targetUnit.OnInitialized += RefreshVisuals;
 
             // Color tint background based on team
-            bool isEnemy = _targetUnit.Team != TeamType.Blue;
+            bool isEnemy = _targetUnit.Team != Team.Player;
             if (_healthBarBackground != null)
                 _healthBarBackground.color = isEnemy ? _enemyBgColor : _allyBgColor;
 

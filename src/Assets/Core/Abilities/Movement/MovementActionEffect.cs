@@ -471,12 +471,12 @@ namespace Forge.Core.Abilities
                 context.Caster,
                 1.5f, // Trail radius
                 TrailDuration,
-                tickInterval: 0f,
-                damageOverTime: GetScaledValue(TrailDPS, context),
-                healOverTime: 0f,
+                attackScaling: 0f,
+                baseDamage: GetScaledValue(TrailDPS, context),
+                baseHeal: 0f,
                 entryEffects: EntryEffects,
                 tickEffects: TickEffects,
-                targetRefreshInterval: 0f,
+                continuousPullForce: 0f,
                 context: context
             );
         }

@@ -88,7 +88,7 @@ namespace Forge.Core.Abilities.Projectiles
         {
             _templates.Clear();
             _templates.AddRange(CreateDefaultTemplates());
-            Debug.Log($"<color=green>[ProjectileLibrary] Generated {_templates.Count} default templates</color>");
+            UnityEngine.Debug.Log($"<color=green>[ProjectileLibrary] Generated {_templates.Count} default templates</color>");
         }
 
         /// <summary>

@@ -690,7 +690,7 @@ namespace Forge.Core.Logic
                         }
                         else if (e is Forge.Core.StatusEffects.StateOverrideStatusEffect so)
                         {
-                            if (so.State == Forge.Core.StatusEffects.UnitOverrideState.Stun)
+                            if (so.State.ToString() == "Stun")
                             {
                                 isStunned = true;
                                 break; // Stun is highest priority

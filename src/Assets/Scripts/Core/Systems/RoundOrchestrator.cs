@@ -80,7 +80,7 @@ namespace Forge.Core.Systems
                         if (slot != null && slot.IsOccupied && slot.Occupant != null)
                         {
                             var unit = slot.Occupant.UnitEntity;
-                            if (unit != null && unit.Team == CardinalPoint.Ally && unit.EvolutionData != null)
+                            if (unit != null && unit.Team == Team.Player && unit.EvolutionData != null)
                             {
                                 unit.EvolutionData.IncrementBond(currentRoundNumber, maxBondLevel);
                             }
@@ -186,8 +186,7 @@ namespace Forge.Core.Systems
             GameLoopManager loop = GameLoopManager.Instance;
             int currentWave = loop.CurrentWave;
 
-            var battleResult = BattleDamageCalculator.Instance?.GetCombatResult( currentWave);
-            if (battleResult == null) battleResult = new CombatResult { PlayerWon = playerWon };
+            var battleResult = BattleDamageCalculator.Instance?.GetCombatResult( currentWave) ?? new CombatResult { PlayerWon = playerWon };
 
             var humanPlayer = LobbyManager.Instance?.HumanPlayer;
             var opponent = GhostArmyManager.Instance?.CurrentOpponent;

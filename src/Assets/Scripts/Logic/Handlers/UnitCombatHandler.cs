@@ -2,20 +2,15 @@ using Forge.Core.Abilities;
 using Forge.Core.Abilities.VFX;
 using Forge.Core.Data;
 using Forge.Core.Enums;
-using Forge.Core.Genetics;
 using Forge.Core.Settings;
 using Forge.Core.Systems;
 using Forge.Core.Systems.Combat;
 using Forge.Core.Systems.Effects;
 using Forge.Core.Systems.Events;
-using Forge.Core.Systems.Progression;
-using Forge.Core.Systems.Visuals;
 using Forge.View.Animation;
-using Forge.View.Systems;
 using System;
 using UnityEngine;
 using Forge.Core.StatusEffects;
-using EffectType = Forge.Core.StatusEffects.EffectType;
 
 namespace Forge.Core.Logic.Handlers
 {
@@ -217,7 +212,7 @@ namespace Forge.Core.Logic.Handlers
                 }
             }
 
-            var result = DamageCalculator.Calculate(_owner.gameObject, target.gameObject, null, forceCrit: forceCrit);
+            var result = DamageCalculator.Calculate(_owner.gameObject, target.gameObject, null, forceCritical: forceCrit);
             float dmg = result.FinalDamage * damageMod;
 
             if (result.IsCritical || forceCrit) OnCriticalHit?.Invoke(true);

@@ -28,7 +28,7 @@ namespace ForgeBattle.Environment
                 return;
             }
 
-            if (profile.LayoutMode == CloudLayoutMode.CellularGrid)
+            if (profile.LayoutMode == CloudLayoutMode.SeaOfCloudsGrid)
             {
                 float spacing = Mathf.Max(10f, profile.GridSpacing);
                 float radius = profile.SpawnAreaRadius;

@@ -82,7 +82,7 @@ namespace Forge.Core.DebugTools
                 var allUnits = BattleManager.Instance.GetAllUnits();
                 foreach (var unit in allUnits)
                 {
-                    if (unit.Team == BattleTeam.Player && !unit.IsDead)
+                    if (unit.Team == Team.Player && !unit.IsDead)
                     {
                         unit.Heal(9999f); // Cura full constante
                     }
@@ -94,7 +94,7 @@ namespace Forge.Core.DebugTools
                 var allUnits = BattleManager.Instance.GetAllUnits();
                 foreach (var unit in allUnits)
                 {
-                    if (unit.Team == BattleTeam.Player)
+                    if (unit.Team == Team.Player)
                     {
                         unit.IsTargetable = false; // Fica intocável pelos inimigos
                     }
@@ -381,7 +381,7 @@ namespace Forge.Core.DebugTools
                             var allUnits = BattleManager.Instance.GetAllUnits();
                             foreach (var unit in allUnits)
                             {
-                                if (unit.Team == BattleTeam.Player) unit.IsTargetable = true;
+                                if (unit.Team == Team.Player) unit.IsTargetable = true;
                             }
                         }
                         ShowToast($"Invisibilidade: {(_ghostModeEnabled ? "LIGADA" : "DESLIGADA")}", _ghostModeEnabled ? UIJuiceToast.ToastType.Success : UIJuiceToast.ToastType.Error);

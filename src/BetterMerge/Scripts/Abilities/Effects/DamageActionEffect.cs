@@ -3,7 +3,6 @@ using UnityEngine;
 using Forge.Core.Logic;
 using Forge.Core.VFX;
 using Forge.Core.Abilities.VFX;
-using Forge.Core.Abilities.Visual;
 
 namespace Forge.Core.Abilities
 {

@@ -7,7 +7,6 @@ using Forge.View.UI;
 using Forge.Core.Systems.Effects;
 using Forge.Core.Systems;
 using Forge.Core.Systems.Bench;
-using Forge.Core.Systems.Affinity;
 using Forge.Core.Systems.Cosmetics;
 using Forge.Core.Data;
 using Forge.Core.Data.Cosmetics;

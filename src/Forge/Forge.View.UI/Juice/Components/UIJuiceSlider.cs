@@ -84,7 +84,7 @@ namespace Forge.View.UI.Juice
             {
                 _selectionArrow.Offset = _arrowOffset;
                 _selectionArrow.ArrowColor = _arrowColor;
-                _selectionArrow.Hide(animate: true);
+                _selectionArrow.Hide();
             }
 
             if (InputReader.Instance != null)
@@ -122,7 +122,7 @@ namespace Forge.View.UI.Juice
             _isSelected = false;
             _isHovered = false;
             _isHolding = false;
-            _selectionArrow?.Hide(animate: true);
+            _selectionArrow?.Hide();
         }
 
         private void Update()
@@ -231,11 +231,11 @@ namespace Forge.View.UI.Juice
 
             if (InputReader.Instance == null || InputReader.Instance.IsUsingGamepad)
             {
-                _selectionArrow?.Show(animate: false);
+                _selectionArrow?.Show(true);
             }
             else
             {
-                _selectionArrow?.Hide(animate: true);
+                _selectionArrow?.Hide();
             }
         }
 
@@ -243,7 +243,7 @@ namespace Forge.View.UI.Juice
         {
             _isSelected = false;
             _isHolding = false;
-            _selectionArrow?.Hide(animate: false);
+            _selectionArrow?.Hide(true);
             ApplyColor(_isHovered ? _hoverColor : _normalColor, QuickDuration);
 
             if (_enableHoverScale && !_isHovered)
@@ -260,12 +260,12 @@ namespace Forge.View.UI.Juice
         {
             if (deviceType == InputDeviceType.Gamepad)
             {
-                if (_isSelected) _selectionArrow?.Show(animate: false);
+                if (_isSelected) _selectionArrow?.Show(true);
             }
             else
             {
                 _isHolding = false;
-                _selectionArrow?.Hide(animate: true);
+                _selectionArrow?.Hide();
                 if (_isSelected && !_isHovered)
                 {
                     ApplyColor(_normalColor, QuickDuration);

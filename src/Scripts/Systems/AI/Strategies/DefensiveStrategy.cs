@@ -135,7 +135,7 @@ namespace Forge.Core.Systems.AI.Strategies
             score += unit.Defense * 0.5f;
 
             // Bonus para Tanks
-            if (unit.Role == UnitRole.Tank)
+            if (unit.Role == CombatRole.Frontline)
             {
                 score *= 1.1f;
             }

@@ -198,7 +198,7 @@ namespace Forge.Core.Systems.Online
         {
             if (snapshot == null) return null;
 
-            PlayerData opponentData = new PlayerData(999, snapshot.PlayerName ?? "ui_online_opponent".Loc(), isAI: false, health: 10, coins: 0);
+            PlayerData opponentData = new PlayerData(999, snapshot.PlayerName ?? "ui_online_opponent".Loc(), isHuman: false, startingHealth: 10, startingGold: 0);
             
             // Resolve AdvisorSO by SO name
             if (!string.IsNullOrEmpty(snapshot.AdvisorId) && AdvisorManager.Instance != null)

@@ -21,8 +21,6 @@ using Forge.View.UI.Setup;
 using Forge.View.UI.Core;
 using Forge.View.CameraSystems;
 using Forge.View.UI.Events;
-using Forge.View.UI.Combat.Arena;
-using Forge.Core.Systems.Audio;
 using DG.Tweening;
 
 namespace Forge.Core.Systems

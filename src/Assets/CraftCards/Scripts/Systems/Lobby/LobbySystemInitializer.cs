@@ -1,14 +1,5 @@
 using UnityEngine;
-using Forge.Core.Systems.Cards.Success;
-using Forge.Core.Systems.Cards.Penalty;
-using Forge.Core.Systems.Cards.Special;
-using Forge.Core.Systems.Collectibles.Chromatic;
-using Forge.Core.Systems.Collectibles.Glitch;
-using Forge.Core.Systems.Tutorial;
 using Forge.Core.Systems.Events;
-using Forge.Core.Systems.World;
-using Forge.Core.Systems.Core;
-using Forge.Core.Systems.Debug;
 
 namespace Forge.Core.Systems.Lobby {
     /// <summary>

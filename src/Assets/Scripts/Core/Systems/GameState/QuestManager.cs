@@ -492,7 +492,7 @@ namespace Forge.Core.Systems.GameState
                         var slotManager = SlotManager.Instance;
                         if (slotManager != null)
                         {
-                            slotManager.UnlockFirstNSlots(slotManager.UnlockedSlotCount + 1, permanent: true);
+                            slotManager.UnlockFirstNSlots(slotManager.UnlockedSlotCount + 1, animate: true);
                         }
                         break;
                     case QuestRewardType.UnlockCosmetic:

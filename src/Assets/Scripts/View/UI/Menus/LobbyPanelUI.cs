@@ -125,7 +125,7 @@ namespace Forge.View.UI.Menus
         [SerializeField] private Forge.Core.Data.ProfileIconDatabaseSO _profileIconDatabase;
         [SerializeField] private UIJuiceText _juiceOfflineWarning;
 
-        private Forge.Core.Systems.Online.RankTier _lastDisplayedTier = Forge.Core.Systems.Online.RankTier.Bronze;
+        private Forge.Core.Systems.Online.RankTier _lastDisplayedTier = Forge.Core.Systems.Online.RankTier.Bronze3;
 
         // ------------------------------------------------------------------
         // Play Tab Fields
@@ -1300,7 +1300,7 @@ namespace Forge.View.UI.Menus
             bool isApex = _rankSystemConfig.IsApexTier(tier);
 
             // Feedback de juice de upgrade de Tier em tempo real
-            if (playJuice && _lastDisplayedTier != Forge.Core.Systems.Online.RankTier.Bronze && tier != _lastDisplayedTier)
+            if (playJuice && _lastDisplayedTier != Forge.Core.Systems.Online.RankTier.Bronze3 && tier != _lastDisplayedTier)
             {
                 if (_imgCurrentRank != null)
                 {

@@ -58,7 +58,7 @@ namespace Forge.Core.Systems.Online
             // Sincronizar RP e Tier: garantir que o pontuação de Elo local
             // seja carregada corretamente em testes Play-mode e envios de leaderboard.
             if (RankedProgressionSystem.Instance != null &&
-                (RankedProgressionSystem.Instance.CurrentRP > 0 || RankedProgressionSystem.Instance.CurrentTier != RankTier.None))
+                (RankedProgressionSystem.Instance.CurrentRP > 0 || RankedProgressionSystem.Instance.CurrentTier != RankTier.Unranked))
             {
                 _simulatedRP = RankedProgressionSystem.Instance.CurrentRP;
                 _simulatedTier = RankedProgressionSystem.Instance.CurrentTier;
@@ -172,12 +172,12 @@ namespace Forge.Core.Systems.Online
             int newRP = _simulatedRP + delta;
 
             // Demoção RP Floor (protege o RP de ficar abaixo do piso do tier)
-            if (opps != null && opps.DemotionMode == RankDemotionMode.RPFloor)
+            if (opps != null && opps.DemotionMode == DemotionProtectionMode.TierFloor)
             {
                 if (RankedProgressionSystem.Instance?.RankSystem != null)
                 {
                     int floorRP = RankedProgressionSystem.Instance.RankSystem.GetTierFloorRP(_simulatedTier);
-                    if (newRP < floorRP && _simulatedTier > RankTier.None)
+                    if (newRP < floorRP && _simulatedTier > RankTier.Unranked)
                     {
                         newRP = floorRP;
                     }

@@ -37,7 +37,7 @@ namespace Forge.Core.Systems.Online
                 if (IsOnline && !string.IsNullOrEmpty(_instance.PlayerDisplayName))
                     return _instance.PlayerDisplayName;
 
-                var globalRanked = Forge.Core.Data.SaveManager.Instance?.LoadGlobalRankedData();
+                var globalRanked = Forge.Core.Systems.SaveManager.Instance?.LoadGlobalRankedData();
                 if (globalRanked != null && !string.IsNullOrEmpty(globalRanked.GlobalDisplayName))
                     return globalRanked.GlobalDisplayName;
 

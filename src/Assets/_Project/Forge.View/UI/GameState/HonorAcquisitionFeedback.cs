@@ -235,7 +235,7 @@ namespace Forge.View.UI.GameState
 
             if (BattleManager.Instance != null)
             {
-                var playerUnits = BattleManager.Instance.GetAllUnits().Where(u => u.Team == TeamSide.Player && !u.IsDead).ToList();
+                var playerUnits = BattleManager.Instance.GetAllUnits().Where(u => u.Team == Forge.Core.Enums.Team.Player && !u.IsDead).ToList();
                 if (playerUnits.Count > 0)
                 {
                     undyingUnits.AddRange(playerUnits);
@@ -253,7 +253,7 @@ namespace Forge.View.UI.GameState
                         if (slot != null && slot.IsOccupied && slot.Occupant != null && slot.Occupant.UnitEntity != null)
                         {
                             UnitEntity entity = slot.Occupant.UnitEntity;
-                            if (!entity.IsDead && entity.Team == TeamSide.Player)
+                            if (!entity.IsDead && entity.Team == Forge.Core.Enums.Team.Player)
                             {
                                 undyingUnits.Add(entity);
                             }

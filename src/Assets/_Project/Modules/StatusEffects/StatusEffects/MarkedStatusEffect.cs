@@ -1,6 +1,5 @@
 using UnityEngine;
 using Forge.Core.Logic;
-using Forge.Core.Combat;
 
 namespace Forge.Core.StatusEffects
 {

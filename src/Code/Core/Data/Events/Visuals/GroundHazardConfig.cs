@@ -117,14 +117,14 @@ namespace Forge.Core.Data.Events
                     new DamageOverTimeStatusEffect(
                         id, "Hazard Damage",
                         duration, config.Value, source,
-                        isHeal: false),
+                        isBuff: false),
 
                 // ── DoT (cura) ────────────────────────────────────────────
                 HazardEffectType.Heal =>
                     new DamageOverTimeStatusEffect(
                         id, "Hazard Heal",
                         duration, -config.Value, source,
-                        isHeal: true),
+                        isBuff: true),
 
                 // ── Slow ──────────────────────────────────────────────────
                 HazardEffectType.Slow =>

@@ -93,14 +93,14 @@ namespace Forge.Core.Abilities.Effects
             // Se a unidade estiver acima do stage Baby, verifica se ela caiu da forma requerida.
             if (context.Caster.CurrentStage > EvolutionStage.Baby)
             {
-                int requiredPointsForCurrentForm = Handlers.DeathPenaltyHandler.GetRequiredPointsForCurrentForm(context.Caster, dominantType);
+                int requiredPointsForCurrentForm = Forge.Core.Logic.Handlers.DeathPenaltyHandler.GetRequiredPointsForCurrentForm(context.Caster, dominantType);
                 
                 // Pega o valor atualizado do elemento dominante
                 int updatedDominantPoints = context.Caster.EvolutionData.Points.GetElement(dominantType);
 
                 if (updatedDominantPoints < requiredPointsForCurrentForm)
                 {
-                    Handlers.DeathPenaltyHandler.TryRegressEvolution(context.Caster);
+                    Forge.Core.Logic.Handlers.DeathPenaltyHandler.TryRegressEvolution(context.Caster);
                 }
             }
         }

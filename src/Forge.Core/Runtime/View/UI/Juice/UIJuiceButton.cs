@@ -357,7 +357,7 @@ namespace Forge.View.UI.Juice
             // Detecção do atalho do gamepad
             if (_gamepadShortcut != GamepadShortcutType.None && IsInteractable && gameObject.activeInHierarchy)
             {
-                bool canTriggerShortcut = (_shortcutTriggerMode == ShortcutTriggerMode.GlobalAlways) ||
+                bool canTriggerShortcut = (_shortcutTriggerMode == ShortcutTriggerMode.GlobalWhileActive) ||
                                           (_shortcutTriggerMode == ShortcutTriggerMode.WhenFocusedOnly && _isSelected);
 
                 if (canTriggerShortcut && GamepadShortcutUtility.IsShortcutPressedThisFrame(_gamepadShortcut))

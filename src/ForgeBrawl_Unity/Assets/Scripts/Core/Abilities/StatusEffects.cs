@@ -5,13 +5,10 @@ using Forge.Core.Enums;
 using Forge.Core.Systems.Combat;
 using Forge.Core.StatusEffects;
 using Forge.Core.Data;
-using Forge.Core.Data.IRRF;
 using Forge.Core.Data.Events;
 using Forge.Core.Systems;
 using Forge.Core.Systems.Events;
-using Forge.Core.Data.Items;
 using Forge.Core.Localization;
-using Forge.Core.Data.Cards;
 
 using DG.Tweening;
 using UnityEngine;

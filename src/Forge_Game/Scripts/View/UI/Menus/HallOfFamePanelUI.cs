@@ -413,7 +413,7 @@ namespace Forge.View.UI.Menus
                     if (!string.IsNullOrEmpty(unit.EquippedCosmeticId))
                     {
                         UICosmeticRenderer renderer = iconInst.gameObject.AddComponent<UICosmeticRenderer>();
-                        renderer.ApplyCosmetics(stats, (Core.Enums.EvolutionStage)unit.EvolutionStage, applyToBody: false, cosmeticOverrideId: unit.EquippedCosmeticId);
+                        renderer.ApplyCosmetics(stats, (Forge.Core.Enums.EvolutionStage)unit.EvolutionStage, applyToBody: false, cosmeticOverrideId: unit.EquippedCosmeticId);
                     }
                 }
             }
@@ -464,7 +464,7 @@ namespace Forge.View.UI.Menus
                         {
                             UICosmeticRenderer renderer = _mvpPortrait.gameObject.GetComponent<UICosmeticRenderer>();
                             if (renderer == null) renderer = _mvpPortrait.gameObject.AddComponent<UICosmeticRenderer>();
-                            renderer.ApplyCosmetics(stats, (Core.Enums.EvolutionStage)mvpUnit.EvolutionStage, applyToBody: false, cosmeticOverrideId: mvpUnit.EquippedCosmeticId);
+                            renderer.ApplyCosmetics(stats, (Forge.Core.Enums.EvolutionStage)mvpUnit.EvolutionStage, applyToBody: false, cosmeticOverrideId: mvpUnit.EquippedCosmeticId);
                         }
                     }
                     if (_mvpNameText != null) _mvpNameText.text = stats.UnitName;

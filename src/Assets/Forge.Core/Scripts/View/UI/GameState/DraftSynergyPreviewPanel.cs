@@ -4,17 +4,12 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using DG.Tweening;
-using Forge.Core.Avatars;
 using Forge.Core.Data;
 using Forge.Core.Enums;
 using Forge.Core.Infrastructure.Modding;
 using Forge.Core.Localization;
 using Forge.Core.Systems;
 using Forge.Core.Systems.Synergy;
-using Forge.Core.UI.Cards;
-using Forge.Core.UI.Cards.Detail.Sections;
-using Forge.Core.Visuals.MatchPreview;
-using Forge.View.UI.Cards;
 
 namespace Forge.View.UI.GameState
 {

@@ -201,7 +201,7 @@ namespace Forge.Core.Systems.GameState
             UnitEntity victimUnit = victim.GetComponent<UnitEntity>();
             UnitEntity killerUnit = killer.GetComponent<UnitEntity>();
 
-            if (victimUnit != null && killerUnit != null && killerUnit.Team == Team.Hero && victimUnit.Team == Team.Enemy)
+            if (victimUnit != null && killerUnit != null && killerUnit.Team == Team.Player && victimUnit.Team == Team.Enemy)
             {
                 _totalKills++;
             }
@@ -212,7 +212,7 @@ namespace Forge.Core.Systems.GameState
             if (data.Attacker == null) return;
             UnitEntity attackerUnit = data.Attacker.GetComponentInParent<UnitEntity>();
             
-            if (attackerUnit != null && attackerUnit.Team == Team.Hero)
+            if (attackerUnit != null && attackerUnit.Team == Team.Player)
             {
                 if(!_mvpDamageTracker.ContainsKey(attackerUnit)) _mvpDamageTracker[attackerUnit] = 0;
                 _mvpDamageTracker[attackerUnit] += data.Damage;

@@ -263,7 +263,7 @@ namespace Forge.View.UI.Online
             // =========================================================================================
             // PHASE 1: OUTCOME HEADER - DYNAMIC BOUNCY PREMIUM VISUALS
             // =========================================================================================
-            bool isWin = reason == RankedEndReason.PlayerReachedTrophies || trophies >= trophiesToWin;
+            bool isWin = reason == RankedEndReason.TrophiesReached || trophies >= trophiesToWin;
             if (_txtOutcomeTitle != null)
             {
                 _txtOutcomeTitle.gameObject.SetActive(true);

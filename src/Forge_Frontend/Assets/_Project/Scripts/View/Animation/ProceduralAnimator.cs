@@ -51,7 +51,7 @@ namespace Forge.View.Animation
         [SerializeField] private float _deathJumpHeight = 0.3f;
 
         [Header("--- PERSONALITY ---")]
-        [SerializeField] private AnimationPersonality _personality = AnimationPersonality.Standard;
+        [SerializeField] private AnimationPersonality _personality = AnimationPersonality.Balanced;
 
         [Header("--- FEEDBACK ---")]
         [SerializeField] private Renderer _targetRenderer;

@@ -146,7 +146,7 @@ namespace Forge.Core.Abilities
                     totalFlatDamage += _context.GetCasterAttackDamage() * _attackScaling;
                 }
 
-                var packet = DamageCalculator.Calculate(_owner != null ? _owner.gameObject : null, unit.gameObject, flatDamage: totalFlatDamage, countsAsHit: true, allowEvasion: true, allowSpellShield: false, execution: 0f);
+                var packet = DamageCalculator.Calculate(_owner != null ? _owner.gameObject : null, unit.gameObject, overrideBaseDamage: totalFlatDamage, isAbilityDamage: true);
                 unit.TakeDamage(packet.FinalDamage, _owner != null ? _owner.gameObject : null, isCrit: false);
 
                 // Optional lightweight impact particles

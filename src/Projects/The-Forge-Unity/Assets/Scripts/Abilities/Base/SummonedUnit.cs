@@ -70,7 +70,7 @@ namespace Forge.Core.Abilities
                     "buff_attack", 
                     "Attack Boost", 
                     inheritDuration, 
-                    isPositive: true,
+                    isBuff: true,
                     new[] { new StatModData { Stat = Enums.StatType.Attack, Value = atkBonus / 100f } } // Convert flat bonus to percentage modifier
                 );
                 

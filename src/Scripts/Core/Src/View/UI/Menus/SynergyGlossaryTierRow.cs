@@ -86,7 +86,7 @@ namespace Forge.View.UI.Menus
                             {
                                 sb.AppendLine($"+{meta.Value:P0} {meta.BonusType.GetLocalizedName()}");
                             }
-                            else if (meta.BonusType == SynergyMetaBonusType.InterestBonus || meta.BonusType == SynergyMetaBonusType.StartingPlatinum)
+                            else if (meta.BonusType == SynergyMetaBonusType.InterestBonus || meta.BonusType == SynergyMetaBonusType.GoldBonus)
                             {
                                 sb.AppendLine($"+{meta.Value}g {meta.BonusType.GetLocalizedName()}");
                             }

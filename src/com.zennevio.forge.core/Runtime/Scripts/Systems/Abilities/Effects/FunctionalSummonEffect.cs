@@ -56,13 +56,13 @@ namespace Forge.Core.Abilities
             var prefab = PlayerSummonPrefab;
             if (prefab == null)
             {
-                Debug.LogWarning("[FunctionalSummonEffect] Nenhum prefab configurado. Atribua 'Template_Unit2.5D.prefab' ao campo PlayerSummonPrefab.");
+                UnityEngine.Debug.LogWarning("[FunctionalSummonEffect] Nenhum prefab configurado. Atribua 'Template_Unit2.5D.prefab' ao campo PlayerSummonPrefab.");
                 return;
             }
 
             if (SummonStats == null)
             {
-                Debug.LogWarning("[FunctionalSummonEffect] SummonStats não configurado. Atribua um UnitStatsSO ao campo SummonStats.");
+                UnityEngine.Debug.LogWarning("[FunctionalSummonEffect] SummonStats não configurado. Atribua um UnitStatsSO ao campo SummonStats.");
                 return;
             }
 
@@ -87,7 +87,7 @@ namespace Forge.Core.Abilities
                     SpawnRadius + 0.5f,
                     0.6f,
                     color,
-                    onComplete: () => vfxDone = true));
+                    onSummonComplete: () => vfxDone = true));
             }
             else
             {
@@ -122,7 +122,7 @@ namespace Forge.Core.Abilities
 
             if (entity == null)
             {
-                Debug.LogError("[FunctionalSummonEffect] Prefab não tem UnitEntity!");
+                UnityEngine.Debug.LogError("[FunctionalSummonEffect] Prefab não tem UnitEntity!");
                 Object.Destroy(summonGO);
                 return;
             }
@@ -155,7 +155,7 @@ namespace Forge.Core.Abilities
                 };
             }
 
-            Debug.Log($"<color=cyan>[FunctionalSummon] Unidade invocada: {SummonStats.UnitName} " +
+            UnityEngine.Debug.Log($"<color=cyan>[FunctionalSummon] Unidade invocada: {SummonStats.UnitName} " +
                      $"em {spawnPos} | Time: {context.Caster.Team} | Duração: {Duration}s</color>");
         }
 

@@ -437,7 +437,7 @@ namespace Forge.View.UI.Online
         {
             ClearError();
             var manager = DuoLobbyManager.Instance;
-            if (manager == null || manager.CurrentRoom == null || manager.CurrentState == DuoRoomState.None)
+            if (manager == null || manager.CurrentRoom == null || manager.CurrentState == DuoRoomState.Idle)
             {
                 ResetToSelectAction();
                 return;
