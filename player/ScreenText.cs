@@ -1,5 +1,4 @@
-// The player's "screen" command: the texts and buttons of the active UI, by object path.
-using System.Linq;
+// The player's "screen" command: the texts and buttons of the visible UI, by object path.
 using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -19,13 +18,25 @@ namespace Forge.Player
                 foreach (var t in root.GetComponentsInChildren<Transform>())
                 {
                     var go = t.gameObject;
-                    string text = go.GetComponent<TMPro.TMP_Text>()?.text ;
-                    if (go.GetComponent<Graphic>() is Graphic g && !g.enabled) text = null;
-                    if (!string.IsNullOrWhiteSpace(text)) sb.AppendLine($"{Engine.PathOf(go)}: {Tags.Replace(text, "").Trim()}");
+                    if (Hidden(t)) continue;
+                    var text = go.GetComponent<TMPro.TMP_Text>();
+                    if (text != null && text.enabled && !string.IsNullOrWhiteSpace(text.text))
+                        sb.AppendLine($"{Engine.PathOf(go)}: {Tags.Replace(text.text, "").Trim()}");
                     if (go.GetComponent<Selectable>() is Selectable s && s.enabled)
-                        sb.AppendLine($"[{s.GetType().Name}{(s.interactable ? "" : ", disabled")}] {Engine.PathOf(go)}");
+                        sb.AppendLine($"[{s.GetType().Name}{(s.IsInteractable() ? "" : ", disabled")}] {Engine.PathOf(go)}");
                 }
             return sb.ToString();
+        }
+
+        /// <summary>Faded out by a CanvasGroup (alpha 0), as a screen that is shown and hidden by fading.</summary>
+        static bool Hidden(Transform t)
+        {
+            for (; t != null; t = t.parent)
+            {
+                var g = t.GetComponent<CanvasGroup>();
+                if (g != null && g.alpha <= 0.01f) return true;
+            }
+            return false;
         }
     }
 }

@@ -21,6 +21,7 @@ namespace UnityEngine
             {
                 string prefix = type == LogType.Log ? "" : type == LogType.Warning ? "[Warning] " : type == LogType.Exception ? "[Exception] " : "[Error] ";
                 Console.Out.WriteLine(prefix + Tags.Replace(text, ""));
+                if (type == LogType.Exception && !string.IsNullOrEmpty(stack)) Console.Out.WriteLine(stack);
             }
             Application.RaiseLog(text, stack, type);
         }

@@ -77,6 +77,13 @@ namespace UnityEngine
             path = (path ?? "").Replace('\\', '/').Trim('/');
             var dir = Path.Combine(Engine.ResourcesPath, path);
             var result = new List<Object>();
+            if (typeof(TextAsset).IsAssignableFrom(systemTypeInstance) && Directory.Exists(dir))
+            {
+                foreach (var f in Directory.GetFiles(dir, "*.*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
+                    if (new[] { ".txt", ".json", ".csv", ".bytes", ".xml" }.Contains(Path.GetExtension(f)))
+                        result.Add(new TextAsset(File.ReadAllText(f)) { name = Path.GetFileNameWithoutExtension(f) });
+                return result.ToArray();
+            }
             if (Directory.Exists(dir))
                 foreach (var f in Directory.GetFiles(dir, "*.json", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
                 {
@@ -215,7 +222,7 @@ namespace UnityEngine
                     || x.GetCustomAttributes<Serialization.FormerlySerializedAsAttribute>().Any(a => a.oldName == prop.Name));
                 try
                 {
-                    if (f != null) { f.SetValue(target, prop.Value.ToObject(f.FieldType, serializer)); continue; }
+                    if (f != null) { f.SetValue(target, f.IsDefined(typeof(SerializeReference), false) ? UnitySerialization.ReadReference(prop.Value, f.FieldType, serializer) : prop.Value.ToObject(f.FieldType, serializer)); continue; }
                     var p = type.GetProperty(prop.Name, BindingFlags.Instance | BindingFlags.Public);
                     if (p != null && p.CanWrite) { p.SetValue(target, prop.Value.ToObject(p.PropertyType, serializer)); continue; }
                     Debug.LogWarning($"[Resources] {type.Name} has no field '{prop.Name}'");

@@ -141,16 +141,21 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>A live object by its path from a root ("Canvas/ShopPanel/RerollButton").</summary>
+        /// <summary>A live object by its path from a root ("Canvas/ShopPanel/RerollButton"); "Name[2]" picks the third of that name.</summary>
         public static GameObject FindByPath(string path, bool includeInactive = true)
         {
-            var parts = path.Trim('/').Split('/');
-            foreach (var root in RootGameObjects())
+            IEnumerable<Transform> level = RootGameObjects().Select(g => g.transform);
+            Transform found = null;
+            foreach (var part in path.Trim('/').Split('/'))
             {
-                if (root.name != parts[0] || (!includeInactive && !root.activeInHierarchy)) continue;
-                var t = parts.Length == 1 ? root.transform : root.transform.Find(string.Join("/", parts.Skip(1)));
-                if (t != null && (includeInactive || t.gameObject.activeInHierarchy)) return t.gameObject;
+                string name = part; int index = 0;
+                int b = part.LastIndexOf('[');
+                if (b > 0 && part.EndsWith("]") && int.TryParse(part.Substring(b + 1, part.Length - b - 2), out index)) name = part.Substring(0, b);
+                found = level.Where(t => t.gameObject.name == name && (includeInactive || t.gameObject.activeInHierarchy)).ElementAtOrDefault(index);
+                if (found == null) return null;
+                level = found._children;
             }
-            return null;
+            return found?.gameObject;
         }
 
         public static string PathOf(GameObject go)

@@ -174,6 +174,33 @@ namespace UnityEngine.StandIn
             }
         }
 
+        /// <summary>A [SerializeReference] field's value: {"$type": "Name", ...fields}, or a list/array of such objects.</summary>
+        public static object ReadReference(JToken tok, Type type, JsonSerializer serializer)
+        {
+            if (tok == null || tok.Type == JTokenType.Null) return null;
+            bool isList = type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>);
+            if (type.IsArray || isList)
+            {
+                var elem = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
+                var items = tok is JArray arr ? arr.Select(e => ReadReference(e, elem, serializer)).ToList() : new List<object>();
+                if (type.IsArray)
+                {
+                    var a = Array.CreateInstance(elem, items.Count);
+                    for (int i = 0; i < items.Count; i++) a.SetValue(items[i], i);
+                    return a;
+                }
+                var list = (IList)Activator.CreateInstance(type);
+                foreach (var item in items) list.Add(item);
+                return list;
+            }
+            var typeName = tok.Type == JTokenType.Object ? (string)tok["$type"] : null;
+            var t = typeName != null ? TypeFinder.Find(typeName) : type;
+            if (t == null || t.IsAbstract || t.IsInterface || !type.IsAssignableFrom(t)) return null;
+            var obj = CreateInstance(t);
+            using (var r = tok.CreateReader()) serializer.Populate(r, obj);
+            return obj;
+        }
+
         /// <summary>Reads a [SerializeReference] value written as {"$type": "Name", ...fields}.</summary>
         sealed class PolymorphicConverter : JsonConverter
         {
@@ -182,14 +209,7 @@ namespace UnityEngine.StandIn
             public override bool CanConvert(Type objectType) => true;
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
             {
-                var tok = JToken.Load(reader);
-                if (tok.Type == JTokenType.Null) return null;
-                var typeName = (string)tok["$type"];
-                var t = typeName != null ? TypeFinder.Find(typeName) : objectType;
-                if (t == null) return null;
-                var obj = CreateInstance(t);
-                using (var r = tok.CreateReader()) serializer.Populate(r, obj);
-                return obj;
+                return ReadReference(JToken.Load(reader), objectType, serializer);
             }
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
             {
@@ -236,11 +256,19 @@ namespace UnityEngine.StandIn
     public static class TypeFinder
     {
         static readonly ConcurrentDictionary<string, Type> Cache = new ConcurrentDictionary<string, Type>();
-        public static Type Find(string name) => Cache.GetOrAdd(name, n =>
+        public static Type Find(string name)
+        {
+            if (Cache.TryGetValue(name, out var hit)) return hit;
+            var found = Search(name);
+            if (found != null) Cache[name] = found;
+            return found;
+        }
+
+        static Type Search(string n)
         {
             var all = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(x => x != null).ToArray(); } });
             var types = all.ToArray();
             return types.FirstOrDefault(t => t.FullName == n) ?? types.FirstOrDefault(t => t.Name == n && typeof(Object).IsAssignableFrom(t)) ?? types.FirstOrDefault(t => t.Name == n);
-        });
+        }
     }
 }

@@ -1,0 +1,116 @@
+// The Gameplay scene: the match's systems, the board (bench slots, arena) and the screens.
+using CraftCards;
+using Forge.Core.Abilities;
+using Forge.Core.Audio;
+using Forge.Core.Data;
+using Forge.Core.Infrastructure.Cursor;
+using Forge.Core.InputManagement;
+using Forge.Core.Logic;
+using Forge.Core.Settings;
+using Forge.Core.Systems;
+using Forge.Core.Systems.Bench;
+using Forge.Core.Systems.Combat;
+using Forge.Core.Systems.Combat.Formation;
+using Forge.Core.Systems.Economy;
+using Forge.Core.Systems.Lobby;
+using Forge.Core.Systems.Synergy;
+using Forge.View.UI;
+using Forge.View.UI.Core;
+using Forge.View.UI.Shop;
+using Forge.View.VFX;
+using UnityEngine;
+
+namespace Forge.Player
+{
+    public static partial class Scenes
+    {
+        const int BenchSlots = 7;
+
+        static void Gameplay()
+        {
+            // ═══ Persistent services (the menu scene also holds them; duplicates destroy themselves) ═══
+            Root<SaveManager>("SaveManager");
+            Root<GameSettings>("GameSettings");
+            Root<AudioManager>("AudioManager");
+            Root<InputReader>("InputReader");
+            Root<CursorManager>("CursorManager");
+
+            // ═══ Board ═══
+            var ground = Root("Ground");
+            ground.layer = LayerMask.NameToLayer("Ground");
+            Add<BoxCollider>(ground).size = new Vector3(40f, 0.1f, 40f);
+            var arenaCenter = Root("ArenaCenter").transform;
+            arenaCenter.position = new Vector3(0f, 0f, 2f);
+            var benchFocus = Root("BenchFocus").transform;
+            benchFocus.position = new Vector3(0f, 0f, -5f);
+            var bench = Root<SlotManager>("Bench");
+            var slotPrefab = Asset<GameObject>("Prefabs/Bench/BenchSlot");
+            for (int i = 0; i < BenchSlots; i++)
+            {
+                var slot = Object.Instantiate(slotPrefab, bench.transform, false);
+                slot.name = "Slot" + i;
+                slot.transform.localPosition = new Vector3((i - (BenchSlots - 1) / 2f) * 1.6f, 0f, -5f);
+            }
+            var unitPrefab = Asset<GameObject>("Prefabs/Units/Template_Unit2.5D");
+
+            // ═══ Match systems ═══
+            Set(Root<EvolutionSystemBootstrap>("EvolutionSystemBootstrap"), "_creatureDatabase", Asset<CreatureDatabaseSO>("Data/CreatureDatabase"));
+            var loop = Root<GameLoopManager>("GameLoopManager");
+            Set(loop, "_arenaCenterPoint", arenaCenter);
+            Set(loop, "_benchFocusPoint", benchFocus);
+            Root<BattleManager>("BattleManager");
+            Root<CombatOrchestrator>("CombatOrchestrator");
+            Root<StatusEffectSystem>("StatusEffectSystem");
+            Root<AbilityExecutionSystem>("AbilityExecutionSystem");
+            Root<ElementalDamageSystem>("ElementalDamageSystem");
+            Root<EngagementManager>("EngagementManager");
+            Root<ArenaBoundsManager>("ArenaBoundsManager");
+            Set(Root<CurrencyManager>("CurrencyManager"), "_economyConfig", Asset<EconomyConfigSO>("Config/EconomyConfig"));
+            Set(Root<ShopProgressionSystem>("ShopProgressionSystem"), "_config", Asset<ShopProgressionConfigSO>("Config/ShopProgressionConfig"));
+            Root<ShopStateValidator>("ShopStateValidator");
+            var shop = Root<ShopManager>("ShopManager");
+            Root<BenchManager>("BenchManager");
+            Set(Root<UnitSpawner>("UnitSpawner"), "_unitPrefab", unitPrefab);
+            var hand = Root<PlayerHandController>("PlayerHandController");
+            Root<CardMergeController>("CardMergeController");
+            Root<InteractionSystem>("InteractionSystem");
+            var synergyDatabase = Asset<SynergyDatabaseSO>("Data/SynergyDatabase");
+            Set(Root<SynergyPoolController>("SynergyPoolController"), "_database", synergyDatabase);
+            Set(Root<TeamSynergySystem>("TeamSynergySystem"), "_database", synergyDatabase);
+            Root<MasteryEffectHandler>("MasteryEffectHandler");
+            Root<AdvisorPassivesController>("AdvisorPassivesController");
+            Root<PlayerFormationManager>("PlayerFormationManager");
+            Root<RunRestoreManager>("RunRestoreManager");
+            Root<LobbySystemInitializer>("LobbySystemInitializer");
+            Root<PauseManager>("PauseManager");
+            Root<FloatingTextManager>("FloatingTextManager");
+            Root<VFXManager>("VFXManager");
+            Root<HUDManager>("HUDManager");
+
+            // ═══ Screens ═══
+            var canvas = Canvas();
+            var shopPanel = View(canvas, "Views/Gameplay/ShopPanel");
+            var handView = View(canvas, "Views/Gameplay/Hand");
+            View(canvas, "Views/Gameplay/SetupPanel");
+            View(canvas, "Views/Gameplay/GoldDisplay");
+            View(canvas, "Views/Gameplay/TeamSynergyPanel");
+            View(canvas, "Views/Gameplay/PlayersHealthHUD");
+            View(canvas, "Views/Gameplay/CombatHealth");
+            View(canvas, "Views/Gameplay/BattleResolution");
+            View(canvas, "Views/Gameplay/ShopLevelUpOverlay");
+            View(canvas, "Views/Gameplay/MatchEndScreen");
+
+            var cardPrefab = Asset<GameObject>("Prefabs/Cards/ShopCard").GetComponent<ShopCardAdapter>();
+            var theme = Asset<ShopThemeSO>("Config/ShopTheme");
+            Set(shop, "_roster", Asset<ShopRosterSO>("Config/ShopRoster"));
+            Set(shop, "_cardPrefab", cardPrefab);
+            Set(shop, "_shopTheme", theme);
+            Set(shop, "_shopHandManager", Find<HandManager>(shopPanel, "ShopHand"));
+            Set(hand, "_handManager", Find<HandManager>(handView, "HandCards"));
+            Set(hand, "_visibilityController", Find<HandVisibilityController>(handView, null));
+            Set(hand, "_cardPrefab", cardPrefab);
+            Set(hand, "_unitTemplatePrefab", unitPrefab);
+            Set(hand, "_shopTheme", theme);
+        }
+    }
+}
