@@ -1,7 +1,11 @@
 using Forge.Core.Data;
 using Forge.Core.Enums;
 using Forge.Core.Systems;
+using Forge.Core.Systems.Bench;
+using Forge.Core.Systems.Synergy;
+using Forge.View.UI;
 using UnityEngine;
+using UnityEngine.StandIn;
 using Xunit;
 
 namespace Forge.Tests
@@ -48,6 +52,35 @@ namespace Forge.Tests
             reloaded.DeleteCurrentRun();
             reloaded.LoadProfile(1);
             Assert.False(reloaded.HasActiveRun());
+        }
+    
+
+        [Fact]
+        public void AShopPurchaseReachesTheHandThroughTheEventBus()
+        {
+            StartLobbyMatch();
+            string result = null;
+            ShopManager.Instance.OnPurchaseResult += m => result = m;
+            int gold = CurrencyManager.Instance.CurrentGold;
+            Forge.Player.Program.Execute("click Canvas/ShopPanel/ShopHand/ShopCard(Clone)");
+            Assert.Equal(1, PlayerHandController.Instance.CardCount);
+            Assert.Equal(gold - 3, CurrencyManager.Instance.CurrentGold);
+            Assert.Contains("comprado", result);
+        }
+
+        [Fact]
+        public void TeamSynergyActivatesAtItsThreshold()
+        {
+            StartLobbyMatch();
+            var fire = Resources.Load<UnitStatsSO>("Units/FireBaby");
+            BenchManager.Instance.SpawnUnitOnSpecificSlot(fire, Engine.FindByPath("Bench/Slot0").GetComponent<BenchSlot>());
+            Engine.RunSeconds(0.5f);
+            Assert.Equal(1, TeamSynergySystem.Instance.GetUnitCountForSynergy("syn_fire"));
+            Assert.False(TeamSynergySystem.Instance.ActiveSynergies.ContainsKey("syn_fire"));
+
+            BenchManager.Instance.SpawnUnitOnSpecificSlot(fire, Engine.FindByPath("Bench/Slot1").GetComponent<BenchSlot>());
+            Engine.RunSeconds(0.5f);
+            Assert.True(TeamSynergySystem.Instance.ActiveSynergies.ContainsKey("syn_fire"));
         }
     }
 }

@@ -18,6 +18,14 @@ namespace Forge.Tests
             Forge.Player.Program.Start(seed: 1, dataPath: DataPath);
         }
 
+        /// <summary>Loads the Gameplay scene as the player does and runs it to the first Shopping phase.</summary>
+        protected static void StartLobbyMatch()
+        {
+            Engine.LoadScene("Gameplay");
+            Assert.True(Engine.RunUntil(() => Forge.Core.Systems.GameLoopManager.Instance != null
+                && Forge.Core.Systems.GameLoopManager.Instance.CurrentPhase == Forge.Core.Enums.GamePhase.Shopping, 5f));
+        }
+
         public void Dispose()
         {
             Engine.Reset();

@@ -120,11 +120,14 @@ namespace Forge.View.UI.Lobby
         private Tween _advantagePulseTween;
         private Sequence _showSequence;
 
+        public static CombatHealthUI Instance { get; private set; }
+
         public int PlayerAlive { get { return _playerAlive; } }
         public int EnemyAlive { get { return _enemyAlive; } }
 
         private void Awake()
         {
+            Instance = this;
             _canvasGroup = GetComponent<CanvasGroup>();
             if (_canvasGroup == null) _canvasGroup = gameObject.AddComponent<CanvasGroup>();
 
@@ -159,6 +162,7 @@ namespace Forge.View.UI.Lobby
 
         private void OnDestroy()
         {
+            if (Instance == this) Instance = null;
             _advantagePulseTween?.Kill();
             _showSequence?.Kill();
         }

@@ -72,6 +72,9 @@ namespace Forge.Core.Systems
             {
                 SaveManager.Instance?.SaveCurrentRun(true);
             }
+
+            if (phase == GamePhase.Combat) { Forge.View.UI.Lobby.CombatHealthUI.Instance?.Show(); Forge.View.UI.Lobby.CombatHealthUI.Instance?.StartTracking(); }
+            if (phase == GamePhase.Resolution) { Forge.View.UI.Lobby.CombatHealthUI.Instance?.StopTracking(); Forge.View.UI.Lobby.CombatHealthUI.Instance?.Hide(); }
         }
 
         private IEnumerator EnsureSlotsHidden()
