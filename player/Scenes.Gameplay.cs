@@ -1,12 +1,14 @@
 // The Gameplay scene: the match's systems, the board (bench slots, arena) and the screens.
 using CraftCards;
 using Forge.Core.Abilities;
+using Forge.Core.Abilities.Debug;
 using Forge.Core.Audio;
 using Forge.Core.Data;
 using Forge.Core.Infrastructure.Cursor;
 using Forge.Core.InputManagement;
 using Forge.Core.Logic;
 using Forge.Core.Settings;
+using Forge.Core.StatusEffects.VFX;
 using Forge.Core.Systems;
 using Forge.Core.Systems.Bench;
 using Forge.Core.Systems.Combat;
@@ -14,6 +16,7 @@ using Forge.Core.Systems.Combat.Formation;
 using Forge.Core.Systems.Economy;
 using Forge.Core.Systems.Lobby;
 using Forge.Core.Systems.Synergy;
+using Forge.Core.VFX;
 using Forge.View.UI;
 using Forge.View.UI.Core;
 using Forge.View.UI.Shop;
@@ -78,14 +81,19 @@ namespace Forge.Player
             Set(Root<SynergyPoolController>("SynergyPoolController"), "_database", synergyDatabase);
             Set(Root<TeamSynergySystem>("TeamSynergySystem"), "_database", synergyDatabase);
             Root<MasteryEffectHandler>("MasteryEffectHandler");
+            Set(Root<AdvisorManager>("AdvisorManager"), "_advisorDatabase", Asset<AdvisorDatabaseSO>("Data/AdvisorDatabase"));
             Root<AdvisorPassivesController>("AdvisorPassivesController");
             Root<PlayerFormationManager>("PlayerFormationManager");
             Root<RunRestoreManager>("RunRestoreManager");
             Root<LobbySystemInitializer>("LobbySystemInitializer");
             Root<PauseManager>("PauseManager");
-            Root<FloatingTextManager>("FloatingTextManager");
+            Set(Root<FloatingTextManager>("FloatingTextManager"), "_showDebugLogs", true);
             Root<VFXManager>("VFXManager");
             Root<HUDManager>("HUDManager");
+            // Battle log: the game's own debug switches (abilities, status VFX, floating texts) write to the console
+            Root<AbilityDebugger>("AbilityDebugger");
+            Root<VFXEventBridge>("VFXEventBridge");
+            Set(Root<StatusEffectVFXSystem>("StatusEffectVFXSystem"), "_debugMode", true);
 
             // ═══ Screens ═══
             var canvas = Canvas();
@@ -99,6 +107,7 @@ namespace Forge.Player
             View(canvas, "Views/Gameplay/BattleResolution");
             View(canvas, "Views/Gameplay/ShopLevelUpOverlay");
             View(canvas, "Views/Gameplay/MatchEndScreen");
+            View(canvas, "Views/Gameplay/AdvisorSelection");
 
             var cardPrefab = Asset<GameObject>("Prefabs/Cards/ShopCard").GetComponent<ShopCardAdapter>();
             var theme = Asset<ShopThemeSO>("Config/ShopTheme");

@@ -81,6 +81,13 @@ namespace Forge.Tests
             BenchManager.Instance.SpawnUnitOnSpecificSlot(fire, Engine.FindByPath("Bench/Slot1").GetComponent<BenchSlot>());
             Engine.RunSeconds(0.5f);
             Assert.True(TeamSynergySystem.Instance.ActiveSynergies.ContainsKey("syn_fire"));
+
+            // the tier bonus (+10% ATK) applies in battle
+            Forge.Player.Program.Execute("click Canvas/ShopPanel/ShopHand/CloseButton");
+            Forge.Player.Program.Execute("click Canvas/SetupPanel/StartBattleButton");
+            Assert.True(Engine.RunUntil(() => GameLoopManager.Instance.CurrentPhase == GamePhase.Combat, 20f));
+            var unit = Engine.FindByPath("Bench/Slot0").GetComponent<BenchSlot>().Occupant.GetComponent<Forge.Core.Logic.UnitEntity>();
+            Assert.Equal(0.1f, Forge.Core.Systems.Effects.StatModifierCalculator.GetAttackModifier(unit), 3);
         }
     }
 }
