@@ -17,10 +17,10 @@ namespace Forge.Core.Systems
         public static LoadingManager Instance { get; private set; }
 
         /// <summary>Prefab da tela de loading em Resources (usado se nenhuma tela for atribuída nem existir na cena).</summary>
-        private const string LOADING_SCREEN_RESOURCE = "UI/LoadingScreen";
+        private const string LOADING_SCREEN_RESOURCE = "Views/MainMenu/LoadingScreen";
 
         [Header("═══ LOADING SCREEN ═══")]
-        [Tooltip("Tela de loading (filha deste objeto). Se vazio: LoadingScreenUI da cena, ou o prefab em Resources/UI/LoadingScreen.")]
+        [Tooltip("Tela de loading (filha deste objeto). Se vazio: LoadingScreenUI da cena, ou o prefab em Resources/Views/MainMenu/LoadingScreen.")]
         [SerializeField] private LoadingScreenUI _loadingScreen;
 
         [Header("═══ TIMING ═══")]

@@ -136,16 +136,11 @@ namespace Forge.Core.Systems
             }
 
             // Check for existing save data
-            if (SaveManager.Instance != null && SaveManager.Instance.HasActiveRun())
+            // Se a run foi salva ANTES do primeiro round (fase None),
+            // não há vilão — iniciar nova run do zero (abaixo)
+            if (SaveManager.Instance != null && SaveManager.Instance.HasActiveRun()
+                && SaveManager.Instance.CurrentRun.CurrentPhase != GamePhase.None)
             {
-                // Se a run foi salva ANTES do primeiro round (fase None),
-                // não há vilão — iniciar nova run do zero
-                if (SaveManager.Instance.CurrentRun.CurrentPhase == GamePhase.None)
-                {
-                    StartNewRun();
-                    return;
-                }
-
                 RestoreSavedRun();
                 return;
             }

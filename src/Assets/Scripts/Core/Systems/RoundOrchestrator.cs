@@ -301,7 +301,7 @@ namespace Forge.Core.Systems
                             }
                         }
                     }
-                    MatchEndScreen.Instance.ShowDefeat(standings, humanPlacement);
+                    MatchEndScreen.Instance.ShowResult(standings);
                 }
                 
                 loop.TransitionToPhase(GamePhase.GameOver);

@@ -59,7 +59,7 @@ namespace Forge.View.UI.Menus
         [SerializeField] private AdvisorDatabaseSO _advisorDatabase;
         [SerializeField] private CreatureDatabaseSO _creatureDatabase;
         [SerializeField] private HonorLevelDatabaseSO _honorLevelDatabase;
-        [SerializeField] private Core.Data.Online.RankSystemConfigSO _rankSystemConfig;
+        [SerializeField] private Forge.Core.Data.Online.RankSystemConfigSO _rankSystemConfig;
 
         private void BuildList(List<MatchHistoryEntry> history)
         {

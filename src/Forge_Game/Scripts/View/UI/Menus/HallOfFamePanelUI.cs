@@ -115,7 +115,7 @@ namespace Forge.View.UI.Menus
 
             if (_environmentManager != null)
             {
-                _environmentManager.ChangeToBaseEnvironment(animate: false);
+                _environmentManager.ChangeToBaseEnvironment(instant: true);
             }
 
             if (_mainPanel != null)
@@ -169,7 +169,7 @@ namespace Forge.View.UI.Menus
                 {
                     if (_rankedConfig != null && _rankedConfig.RankedLevel != null)
                     {
-                        _environmentManager.ChangeEnvironment(_rankedConfig.RankedLevel.BackgroundPrefab, animate: false);
+                        _environmentManager.ChangeEnvironment(_rankedConfig.RankedLevel.BackgroundPrefab, instant: true);
                     }
                 }
                 else
@@ -177,7 +177,7 @@ namespace Forge.View.UI.Menus
                     HonorLevelConfigSO currentLevel = _honorLevelDatabase?.GetLevelSafe(entry.HonorLevelIndex);
                     if (currentLevel != null)
                     {
-                        _environmentManager.ChangeEnvironment(currentLevel.BackgroundPrefab, animate: false);
+                        _environmentManager.ChangeEnvironment(currentLevel.BackgroundPrefab, instant: true);
                     }
                 }
             }
@@ -413,7 +413,7 @@ namespace Forge.View.UI.Menus
                     if (!string.IsNullOrEmpty(unit.EquippedCosmeticId))
                     {
                         UICosmeticRenderer renderer = iconInst.gameObject.AddComponent<UICosmeticRenderer>();
-                        renderer.ApplyCosmetics(stats, (Forge.Core.Enums.EvolutionStage)unit.EvolutionStage, applyToBody: false, cosmeticOverrideId: unit.EquippedCosmeticId);
+                        renderer.ApplyCosmetics(stats, (Forge.Core.Enums.EvolutionStage)unit.EvolutionStage, overrideCosmeticIds: unit.EquippedCosmeticId);
                     }
                 }
             }
@@ -464,7 +464,7 @@ namespace Forge.View.UI.Menus
                         {
                             UICosmeticRenderer renderer = _mvpPortrait.gameObject.GetComponent<UICosmeticRenderer>();
                             if (renderer == null) renderer = _mvpPortrait.gameObject.AddComponent<UICosmeticRenderer>();
-                            renderer.ApplyCosmetics(stats, (Forge.Core.Enums.EvolutionStage)mvpUnit.EvolutionStage, applyToBody: false, cosmeticOverrideId: mvpUnit.EquippedCosmeticId);
+                            renderer.ApplyCosmetics(stats, (Forge.Core.Enums.EvolutionStage)mvpUnit.EvolutionStage, overrideCosmeticIds: mvpUnit.EquippedCosmeticId);
                         }
                     }
                     if (_mvpNameText != null) _mvpNameText.text = stats.UnitName;

@@ -196,10 +196,10 @@ namespace Forge.View.UI.Online
                 if (_iconSelectionPanel != null)
                 {
                     _iconSelectionPanel.Show(
-                        onConfirm: OnIconSelected,
-                        onCancel: OnIconSelectionCancelled,
-                        savedSelectedIcon: null,
-                        lockedSectionTitleKey: "ui_ranked_icon_title"
+                        onConfirmCallback: OnIconSelected,
+                        onCancelCallback: OnIconSelectionCancelled,
+                        preselectedIconId: null,
+                        customTitleLocKey: "ui_ranked_icon_title"
                     );
                 }
                 else

@@ -157,7 +157,7 @@ namespace Forge.View.UI.Menus
                 if (_iconSelectionPanel != null)
                 {
                     _iconSelectionPanel.Show(
-                        onIconSelected: (iconId) => StartGame(slot, true, iconId)
+                        onConfirmCallback: (iconId) => StartGame(slot, true, iconId)
                     );
                 }
                 else

@@ -1,0 +1,37 @@
+// The MainMenu scene (the first): the persistent services, the menu's controller and its screens (title, profiles, lobby hub).
+using Forge.Core.Audio;
+using Forge.Core.Infrastructure.Cursor;
+using Forge.Core.InputManagement;
+using Forge.Core.Localization;
+using Forge.Core.Settings;
+using Forge.Core.Systems;
+using Forge.Core.Systems.Cosmetics;
+using Forge.View.UI.Menus;
+using UnityEngine;
+
+namespace Forge.Player
+{
+    public static partial class Scenes
+    {
+        static void MainMenu()
+        {
+            // ═══ Persistent services (DontDestroyOnLoad: they live on into the Gameplay scene) ═══
+            Root<SaveManager>("SaveManager");
+            Root<GameSettings>("GameSettings");
+            Root<AudioManager>("AudioManager");
+            Root<InputReader>("InputReader");
+            Root<CursorManager>("CursorManager");
+            Root<LoadingManager>("LoadingManager");
+            Root<CosmeticManager>("CosmeticManager");
+            Root<LocalizationManager>("LocalizationManager");
+
+            // ═══ Screens ═══
+            var canvas = Canvas();
+            var controller = Root<MainMenuController>("MainMenuController");
+            Set(controller, "_mainPanel", View(canvas, "Views/MainMenu/MainPanel").GetComponent<MainPanel>());
+            Set(controller, "_profilePanel", View(canvas, "Views/MainMenu/ProfilePanel").GetComponent<ProfilePanel>());
+            Set(controller, "_lobbyPanel", View(canvas, "Views/MainMenu/LobbyPanel").GetComponent<LobbyPanelUI>());
+            View(canvas, "Views/MainMenu/AutoSaveIndicator");
+        }
+    }
+}

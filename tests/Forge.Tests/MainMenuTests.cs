@@ -1,0 +1,191 @@
+using Forge.Core.Enums;
+using Forge.Core.Systems;
+using Forge.Core.Systems.Lobby;
+using Forge.Player;
+using Forge.View.UI.Core;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Forge.Tests
+{
+    /// <summary>The first scene as the player runs it: title, profile slots, the lobby hub, the loading screen and the trip to a match and back.</summary>
+    public class MainMenuTests : GameTest
+    {
+        const string Slots = "Canvas/ProfilePanel/Slots/ProfileSlot(Clone)";
+        const string Icons = "Canvas/ProfilePanel/IconSelectionPanel";
+        const string LevelCard = "Canvas/LobbyPanel/PlayTab/Carousel/Content/Slot_0/HonorLevelCard(Clone)";
+
+        static GameLoopManager Loop => GameLoopManager.Instance;
+        static SaveManager Save => SaveManager.Instance;
+
+        static void Type(params string[] lines) { foreach (var line in lines) Program.Execute(line); }
+        static bool Active(string path) => Engine.FindByPath(path, false) != null;
+        static string Text(string path) => Engine.FindByPath(path).GetComponent<TMPro.TMP_Text>().text;
+
+        /// <summary>Runs the player again on the same data folder, as a restart does, and opens the profile screen.</summary>
+        void Restart()
+        {
+            Program.Start(seed: 1, dataPath: DataPath);
+            Engine.LoadScene(Scenes.First);
+            Type("wait 1", "click Canvas/MainPanel/PlayButton", "wait 1");
+        }
+
+        static void CreateProfile(int slotIndex, int iconIndex)
+        {
+            Type("wait 1", "click Canvas/MainPanel/PlayButton", "wait 1", $"click {Slots}[{slotIndex}]", "wait 1",
+                $"click {Icons}/Grid/ProfileIconButton(Clone)[{iconIndex}]", $"click {Icons}/ConfirmButton", "wait 1");
+        }
+
+        static void StartFromTheHub()
+        {
+            Type($"click {LevelCard}");
+            Assert.True(Engine.RunUntil(() => Loop != null && Loop.CurrentPhase == GamePhase.Shopping, 10f));
+        }
+
+        [Fact]
+        public void NewProfileReachesTheHubPlaysALobbyMatchAndIsStillThereAfterARestart()
+        {
+            Engine.LoadScene(Scenes.First);
+            CreateProfile(slotIndex: 1, iconIndex: 1);
+            Assert.Equal(2, Save.CurrentProfile.ProfileSlot);
+            Assert.Equal("icon_fire", Save.CurrentProfile.ProfileIconId);
+            Assert.True(Active("Canvas/LobbyPanel"));
+            Assert.False(Active("Canvas/ProfilePanel"));
+
+            // The Play tab's level card loads Gameplay through the loading screen; the scene's GameLoopManager plays its default, Lobby
+            Type($"click {LevelCard}");
+            var loading = LoadingScreenUI.Instance.GetComponent<CanvasGroup>();
+            Assert.True(Engine.RunUntil(() => loading.alpha >= 1f, 1f));
+            Assert.True(Engine.RunUntil(() => Loop != null && Loop.CurrentPhase == GamePhase.Shopping, 10f));
+            Assert.Equal(GameMode.Lobby, Loop.CurrentGameMode);
+            Assert.Equal(4, LobbyManager.Instance.Players.Count);
+            Assert.True(Engine.RunUntil(() => loading.alpha <= 0f, 2f));
+
+            // The Setup autosave shows the indicator, which fades out again
+            var indicator = Engine.FindByPath("Canvas/AutoSaveIndicator").GetComponent<CanvasGroup>();
+            Type("click Canvas/ShopPanel/ShopHand/ShopCard(Clone)", "click Canvas/ShopPanel/ShopHand/CloseButton");
+            Assert.True(Save.HasActiveRun());
+            Assert.True(Engine.RunUntil(() => indicator.alpha >= 1f, 1f));
+            Assert.True(Engine.RunUntil(() => indicator.alpha <= 0f, 3f));
+
+            for (int round = 0; round < 20 && Loop.CurrentPhase != GamePhase.GameOver; round++)
+            {
+                string slot = "Bench/Slot" + round % 7;
+                Type("click Canvas/ShopPanel/ShopHand/ShopCard(Clone)", "click Canvas/ShopPanel/ShopHand/CloseButton",
+                    "down Canvas/Hand/HandCards/ShopCard(Clone)", "drag " + slot, "up " + slot, "click Canvas/SetupPanel/StartBattleButton");
+                Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Shopping || Loop.CurrentPhase == GamePhase.GameOver, 120f));
+            }
+            Assert.Equal(GamePhase.GameOver, Loop.CurrentPhase);
+            Engine.RunSeconds(5f);
+
+            // Back to the menu: the loaded profile opens the hub at once, the finished match is no longer a run to resume
+            Type("click Canvas/MatchEndScreen/MainMenuButton");
+            Assert.True(Engine.RunUntil(() => Active("Canvas/LobbyPanel") && loading.alpha <= 0f, 5f));
+            Assert.False(Active("Canvas/MainPanel"));
+            Assert.True(Active("Canvas/LobbyPanel/PlayTab/Carousel"));
+            Assert.False(Save.HasActiveRun());
+            int gold = Save.CurrentProfile.PersistentGold;
+            Assert.True(gold > 0);
+
+            Restart();
+            Assert.Contains("Zenith", Text($"{Slots}[1]/Info"));
+            Assert.Contains("Slot Vazio", Text($"{Slots}[0]/Info"));
+            Type($"click {Slots}[1]", "wait 1");
+            Assert.True(Active("Canvas/LobbyPanel"));
+            Assert.Equal("icon_fire", Save.CurrentProfile.ProfileIconId);
+            Assert.Equal(gold, Save.CurrentProfile.PersistentGold);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void DeletingAProfileAsksFirstAndCreatingOneNeedsAnIcon()
+        {
+            Engine.LoadScene(Scenes.First);
+            CreateProfile(slotIndex: 0, iconIndex: 0);
+            Type("key Escape", "wait 1", "click Canvas/MainPanel/PlayButton", "wait 1");
+
+            Type($"click {Slots}[0]/DeleteButton");
+            Assert.True(Active("Canvas/ProfilePanel/ConfirmOverlay"));
+            Type("click Canvas/ProfilePanel/ConfirmOverlay/NoButton");
+            Assert.False(Active("Canvas/ProfilePanel/ConfirmOverlay"));
+            Assert.NotNull(Save.GetProfilePreview(1));
+
+            Type($"click {Slots}[0]/DeleteButton", "click Canvas/ProfilePanel/ConfirmOverlay/YesButton", "wait 0.1");
+            Assert.Null(Save.CurrentProfile);
+            Assert.Null(Save.GetProfilePreview(1));
+            Assert.Contains("Slot Vazio", Text($"{Slots}[0]/Info"));
+
+            // An empty slot asks for an icon; Confirm does nothing before one is picked, and Cancel creates nothing
+            Type($"click {Slots}[0]", "wait 1", $"click {Icons}/ConfirmButton");
+            Assert.True(Active(Icons));
+            Assert.Null(Save.CurrentProfile);
+            Type($"click {Icons}/CancelButton", "wait 1");
+            Assert.False(Active(Icons));
+            Assert.Null(Save.GetProfilePreview(1));
+            Assert.True(Active("Canvas/ProfilePanel"));
+        }
+
+        [Fact]
+        public void TheMenuMovesBetweenTitleProfilesAndTheHub()
+        {
+            Engine.LoadScene(Scenes.First);
+            Type("wait 1");
+            Assert.True(Active("Canvas/MainPanel"));
+            Assert.False(Active("Canvas/ProfilePanel") || Active("Canvas/LobbyPanel"));
+
+            Type("click Canvas/MainPanel/PlayButton", "wait 1");
+            Assert.True(Active("Canvas/ProfilePanel"));
+            Assert.False(Active("Canvas/MainPanel"));
+            Type("click Canvas/ProfilePanel/BackButton", "wait 1");
+            Assert.True(Active("Canvas/MainPanel"));
+            Assert.False(Active("Canvas/ProfilePanel"));
+
+            CreateProfile(slotIndex: 2, iconIndex: 0);
+            Assert.True(Active("Canvas/LobbyPanel/PlayTab/Carousel"));
+            // Play is the only tab with a container; its sub-tabs are Normal and Ranked (D/A), Q/E stay on Play
+            Type("key D");
+            Assert.False(Active("Canvas/LobbyPanel/PlayTab"));
+            Type("key A", "key E");
+            Assert.True(Active("Canvas/LobbyPanel/PlayTab/Carousel"));
+
+            Type("click Canvas/LobbyPanel/TopBar/HomeButton", "wait 1");
+            Assert.True(Active("Canvas/MainPanel"));
+            Assert.False(Active("Canvas/LobbyPanel"));
+            Type("click Canvas/MainPanel/PlayButton", "wait 1", $"click {Slots}[2]", "wait 1");
+            Assert.True(Active("Canvas/LobbyPanel"));
+            Assert.False(Active(Icons));
+            Type("key Escape", "wait 1");
+            Assert.True(Active("Canvas/MainPanel"));
+            Assert.False(Active("Canvas/LobbyPanel"));
+        }
+
+        [Fact]
+        public void AMatchLeftMidwayIsOfferedInTheHubToResumeOrAbandon()
+        {
+            Engine.LoadScene(Scenes.First);
+            CreateProfile(slotIndex: 0, iconIndex: 0);
+            StartFromTheHub();
+            Type("click Canvas/ShopPanel/ShopHand/ShopCard(Clone)", "click Canvas/ShopPanel/ShopHand/CloseButton");
+            Assert.Equal(GamePhase.Setup, Loop.CurrentPhase);
+            int gold = CurrencyManager.Instance.CurrentGold;
+
+            Restart();
+            Type($"click {Slots}[0]", "wait 1");
+            Assert.True(Active("Canvas/LobbyPanel/PlayTab/ResumeRun"));
+            Assert.False(Active("Canvas/LobbyPanel/PlayTab/Carousel"));
+            Type("click Canvas/LobbyPanel/PlayTab/ResumeRun/ResumeButton");
+            Assert.True(Engine.RunUntil(() => Loop != null && Loop.CurrentPhase == GamePhase.Setup, 10f));
+            Assert.Equal(4, LobbyManager.Instance.Players.Count);
+            Assert.Equal(gold, CurrencyManager.Instance.CurrentGold);
+            Assert.Single(Forge.View.UI.PlayerHandController.Instance.GetHandSnapshot());
+
+            Restart();
+            Type($"click {Slots}[0]", "wait 1", "click Canvas/LobbyPanel/PlayTab/ResumeRun/AbandonButton");
+            Assert.False(Save.HasActiveRun());
+            Assert.True(Active("Canvas/LobbyPanel/PlayTab/Carousel"));
+            Assert.False(Active("Canvas/LobbyPanel/PlayTab/ResumeRun"));
+            Assert.Empty(Engine.Exceptions);
+        }
+    }
+}
