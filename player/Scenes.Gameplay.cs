@@ -108,6 +108,7 @@ namespace Forge.Player
             View(canvas, "Views/Gameplay/ShopLevelUpOverlay");
             View(canvas, "Views/Gameplay/MatchEndScreen");
             View(canvas, "Views/Gameplay/AdvisorSelection");
+            View(canvas, "Views/MainMenu/AutoSaveIndicator");
 
             var cardPrefab = Asset<GameObject>("Prefabs/Cards/ShopCard").GetComponent<ShopCardAdapter>();
             var theme = Asset<ShopThemeSO>("Config/ShopTheme");
