@@ -10,7 +10,7 @@ namespace Forge.Player
 {
     public static class Program
     {
-        const string Help = "commands: click <path> | down <path> | drag <path> | up <path> | key <KeyCode> | wait <seconds> | screen | help | quit";
+        const string Help = "commands: click <path> | down <path> | drag <path> | up <path> | key <KeyCode> | type <text> | wait <seconds> | screen | help | quit";
 
         public static int Main(string[] args)
         {
@@ -56,6 +56,7 @@ namespace Forge.Player
                     if (Enum.TryParse(arg, true, out KeyCode key)) { Engine.PressKey(key); Engine.Step(2); }
                     else Console.WriteLine("unknown key: " + arg);
                     break;
+                case "type": Engine.TypeText(arg); Engine.Step(2); break;
                 case "click": case "down": case "drag": case "up":
                 {
                     var go = Engine.FindByPath(arg, false);

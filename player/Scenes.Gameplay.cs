@@ -3,6 +3,7 @@ using CraftCards;
 using Forge.Core.Abilities;
 using Forge.Core.Audio;
 using Forge.Core.Data;
+using Forge.Core.DebugTools;
 using Forge.Core.Infrastructure.Cursor;
 using Forge.Core.InputManagement;
 using Forge.Core.Logic;
@@ -86,6 +87,9 @@ namespace Forge.Player
             Root<FloatingTextManager>("FloatingTextManager");
             Root<VFXManager>("VFXManager");
             Root<HUDManager>("HUDManager");
+            var console = Root<DeveloperConsole>("DeveloperConsole");
+            Set(console, "_creatureDatabase", Asset<CreatureDatabaseSO>("Data/CreatureDatabase"));
+            Set(console, "_debugUnits", new System.Collections.Generic.List<UnitStatsSO> { Asset<UnitStatsSO>("Units/FireBaby"), Asset<UnitStatsSO>("Units/WaterBaby") });
 
             // ═══ Screens ═══
             var canvas = Canvas();
@@ -99,6 +103,8 @@ namespace Forge.Player
             View(canvas, "Views/Gameplay/BattleResolution");
             View(canvas, "Views/Gameplay/ShopLevelUpOverlay");
             View(canvas, "Views/Gameplay/MatchEndScreen");
+            View(canvas, "Views/Gameplay/PauseMenu");
+            View(canvas, "Views/Gameplay/AutoSaveIndicator");
 
             var cardPrefab = Asset<GameObject>("Prefabs/Cards/ShopCard").GetComponent<ShopCardAdapter>();
             var theme = Asset<ShopThemeSO>("Config/ShopTheme");

@@ -25,6 +25,7 @@ namespace Forge.Player
                     if (go.GetComponent<Selectable>() is Selectable s && s.enabled)
                         sb.AppendLine($"[{s.GetType().Name}{(s.IsInteractable() ? "" : ", disabled")}] {Engine.PathOf(go)}");
                 }
+            foreach (var line in Engine.GuiText) sb.AppendLine("(OnGUI) " + Tags.Replace(line, "").Trim());
             return sb.ToString();
         }
 

@@ -63,7 +63,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal Action _update, _lateUpdate, _fixedUpdate;
+        internal Action _update, _lateUpdate, _fixedUpdate, _onGUI;
         public bool useGUILayout { get; set; } = true;
         public bool runInEditMode { get; set; }
 

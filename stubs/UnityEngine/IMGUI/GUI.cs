@@ -1,6 +1,11 @@
 // Stand-in for Unity's immediate-mode GUI: GUI, GUILayout, GUILayoutOption, GUILayoutUtility and GUIUtility (UnityEngine).
-// OnGUI drawing is a plain holder: nothing is drawn and nothing is clicked through IMGUI (buttons return false, text fields
-// return the text passed in); colours, skin, control names and focus are kept as set. A window's function is called, as Unity does.
+// The frame loop calls OnGUI once a frame (after LateUpdate). Drawing is plain text: the texts of the controls drawn this frame
+// are kept in order (Engine.GuiText); nothing is clicked through IMGUI (buttons return false). Characters typed through
+// Engine.TypeText go into the focused text field (with none focused, the first one drawn takes the focus, as a click on it
+// would); keys reach OnGUI through Event.current. Colours, skin, control names and focus are kept as set. A window's function is called, as Unity does.
+using System.Collections.Generic;
+using UnityEngine.StandIn;
+
 namespace UnityEngine
 {
     public static class GUI
@@ -20,7 +25,7 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
 
-        public static void Label(Rect position, string text, GUIStyle style) => TakeControlName();
+        public static void Label(Rect position, string text, GUIStyle style) => Draw(text);
         public static void DrawTexture(Rect position, Texture image) { }
 
         public static void SetNextControlName(string name) => _nextControlName = name;
@@ -28,11 +33,16 @@ namespace UnityEngine
         public static void FocusControl(string name) => _focusedControl = name ?? "";
 
         /// <summary>The name given by SetNextControlName applies to the next control only.</summary>
-        internal static void TakeControlName() => _nextControlName = null;
+        internal static string TakeControlName() { var name = _nextControlName; _nextControlName = null; return name; }
+
+        /// <summary>The texts drawn this frame, in order.</summary>
+        internal static readonly List<string> Drawn = new List<string>();
+        internal static void BeginFrame() => Drawn.Clear();
+        internal static void Draw(string text) { TakeControlName(); if (!string.IsNullOrEmpty(text)) Drawn.Add(text); }
 
         internal static void Reset()
         {
-            _skin = null; _nextControlName = null; _focusedControl = "";
+            _skin = null; _nextControlName = null; _focusedControl = ""; Drawn.Clear();
             color = Color.white; backgroundColor = Color.white;
         }
     }
@@ -54,12 +64,25 @@ namespace UnityEngine
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.ExpandWidth, expand ? 1f : 0f);
 
         // ── Controls ──
-        public static void Label(string text, params GUILayoutOption[] options) => GUI.TakeControlName();
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.TakeControlName();
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.TakeControlName();
-        public static bool Button(string text, params GUILayoutOption[] options) { GUI.TakeControlName(); return false; }
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) { GUI.TakeControlName(); return false; }
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) { GUI.TakeControlName(); return text; }
+        public static void Label(string text, params GUILayoutOption[] options) => GUI.Draw(text);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Draw(text);
+        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Draw(text);
+        public static bool Button(string text, params GUILayoutOption[] options) { GUI.Draw("[" + text + "]"); return false; }
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) { GUI.Draw("[" + text + "]"); return false; }
+
+        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options)
+        {
+            string name = GUI.TakeControlName() ?? "";
+            string focused = GUI.GetNameOfFocusedControl();
+            if (InputState.Text.Length > 0 && (focused == name || focused == ""))
+            {
+                GUI.FocusControl(name);
+                text += InputState.Text;
+                InputState.Text = "";
+            }
+            GUI.Drawn.Add("> " + text + "_");
+            return text;
+        }
         public static void Space(float pixels) { }
 
         // ── Groups ──
@@ -75,9 +98,10 @@ namespace UnityEngine
         public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
 
-        /// <summary>Calls the window's function (its controls run but draw nothing) and returns the window's rectangle.</summary>
+        /// <summary>Draws the title, calls the window's function (its controls run) and returns the window's rectangle.</summary>
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options)
         {
+            GUI.Draw(text);
             func?.Invoke(id);
             return screenRect;
         }

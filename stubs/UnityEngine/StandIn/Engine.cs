@@ -89,6 +89,8 @@ namespace UnityEngine.StandIn
             RunCoroutines(false);
             RunInvokes();
             foreach (var b in Behaviours.ToArray()) if (Ready(b)) Run(b._lateUpdate, b);
+            GUI.BeginFrame();
+            foreach (var b in Behaviours.ToArray()) if (Ready(b)) Run(b._onGUI, b);
             _inEndOfFrame = true;
             RunCoroutines(true);
             _inEndOfFrame = false;
@@ -173,7 +175,7 @@ namespace UnityEngine.StandIn
                 if (!b._awoken)
                 {
                     b._awoken = true;
-                    b._update = Hook(b, "Update"); b._lateUpdate = Hook(b, "LateUpdate"); b._fixedUpdate = Hook(b, "FixedUpdate");
+                    b._update = Hook(b, "Update"); b._lateUpdate = Hook(b, "LateUpdate"); b._fixedUpdate = Hook(b, "FixedUpdate"); b._onGUI = Hook(b, "OnGUI");
                     Behaviours.Add(b);
                     Lifecycle.Call(b, "Awake");
                 }
@@ -392,6 +394,10 @@ namespace UnityEngine.StandIn
         public static void PressKey(KeyCode key) => InputState.Press(key);
         public static void HoldKey(KeyCode key, bool down) => InputState.Hold(key, down);
         public static void SetMousePosition(Vector2 position) => InputState.MousePosition = position;
+        /// <summary>Types text on the keyboard: at the next frame it goes into the focused IMGUI text field.</summary>
+        public static void TypeText(string text) => InputState.PendingText += text;
+        /// <summary>The texts that OnGUI drew in the last frame, in order (labels, [buttons], text fields), as plain text.</summary>
+        public static IReadOnlyList<string> GuiText => GUI.Drawn;
         /// <summary>A full click on the object: pointer enter, down, up and click, as the EventSystem sends them.</summary>
         public static bool Click(GameObject target) => PointerSimulator.Click(target);
         public static bool PointerDown(GameObject target) => PointerSimulator.Down(target);
@@ -408,6 +414,8 @@ namespace UnityEngine.StandIn
         static readonly List<KeyCode> PendingPress = new List<KeyCode>();
         static readonly List<KeyCode> PendingRelease = new List<KeyCode>();
         public static Vector2 MousePosition = new Vector2(960, 540);
+        /// <summary>Characters typed this frame (for the focused IMGUI text field) and those typed for the next frame.</summary>
+        public static string Text = "", PendingText = "";
         public static Vector2 Scroll;
         /// <summary>Mouse buttons (0 left, 1 right, 2 middle) held, pressed and released this frame.</summary>
         public static readonly bool[] MouseHeld = new bool[3], MouseDown = new bool[3], MouseUp = new bool[3];
@@ -415,6 +423,7 @@ namespace UnityEngine.StandIn
         internal static void Reset()
         {
             Held.Clear(); Down.Clear(); Up.Clear(); PendingPress.Clear(); PendingRelease.Clear();
+            Text = PendingText = "";
             Scroll = Vector2.zero;
             for (int i = 0; i < 3; i++) MouseHeld[i] = MouseDown[i] = MouseUp[i] = false;
         }
@@ -426,10 +435,11 @@ namespace UnityEngine.StandIn
             PendingRelease.Clear();
             foreach (var k in PendingPress) { Held.Add(k); Down.Add(k); PendingRelease.Add(k); }
             PendingPress.Clear();
+            Text = PendingText; PendingText = "";
         }
         internal static void EndFrame()
         {
-            Down.Clear(); Up.Clear(); Scroll = Vector2.zero;
+            Down.Clear(); Up.Clear(); Scroll = Vector2.zero; Text = "";
             for (int i = 0; i < 3; i++) MouseDown[i] = MouseUp[i] = false;
         }
     }
