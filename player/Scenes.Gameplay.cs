@@ -4,6 +4,7 @@ using Forge.Core.Abilities;
 using Forge.Core.Abilities.Debug;
 using Forge.Core.Audio;
 using Forge.Core.Data;
+using Forge.Core.DebugTools;
 using Forge.Core.Infrastructure.Cursor;
 using Forge.Core.InputManagement;
 using Forge.Core.Logic;
@@ -94,6 +95,13 @@ namespace Forge.Player
             Root<AbilityDebugger>("AbilityDebugger");
             Root<VFXEventBridge>("VFXEventBridge");
             Set(Root<StatusEffectVFXSystem>("StatusEffectVFXSystem"), "_debugMode", true);
+            // The console lives across scenes (DontDestroyOnLoad): the first Gameplay load brings it
+            if (Object.FindFirstObjectByType<DeveloperConsole>(FindObjectsInactive.Include) == null)
+            {
+                var console = Root<DeveloperConsole>("DeveloperConsole");
+                Set(console, "_creatureDatabase", Asset<CreatureDatabaseSO>("Data/CreatureDatabase"));
+                Set(console, "_debugUnits", new System.Collections.Generic.List<UnitStatsSO> { Asset<UnitStatsSO>("Units/FireBaby"), Asset<UnitStatsSO>("Units/WaterBaby") });
+            }
 
             // ═══ Screens ═══
             var canvas = Canvas();
@@ -109,6 +117,7 @@ namespace Forge.Player
             View(canvas, "Views/Gameplay/MatchEndScreen");
             View(canvas, "Views/Gameplay/AdvisorSelection");
             View(canvas, "Views/MainMenu/AutoSaveIndicator");
+            View(canvas, "Views/Gameplay/PauseMenu");
 
             var cardPrefab = Asset<GameObject>("Prefabs/Cards/ShopCard").GetComponent<ShopCardAdapter>();
             var theme = Asset<ShopThemeSO>("Config/ShopTheme");
