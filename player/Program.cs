@@ -23,7 +23,7 @@ namespace Forge.Player
             }
             Start(seed, Environment.GetEnvironmentVariable("FORGE_DATA") ?? Path.Combine(Directory.GetCurrentDirectory(), "data"));
             Engine.LoadScene(scene);
-            Engine.Step(2);
+            Engine.RunSeconds(1f); // the scene's own start-up (e.g. GameLoopManager's Invoke) before the first command
             Console.WriteLine(Help);
             string line;
             while (!Engine.QuitRequested && (line = Console.ReadLine()) != null)

@@ -53,6 +53,8 @@ namespace UnityEngine.StandIn
             Resources.ClearCache();
             PlayerPrefs.Reload();
             ServiceState.Reset();
+            UnitySynchronizationContext.Clear();
+            UnitySynchronizationContext.Install();
         }
 
         /// <summary>Loads a scene now (destroying the current one), as SceneManager.LoadScene does at the next frame.</summary>
@@ -79,6 +81,7 @@ namespace UnityEngine.StandIn
 
         static void Frame()
         {
+            UnitySynchronizationContext.Install();
             Time.Advance(FrameTime);
             InputState.BeginFrame();
             PointerSimulator.BeginFrame();
@@ -87,6 +90,7 @@ namespace UnityEngine.StandIn
             foreach (var b in Behaviours.ToArray()) if (Ready(b)) Run(b._fixedUpdate, b);
             foreach (var b in Behaviours.ToArray()) if (Ready(b)) Run(b._update, b);
             RunCoroutines(false);
+            UnitySynchronizationContext.ExecuteTasks();
             RunInvokes();
             foreach (var b in Behaviours.ToArray()) if (Ready(b)) Run(b._lateUpdate, b);
             _inEndOfFrame = true;
