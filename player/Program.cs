@@ -10,6 +10,7 @@ namespace Forge.Player
 {
     public static class Program
     {
+        static bool _worldPress;
         const string Help = "commands: click <path> | down <path> | drag <path> | up <path> | key <KeyCode> | wait <seconds> | screen | help | quit";
 
         public static int Main(string[] args)
@@ -61,7 +62,9 @@ namespace Forge.Player
                     var go = Engine.FindByPath(arg, false);
                     if (go == null) { Console.WriteLine("no active object at: " + arg); break; }
                     bool handled = parts[0] == "click" ? Engine.Click(go) : parts[0] == "down" ? Engine.PointerDown(go) : parts[0] == "drag" ? Engine.PointerDrag(go) : Engine.PointerUp(go);
-                    if (!handled) Console.WriteLine("nothing took the " + parts[0] + " on " + arg);
+                    // a press on a world object (a unit on a bench slot) is read by the game's own pointer polling, not by UI handlers
+                    if (parts[0] == "down" || parts[0] == "click") _worldPress = !(go.transform is RectTransform);
+                    if (!handled && !_worldPress) Console.WriteLine("nothing took the " + parts[0] + " on " + arg);
                     Engine.Step(2);
                     break;
                 }

@@ -25,6 +25,12 @@ namespace Forge.Player
     public static partial class Scenes
     {
         const int BenchSlots = 7;
+        // Slots open at the start (BenchProgressionConfigSO, level 1); the others start locked (BenchSlot._startLocked)
+        // until the game unlocks them (SlotManager.UnlockFirstNSlots: quest rewards, a restored run).
+        const int UnlockedBenchSlots = 4;
+        // Wider than a merge's reach (CardMergeController: 1.5 around the drop point, plus the unit's collider),
+        // so that a card dropped on an empty slot is not taken as a merge with the unit beside it.
+        const float BenchSlotSpacing = 2.2f;
 
         static void Gameplay()
         {
@@ -49,7 +55,8 @@ namespace Forge.Player
             {
                 var slot = Object.Instantiate(slotPrefab, bench.transform, false);
                 slot.name = "Slot" + i;
-                slot.transform.localPosition = new Vector3((i - (BenchSlots - 1) / 2f) * 1.6f, 0f, -5f);
+                slot.transform.localPosition = new Vector3((i - (BenchSlots - 1) / 2f) * BenchSlotSpacing, 0f, -5f);
+                Set(slot.GetComponent<BenchSlot>(), "_startLocked", i >= UnlockedBenchSlots);
             }
             var unitPrefab = Asset<GameObject>("Prefabs/Units/Template_Unit2.5D");
 

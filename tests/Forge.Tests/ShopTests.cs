@@ -154,7 +154,8 @@ namespace Forge.Tests
             Assert.Equal(4, Loop.CurrentWave);
             Engine.Step(10);
             Assert.Contains("Canvas/ShopLevelUpOverlay/LevelText", ScreenText.Describe());
-            Assert.Equal(5, Engine.FindByPath("Canvas/ShopLevelUpOverlay/Icons").transform.childCount);   // the five Child creatures
+            // the unlocks: the five Child creatures and the two cards sold from shop level 2
+            Assert.Equal(7, Engine.FindByPath("Canvas/ShopLevelUpOverlay/Icons").transform.childCount);
 
             Program.Execute("key Space");
             Program.Execute("wait 1");

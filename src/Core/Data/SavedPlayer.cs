@@ -30,12 +30,15 @@ namespace Forge.Core.Data
         public int ElementType;         // ElementType enum como int
         public string SpeciesId;        // ID na linha evolutiva
         public bool IsShiny;
+        public bool IsSheng;            // variante Sheng
+        public int ShengElement;        // ElementType enum como int
         public int PointsFire, PointsWater, PointsWood, PointsMetal, PointsEarth;
         public int TotalAbsorptions;    // Total absorvido (separado de pontos elementais)
         public int GoldInvested;        // Valor total investido (loja + absorções)
         public int BondLevel;           // Bond level
         public int LastBondIncrementWave; // Wave when BondLevel last incremented
         public List<string> EvolutionHistoryStatsIds = new List<string>();
+        public List<string> TraitIds = new List<string>(); // UnitTraitSO.TraitId
 
         /// <summary>Damage dealt in the last completed round.</summary>
         public float LastRoundDamageDealt;

@@ -49,6 +49,20 @@ namespace Forge.Core.Data
         /// Histórico de espécies (pelo stats_id) ligadas à evolução.
         /// </summary>
         public List<string> EvolutionHistoryStatsIds = new List<string>();
+
+        // ========================================
+        // MEGA (duração limitada em rounds)
+        // ========================================
+
+        /// <summary>Round em que o Mega foi ativado. -1 = sem timer de Mega.</summary>
+        public int MegaActivatedAtRound = -1;
+
+        /// <summary>Duração do Mega em rounds, fixada na ativação (MegaEvolutionConfigSO.DefaultDurationRounds).</summary>
+        public int MegaDurationRounds;
+
+        /// <summary>Criaturas que formaram o Mega; voltam ao tabuleiro quando ele expira.</summary>
+        public List<MegaConstituentSnapshot> MegaConstituents = new List<MegaConstituentSnapshot>();
+
         [NonSerialized]
         public bool HasPendingDeathPenalty;
         [NonSerialized]
@@ -138,6 +152,35 @@ namespace Forge.Core.Data
             {
                 SpeciesId = newSpeciesId;
             }
+        }
+
+        /// <summary>Inicia o timer do Mega no round atual, guardando as criaturas que o formaram.</summary>
+        public void InitializeMegaTimer(int currentRound, List<MegaConstituentSnapshot> constituents)
+        {
+            MegaActivatedAtRound = currentRound;
+            MegaDurationRounds = Systems.MegaTimerSystem.Instance.Config?.DefaultDurationRounds ?? 3;
+            MegaConstituents = constituents ?? new List<MegaConstituentSnapshot>();
+        }
+
+        /// <summary>Rounds que restam ao Mega (0 = expira neste round; sem timer = 0).</summary>
+        public int MegaRoundsRemaining(int currentRound)
+        {
+            if (MegaActivatedAtRound < 0) return 0;
+            return Math.Max(0, MegaActivatedAtRound + MegaDurationRounds - currentRound);
+        }
+
+        /// <summary>True quando o Mega já cumpriu sua duração.</summary>
+        public bool IsMegaExpired(int currentRound)
+        {
+            return MegaActivatedAtRound >= 0 && MegaRoundsRemaining(currentRound) <= 0;
+        }
+
+        /// <summary>Desliga o timer do Mega (após a regressão).</summary>
+        public void ClearMegaTimer()
+        {
+            MegaActivatedAtRound = -1;
+            MegaDurationRounds = 0;
+            MegaConstituents = new List<MegaConstituentSnapshot>();
         }
 
         /// <summary>Define o bloqueio de evolução da criatura.</summary>

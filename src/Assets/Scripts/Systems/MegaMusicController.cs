@@ -76,7 +76,7 @@ namespace Forge.Core.Systems
                 if (megaClip != null)
                 {
                     float volume = cfg.MegaThemeCue.GetRandomVolume();
-                    music.PlayDirect(megaClip, fadeTime: cfg.MusicCrossfadeDuration, targetVolume: volume);
+                    music.PlayDirect(megaClip, fadeDuration: cfg.MusicCrossfadeDuration, volume: volume);
                 }
             }
 
@@ -153,7 +153,7 @@ namespace Forge.Core.Systems
 
             if (_playlistBeforeMega != null)
             {
-                music.PlayPlaylist(_playlistBeforeMega, fadeTime);
+                music.PlayPlaylist(_playlistBeforeMega);
                 _playlistBeforeMega = null;
             }
             else

@@ -12,6 +12,8 @@ namespace Forge.Core.Audio
     /// </summary>
     public class PhaseMusicController : MonoBehaviour
     {
+        public static PhaseMusicController Instance { get; private set; }
+
         [Header("═══ PLAYLISTS ═══")]
         [SerializeField] private MusicPlaylistSO _shopAndSetupPlaylist;
         [SerializeField] private MusicPlaylistSO _combatPlaylist;
@@ -36,6 +38,11 @@ namespace Forge.Core.Audio
 
         #region Unity Lifecycle
 
+        private void Awake()
+        {
+            Instance = this;
+        }
+
         private void Start()
         {
             SetupAmbientSource();
@@ -48,6 +55,8 @@ namespace Forge.Core.Audio
 
         private void OnDestroy()
         {
+            if (Instance == this) Instance = null;
+
             if (GameLoopManager.Instance != null)
             {
                 GameLoopManager.Instance.OnPhaseChanged -= HandlePhaseChanged;
@@ -82,6 +91,15 @@ namespace Forge.Core.Audio
         #endregion
 
         #region Phase Routing
+
+        /// <summary>Volta à música da fase atual (ex.: quando o tema do Mega termina).</summary>
+        public void ResumePhaseMusic(float fadeTime)
+        {
+            if (GameLoopManager.Instance != null)
+            {
+                HandlePhaseChanged(GameLoopManager.Instance.CurrentPhase);
+            }
+        }
 
         private void HandlePhaseChanged(GamePhase newPhase)
         {

@@ -391,10 +391,7 @@ namespace Forge.Core.Systems
                 snapshot.Stats, 
                 snapshot.IsShiny, 
                 savedUnit, 
-                true,
-                true,   // bypass hand limit
-                false,
-                ElementType.None
+                true
             ))
             {
                 Forge.Core.Systems.Events.BattleEventBus.Instance?.TriggerPlayerHandChanged(handController.CardCount);

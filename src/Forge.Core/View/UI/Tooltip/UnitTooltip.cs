@@ -105,6 +105,7 @@ namespace Forge.View.UI.Tooltip
         private Camera _mainCamera;
 
         public bool IsVisible => _isShowing;
+        public RectTransform Container => _container;
 
         #region Unity Lifecycle
 

@@ -71,6 +71,7 @@ namespace Forge.Core.Systems
             if (phase == GamePhase.Setup)
             {
                 SaveManager.Instance?.SaveCurrentRun(true);
+                MegaTimerSystem.Instance.ProcessMegaTimersOnSetupPhase(GameLoopManager.Instance.CurrentWave);
             }
 
             if (phase == GamePhase.Combat) { Forge.View.UI.Lobby.CombatHealthUI.Instance?.Show(); Forge.View.UI.Lobby.CombatHealthUI.Instance?.StartTracking(); }
