@@ -26,7 +26,7 @@ namespace Forge.Tests
             foreach (var line in new[] { "click Canvas/ShopPanel/ShopHand/ShopCard(Clone)[0]", "click Canvas/ShopPanel/ShopHand/ShopCard(Clone)[1]",
                          "click Canvas/ShopPanel/ShopHand/CloseButton",
                          "down Canvas/Hand/HandCards/ShopCard(Clone)", "drag Bench/Slot2", "up Bench/Slot2",
-                         "down Canvas/Hand/HandCards/ShopCard(Clone)", "drag Bench/Slot4", "up Bench/Slot4",
+                         "down Canvas/Hand/HandCards/ShopCard(Clone)", "drag Bench/Slot3", "up Bench/Slot3",
                          "click Canvas/SetupPanel/StartBattleButton" })
                 Program.Execute(line);
             Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Combat, 20f));
