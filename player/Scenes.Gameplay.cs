@@ -99,6 +99,7 @@ namespace Forge.Player
             View(canvas, "Views/Gameplay/BattleResolution");
             View(canvas, "Views/Gameplay/ShopLevelUpOverlay");
             View(canvas, "Views/Gameplay/MatchEndScreen");
+            HonorGameplay(canvas);
 
             var cardPrefab = Asset<GameObject>("Prefabs/Cards/ShopCard").GetComponent<ShopCardAdapter>();
             var theme = Asset<ShopThemeSO>("Config/ShopTheme");

@@ -13,32 +13,15 @@ namespace Forge.Core.Infrastructure.Demo
     /// Lê o DemoConfigSO de Resources "Demo/DemoConfig" (o mesmo asset do DemoThanksPanelUI)
     /// e delega às consultas do próprio SO. Sem o asset vale a edição Full, que é o padrão
     /// do DemoConfigSO (CurrentMode = Full): nada bloqueado, todas as quests permitidas.
+    /// O asset é lido a cada consulta (Resources o mantém carregado): nenhuma cópia estática
+    /// sobrevive à troca do conteúdo carregado.
     /// </summary>
     public static class DemoRestrictionService
     {
         private const string CONFIG_PATH = "Demo/DemoConfig";
 
-        private static DemoConfigSO _config;
-        private static bool _hasTriedLoad;
-
-        /// <summary>Config carregada (null quando o jogo não tem DemoConfig: edição Full).</summary>
-        private static DemoConfigSO Config
-        {
-            get
-            {
-                if (_config == null && !_hasTriedLoad)
-                {
-                    _hasTriedLoad = true;
-                    _config = Resources.Load<DemoConfigSO>(CONFIG_PATH);
-
-                    if (_config == null)
-                        Debug.Log($"<color=#AAAAAA>[DemoRestriction]</color> Resources/{CONFIG_PATH} ausente: edição Full.");
-                    else if (_config.IsActive)
-                        Debug.Log($"<color=orange>[DemoRestriction]</color> Edição {_config.CurrentMode}: restrições de demo ativas.");
-                }
-                return _config;
-            }
-        }
+        /// <summary>Config da edição (null quando o jogo não tem DemoConfig: edição Full). Resources guarda o asset carregado.</summary>
+        private static DemoConfigSO Config => Resources.Load<DemoConfigSO>(CONFIG_PATH);
 
         /// <summary>Quest disponível nesta edição (fora da allow-list da demo: sem progresso e travada).</summary>
         public static bool IsQuestAllowed(QuestSO quest)

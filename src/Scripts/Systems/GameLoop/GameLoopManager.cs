@@ -100,6 +100,11 @@ namespace Forge.Core.Systems
                 return;
             }
             Instance = this;
+
+            // Run de Honra: o carrossel (HonorLevelCarouselUI.StartSelectedLevel) grava a run ativa antes de carregar
+            // esta cena; runs Ranked (IsRankedRun) e de Lobby (LobbyPlayers) seguem o próprio modo
+            var savedRun = SaveManager.Instance != null && SaveManager.Instance.HasActiveRun() ? SaveManager.Instance.CurrentRun : null;
+            if (savedRun != null && !savedRun.IsRankedRun && savedRun.LobbyPlayers.Count == 0) _gameMode = GameMode.Honor;
             
             // Initialize services
             _sequencer = GetComponent<BattleSequencer>() ?? gameObject.AddComponent<BattleSequencer>();

@@ -1,6 +1,10 @@
 // Stand-in for Unity's UnityAction and UnityEvent (UnityEngine.Events): runtime listeners kept outside the serialized state, so Instantiate does not copy them.
+// Inspector listeners (persistent calls) are serialized with the event: in a view's JSON, e.g. a Button's
+// "m_OnClick": {"m_PersistentCalls": [{"m_Target": "./", "m_MethodName": "NextLevel"}]}; a UnityEvent without arguments
+// calls them (parameterless methods; on a GameObject target, the first of its components that has the method), then the runtime listeners.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine.StandIn;
 
 namespace UnityEngine.Events
@@ -30,14 +34,39 @@ namespace UnityEngine.Events
         public Delegate[] Prepare() => _snapshot ??= _calls.ToArray();
     }
 
+    /// <summary>A listener set in the inspector: a parameterless method of the target.</summary>
+    [Serializable]
+    sealed class PersistentCall
+    {
+        public Object m_Target;
+        public string m_MethodName;
+
+        public void Invoke()
+        {
+            if (m_Target == null) return;
+            var targets = m_Target is GameObject go ? go.GetComponents<Component>() : new[] { m_Target };
+            foreach (var target in targets)
+            {
+                var method = target.GetType().GetMethod(m_MethodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                if (method == null) continue;
+                try { method.Invoke(target, null); }
+                catch (TargetInvocationException e) { Engine.ReportException(e.InnerException ?? e, target); }
+                return;
+            }
+            Debug.LogWarning($"[UnityEvent] {m_Target.name} has no method '{m_MethodName}'");
+        }
+    }
+
     [Serializable]
     public abstract class UnityEventBase
     {
         [NonSerialized] readonly InvokableCallList _calls = new InvokableCallList();
         internal InvokableCallList Calls => _calls;
+        List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
 
-        /// <summary>Serialized (inspector) listeners: the stand-in has none.</summary>
-        public int GetPersistentEventCount() => 0;
+        /// <summary>Serialized (inspector) listeners.</summary>
+        public int GetPersistentEventCount() => m_PersistentCalls.Count;
+        internal void InvokePersistent() { foreach (var call in m_PersistentCalls.ToArray()) call.Invoke(); }
         public void RemoveAllListeners() => _calls.Clear();
 
         /// <summary>Runs each listener; an exception in one is logged and the others still run.</summary>
@@ -57,7 +86,7 @@ namespace UnityEngine.Events
         public UnityEvent() { }
         public void AddListener(UnityAction call) => Calls.Add(call);
         public void RemoveListener(UnityAction call) => Calls.Remove(call);
-        public void Invoke() => InvokeEach(d => ((UnityAction)d)());
+        public void Invoke() { InvokePersistent(); InvokeEach(d => ((UnityAction)d)()); }
     }
 
     [Serializable]

@@ -10,7 +10,6 @@ using Forge.Core.Audio;
 using Forge.View.UI.Juice;
 using Forge.View.UI.Core;
 using Forge.View.UI.Cards;
-using Core.Lifecycle;
 using Forge.Core;
 using CraftCards;
 using Forge.Core.Data;

@@ -310,6 +310,7 @@ namespace Forge.View.UI.GameState
             {
                 save.CurrentRun.CurrentHonorLevelIndex = _finishedLevelIndex;
                 save.CurrentRun.CurrentDifficultyIndex = _finishedDifficultyIndex;
+                save.CurrentRun.IsRunActive = true; // como o carrossel grava: a cena de jogo lê daqui o modo Honra
             }
 
             LoadScene(_gameplaySceneName);
