@@ -86,6 +86,7 @@ namespace Forge.Player
             Root<FloatingTextManager>("FloatingTextManager");
             Root<VFXManager>("VFXManager");
             Root<HUDManager>("HUDManager");
+            HonorSystems();
 
             // ═══ Screens ═══
             var canvas = Canvas();
@@ -99,7 +100,7 @@ namespace Forge.Player
             View(canvas, "Views/Gameplay/BattleResolution");
             View(canvas, "Views/Gameplay/ShopLevelUpOverlay");
             View(canvas, "Views/Gameplay/MatchEndScreen");
-            HonorGameplay(canvas);
+            HonorScreens(canvas);
 
             var cardPrefab = Asset<GameObject>("Prefabs/Cards/ShopCard").GetComponent<ShopCardAdapter>();
             var theme = Asset<ShopThemeSO>("Config/ShopTheme");

@@ -12,7 +12,7 @@ namespace Forge.Player
 {
     public static partial class Scenes
     {
-        static void HonorGameplay(GameObject canvas)
+        static void HonorSystems()
         {
             // ═══ Run de Honra ═══
             Root<HonorSystem>("HonorSystem");
@@ -23,8 +23,10 @@ namespace Forge.Player
             Add<Light>(Root("Directional Light")).type = LightType.Directional; // clima dos eventos escurece a luz da arena
             Set(Root<EventVisualManager>("EventVisualManager"), "_database", Asset<WeatherEffectDatabaseSO>("Events/Visuals/WeatherEffectDatabase"));
             Root<RelicCombatIntegration>("RelicCombatIntegration");
+        }
 
-            // ═══ Telas ═══
+        static void HonorScreens(GameObject canvas)
+        {
             View(canvas, "Views/Gameplay/HonorTimeline");
             View(canvas, "Views/Gameplay/HonorRelicBar");
             View(canvas, "Views/Gameplay/PreWaveEvent");
