@@ -14,13 +14,13 @@ namespace Forge.Player
     {
         static void HonorSystems()
         {
-            // ═══ Run de Honra ═══
+            // ═══ Honor run (inert in a lobby match) ═══
             Root<HonorSystem>("HonorSystem");
             Root<HonorRunStats>("HonorRunStats");
             Root<HonorEventSystem>("HonorEventSystem");
             Set(Root<HonorLevelManager>("HonorLevelManager"), "_levelDatabase", Asset<HonorLevelDatabaseSO>("HonorMode/HonorLevelDatabase"));
             Root<PreWaveEventSystem>("PreWaveEventSystem");
-            Add<Light>(Root("Directional Light")).type = LightType.Directional; // clima dos eventos escurece a luz da arena
+            Add<Light>(Root("Directional Light")).type = LightType.Directional; // dimmed by the pre-wave events' weather
             Set(Root<EventVisualManager>("EventVisualManager"), "_database", Asset<WeatherEffectDatabaseSO>("Events/Visuals/WeatherEffectDatabase"));
             Root<RelicCombatIntegration>("RelicCombatIntegration");
         }

@@ -1,7 +1,6 @@
 using UnityEngine;
 using TMPro;
 using Forge.Core.Data.Events;
-using Forge.Core.Localization;
 
 namespace Forge.View.UI.GameState
 {
@@ -35,10 +34,7 @@ namespace Forge.View.UI.GameState
         public void Show(OracleBlessingSO blessing, RectTransform anchor)
         {
             if (blessing == null) return;
-            string duration = blessing.DurationInCombats < 0
-                ? "ui_blessing_permanent".LocOrDefault("Permanente")
-                : "ui_blessing_duration".LocOrDefault("{0} combate(s)", blessing.DurationInCombats);
-            Show(blessing.LocalizedName, new Color(1f, 0.95f, 0.6f), $"{blessing.LocalizedDescription}\n{duration}", anchor);
+            Show(blessing.LocalizedName, new Color(1f, 0.95f, 0.6f), blessing.LocalizedDescription, anchor); // dourado das bênçãos (HonorRelicIcon)
         }
 
         public void Hide(bool immediate)
