@@ -109,6 +109,7 @@ namespace Forge.Player
                 Set(console, "_creatureDatabase", Asset<CreatureDatabaseSO>("Data/CreatureDatabase"));
                 Set(console, "_debugUnits", new System.Collections.Generic.List<UnitStatsSO> { Asset<UnitStatsSO>("Units/FireBaby"), Asset<UnitStatsSO>("Units/WaterBaby") });
             }
+            HonorSystems();
 
             // ═══ Screens ═══
             var canvas = Canvas();
@@ -125,6 +126,7 @@ namespace Forge.Player
             View(canvas, "Views/Gameplay/AdvisorSelection");
             View(canvas, "Views/MainMenu/AutoSaveIndicator");
             View(canvas, "Views/Gameplay/PauseMenu");
+            HonorScreens(canvas);
 
             var cardPrefab = Asset<GameObject>("Prefabs/Cards/ShopCard").GetComponent<ShopCardAdapter>();
             var theme = Asset<ShopThemeSO>("Config/ShopTheme");

@@ -37,14 +37,17 @@ namespace Forge.Tests
                 $"click {Icons}/Grid/ProfileIconButton(Clone)[{iconIndex}]", $"click {Icons}/ConfirmButton", "wait 1");
         }
 
+        /// <summary>The Play tab's level card loads Gameplay for an Honor run; the advisor pick leads to the first shop.</summary>
         static void StartFromTheHub()
         {
             Type($"click {LevelCard}");
-            Assert.True(Engine.RunUntil(() => Loop != null && Loop.CurrentPhase == GamePhase.Shopping, 10f));
+            Assert.True(Engine.RunUntil(() => Loop != null && Loop.CurrentPhase == GamePhase.AdvisorSelection, 10f));
+            Type("wait 1", "click Canvas/AdvisorSelection/Panel/AdvisorHand/AdvisorCard(Clone)");
+            Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Shopping, 10f));
         }
 
         [Fact]
-        public void NewProfileReachesTheHubPlaysALobbyMatchAndIsStillThereAfterARestart()
+        public void NewProfileReachesTheHubStartsARunComesBackAndIsStillThereAfterARestart()
         {
             Engine.LoadScene(Scenes.First);
             CreateProfile(slotIndex: 1, iconIndex: 1);
@@ -53,14 +56,14 @@ namespace Forge.Tests
             Assert.True(Active("Canvas/LobbyPanel"));
             Assert.False(Active("Canvas/ProfilePanel"));
 
-            // The Play tab's level card loads Gameplay through the loading screen; the scene's GameLoopManager plays its default, Lobby
+            // The Play tab's level card loads Gameplay through the loading screen
             Type($"click {LevelCard}");
             var loading = LoadingScreenUI.Instance.GetComponent<CanvasGroup>();
             Assert.True(Engine.RunUntil(() => loading.alpha >= 1f, 1f));
-            Assert.True(Engine.RunUntil(() => Loop != null && Loop.CurrentPhase == GamePhase.Shopping, 10f));
-            Assert.Equal(GameMode.Lobby, Loop.CurrentGameMode);
-            Assert.Equal(4, LobbyManager.Instance.Players.Count);
-            Assert.True(Engine.RunUntil(() => loading.alpha <= 0f, 2f));
+            Assert.True(Engine.RunUntil(() => Loop != null && loading.alpha <= 0f, 10f));
+            Assert.Equal(GameMode.Honor, Loop.CurrentGameMode);
+            Type("wait 1", "click Canvas/AdvisorSelection/Panel/AdvisorHand/AdvisorCard(Clone)");
+            Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Shopping, 10f));
 
             // The Setup autosave shows the indicator, which fades out again
             var indicator = Engine.FindByPath("Canvas/AutoSaveIndicator").GetComponent<CanvasGroup>();
@@ -69,32 +72,18 @@ namespace Forge.Tests
             Assert.True(Engine.RunUntil(() => indicator.alpha >= 1f, 1f));
             Assert.True(Engine.RunUntil(() => indicator.alpha <= 0f, 3f));
 
-            for (int round = 0; round < 20 && Loop.CurrentPhase != GamePhase.GameOver; round++)
-            {
-                string slot = "Bench/Slot" + round % 7;
-                Type("click Canvas/ShopPanel/ShopHand/ShopCard(Clone)", "click Canvas/ShopPanel/ShopHand/CloseButton",
-                    "down Canvas/Hand/HandCards/ShopCard(Clone)", "drag " + slot, "up " + slot, "click Canvas/SetupPanel/StartBattleButton");
-                Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Shopping || Loop.CurrentPhase == GamePhase.GameOver, 120f));
-            }
-            Assert.Equal(GamePhase.GameOver, Loop.CurrentPhase);
-            Engine.RunSeconds(5f);
-
-            // Back to the menu: the loaded profile opens the hub at once, the finished match is no longer a run to resume
-            Type("click Canvas/MatchEndScreen/MainMenuButton");
+            // Save and quit goes back to the menu, where the loaded profile opens the hub with the run to resume
+            Type("key Escape", "click Canvas/PauseMenu/Panel/Content/QuitButton", "wait 0.5", "click Canvas/PauseMenu/QuitConfirm/QuitPanel/SaveAndQuitButton");
             Assert.True(Engine.RunUntil(() => Active("Canvas/LobbyPanel") && loading.alpha <= 0f, 5f));
             Assert.False(Active("Canvas/MainPanel"));
-            Assert.True(Active("Canvas/LobbyPanel/PlayTab/Carousel"));
-            Assert.False(Save.HasActiveRun());
-            int gold = Save.CurrentProfile.PersistentGold;
-            Assert.True(gold > 0);
+            Assert.True(Active("Canvas/LobbyPanel/PlayTab/ResumeRun"));
 
             Restart();
             Assert.Contains("Zenith", Text($"{Slots}[1]/Info"));
             Assert.Contains("Slot Vazio", Text($"{Slots}[0]/Info"));
             Type($"click {Slots}[1]", "wait 1");
-            Assert.True(Active("Canvas/LobbyPanel"));
+            Assert.True(Active("Canvas/LobbyPanel/PlayTab/ResumeRun"));
             Assert.Equal("icon_fire", Save.CurrentProfile.ProfileIconId);
-            Assert.Equal(gold, Save.CurrentProfile.PersistentGold);
             Assert.Empty(Engine.Exceptions);
         }
 
@@ -176,7 +165,7 @@ namespace Forge.Tests
             Assert.False(Active("Canvas/LobbyPanel/PlayTab/Carousel"));
             Type("click Canvas/LobbyPanel/PlayTab/ResumeRun/ResumeButton");
             Assert.True(Engine.RunUntil(() => Loop != null && Loop.CurrentPhase == GamePhase.Setup, 10f));
-            Assert.Equal(4, LobbyManager.Instance.Players.Count);
+            Assert.Equal(GameMode.Honor, Loop.CurrentGameMode);
             Assert.Equal(gold, CurrencyManager.Instance.CurrentGold);
             Assert.Single(Forge.View.UI.PlayerHandController.Instance.GetHandSnapshot());
 

@@ -26,6 +26,17 @@ namespace Forge.Tests
                 && Forge.Core.Systems.GameLoopManager.Instance.CurrentPhase == Forge.Core.Enums.GamePhase.Shopping, 5f));
         }
 
+        /// <summary>The main menu up to the lobby hub: creates a profile in the first slot the first time, as typed.</summary>
+        protected static void OpenHub()
+        {
+            Engine.LoadScene(Forge.Player.Scenes.First);
+            if (Forge.Core.Systems.SaveManager.Instance.CurrentProfile == null)
+                foreach (var line in new[] { "wait 1", "click Canvas/MainPanel/PlayButton", "wait 1", "click Canvas/ProfilePanel/Slots/ProfileSlot(Clone)[0]", "wait 1",
+                             "click Canvas/ProfilePanel/IconSelectionPanel/Grid/ProfileIconButton(Clone)[0]", "click Canvas/ProfilePanel/IconSelectionPanel/ConfirmButton" })
+                    Forge.Player.Program.Execute(line);
+            Forge.Player.Program.Execute("wait 1");
+        }
+
         public void Dispose()
         {
             Engine.Reset();

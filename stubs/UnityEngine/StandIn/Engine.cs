@@ -102,6 +102,9 @@ namespace UnityEngine.StandIn
                 if (d.time <= Time.time) { DestroyQueue.Remove(d); DestroyNow(d.obj); }
             Behaviours.RemoveAll(b => b._destroyed);
             if (_pendingScene != null) ProcessSceneLoad();
+            // what the new scene destroyed while waking up (duplicate singletons) is gone before its first Start
+            foreach (var d in DestroyQueue.ToArray())
+                if (d.time <= Time.time) { DestroyQueue.Remove(d); DestroyNow(d.obj); }
             InputState.EndFrame();
         }
 

@@ -1,0 +1,39 @@
+// Honor mode: its systems and screens in the Gameplay scene (inert in a lobby match); the level carousel is in the
+// lobby hub (Views/MainMenu/LobbyPanel).
+using Forge.Core.Data.Events;
+using Forge.Core.Data.HonorMode;
+using Forge.Core.Systems;
+using Forge.Core.Systems.Events;
+using Forge.Core.Systems.GameState;
+using Forge.Core.Systems.HonorMode;
+using UnityEngine;
+
+namespace Forge.Player
+{
+    public static partial class Scenes
+    {
+        static void HonorSystems()
+        {
+            // ═══ Honor run (inert in a lobby match) ═══
+            Root<HonorSystem>("HonorSystem");
+            Root<HonorRunStats>("HonorRunStats");
+            Root<HonorEventSystem>("HonorEventSystem");
+            Set(Root<HonorLevelManager>("HonorLevelManager"), "_levelDatabase", Asset<HonorLevelDatabaseSO>("HonorMode/HonorLevelDatabase"));
+            Root<PreWaveEventSystem>("PreWaveEventSystem");
+            Add<Light>(Root("Directional Light")).type = LightType.Directional; // dimmed by the pre-wave events' weather
+            Set(Root<EventVisualManager>("EventVisualManager"), "_database", Asset<WeatherEffectDatabaseSO>("Events/Visuals/WeatherEffectDatabase"));
+            Root<RelicCombatIntegration>("RelicCombatIntegration");
+        }
+
+        static void HonorScreens(GameObject canvas)
+        {
+            View(canvas, "Views/Gameplay/HonorTimeline");
+            View(canvas, "Views/Gameplay/HonorRelicBar");
+            View(canvas, "Views/Gameplay/PreWaveEvent");
+            View(canvas, "Views/Gameplay/HonorOracle");
+            View(canvas, "Views/Gameplay/HonorRelicSelection");
+            View(canvas, "Views/Gameplay/HonorResolution");
+            View(canvas, "Views/Gameplay/HonorMatchEnd");
+        }
+    }
+}
