@@ -118,6 +118,7 @@ namespace Forge.Player
             View(canvas, "Views/Gameplay/AdvisorSelection");
             View(canvas, "Views/MainMenu/AutoSaveIndicator");
             View(canvas, "Views/Gameplay/PauseMenu");
+            View(canvas, "Views/Gameplay/QuestNotification");
 
             var cardPrefab = Asset<GameObject>("Prefabs/Cards/ShopCard").GetComponent<ShopCardAdapter>();
             var theme = Asset<ShopThemeSO>("Config/ShopTheme");

@@ -6,6 +6,8 @@ using Forge.Core.Localization;
 using Forge.Core.Settings;
 using Forge.Core.Systems;
 using Forge.Core.Systems.Cosmetics;
+using Forge.Core.Systems.GameState;
+using Forge.Core.Data.Quests;
 using Forge.View.UI.Menus;
 using UnityEngine;
 
@@ -24,6 +26,7 @@ namespace Forge.Player
             Root<LoadingManager>("LoadingManager");
             Root<CosmeticManager>("CosmeticManager");
             Root<LocalizationManager>("LocalizationManager");
+            Set(Root<QuestManager>("QuestManager"), "_questDatabase", Asset<QuestDatabaseSO>("Data/QuestDatabase"));
 
             // ═══ Screens ═══
             var canvas = Canvas();
@@ -31,6 +34,9 @@ namespace Forge.Player
             Set(controller, "_mainPanel", View(canvas, "Views/MainMenu/MainPanel").GetComponent<MainPanel>());
             Set(controller, "_profilePanel", View(canvas, "Views/MainMenu/ProfilePanel").GetComponent<ProfilePanel>());
             Set(controller, "_lobbyPanel", View(canvas, "Views/MainMenu/LobbyPanel").GetComponent<LobbyPanelUI>());
+            var hubTabs = Find<LobbyPanelUI>(canvas, "LobbyPanel");
+            Set(hubTabs, "_questTabContainer", View(hubTabs.gameObject, "Views/MainMenu/QuestsTab"));
+            Set(hubTabs, "_cosmeticTabContainer", View(hubTabs.gameObject, "Views/MainMenu/CosmeticsTab"));
             View(canvas, "Views/MainMenu/AutoSaveIndicator");
         }
     }

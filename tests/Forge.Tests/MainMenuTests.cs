@@ -143,10 +143,12 @@ namespace Forge.Tests
 
             CreateProfile(slotIndex: 2, iconIndex: 0);
             Assert.True(Active("Canvas/LobbyPanel/PlayTab/Carousel"));
-            // Play is the only tab with a container; its sub-tabs are Normal and Ranked (D/A), Q/E stay on Play
+            // Play's sub-tabs are Normal and Ranked (D/A); Q/E move to the tabs beside it (Quests, Cosmetics)
             Type("key D");
             Assert.False(Active("Canvas/LobbyPanel/PlayTab"));
             Type("key A", "key E");
+            Assert.True(Active("Canvas/LobbyPanel/CosmeticsTab"));
+            Type("key Q");
             Assert.True(Active("Canvas/LobbyPanel/PlayTab/Carousel"));
 
             Type("click Canvas/LobbyPanel/TopBar/HomeButton", "wait 1");

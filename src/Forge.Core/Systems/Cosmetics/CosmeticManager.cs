@@ -34,8 +34,6 @@ namespace Forge.Core.Systems.Cosmetics
         private readonly Dictionary<CosmeticType, CosmeticSO> _randomizerPicks = new Dictionary<CosmeticType, CosmeticSO>();
         private ProfileSaveData _picksProfile;
 
-        public CosmeticDatabaseSO Database => _database;
-
         private ProfileSaveData CurrentProfile => SaveManager.Instance != null ? SaveManager.Instance.CurrentProfile : null;
 
         // ═══════════════════════════════════════════════════════════
@@ -96,13 +94,6 @@ namespace Forge.Core.Systems.Cosmetics
             var profile = CurrentProfile;
             return profile != null && !string.IsNullOrEmpty(cosmeticId) &&
                    profile.UnlockedCosmetics != null && profile.UnlockedCosmetics.Contains(cosmeticId);
-        }
-
-        public bool IsCosmeticEquipped(string cosmeticId)
-        {
-            var profile = CurrentProfile;
-            return profile != null && !string.IsNullOrEmpty(cosmeticId) &&
-                   profile.EquippedCosmetics != null && profile.EquippedCosmetics.Contains(cosmeticId);
         }
 
         /// <summary>Quantos cosméticos normais (não randomizer) desse tipo estão desbloqueados.</summary>

@@ -524,6 +524,12 @@ namespace Forge.Core.Systems.GameState
                             }
                         }
                         break;
+                    case QuestRewardType.UnlockLevel:
+                        if (!string.IsNullOrEmpty(reward.RewardId))
+                        {
+                            SaveManager.Instance?.UpdateLevelProgression(reward.RewardId, 0);
+                        }
+                        break;
                 }
             }
 

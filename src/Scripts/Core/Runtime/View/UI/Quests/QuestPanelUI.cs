@@ -6,7 +6,6 @@ using System.Linq;
 using DG.Tweening;
 
 using Forge.Core.Systems;
-using Forge.Core.Systems.Quests;
 using Forge.Core.Systems.Synergy;
 using Forge.Core.Systems.Cosmetics;
 using Forge.Core.Infrastructure;
@@ -14,7 +13,6 @@ using Forge.Core.Data.Quests;
 using Forge.Core.Localization;
 using Forge.View.UI.Juice;
 using Forge.Core.Data;
-using Forge.Core.Data.Images;
 using Forge.Core.Data.HonorMode;
 using Forge.Core.Data.GameMode;
 
