@@ -7,6 +7,7 @@ using Forge.Core.Data;
 using Forge.Core.DebugTools;
 using Forge.Core.Infrastructure.Cursor;
 using Forge.Core.InputManagement;
+using Forge.Core.Localization;
 using Forge.Core.Logic;
 using Forge.Core.Settings;
 using Forge.Core.StatusEffects.VFX;
@@ -35,9 +36,11 @@ namespace Forge.Player
             // ═══ Persistent services (the menu scene also holds them; duplicates destroy themselves) ═══
             Root<SaveManager>("SaveManager");
             Root<GameSettings>("GameSettings");
-            Root<AudioManager>("AudioManager");
+            Set(Root<AudioManager>("AudioManager"), "_showDebugLogs", true);   // its own switch: logs the playlists and sounds it plays
             Root<InputReader>("InputReader");
             Root<CursorManager>("CursorManager");
+            // ═══ Scene services (one per scene) ═══
+            Set(Root<LocalizationManager>("LocalizationManager"), "_config", Asset<LocalizationConfig>("Config/LocalizationConfig"));
 
             // ═══ Board ═══
             var ground = Root("Ground");
@@ -91,6 +94,8 @@ namespace Forge.Player
             Set(Root<FloatingTextManager>("FloatingTextManager"), "_showDebugLogs", true);
             Root<VFXManager>("VFXManager");
             Root<HUDManager>("HUDManager");
+            // Music per phase and sound effects: PhaseMusicController and the audio bridges of the BattleEventBus (a prefab in the scene)
+            Object.Instantiate(Asset<GameObject>("Prefabs/Audio/GameplayAudio")).name = "GameplayAudio";
             // Battle log: the game's own debug switches (abilities, status VFX, floating texts) write to the console
             Root<AbilityDebugger>("AbilityDebugger");
             Root<VFXEventBridge>("VFXEventBridge");
@@ -118,6 +123,7 @@ namespace Forge.Player
             View(canvas, "Views/Gameplay/AdvisorSelection");
             View(canvas, "Views/MainMenu/AutoSaveIndicator");
             View(canvas, "Views/Gameplay/PauseMenu");
+            View(canvas, "Views/MainMenu/OptionsMenu");
 
             var cardPrefab = Asset<GameObject>("Prefabs/Cards/ShopCard").GetComponent<ShopCardAdapter>();
             var theme = Asset<ShopThemeSO>("Config/ShopTheme");

@@ -3,6 +3,7 @@ using Forge.Core.Audio;
 using Forge.Core.Infrastructure.Cursor;
 using Forge.Core.InputManagement;
 using Forge.Core.Localization;
+using Forge.Core.Logic;
 using Forge.Core.Settings;
 using Forge.Core.Systems;
 using Forge.Core.Systems.Cosmetics;
@@ -18,12 +19,14 @@ namespace Forge.Player
             // ═══ Persistent services (DontDestroyOnLoad: they live on into the Gameplay scene) ═══
             Root<SaveManager>("SaveManager");
             Root<GameSettings>("GameSettings");
-            Root<AudioManager>("AudioManager");
+            Set(Root<AudioManager>("AudioManager"), "_showDebugLogs", true);   // its own switch: logs the playlists and sounds it plays
             Root<InputReader>("InputReader");
             Root<CursorManager>("CursorManager");
             Root<LoadingManager>("LoadingManager");
             Root<CosmeticManager>("CosmeticManager");
-            Root<LocalizationManager>("LocalizationManager");
+            // ═══ Scene services (one per scene) ═══
+            Set(Root<LocalizationManager>("LocalizationManager"), "_config", Asset<LocalizationConfig>("Config/LocalizationConfig"));
+            Set(Root<SceneMusicStarter>("SceneMusicStarter"), "_sceneMusic", Asset<MusicPlaylistSO>("Audio/Music/MainMenu"));
 
             // ═══ Screens ═══
             var canvas = Canvas();
@@ -32,6 +35,7 @@ namespace Forge.Player
             Set(controller, "_profilePanel", View(canvas, "Views/MainMenu/ProfilePanel").GetComponent<ProfilePanel>());
             Set(controller, "_lobbyPanel", View(canvas, "Views/MainMenu/LobbyPanel").GetComponent<LobbyPanelUI>());
             View(canvas, "Views/MainMenu/AutoSaveIndicator");
+            View(canvas, "Views/MainMenu/OptionsMenu");
         }
     }
 }

@@ -23,11 +23,14 @@ namespace Forge.Player
                     if (text != null && text.enabled && !string.IsNullOrWhiteSpace(text.text))
                         sb.AppendLine($"{Engine.PathOf(go)}: {Tags.Replace(text.text, "").Trim()}");
                     if (go.GetComponent<Selectable>() is Selectable s && s.enabled)
-                        sb.AppendLine($"[{s.GetType().Name}{(s.IsInteractable() ? "" : ", disabled")}] {Engine.PathOf(go)}");
+                        sb.AppendLine($"[{s.GetType().Name}{State(s)}{(s.IsInteractable() ? "" : ", disabled")}] {Engine.PathOf(go)}");
                 }
             foreach (var line in Engine.GuiText) sb.AppendLine("(OnGUI) " + Tags.Replace(line, "").Trim());
             return sb.ToString();
         }
+
+        /// <summary>The value a toggle or a slider shows.</summary>
+        static string State(Selectable s) => s is Toggle t ? (t.isOn ? ", on" : ", off") : s is Slider sl ? ", " + sl.value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "";
 
         /// <summary>Faded out by a CanvasGroup (alpha 0), as a screen that is shown and hidden by fading.</summary>
         static bool Hidden(Transform t)

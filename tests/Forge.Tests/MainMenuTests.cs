@@ -90,7 +90,7 @@ namespace Forge.Tests
 
             Restart();
             Assert.Contains("Zenith", Text($"{Slots}[1]/Info"));
-            Assert.Contains("Slot Vazio", Text($"{Slots}[0]/Info"));
+            Assert.Contains(Forge.Core.Localization.LocalizationExtensions.Loc("ui_profile_empty"), Text($"{Slots}[0]/Info"));
             Type($"click {Slots}[1]", "wait 1");
             Assert.True(Active("Canvas/LobbyPanel"));
             Assert.Equal("icon_fire", Save.CurrentProfile.ProfileIconId);
@@ -114,7 +114,7 @@ namespace Forge.Tests
             Type($"click {Slots}[0]/DeleteButton", "click Canvas/ProfilePanel/ConfirmOverlay/YesButton", "wait 0.1");
             Assert.Null(Save.CurrentProfile);
             Assert.Null(Save.GetProfilePreview(1));
-            Assert.Contains("Slot Vazio", Text($"{Slots}[0]/Info"));
+            Assert.Contains(Forge.Core.Localization.LocalizationExtensions.Loc("ui_profile_empty"), Text($"{Slots}[0]/Info"));
 
             // An empty slot asks for an icon; Confirm does nothing before one is picked, and Cancel creates nothing
             Type($"click {Slots}[0]", "wait 1", $"click {Icons}/ConfirmButton");

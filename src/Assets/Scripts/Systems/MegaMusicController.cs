@@ -76,7 +76,7 @@ namespace Forge.Core.Systems
                 if (megaClip != null)
                 {
                     float volume = cfg.MegaThemeCue.GetRandomVolume();
-                    music.PlayDirect(megaClip, fadeTime: cfg.MusicCrossfadeDuration, targetVolume: volume);
+                    music.PlayDirect(megaClip, fadeDuration: cfg.MusicCrossfadeDuration, volume: volume);
                 }
             }
 

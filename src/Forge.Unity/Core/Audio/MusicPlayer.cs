@@ -108,7 +108,8 @@ namespace Forge.Core.Audio
             return src;
         }
 
-        public void PlayPlaylist(MusicPlaylistSO playlist)
+        /// <param name="fadeDuration">Crossfade de entrada; negativo usa o CrossfadeDuration da playlist.</param>
+        public void PlayPlaylist(MusicPlaylistSO playlist, float fadeDuration = -1f)
         {
             if (playlist == null || !playlist.HasTracks)
             {
@@ -126,7 +127,7 @@ namespace Forge.Core.Audio
             var firstTrack = playlist.GetNextTrack();
             if (firstTrack.HasValue)
             {
-                CrossfadeTo(firstTrack.Value.Clip, playlist.CrossfadeDuration,
+                CrossfadeTo(firstTrack.Value.Clip, fadeDuration >= 0f ? fadeDuration : playlist.CrossfadeDuration,
                     playlist.PlaylistVolume * firstTrack.Value.VolumeMultiplier);
             }
         }

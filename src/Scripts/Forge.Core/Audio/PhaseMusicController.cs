@@ -12,6 +12,8 @@ namespace Forge.Core.Audio
     /// </summary>
     public class PhaseMusicController : MonoBehaviour
     {
+        public static PhaseMusicController Instance { get; private set; }
+
         [Header("═══ PLAYLISTS ═══")]
         [SerializeField] private MusicPlaylistSO _shopAndSetupPlaylist;
         [SerializeField] private MusicPlaylistSO _combatPlaylist;
@@ -27,6 +29,9 @@ namespace Forge.Core.Audio
         private AudioSource _ambientSource;
         private Coroutine _ambientFadeRoutine;
 
+        // Playlist da fase atual (null quando a fase é silenciosa): retomada após o tema do Mega
+        private MusicPlaylistSO _phasePlaylist;
+
         [Header("═══ MUSIC DUCKING ═══")]
         [Tooltip("Para quanto abaixar o volume da música durante a tela de Resultados.")]
         [SerializeField, Range(0f, 1f)] private float _resolutionMusicVolume = 0.25f;
@@ -35,6 +40,16 @@ namespace Forge.Core.Audio
         [SerializeField] private float _introFadeOutTime = 1.5f;
 
         #region Unity Lifecycle
+
+        private void Awake()
+        {
+            if (Instance != null && Instance != this)
+            {
+                Destroy(gameObject);
+                return;
+            }
+            Instance = this;
+        }
 
         private void Start()
         {
@@ -48,6 +63,8 @@ namespace Forge.Core.Audio
 
         private void OnDestroy()
         {
+            if (Instance == this) Instance = null;
+
             if (GameLoopManager.Instance != null)
             {
                 GameLoopManager.Instance.OnPhaseChanged -= HandlePhaseChanged;
@@ -92,17 +109,20 @@ namespace Forge.Core.Audio
                 case GamePhase.AdvisorSelection:
                 case GamePhase.Shopping:
                 case GamePhase.Setup:
+                    _phasePlaylist = _shopAndSetupPlaylist;
                     AudioManager.Instance.SetMusicVolume(1f);
                     AudioManager.Instance.PlayMusic(_shopAndSetupPlaylist);
                     FadeAmbient(_tensionLowVolume, 1.5f);
                     break;
 
                 case GamePhase.BattleIntro:
+                    _phasePlaylist = null;
                     AudioManager.Instance.StopMusic(_introFadeOutTime);
                     FadeAmbient(_tensionHighVolume, 1.5f);
                     break;
 
                 case GamePhase.Combat:
+                    _phasePlaylist = _combatPlaylist;
                     AudioManager.Instance.SetMusicVolume(1f);
                     AudioManager.Instance.PlayMusic(_combatPlaylist);
                     FadeAmbient(_tensionLowVolume, 0.5f);
@@ -114,12 +134,26 @@ namespace Forge.Core.Audio
                     break;
 
                 case GamePhase.GameOver:
+                    _phasePlaylist = null;
                     AudioManager.Instance.StopMusic(2f);
                     FadeAmbient(0f, 2f);
                     break;
             }
         }
         
+        /// <summary>
+        /// Volta à playlist da fase atual com crossfade (ou silencia, se a fase não tem música).
+        /// Chamado pelo MegaMusicController quando o tema do Mega termina.
+        /// </summary>
+        public void ResumePhaseMusic(float fadeTime)
+        {
+            var music = AudioManager.Instance?.Music;
+            if (music == null) return;
+
+            if (_phasePlaylist != null) music.PlayPlaylist(_phasePlaylist, fadeTime);
+            else music.Stop(fadeTime);
+        }
+
         private void FadeAmbient(float targetVolume, float duration)
         {
             if (_ambientSource == null) return;

@@ -19,7 +19,7 @@ namespace Forge.Core.Settings
     /// - SetCombatSpeed(i): grava a velocidade de combate escolhida no HUD.
     ///
     /// Singleton persistente (DontDestroyOnLoad); a cena inicial deve conter um.
-    /// Ao carregar cada cena, reaplica o que depende de objetos da cena (câmera, GameLoopManager).
+    /// Ao carregar cada cena, reaplica o que depende de objetos da cena (idioma, câmera, GameLoopManager).
     /// </summary>
     public class GameSettings : MonoBehaviour
     {
@@ -82,6 +82,8 @@ namespace Forge.Core.Settings
 
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
+            // O LocalizationManager é da cena (não persiste): o da nova cena começa no idioma padrão
+            ApplyLanguage();
             ApplySceneSettings();
         }
 
@@ -138,6 +140,9 @@ namespace Forge.Core.Settings
 
         private void ApplyGraphics()
         {
+            QualitySettings.SetQualityLevel(_current.QualityLevel, true);
+            QualitySettings.vSyncCount = _current.VSyncEnabled ? 1 : 0;
+
             // -1 = sem limite (opção 0 do dropdown de FPS)
             Application.targetFrameRate = _current.FPSLimit > 0 ? _current.FPSLimit : -1;
 

@@ -1,0 +1,129 @@
+using System.IO;
+using Forge.Core.Audio;
+using Forge.Core.Enums;
+using Forge.Core.Settings;
+using Forge.Core.Systems;
+using Forge.Player;
+using Forge.View.UI.Menus;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Forge.Tests
+{
+    /// <summary>Options (from the title and the pause menu), the language tables and the music per phase, through the player's scenes and typed commands.</summary>
+    public class OptionsAudioLocalizationTests : GameTest
+    {
+        const string Options = "Canvas/OptionsMenu";
+
+        static GameLoopManager Loop => GameLoopManager.Instance;
+        static GameSettingsData Settings => GameSettings.Instance.Current;
+        static float MusicBus => AudioManager.Instance.GetBusVolume("MusicVolume");
+
+        static void Type(params string[] lines) { foreach (var line in lines) Program.Execute(line); }
+        static string Text(string path) => Engine.FindByPath(path).GetComponent<TMPro.TMP_Text>().text;
+
+        static void OpenOptionsFromTitle() => Type("wait 1", "click Canvas/MainPanel/SettingsButton", "wait 1");
+
+        [Fact]
+        public void AVolumePreviewsLiveBackRevertsItApplySavesItAndARestartLoadsIt()
+        {
+            Engine.LoadScene(Scenes.First);
+            OpenOptionsFromTitle();
+            Assert.True(OptionsMenuUI.Instance.IsOpen);
+            Assert.Equal(0.8f, MusicBus, 3);
+
+            // The slider applies live; Back restores the saved value and closes
+            Type($"click {Options}/AudioTab/Music/Slider");
+            Assert.Equal(0.5f, MusicBus, 3);
+            Type($"click {Options}/BackButton", "wait 1");
+            Assert.Equal(0.8f, MusicBus, 3);
+            Assert.False(OptionsMenuUI.Instance.IsOpen);
+            Assert.Equal(0.8f, Settings.MusicVolume, 3);
+
+            // Apply saves what the three tabs hold
+            OpenOptionsFromTitle();
+            Type($"click {Options}/AudioTab/Music/Slider", "key LeftArrow",
+                $"click {Options}/Tabs/GameplayButton", $"click {Options}/GameplayTab/SkipIntro/Toggle",
+                $"click {Options}/ApplyButton", "wait 1");
+            Assert.Equal(0.4f, Settings.MusicVolume, 3);
+            Assert.True(Settings.SkipBattleIntro);
+            Assert.True(File.Exists(Path.Combine(DataPath, "settings.json")));
+
+            // A restart loads them: applied at start, shown by the options and read by the match
+            Program.Start(seed: 1, dataPath: DataPath);
+            Engine.LoadScene(Scenes.First);
+            Engine.Step(2);
+            Assert.Equal(0.4f, Settings.MusicVolume, 3);
+            Assert.Equal(0.4f, MusicBus, 3);
+            OpenOptionsFromTitle();
+            Assert.Contains($"[Slider, 0.4] {Options}/AudioTab/Music/Slider", ScreenText.Describe());
+            StartLobbyMatch();
+            Assert.True(Loop.SkipBattleIntro);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void OptionsOpenFromThePauseMenuAndEscapeClosesThemBackToIt()
+        {
+            Engine.LoadScene(Scenes.First);                       // the title's OptionsMenuUI goes with its scene
+            OpenOptionsFromTitle();
+            StartLobbyMatch();
+            Type("key Escape", $"click Canvas/PauseMenu/Panel/Content/OptionsButton", "wait 1");
+            Assert.True(OptionsMenuUI.Instance.IsOpen);
+            Assert.DoesNotContain("PauseMenu/Panel/Content/ResumeButton", ScreenText.Describe());
+
+            Type("key Escape", "wait 1");
+            Assert.False(OptionsMenuUI.Instance.IsOpen);
+            Assert.True(PauseManager.Instance.IsPaused);        // Escape closed the options, not the pause
+            Assert.Contains("PauseMenu/Panel/Content/ResumeButton", ScreenText.Describe());
+            Type("click Canvas/PauseMenu/Panel/Content/ResumeButton");   // (CraftCards.PauseState is static: leave it unpaused)
+            Assert.False(PauseManager.Instance.IsPaused);
+        }
+
+        [Fact]
+        public void SwitchingLanguageUpdatesLocalizedTextsAndTheNextSceneKeepsIt()
+        {
+            Engine.LoadScene(Scenes.First);
+            OpenOptionsFromTitle();
+            Assert.Equal("Apply", Text($"{Options}/ApplyButton/Label"));
+            Type($"click {Options}/Tabs/GameplayButton", $"click {Options}/GameplayTab/Language/Dropdown",
+                $"click {Options}/GameplayTab/Language/Dropdown/Dropdown List/Item 1: Português (BR)",
+                $"click {Options}/ApplyButton");
+
+            Assert.Equal("pt-BR", Settings.LanguageCode);
+            Assert.Equal("Aplicar", Text($"{Options}/ApplyButton/Label"));      // LocalizedText
+            Assert.Equal("Jogabilidade", Text($"{Options}/Tabs/GameplayButton/Label"));
+            Type("wait 1");
+            Assert.Equal("Jogar", Text("Canvas/MainPanel/PlayButton/Text"));     // a panel listening to OnLanguageChanged
+
+            // The Gameplay scene has its own LocalizationManager: the saved language is applied to it as it loads
+            StartLobbyMatch();
+            Assert.Equal("Loja Nv. 1", Text("Canvas/ShopPanel/ShopHand/ShopLevelText"));
+            Assert.Equal("Pausado", Text("Canvas/PauseMenu/Panel/Content/Title"));
+        }
+
+        [Fact]
+        public void MusicFollowsTheSceneAndThePhaseAndCombatPlaysItsSounds()
+        {
+            Engine.LoadScene(Scenes.First);
+            Engine.Step(2);
+            var music = AudioManager.Instance.Music;
+            Assert.Equal("MainMenu", music.CurrentPlaylist.name);
+            Assert.True(music.IsPlaying);
+
+            StartLobbyMatch();
+            Assert.Equal("ShopAndSetup", music.CurrentPlaylist.name);
+            Engine.RunSeconds(3f);                                // 1 s blank tracks: the playlist goes on
+            Assert.True(music.IsPlaying);
+            Assert.Equal("ShopAndSetup", music.CurrentPlaylist.name);
+
+            Type("click Canvas/ShopPanel/ShopHand/ShopCard(Clone)", "click Canvas/ShopPanel/ShopHand/CloseButton",
+                "down Canvas/Hand/HandCards/ShopCard(Clone)", "drag Bench/Slot0", "up Bench/Slot0", "click Canvas/SetupPanel/StartBattleButton");
+            Assert.Equal(GamePhase.BattleIntro, Loop.CurrentPhase);
+            Assert.Null(music.CurrentPlaylist);                   // the intro fades the music out
+            Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Combat, 20f));
+            Assert.Equal("Combat", music.CurrentPlaylist.name);
+            Assert.True(Engine.RunUntil(() => AudioManager.Instance.ActiveSourceCount > 0, 20f));   // combat SFX through the bridge
+        }
+    }
+}
