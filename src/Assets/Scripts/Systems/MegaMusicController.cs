@@ -153,7 +153,7 @@ namespace Forge.Core.Systems
 
             if (_playlistBeforeMega != null)
             {
-                music.PlayPlaylist(_playlistBeforeMega);
+                music.PlayPlaylist(_playlistBeforeMega, fadeTime);
                 _playlistBeforeMega = null;
             }
             else
