@@ -1,4 +1,5 @@
 // The Gameplay scene: the match's systems, the board (bench slots, arena) and the screens.
+using System.Linq;
 using CraftCards;
 using Forge.Core.Abilities;
 using Forge.Core.Abilities.Debug;
@@ -21,6 +22,7 @@ using Forge.Core.VFX;
 using Forge.View.UI;
 using Forge.View.UI.Core;
 using Forge.View.UI.Shop;
+using Forge.View.UI.Tutorial;
 using Forge.View.VFX;
 using UnityEngine;
 
@@ -115,7 +117,7 @@ namespace Forge.Player
             var canvas = Canvas();
             var shopPanel = View(canvas, "Views/Gameplay/ShopPanel");
             var handView = View(canvas, "Views/Gameplay/Hand");
-            View(canvas, "Views/Gameplay/SetupPanel");
+            var setupPanel = View(canvas, "Views/Gameplay/SetupPanel");
             View(canvas, "Views/Gameplay/GoldDisplay");
             View(canvas, "Views/Gameplay/TeamSynergyPanel");
             View(canvas, "Views/Gameplay/PlayersHealthHUD");
@@ -128,6 +130,12 @@ namespace Forge.Player
             View(canvas, "Views/Gameplay/PauseMenu");
             HonorScreens(canvas);
             View(canvas, "Views/Gameplay/QuestNotification");
+            // First-run tutorial (TutorialManager starts it on a profile that has not completed it); its spotlight targets
+            var tutorial = Find<TutorialHighlightResolver>(View(canvas, "Views/Gameplay/Tutorial"), null);
+            Set(tutorial, "_shopPanel", shopPanel.transform);
+            Set(tutorial, "_shopCloseButton", shopPanel.transform.Find("ShopHand/CloseButton"));
+            Set(tutorial, "_battleButton", setupPanel.transform.Find("StartBattleButton"));
+            Set(tutorial, "_benchSlots3D", bench.GetComponentsInChildren<BenchSlot>(true).Select(s => s.transform).ToArray());
 
             var cardPrefab = Asset<GameObject>("Prefabs/Cards/ShopCard").GetComponent<ShopCardAdapter>();
             var theme = Asset<ShopThemeSO>("Config/ShopTheme");

@@ -37,6 +37,17 @@ namespace Forge.Player
             var hubTabs = Find<LobbyPanelUI>(canvas, "LobbyPanel");
             Set(hubTabs, "_questTabContainer", View(hubTabs.gameObject, "Views/MainMenu/QuestsTab"));
             Set(hubTabs, "_cosmeticTabContainer", View(hubTabs.gameObject, "Views/MainMenu/CosmeticsTab"));
+            Set(hubTabs, "_glossaryTabContainer", View(hubTabs.gameObject, "Views/MainMenu/GlossaryTab"));
+            var tamers = View(hubTabs.gameObject, "Views/MainMenu/TamersTab");
+            Set(hubTabs, "_tamerGlossaryContainer", tamers);
+            Set(hubTabs, "_tamerGlossaryPanel", tamers.GetComponent<Forge.View.UI.Glossary.AdvisorGlossaryUI>());
+            var synergies = View(hubTabs.gameObject, "Views/MainMenu/SynergiesTab");
+            Set(hubTabs, "_synergyGlossaryContainer", synergies);
+            Set(hubTabs, "_synergyGlossaryPanel", synergies.GetComponent<SynergyGlossaryPanel>());
+            var history = View(hubTabs.gameObject, "Views/MainMenu/HistoryTab");
+            Set(hubTabs, "_historyTabContainer", history);
+            Set(hubTabs, "_matchHistoryPanel", history.GetComponent<MatchHistoryPanelUI>());
+            View(canvas, "Views/MainMenu/GuidePanel");
             View(canvas, "Views/MainMenu/AutoSaveIndicator");
         }
     }

@@ -269,7 +269,7 @@ namespace Forge.View.UI.Menus
 
             if (_txtTimestamp != null)
             {
-                System.DateTime matchDate = System.DateTime.FromFileTimeUtc(entry.TimestampUnix).ToLocalTime();
+                System.DateTime matchDate = entry.TimestampUnix > 30000000000L ? System.DateTime.FromFileTimeUtc(entry.TimestampUnix).ToLocalTime() : System.DateTimeOffset.FromUnixTimeSeconds(entry.TimestampUnix).LocalDateTime;
                 _txtTimestamp.text = matchDate.ToString("dd/MM/yy HH:mm");
             }
 
