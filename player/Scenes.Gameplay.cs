@@ -127,6 +127,7 @@ namespace Forge.Player
             View(canvas, "Views/MainMenu/AutoSaveIndicator");
             View(canvas, "Views/Gameplay/PauseMenu");
             HonorScreens(canvas);
+            RankedScreens(canvas);
             View(canvas, "Views/Gameplay/QuestNotification");
 
             var cardPrefab = Asset<GameObject>("Prefabs/Cards/ShopCard").GetComponent<ShopCardAdapter>();

@@ -27,6 +27,7 @@ namespace Forge.Player
             Root<CosmeticManager>("CosmeticManager");
             Root<LocalizationManager>("LocalizationManager");
             Set(Root<QuestManager>("QuestManager"), "_questDatabase", Asset<QuestDatabaseSO>("Data/QuestDatabase"));
+            RankedSystems();
 
             // ═══ Screens ═══
             var canvas = Canvas();
@@ -37,6 +38,7 @@ namespace Forge.Player
             var hubTabs = Find<LobbyPanelUI>(canvas, "LobbyPanel");
             Set(hubTabs, "_questTabContainer", View(hubTabs.gameObject, "Views/MainMenu/QuestsTab"));
             Set(hubTabs, "_cosmeticTabContainer", View(hubTabs.gameObject, "Views/MainMenu/CosmeticsTab"));
+            RankedTab(canvas, hubTabs);
             View(canvas, "Views/MainMenu/AutoSaveIndicator");
         }
     }

@@ -1,6 +1,6 @@
-// Stand-in for TextMeshPro's TMP_InputField (TMPro): the text is set by code (no keyboard typing); setting it validates it against
-// the content type and character limit, shows it in the text component and fires onValueChanged. Focus comes from
-// ActivateInputField or selection; while focused, Return submits (onSubmit, onEndEdit) and Escape restores the text and leaves.
+// Stand-in for TextMeshPro's TMP_InputField (TMPro): the text is set by code or typed into the focused field; setting it validates it
+// against the content type and character limit, shows it in the text component and fires onValueChanged. Focus comes from
+// ActivateInputField or selection; while focused, typed text is appended, Return submits (onSubmit, onEndEdit) and Escape restores the text and leaves.
 using System;
 using System.Text;
 using UnityEngine;
@@ -130,6 +130,11 @@ namespace TMPro
         protected virtual void LateUpdate()
         {
             if (!m_Focused) return;
+            if (UnityEngine.StandIn.InputState.Text.Length > 0)
+            {
+                text += UnityEngine.StandIn.InputState.Text; // the keys typed this frame go to the focused field
+                UnityEngine.StandIn.InputState.Text = "";
+            }
             if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))
             {
                 m_OnSubmit.Invoke(m_Text);

@@ -1,5 +1,6 @@
 // Stand-in for Firebase Firestore (Firebase.Firestore): a plain local replacement keeping documents as JSON files under the data folder; no network.
-// Each document is <data folder>/firestore/<collection>/<document id>.json, so every player using this data folder sees the same documents.
+// Each document is <root>/<collection>/<document id>.json. The root is the folder in the FORGE_FIRESTORE environment variable, else
+// <data folder>/firestore: two players on this machine (two data folders, two users) share their documents by pointing FORGE_FIRESTORE at one folder.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,7 +12,14 @@ namespace Firebase.Firestore
 {
     internal static class LocalDocumentStore
     {
-        internal static string Root => Path.Combine(UnityEngine.Application.persistentDataPath, "firestore");
+        internal static string Root
+        {
+            get
+            {
+                string shared = Environment.GetEnvironmentVariable("FORGE_FIRESTORE");
+                return string.IsNullOrEmpty(shared) ? Path.Combine(UnityEngine.Application.persistentDataPath, "firestore") : Path.GetFullPath(shared);
+            }
+        }
 
         /// <summary>Splits a slash-separated path and checks each id as Firestore does (no empty id, no "." or "..").</summary>
         internal static string[] Segments(string path)

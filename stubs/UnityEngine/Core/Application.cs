@@ -1,4 +1,4 @@
-// Stand-in for Unity's Application and Screen (UnityEngine): paths point at the folders the player or the tests set; there is no network.
+// Stand-in for Unity's Application and Screen (UnityEngine): paths point at the folders the player or the tests set; no host is ever reached.
 using System;
 using System.IO;
 using UnityEngine.StandIn;
@@ -34,7 +34,9 @@ namespace UnityEngine
         public static string unityVersion => "6000.0.0f1";
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static NetworkReachability internetReachability => NetworkReachability.NotReachable;
+        /// <summary>What Unity reports on a desktop with a network: the local area network. The online services the game reaches
+        /// here are on this machine (the Firebase stand-in's documents); requests to other hosts still fail (UnityWebRequest).</summary>
+        public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
         {

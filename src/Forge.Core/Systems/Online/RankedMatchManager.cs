@@ -302,7 +302,9 @@ namespace Forge.Core.Systems.Online
 
         private IEnumerator BeginMatchRoutine()
         {
-            // GameLoopManager.InitializeGame (0,1 s após o Start) põe o modo Ranked e espera por nós
+            // GameLoopManager põe o modo Ranked (Awake/InitializeGame) e espera por nós; os Start da cena
+            // (HonorSystem zera os selos) rodam antes do primeiro frame
+            yield return null;
             float waited = 0f;
             while ((GameLoopManager.Instance == null || !GameLoopManager.Instance.IsRankedMode) && waited < GAME_LOOP_WAIT_TIMEOUT)
             {
@@ -320,6 +322,7 @@ namespace Forge.Core.Systems.Online
 
             if (!_serverMatchStarted)
             {
+                RankedMatchmakingOverlayUI.Instance?.Show();
                 bool connected = false;
                 yield return StartCoroutine(EnsureServiceRoutine(result => connected = result));
 
@@ -330,6 +333,7 @@ namespace Forge.Core.Systems.Online
                     yield return WaitForTask(startTask);
                     started = Succeeded(startTask) && startTask.Result;
                 }
+                RankedMatchmakingOverlayUI.Instance?.Hide();
 
                 if (!started)
                 {
@@ -362,12 +366,6 @@ namespace Forge.Core.Systems.Online
 
             var run = SaveManager.Instance != null ? SaveManager.Instance.CurrentRun : null;
             if (run != null) MarkRunAsRanked(run);
-
-            // Mapa da ranqueada (o HonorLevelManager carregou antes do modo virar Ranked)
-            if (Config != null && Config.RankedLevel != null && HonorLevelManager.Instance != null)
-            {
-                HonorLevelManager.Instance.LoadLevel(Config.FixedLevelIndex);
-            }
 
             EnsureHelperSystems();
             TrophySystem.Instance.SetConfig(Config);

@@ -105,6 +105,8 @@ namespace Forge.Core.Systems
             // esta cena; runs Ranked (IsRankedRun) e de Lobby (LobbyPlayers) seguem o próprio modo
             var savedRun = SaveManager.Instance != null && SaveManager.Instance.HasActiveRun() ? SaveManager.Instance.CurrentRun : null;
             if (savedRun != null && !savedRun.IsRankedRun && savedRun.LobbyPlayers.Count == 0) _gameMode = GameMode.Honor;
+            // Run Ranked: o modo vale já no Start dos outros sistemas (HonorLevelManager carrega o mapa da ranqueada)
+            if (SaveManager.Instance?.CurrentRun != null && SaveManager.Instance.CurrentRun.IsRankedRun) _gameMode = GameMode.Ranked;
             
             // Initialize services
             _sequencer = GetComponent<BattleSequencer>() ?? gameObject.AddComponent<BattleSequencer>();
