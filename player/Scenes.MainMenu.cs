@@ -30,6 +30,7 @@ namespace Forge.Player
             // ═══ Scene services (one per scene) ═══
             Set(Root<LocalizationManager>("LocalizationManager"), "_config", Asset<LocalizationConfig>("Config/LocalizationConfig"));
             Set(Root<SceneMusicStarter>("SceneMusicStarter"), "_sceneMusic", Asset<MusicPlaylistSO>("Audio/Music/MainMenu"));
+            RankedSystems();
 
             // ═══ Screens ═══
             var canvas = Canvas();
@@ -51,6 +52,7 @@ namespace Forge.Player
             Set(hubTabs, "_historyTabContainer", history);
             Set(hubTabs, "_matchHistoryPanel", history.GetComponent<MatchHistoryPanelUI>());
             View(canvas, "Views/MainMenu/GuidePanel");
+            RankedTab(canvas, hubTabs);
             View(canvas, "Views/MainMenu/AutoSaveIndicator");
             View(canvas, "Views/MainMenu/OptionsMenu");
         }
