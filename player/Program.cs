@@ -11,7 +11,7 @@ namespace Forge.Player
     public static class Program
     {
         static bool _worldPress;
-        const string Help = "commands: click <path> | down <path> | drag <path> | up <path> | key <KeyCode> | type <text> | wait <seconds> | screen | help | quit";
+        const string Help = "commands: click <path> | down <path> | drag <path> | up <path> | key <KeyCode> | pad <button> | type <text> | wait <seconds> | screen | help | quit";
 
         public static int Main(string[] args)
         {
@@ -56,6 +56,11 @@ namespace Forge.Player
                 case "key":
                     if (Enum.TryParse(arg, true, out KeyCode key)) { Engine.PressKey(key); Engine.Step(2); }
                     else Console.WriteLine("unknown key: " + arg);
+                    break;
+                case "pad":
+                    // a gamepad button pressed for one frame (buttonSouth, buttonEast, start, dpad/up, leftShoulder, ...)
+                    try { UnityEngine.InputSystem.StandInGamepad.Press(arg); Engine.Step(2); }
+                    catch (ArgumentException e) { Console.WriteLine(e.Message); }
                     break;
                 case "type": Engine.TypeText(arg); Engine.Step(2); break;
                 case "click": case "down": case "drag": case "up":

@@ -95,6 +95,8 @@ namespace Forge.Player
             Root<RunRestoreManager>("RunRestoreManager");
             Root<LobbySystemInitializer>("LobbySystemInitializer");
             Root<PauseManager>("PauseManager");
+            var gamepadFocus = Root<GamepadFocusController>("GamepadFocusController");
+            Root<GamepadGameplayCoordinator>("GamepadGameplayCoordinator");
             Set(Root<FloatingTextManager>("FloatingTextManager"), "_showDebugLogs", true);
             Root<VFXManager>("VFXManager");
             Root<HUDManager>("HUDManager");
@@ -132,9 +134,10 @@ namespace Forge.Player
             var cardPrefab = Asset<GameObject>("Prefabs/Cards/ShopCard").GetComponent<ShopCardAdapter>();
             var theme = Asset<ShopThemeSO>("Config/ShopTheme");
             Set(shop, "_roster", Asset<ShopRosterSO>("Config/ShopRoster"));
-            Set(shop, "_cardPrefab", cardPrefab);
+            Set(shop, "_cardPrefab", Asset<GameObject>("Prefabs/Cards/ShopOfferCard").GetComponent<ShopCardAdapter>());
             Set(shop, "_shopTheme", theme);
             Set(shop, "_shopHandManager", Find<HandManager>(shopPanel, "ShopHand"));
+            Set(gamepadFocus, "_shopGroup", Find<Forge.View.UI.Juice.UIJuiceNavGroup>(shopPanel, "ShopHand"));
             Set(hand, "_handManager", Find<HandManager>(handView, "HandCards"));
             Set(hand, "_visibilityController", Find<HandVisibilityController>(handView, null));
             Set(hand, "_cardPrefab", cardPrefab);

@@ -23,7 +23,7 @@ namespace Forge.Player
                     if (text != null && text.enabled && !string.IsNullOrWhiteSpace(text.text))
                         sb.AppendLine($"{Engine.PathOf(go)}: {Tags.Replace(text.text, "").Trim()}");
                     if (go.GetComponent<Selectable>() is Selectable s && s.enabled)
-                        sb.AppendLine($"[{s.GetType().Name}{(s.IsInteractable() ? "" : ", disabled")}] {Engine.PathOf(go)}");
+                        sb.AppendLine($"[{s.GetType().Name}{(s.IsInteractable() ? "" : ", disabled")}{(UnityEngine.EventSystems.EventSystem.current?.currentSelectedGameObject == go ? ", selected" : "")}] {Engine.PathOf(go)}");
                 }
             foreach (var line in Engine.GuiText) sb.AppendLine("(OnGUI) " + Tags.Replace(line, "").Trim());
             return sb.ToString();

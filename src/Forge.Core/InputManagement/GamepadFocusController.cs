@@ -61,6 +61,7 @@ namespace Forge.Core.InputManagement
 
         public FocusContext CurrentContext => _currentContext;
         public bool HasFocus => _activeGroup != null && _activeGroup.IsActive;
+        public bool IsUsingGamepad => _isUsingGamepad;
 
         // ── Ciclo de Vida ─────────────────────────────────────────────────────
         private void Awake()
@@ -147,6 +148,12 @@ namespace Forge.Core.InputManagement
         {
             _activeGroup?.HandleNavigate(direction);
         }
+
+        /// <summary>O GamepadGameplayCoordinator passou o foco para as cartas da mão (GamepadCardNavigator).</summary>
+        public void NotifyHandContext() => SetContext(FocusContext.HandCards);
+
+        /// <summary>O GamepadGameplayCoordinator passou o foco para os slots do tabuleiro (GamepadBoardNavigator).</summary>
+        public void NotifyBoardContext() => SetContext(FocusContext.BoardSlots);
 
         /// <summary>Desativa o foco de gamepad completamente.</summary>
         public void ClearFocus()

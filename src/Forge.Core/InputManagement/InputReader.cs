@@ -254,6 +254,27 @@ namespace Forge.Core.InputManagement
             return false;
         }
 
+        public bool IsActionWestPressed()
+        {
+            if (GameIsPaused) return false;
+            return Gamepad.current?.buttonWest.wasPressedThisFrame ?? false;
+        }
+
+        public bool IsStartPressed()
+        {
+            if (GameIsPaused) return false;
+            return Gamepad.current?.startButton.wasPressedThisFrame ?? false;
+        }
+
+        public bool IsSelectButtonPressed()
+        {
+            if (GameIsPaused) return false;
+            return Gamepad.current?.selectButton.wasPressedThisFrame ?? false;
+        }
+
+        /// <summary>Raw navigation axis of this frame (d-pad, stick, WASD/arrows), for callers that debounce it themselves.</summary>
+        public Vector2 GetNavigate() => GameIsPaused ? Vector2.zero : ReadRawNavigationAxis();
+
         public Vector2 GetPointerPosition() => Mouse.current?.position.ReadValue() ?? Vector2.zero;
 
         public bool TryGetWorldPosition(float groundHeight, out Vector3 worldPos)

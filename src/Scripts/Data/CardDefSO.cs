@@ -55,6 +55,8 @@ namespace Forge.Core.Data
 
         public bool IsUnit => Kind == CardKind.Unit;
         public bool IsNonUnit => Kind != CardKind.Unit;
+        /// <summary>Aplicada sobre uma unidade (Consumable/Enchantment/Summon), como no drop da mão.</summary>
+        public bool IsConsumable => Kind == CardKind.Consumable || Kind == CardKind.Enchantment || Kind == CardKind.Summon;
         public int EffectiveCost => Cost > 0 ? Cost : (IsUnit && LinkedUnit != null && LinkedUnit.ShopCost > 0 ? LinkedUnit.ShopCost : 3);
         public Sprite EffectiveIcon => Icon != null ? Icon : (IsUnit && LinkedUnit != null ? LinkedUnit.UnitSprite : null);
         public string EffectiveDisplayName => DisplayName.HasKey ? DisplayName.Value : (IsUnit && LinkedUnit != null ? LinkedUnit.UnitName.Value : "Unknown Card");

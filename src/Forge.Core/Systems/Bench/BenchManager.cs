@@ -333,7 +333,7 @@ namespace Forge.Core.Systems.Bench
 
         // --- PRIVATE ---
 
-        private UnitEntity DetectMergeTarget(UnitInteractionController dragged, Vector3 position)
+        public UnitEntity DetectMergeTarget(UnitInteractionController dragged, Vector3 position)
         {
             if (dragged == null) return null;
 

@@ -66,6 +66,7 @@ namespace Forge.Core.Logic
         private float _lastDropTime;
         private bool _isProcessingDrop;
         private bool _isOverSellZone;
+        private bool _isGamepadCarry;
         private Tween _snapTween;
         private Tween _scaleTween;
         #endregion
@@ -196,7 +197,7 @@ namespace Forge.Core.Logic
         #region Input Handling
         private void HandleInput()
         {
-            if (InputManagement.InputReader.Instance == null) return;
+            if (InputManagement.InputReader.Instance == null || _isGamepadCarry) return;
 
             if (InputManagement.InputReader.Instance.IsSelectPressed() && _state == DragState.Idle && IsBeingHovered())
                 StartDrag();
@@ -334,6 +335,7 @@ namespace Forge.Core.Logic
 
         private void ForceReturnToSafe()
         {
+            _isGamepadCarry = false;
             ClearSellZoneHover();
             KillTweens();
             CursorManager.Instance?.ClearOverride(this);
@@ -349,6 +351,49 @@ namespace Forge.Core.Logic
             _state = DragState.Idle;
             ForcePosition(_homePosition);
             transform.localScale = _originalScale;
+        }
+        #endregion
+
+        #region Gamepad
+        /// <summary>Gamepad: lifts the building/trap off its slot (same start as a mouse drag); the GamepadBoardNavigator carries it.</summary>
+        public void PickupForGamepad()
+        {
+            if (_state != DragState.Idle) return;
+
+            StartDrag();
+            _isGamepadCarry = true;
+            UpdateGamepadPosition(transform.position);
+        }
+
+        /// <summary>Gamepad: moves the carried building/trap over the slot under the reticle.</summary>
+        public void UpdateGamepadPosition(Vector3 worldPosition)
+        {
+            if (!_isGamepadCarry) return;
+            _targetPosition = new Vector3(worldPosition.x, _groundY + _hoverHeight, worldPosition.z);
+        }
+
+        /// <summary>Gamepad: drops it on the slot (empty and unlocked), as the mouse drop does. False when the slot refuses it.</summary>
+        public bool DropOnSlotGamepad(BenchSlot slot)
+        {
+            if (!_isGamepadCarry || !IsSlotValidForNonUnit(slot) || !slot.TryOccupyByNonUnit(this)) return false;
+
+            _isGamepadCarry = false;
+            CursorManager.Instance?.ClearOverride(this);
+            _currentSlot = slot;
+            _homePosition = GetGroundPosition(slot.transform.position);
+            SnapToPosition(_homePosition);
+            UpdateEntitySlot(slot);
+            return true;
+        }
+
+        /// <summary>Gamepad: cancels the carry and returns it to its origin slot.</summary>
+        public void CancelGamepadMove()
+        {
+            if (!_isGamepadCarry) return;
+
+            _isGamepadCarry = false;
+            CursorManager.Instance?.ClearOverride(this);
+            ReturnToOrigin();
         }
         #endregion
 

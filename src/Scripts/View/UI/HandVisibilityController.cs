@@ -112,11 +112,19 @@ namespace Forge.View.UI
         
         #endregion
 
+        public static HandVisibilityController Instance { get; private set; }
+
         #region Unity Lifecycle
         
         private void Awake()
         {
+            Instance = this;
             CacheOriginalPosition();
+        }
+
+        private void OnDestroy()
+        {
+            if (Instance == this) Instance = null;
         }
         
         private void OnEnable()

@@ -9,7 +9,7 @@ namespace CraftCards
 {
     /// <summary>
     /// Interação de uma carta de UI: hover, clique e arraste vindos do EventSystem.
-    /// - Clique: dispara OnCardClicked (se clicável e fora de pausa).
+    /// - Clique (ou Submit do EventSystem, com a carta focada pelo gamepad): dispara OnCardClicked (se clicável e fora de pausa).
     /// - Arraste: a carta segue o ponteiro, dispara OnCardDragging a cada movimento e OnCardDragEnded ao soltar.
     ///   Quem escuta decide o que fazer (PlayerHandController invoca, funde ou vende); se ninguém consumir a carta
     ///   ela volta deslizando ao seu lugar na mão (TargetHandPosition).
@@ -20,7 +20,8 @@ namespace CraftCards
     public class CardInteraction : MonoBehaviour,
         IPointerEnterHandler, IPointerExitHandler,
         IPointerDownHandler, IPointerUpHandler, IPointerClickHandler,
-        IBeginDragHandler, IDragHandler, IEndDragHandler
+        IBeginDragHandler, IDragHandler, IEndDragHandler,
+        ISubmitHandler
     {
         /// <summary>Evento de carta (UnityEvent para aceitar AddListener/RemoveListener).</summary>
         [Serializable]
@@ -409,6 +410,15 @@ namespace CraftCards
             if (eventData.button != PointerEventData.InputButton.Left) return;
             // Um arraste que termina sobre a própria carta não é um clique
             if (_isDragging || eventData.dragging) return;
+            if (!_isClickable || PauseState.IsPaused) return;
+
+            OnCardClicked.Invoke(this);
+        }
+
+        /// <summary>Submit do EventSystem (botão A com a carta focada pela navegação do gamepad): vale como clique.</summary>
+        public void OnSubmit(BaseEventData eventData)
+        {
+            if (_isDragging || _externalControl) return;
             if (!_isClickable || PauseState.IsPaused) return;
 
             OnCardClicked.Invoke(this);

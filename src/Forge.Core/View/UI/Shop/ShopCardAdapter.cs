@@ -67,6 +67,11 @@ namespace Forge.View.UI.Shop
         public int Cost => _cost;
         public bool IsAffordable => _isAffordable;
         public bool IsNonUnitCard => _cardDef != null && !_cardDef.IsUnit;
+        public CardInteraction Interaction => _interaction;
+
+        // Variante Sheng: vem do estado salvo da unidade (carta devolvida do tabuleiro)
+        public bool IsSheng => UnitState != null && UnitState.IsSheng;
+        public ElementType ShengElement => IsSheng ? (ElementType)UnitState.ShengElement : ElementType.None;
 
         // 🆕 v5.0.0: Persistência de Estado (Atributos dinâmicos)
         public Forge.Core.Data.SavedUnit UnitState { get; private set; }

@@ -4,6 +4,7 @@ using DG.Tweening;
 using System;
 using System.Collections;
 using Forge.Core.Audio;
+using Forge.Core.Enums;
 
 namespace Forge.View.UI.Juice
 {
@@ -201,6 +202,24 @@ namespace Forge.View.UI.Juice
         public void Punch(float intensity = 0.2f)
         {
             PunchScale(intensity);
+        }
+
+        /// <summary>
+        /// Variant badge (e.g. "SHENG"): a fixed text in the element's colour, pulsing in scale.
+        /// </summary>
+        public void SetElementalPulse(ElementType element, string text)
+        {
+            SetText(text, false);
+            Stop();
+            if (_textComponent != null) _textComponent.color = element.GetColor();
+            if (!IsJuiceEnabled) return;
+
+            _isAnimating = true;
+            transform.DOScale(Vector3.one * 1.1f, 0.6f)
+                .SetEase(Ease.InOutSine)
+                .SetLoops(-1, LoopType.Yoyo)
+                .SetUpdate(_ignoreTimeScale)
+                .SetTarget(this);
         }
 
         #endregion

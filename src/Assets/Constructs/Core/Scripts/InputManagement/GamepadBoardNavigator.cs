@@ -257,14 +257,14 @@ namespace Forge.Core.InputManagement
             if (InputReader.Instance == null || _currentSlot == null) return;
 
             // Botão A (Select / Action South)
-            if (InputReader.Instance.IsSelectPressed() || InputReader.Instance.IsActionSouthPressed())
+            if (InputReader.Instance.IsSelectPressed())
             {
                 ExecutePrimaryAction();
                 return;
             }
 
             // Botão B (Action East / Cancel)
-            if (InputReader.Instance.IsActionEastPressed())
+            if (InputReader.Instance.IsSecondaryPressed())
             {
                 ExecuteCancelAction();
                 return;
@@ -278,7 +278,7 @@ namespace Forge.Core.InputManagement
             }
 
             // Botão Y (Action North / Return to Hand)
-            if (InputReader.Instance.IsActionNorthPressed() || InputReader.Instance.IsReturnToHandPressed())
+            if (InputReader.Instance.IsTooltipPressed())
             {
                 ExecuteReturnToHandAction();
                 return;
@@ -473,7 +473,7 @@ namespace Forge.Core.InputManagement
                 {
                     // Verifica Fusão Card+Unit
                     var targetUnit = _currentSlot.Occupant.UnitEntity;
-                    if (targetUnit != null && Forge.Core.Systems.Evolution.EvolutionSystem.ValidateCardMerge(targetUnit, _pendingCard.UnitStats, false, false).CanMerge)
+                    if (targetUnit != null && Forge.Core.Systems.Evolution.EvolutionSystem.ValidateCardMerge(targetUnit, _pendingCard.UnitStats).CanMerge)
                     {
                         var cardToMerge = _pendingCard;
 
@@ -782,7 +782,7 @@ namespace Forge.Core.InputManagement
                             else
                             {
                                 var targetUnit = _currentSlot.Occupant.UnitEntity;
-                                if (targetUnit != null && Forge.Core.Systems.Evolution.EvolutionSystem.ValidateCardMerge(targetUnit, _pendingCard.UnitStats, false, false).CanMerge)
+                                if (targetUnit != null && Forge.Core.Systems.Evolution.EvolutionSystem.ValidateCardMerge(targetUnit, _pendingCard.UnitStats).CanMerge)
                                 {
                                     state = ReticleState.ValidMerge;
                                     prompts = "<color=#BD00FF>[A]</color> Fusão (Card + Unidade)  <color=#FF4444>[B]</color> Cancelar";

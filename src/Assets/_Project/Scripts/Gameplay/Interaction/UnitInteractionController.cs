@@ -79,6 +79,7 @@ namespace Forge.Core.Interaction
         private bool _isProcessingDrop;
         private bool _isOverSellZone;
         private bool _isOverReturnZone;
+        private bool _isGamepadCarry;
 
         #endregion
 
@@ -345,7 +346,7 @@ namespace Forge.Core.Interaction
 
         private void HandleInput()
         {
-            if (InputReader.Instance == null)
+            if (InputReader.Instance == null || _isGamepadCarry)
             {
                 return;
             }
@@ -517,6 +518,83 @@ namespace Forge.Core.Interaction
             {
                 AudioManager.Instance?.PlaySFX(_dropSound, transform.position);
             }
+        }
+
+        #endregion
+
+        #region Gamepad
+
+        /// <summary>Gamepad: lifts the unit off its slot (same start as a mouse drag); the GamepadBoardNavigator carries it.</summary>
+        public void PickupForGamepad()
+        {
+            if (_state != DragState.Idle) return;
+
+            StartDrag();
+            _isGamepadCarry = true;
+            UpdateGamepadPosition(transform.position);
+        }
+
+        /// <summary>Gamepad: moves the carried unit over the slot under the reticle.</summary>
+        public void UpdateGamepadPosition(Vector3 worldPosition)
+        {
+            if (!_isGamepadCarry) return;
+            _dragHandler.SetTargetPosition(new Vector3(worldPosition.x, _hoverHeight, worldPosition.z));
+        }
+
+        /// <summary>
+        /// Gamepad: drops the unit on the slot (swapping with its occupant, as the mouse drop does).
+        /// False when the slot refuses it; the unit stays carried.
+        /// </summary>
+        public bool DropOnSlotGamepad(BenchSlot slot, out UnitInteractionController displaced)
+        {
+            displaced = null;
+            if (!_isGamepadCarry || slot == null || BenchManager.Instance == null) return false;
+
+            BenchSlot originSlot = _dragHandler.OriginSlot;
+            if (!BenchManager.Instance.TryOccupySlot(this, slot, out displaced)) return false;
+
+            CursorManager.Instance?.ClearOverride(this);
+            _dragHandler.ReleaseReservation();
+            if (displaced != null && originSlot != null && originSlot != slot)
+            {
+                displaced.ForceMoveToPosition(_dragHandler.GetGroundPosition(originSlot.transform.position));
+            }
+            _dragHandler.ClearOriginSlot();
+
+            _currentSlot = slot;
+            SnapToPosition(slot.transform.position);
+            return true;
+        }
+
+        /// <summary>Gamepad: cancels the carry and returns the unit to its origin slot.</summary>
+        public void CancelGamepadMove()
+        {
+            if (!_isGamepadCarry) return;
+
+            CursorManager.Instance?.ClearOverride(this);
+            ReturnToOrigin();
+        }
+
+        /// <summary>Gamepad: merges the carried unit into the target (same merge as the mouse drop); if it fails, the unit returns to its origin.</summary>
+        public void ExecuteMergeGamepad(UnitEntity target)
+        {
+            if (!_isGamepadCarry || target == null) return;
+
+            CursorManager.Instance?.ClearOverride(this);
+            _dragHandler.ReleaseReservation();
+
+            if (BenchManager.Instance != null && BenchManager.Instance.TryMerge(this, target.transform.position))
+            {
+                _dragHandler.ClearOriginSlot();
+                AudioCueSO absorbCue = _unitEntity.Stats?.AbsorptionSound != null
+                    ? _unitEntity.Stats.AbsorptionSound
+                    : _absorbSound;
+                if (absorbCue != null)
+                    AudioManager.Instance?.PlaySFX(absorbCue, transform.position);
+                return;
+            }
+
+            ReturnToOrigin();
         }
 
         #endregion
@@ -747,6 +825,7 @@ namespace Forge.Core.Interaction
         private void SetDragState(DragState newState)
         {
             _state = newState;
+            if (newState != DragState.Dragging) _isGamepadCarry = false;
 
             var groundConstraint = GetComponent<UnitGroundConstraint>();
             if (groundConstraint != null)

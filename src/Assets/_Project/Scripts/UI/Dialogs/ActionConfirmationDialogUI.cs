@@ -102,7 +102,7 @@ namespace Forge.View.UI.Dialogs
         {
             if (!IsOpen || _isActionHandled) return;
 
-            if (Input.GetKeyDown(KeyCode.Escape) || (InputReader.Instance != null && InputReader.Instance.IsActionEastPressed()))
+            if (Input.GetKeyDown(KeyCode.Escape) || (InputReader.Instance != null && InputReader.Instance.IsSecondaryPressed()))
             {
                 OnCancelClicked();
             }

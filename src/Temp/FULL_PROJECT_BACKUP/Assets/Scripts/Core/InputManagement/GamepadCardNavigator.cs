@@ -150,12 +150,12 @@ namespace Forge.Core.InputManagement
             }
 
             // Sequential Navigation: LB (L1) / RB (R1) or DPad Left/Right (via horizontal navigate analog axis)
-            if (InputReader.Instance.IsActionPrevPressed()) // LB
+            if (InputReader.Instance.IsPrevGroupPressed()) // LB
             {
                 StepIndex(-1);
                 return;
             }
-            if (InputReader.Instance.IsActionNextPressed()) // RB
+            if (InputReader.Instance.IsNextGroupPressed()) // RB
             {
                 StepIndex(1);
                 return;
@@ -184,7 +184,7 @@ namespace Forge.Core.InputManagement
             HandVisibilityController.Instance?.ResetIdleTimer();
 
             // [A / Cross] — Select (Place Card onto Board) or Use Non-Unit Card
-            if (InputReader.Instance.IsSelectPressed() || InputReader.Instance.IsActionSouthPressed())
+            if (InputReader.Instance.IsSelectPressed())
             {
                 if (_currentCard.IsLockedThisTurn)
                 {
@@ -211,7 +211,7 @@ namespace Forge.Core.InputManagement
             }
 
             // [Y / Triangle — ActionEast] — Switch to the board
-            if (InputReader.Instance.IsActionEastPressed())
+            if (InputReader.Instance.IsSecondaryPressed())
             {
                 GamepadGameplayCoordinator.Instance?.SwitchToBoard();
                 return;

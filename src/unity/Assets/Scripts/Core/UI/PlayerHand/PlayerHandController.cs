@@ -922,9 +922,15 @@ namespace Forge.View.UI
         /// Applies bonus points, linked ability, and element feedback to the target unit.
         /// </summary>
         private bool TryApplyConsumableCard(ShopCardAdapter shopCard, RaycastHit hit, CardDefSO cardDef)
+            => TryApplyConsumableOnUnit(shopCard, hit.collider.GetComponentInParent<UnitEntity>());
+
+        /// <summary>
+        /// Applies a consumable card to the chosen unit (the mouse drop's unit or the GamepadBoardNavigator's target).
+        /// </summary>
+        public bool TryApplyConsumableOnUnit(ShopCardAdapter shopCard, UnitEntity unitEntity)
         {
-            var unitEntity = hit.collider.GetComponentInParent<UnitEntity>();
-            if (unitEntity == null || unitEntity.IsDead)
+            var cardDef = shopCard?.CardDef;
+            if (cardDef == null || unitEntity == null || unitEntity.IsDead)
                 return false;
 
             // ── Target validation via LinkedAbility effects ──
@@ -1093,6 +1099,15 @@ namespace Forge.View.UI
         }
 
         /// <summary>
+        /// Gamepad: builds the card's Building/Trap on the chosen slot (same path as the mouse drop).
+        /// </summary>
+        public bool TryPlaceBuildingOnSlot(ShopCardAdapter shopCard, BenchSlot slot)
+        {
+            if (shopCard?.CardDef == null || slot == null) return false;
+            return TryPlaceBuildingCard(shopCard, slot.transform.position, shopCard.CardDef);
+        }
+
+        /// <summary>
         /// Checks if a bench slot already has a non-unit occupant.
         /// </summary>
         private bool IsSlotOccupiedByNonUnit(BenchSlot slot)
@@ -1176,6 +1191,17 @@ namespace Forge.View.UI
             return true;
         }
 
+        /// <summary>
+        /// Gamepad: merges the card into the unit chosen by the GamepadBoardNavigator (same path as the mouse drop,
+        /// with the merge hover on the target).
+        /// </summary>
+        public bool TryMergeCardOnUnit(ShopCardAdapter card, UnitEntity targetUnit)
+        {
+            if (card == null || targetUnit == null || CardMergeController.Instance == null) return false;
+            CardMergeController.Instance.UpdateCardHover(targetUnit.transform.position, card.UnitStats);
+            return TryMerge(card, targetUnit.transform.position, card.Interaction);
+        }
+
         private System.Collections.IEnumerator DestroyCardFallback(GameObject cardObj, float delay)
         {
             yield return new WaitForSecondsRealtime(delay);
@@ -1204,6 +1230,15 @@ namespace Forge.View.UI
                 return false;
 
             return SpawnUnitFromCard(card, slot);
+        }
+
+        /// <summary>
+        /// Gamepad: places the unit card on the slot chosen by the GamepadBoardNavigator (same spawn as the mouse drop).
+        /// </summary>
+        public bool TryPlaceUnitCardOnSlot(ShopCardAdapter card, BenchSlot slot)
+        {
+            if (card == null || slot == null) return false;
+            return TrySlotSpawn(card, slot.transform.position);
         }
 
         private bool SpawnUnitFromCard(ShopCardAdapter card, BenchSlot slot)

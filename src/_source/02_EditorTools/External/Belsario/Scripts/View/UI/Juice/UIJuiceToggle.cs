@@ -3,7 +3,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using DG.Tweening;
 using Forge.Core.Audio;
-using Forge.Core.Extensions;
 using Forge.Core.InputManagement;
 
 namespace Forge.View.UI.Juice
