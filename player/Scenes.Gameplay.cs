@@ -158,6 +158,7 @@ namespace Forge.Player
             Set(hand, "_cardPrefab", cardPrefab);
             Set(hand, "_unitTemplatePrefab", unitPrefab);
             Set(hand, "_shopTheme", theme);
+            GameplayVisuals(canvas, benchFocus);
         }
     }
 }

@@ -52,6 +52,7 @@ namespace Forge.Player
             Set(hubTabs, "_historyTabContainer", history);
             Set(hubTabs, "_matchHistoryPanel", history.GetComponent<MatchHistoryPanelUI>());
             View(canvas, "Views/MainMenu/GuidePanel");
+            MainMenuVisuals(hubTabs);
             RankedTab(canvas, hubTabs);
             View(canvas, "Views/MainMenu/AutoSaveIndicator");
             View(canvas, "Views/MainMenu/OptionsMenu");
