@@ -47,6 +47,7 @@ namespace Forge.Player
             Set(Root<AudioManager>("AudioManager"), "_showDebugLogs", true);   // its own switch: logs the playlists and sounds it plays
             Root<InputReader>("InputReader");
             Root<CursorManager>("CursorManager");
+            JuiceSounds();
             // ═══ Scene services (one per scene) ═══
             Set(Root<LocalizationManager>("LocalizationManager"), "_config", Asset<LocalizationConfig>("Config/LocalizationConfig"));
 
@@ -116,6 +117,7 @@ namespace Forge.Player
             {
                 var console = Root<DeveloperConsole>("DeveloperConsole");
                 Set(console, "_creatureDatabase", Asset<CreatureDatabaseSO>("Data/CreatureDatabase"));
+                Set(console, "_advisorDatabase", Asset<AdvisorDatabaseSO>("Data/AdvisorDatabase"));   // testversus / F7 play the versus screen
                 Set(console, "_debugUnits", new System.Collections.Generic.List<UnitStatsSO> { Asset<UnitStatsSO>("Units/FireBaby"), Asset<UnitStatsSO>("Units/WaterBaby") });
             }
             HonorSystems();
@@ -137,6 +139,7 @@ namespace Forge.Player
             View(canvas, "Views/Gameplay/PauseMenu");
             HonorScreens(canvas);
             RankedScreens(canvas);
+            HudScreens(canvas);
             View(canvas, "Views/Gameplay/QuestNotification");
             View(canvas, "Views/MainMenu/OptionsMenu");
             // First-run tutorial (TutorialManager starts it on a profile that has not completed it); its spotlight targets

@@ -24,6 +24,7 @@ namespace Forge.Player
             Set(Root<AudioManager>("AudioManager"), "_showDebugLogs", true);   // its own switch: logs the playlists and sounds it plays
             Root<InputReader>("InputReader");
             Root<CursorManager>("CursorManager");
+            JuiceSounds();
             Root<LoadingManager>("LoadingManager");
             Root<CosmeticManager>("CosmeticManager");
             Set(Root<QuestManager>("QuestManager"), "_questDatabase", Asset<QuestDatabaseSO>("Data/QuestDatabase"));
