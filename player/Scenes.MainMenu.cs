@@ -2,6 +2,8 @@
 using Forge.Core.Audio;
 using Forge.Core.Infrastructure.Cursor;
 using Forge.Core.InputManagement;
+using Forge.Core.Data;
+using Forge.Core.Infrastructure.Modding;
 using Forge.Core.Localization;
 using Forge.Core.Settings;
 using Forge.Core.Systems;
@@ -27,6 +29,9 @@ namespace Forge.Player
             Root<CosmeticManager>("CosmeticManager");
             Root<LocalizationManager>("LocalizationManager");
             Set(Root<QuestManager>("QuestManager"), "_questDatabase", Asset<QuestDatabaseSO>("Data/QuestDatabase"));
+            // Mods: the manager and the asset swapper share one persistent object (ModManager moves itself to the root)
+            var mods = Root<ModManager>("ModManager");
+            Set(Add<AssetSwapper>(mods.gameObject), "_advisorDatabase", Asset<AdvisorDatabaseSO>("Data/AdvisorDatabase"));
 
             // ═══ Screens ═══
             var canvas = Canvas();
@@ -37,6 +42,7 @@ namespace Forge.Player
             var hubTabs = Find<LobbyPanelUI>(canvas, "LobbyPanel");
             Set(hubTabs, "_questTabContainer", View(hubTabs.gameObject, "Views/MainMenu/QuestsTab"));
             Set(hubTabs, "_cosmeticTabContainer", View(hubTabs.gameObject, "Views/MainMenu/CosmeticsTab"));
+            View(hubTabs.gameObject, "Views/MainMenu/Mods"); // the hub's Mods button, ModPanelUI and ModTemplateWizardUI
             View(canvas, "Views/MainMenu/AutoSaveIndicator");
         }
     }

@@ -57,8 +57,9 @@ namespace UnityEngine.StandIn
             UnitySynchronizationContext.Install();
         }
 
-        /// <summary>Loads a scene now (destroying the current one), as SceneManager.LoadScene does at the next frame.</summary>
-        public static void LoadScene(string name) { SceneManager.LoadScene(name); ProcessSceneLoad(); }
+        /// <summary>Loads a scene now (destroying the current one), as SceneManager.LoadScene does at the next frame; on the
+        /// main thread, so what its objects capture as SynchronizationContext.Current in Awake is the frame loop's.</summary>
+        public static void LoadScene(string name) { UnitySynchronizationContext.Install(); SceneManager.LoadScene(name); ProcessSceneLoad(); }
 
         // ═══ Frames ═══
         public static void Step(int frames = 1) { for (int i = 0; i < frames && !QuitRequested; i++) Frame(); }
