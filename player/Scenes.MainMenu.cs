@@ -2,6 +2,8 @@
 using Forge.Core.Audio;
 using Forge.Core.Infrastructure.Cursor;
 using Forge.Core.InputManagement;
+using Forge.Core.Data;
+using Forge.Core.Infrastructure.Modding;
 using Forge.Core.Localization;
 using Forge.Core.Logic;
 using Forge.Core.Settings;
@@ -32,6 +34,9 @@ namespace Forge.Player
             Set(Root<LocalizationManager>("LocalizationManager"), "_config", Asset<LocalizationConfig>("Config/LocalizationConfig"));
             Set(Root<SceneMusicStarter>("SceneMusicStarter"), "_sceneMusic", Asset<MusicPlaylistSO>("Audio/Music/MainMenu"));
             RankedSystems();
+            // Mods: the manager and the asset swapper share one persistent object (ModManager moves itself to the root)
+            var mods = Root<ModManager>("ModManager");
+            Set(Add<AssetSwapper>(mods.gameObject), "_advisorDatabase", Asset<AdvisorDatabaseSO>("Data/AdvisorDatabase"));
 
             // ═══ Screens ═══
             var canvas = Canvas();
@@ -55,6 +60,7 @@ namespace Forge.Player
             View(canvas, "Views/MainMenu/GuidePanel");
             MainMenuVisuals(hubTabs);
             RankedTab(canvas, hubTabs);
+            View(hubTabs.gameObject, "Views/MainMenu/Mods"); // the hub's Mods button, ModPanelUI and ModTemplateWizardUI
             View(canvas, "Views/MainMenu/AutoSaveIndicator");
             View(canvas, "Views/MainMenu/OptionsMenu");
         }
