@@ -137,6 +137,7 @@ namespace Forge.Player
             View(canvas, "Views/Gameplay/PauseMenu");
             HonorScreens(canvas);
             RankedScreens(canvas);
+            DuoMatch(canvas);
             View(canvas, "Views/Gameplay/QuestNotification");
             View(canvas, "Views/MainMenu/OptionsMenu");
             // First-run tutorial (TutorialManager starts it on a profile that has not completed it); its spotlight targets

@@ -31,6 +31,7 @@ namespace Forge.Player
             Set(Root<LocalizationManager>("LocalizationManager"), "_config", Asset<LocalizationConfig>("Config/LocalizationConfig"));
             Set(Root<SceneMusicStarter>("SceneMusicStarter"), "_sceneMusic", Asset<MusicPlaylistSO>("Audio/Music/MainMenu"));
             RankedSystems();
+            DuoSystems();
 
             // ═══ Screens ═══
             var canvas = Canvas();
@@ -53,6 +54,7 @@ namespace Forge.Player
             Set(hubTabs, "_matchHistoryPanel", history.GetComponent<MatchHistoryPanelUI>());
             View(canvas, "Views/MainMenu/GuidePanel");
             RankedTab(canvas, hubTabs);
+            DuoLobby(hubTabs);
             View(canvas, "Views/MainMenu/AutoSaveIndicator");
             View(canvas, "Views/MainMenu/OptionsMenu");
         }

@@ -22,6 +22,8 @@ namespace Forge.Core.Data
         public int AdvisorStackCount;
         public bool IsRankedRun;
         public int CurrentTrophies;                 // Simulação de Troféus da IA (TrophyRange spread)
+        public bool IsDuoRun;                       // Ranqueada Duo (fila Duo) com um parceiro
+        public string DuoSessionId;                 // Sala Duo da partida (DuoRoomData.RoomId)
 
         // ═══ ECONOMY ═══
         public SavedEconomy Economy = new SavedEconomy();

@@ -43,13 +43,23 @@ namespace UnityEngine
         public virtual void Reset() { }
     }
 
+    /// <summary>As in Unity: the wait starts when first checked and resets when it ends, so one instance can be yielded again in a loop.</summary>
     public sealed class WaitForSecondsRealtime : CustomYieldInstruction
     {
-        float _until;
+        float _until = -1f;
         public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; _until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < _until;
-        public override void Reset() => _until = Time.realtimeSinceStartup + waitTime;
+        public WaitForSecondsRealtime(float time) { waitTime = time; }
+        public override bool keepWaiting
+        {
+            get
+            {
+                if (_until < 0f) _until = Time.realtimeSinceStartup + waitTime;
+                bool wait = Time.realtimeSinceStartup < _until;
+                if (!wait) Reset();
+                return wait;
+            }
+        }
+        public override void Reset() => _until = -1f;
     }
     public sealed class WaitUntil : CustomYieldInstruction
     {

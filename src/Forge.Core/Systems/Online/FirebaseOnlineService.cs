@@ -505,6 +505,184 @@ namespace Forge.Core.Systems.Online
             return false;
         }
 
+        // --- DUO CO-OP (salas em duoRooms/{código}: cada parceiro escreve o seu lado, o outro lê por polling) ---
+
+        private DocumentReference DuoRoom(string roomId) => _db.Collection("duoRooms").Document(roomId);
+
+        private static string DuoSide(bool isHost) => isHost ? "Host" : "Guest";
+
+        public async Task<DuoRoomData> CreateDuoRoomAsync()
+        {
+            if (!IsAuthenticated) return null;
+            try
+            {
+                // Código de 6 caracteres sem I, O, 1, 0 (como o código de transferência), livre no Firestore
+                const string chars = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+                string code;
+                do
+                {
+                    byte[] randomBytes = System.Security.Cryptography.RandomNumberGenerator.GetBytes(6);
+                    char[] buffer = new char[6];
+                    for (int i = 0; i < buffer.Length; i++) buffer[i] = chars[randomBytes[i] % chars.Length];
+                    code = new string(buffer);
+                }
+                while ((await DuoRoom(code).GetSnapshotAsync()).Exists);
+
+                RankedPlayerData me = await GetRankedDataAsync();
+                var room = new DuoRoomData
+                {
+                    RoomId = code,
+                    RoomCode = code,
+                    HostUid = PlayerId,
+                    HostDisplayName = PlayerDisplayName,
+                    HostProfileIconId = GetGlobalIconId(),
+                    HostRP = me.RP,
+                    HostTier = me.Tier
+                };
+                await DuoRoom(code).SetAsync(room);
+                Debug.Log($"<color=cyan>[FirebaseOnlineService]</color> Sala Duo {code} criada.");
+                return room;
+            }
+            catch (Exception ex)
+            {
+                Debug.LogWarning($"<color=yellow>[FirebaseOnlineService]</color> Erro ao criar sala Duo: {ex.Message}");
+                return null;
+            }
+        }
+
+        public async Task<DuoRoomData> JoinDuoRoomAsync(string roomCode)
+        {
+            if (!IsAuthenticated || string.IsNullOrEmpty(roomCode)) return null;
+            try
+            {
+                string code = roomCode.ToUpperInvariant().Trim();
+                DuoRoomData room = await GetDuoRoomStateAsync(code);
+                if (room == null || room.PartnerLeft || room.HostUid == PlayerId || (room.HasGuest && room.GuestUid != PlayerId))
+                {
+                    Debug.LogWarning($"<color=yellow>[FirebaseOnlineService]</color> Sala Duo {code} inexistente ou cheia.");
+                    return null;
+                }
+
+                RankedPlayerData me = await GetRankedDataAsync();
+                await DuoRoom(code).UpdateAsync(new Dictionary<string, object>
+                {
+                    { "GuestUid", PlayerId },
+                    { "GuestDisplayName", PlayerDisplayName },
+                    { "GuestProfileIconId", GetGlobalIconId() },
+                    { "GuestRP", me.RP },
+                    { "GuestTier", me.Tier },
+                    { "GuestIsReady", false }
+                });
+                Debug.Log($"<color=cyan>[FirebaseOnlineService]</color> Entrou na sala Duo {code}.");
+                return await GetDuoRoomStateAsync(code);
+            }
+            catch (Exception ex)
+            {
+                Debug.LogWarning($"<color=yellow>[FirebaseOnlineService]</color> Erro ao entrar na sala Duo: {ex.Message}");
+                return null;
+            }
+        }
+
+        public async Task LeaveDuoRoomAsync(string roomId, bool isHost)
+        {
+            if (!IsAuthenticated || string.IsNullOrEmpty(roomId)) return;
+            try
+            {
+                DuoRoomData room = await GetDuoRoomStateAsync(roomId);
+                if (room == null) return;
+
+                if (room.BothReady)
+                    await DuoRoom(roomId).UpdateAsync(new Dictionary<string, object> { { "PartnerLeft", true } }); // partida em andamento: avisa o parceiro
+                else if (isHost)
+                    await DuoRoom(roomId).DeleteAsync(); // lobby: o host fecha a sala
+                else
+                    await DuoRoom(roomId).UpdateAsync(new Dictionary<string, object> { { "GuestUid", string.Empty }, { "GuestDisplayName", string.Empty }, { "GuestIsReady", false } });
+            }
+            catch (Exception ex)
+            {
+                Debug.LogWarning($"<color=yellow>[FirebaseOnlineService]</color> Erro ao sair da sala Duo: {ex.Message}");
+            }
+        }
+
+        public async Task<DuoRoomData> GetDuoRoomStateAsync(string roomId)
+        {
+            if (!IsAuthenticated || string.IsNullOrEmpty(roomId)) return null;
+            try
+            {
+                DocumentSnapshot doc = await DuoRoom(roomId).GetSnapshotAsync();
+                return doc.Exists ? doc.ConvertTo<DuoRoomData>() : null;
+            }
+            catch (Exception ex)
+            {
+                Debug.LogWarning($"<color=yellow>[FirebaseOnlineService]</color> Erro ao ler sala Duo: {ex.Message}");
+                return null;
+            }
+        }
+
+        public async Task SetDuoReadyStateAsync(string roomId, bool ready, bool combat, bool? isHost)
+        {
+            string side = DuoSide(isHost ?? (await GetDuoRoomStateAsync(roomId))?.HostUid == PlayerId);
+            await UpdateDuoSideAsync(roomId, new Dictionary<string, object> { { side + (combat ? "CombatReady" : "IsReady"), ready } });
+        }
+
+        public Task SetDuoAdvisorAsync(string roomId, string advisorId, bool isHost)
+        {
+            return UpdateDuoSideAsync(roomId, new Dictionary<string, object> { { DuoSide(isHost) + "AdvisorId", advisorId } });
+        }
+
+        public async Task SubmitDuoPartnerSnapshotAsync(string roomId, TeamSnapshot snapshot, bool? isHost)
+        {
+            if (snapshot == null) return;
+            string side = DuoSide(isHost ?? (await GetDuoRoomStateAsync(roomId))?.HostUid == PlayerId);
+            await UpdateDuoSideAsync(roomId, new Dictionary<string, object> { { side + "SnapshotJson", JsonConvert.SerializeObject(snapshot) } });
+        }
+
+        public async Task<TeamSnapshot> GetDuoPartnerSnapshotAsync(string roomId, bool isHost)
+        {
+            DuoRoomData room = await GetDuoRoomStateAsync(roomId);
+            string json = room == null ? null : (isHost ? room.GuestSnapshotJson : room.HostSnapshotJson);
+            return string.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject<TeamSnapshot>(json);
+        }
+
+        public Task UpdateDuoCombatProgressAsync(string roomId, bool isHost, float myHp, float enemyHp, bool finished, bool won)
+        {
+            string side = DuoSide(isHost);
+            return UpdateDuoSideAsync(roomId, new Dictionary<string, object>
+            {
+                { side + "CombatHp", myHp },
+                { side + "EnemyCombatHp", enemyHp },
+                { side + "CombatFinished", finished },
+                { side + "CombatWon", won }
+            });
+        }
+
+        public async Task SendDuoQuickChatAsync(string roomId, bool isHost, string messageKey)
+        {
+            DuoRoomData room = await GetDuoRoomStateAsync(roomId);
+            if (room == null) return;
+            int count = (isHost ? room.HostChatCount : room.GuestChatCount) + 1;
+            await UpdateDuoSideAsync(roomId, new Dictionary<string, object> { { DuoSide(isHost) + "ChatKey", messageKey }, { DuoSide(isHost) + "ChatCount", count } });
+        }
+
+        private async Task UpdateDuoSideAsync(string roomId, Dictionary<string, object> fields)
+        {
+            if (!IsAuthenticated || string.IsNullOrEmpty(roomId)) return;
+            try
+            {
+                await DuoRoom(roomId).UpdateAsync(fields);
+            }
+            catch (Exception ex)
+            {
+                Debug.LogWarning($"<color=yellow>[FirebaseOnlineService]</color> Erro ao atualizar sala Duo: {ex.Message}");
+            }
+        }
+
+        private static string GetGlobalIconId()
+        {
+            var globalData = SaveManager.Instance != null ? SaveManager.Instance.LoadGlobalRankedData() : null;
+            return globalData != null && !string.IsNullOrEmpty(globalData.GlobalProfileIconId) ? globalData.GlobalProfileIconId : "icon_default";
+        }
+
         // --- CALLABLE FUNCTION PROTOCOL HELPERS (REST API) ---
 
         private async Task<string> CallCloudFunctionHttpAsync(string functionName, string payloadJson)

@@ -77,6 +77,7 @@ namespace Forge.Core.Systems
         public bool IsHonorMode => _gameMode == GameMode.Honor;
         public bool IsRankedMode => _gameMode == GameMode.Ranked;
         public bool IsHonorOrRanked => IsHonorMode || IsRankedMode;
+        public bool IsDuoMode => IsRankedMode && SaveManager.Instance?.CurrentRun != null && SaveManager.Instance.CurrentRun.IsDuoRun;
 
         public void SetGameMode(GameMode mode) => _gameMode = mode;
 
@@ -274,7 +275,21 @@ namespace Forge.Core.Systems
                 ShopManager.Instance?.TriggerPurchaseResult("<color=red>Posicione pelo menos uma unidade!</color>");
                 return;
             }
-            
+
+            // Duo: pronto/cancelar; o combate começa quando os dois parceiros confirmam (DuoCombatSyncManager)
+            if (IsDuoMode)
+            {
+                Online.DuoCombatSyncManager.EnsureInstance().ToggleCombatReady();
+                return;
+            }
+            ConfirmStartBattleDirect();
+        }
+
+        /// <summary>Inicia o combate sem esperar ninguém (no Duo, quando os dois parceiros estão prontos).</summary>
+        public void ConfirmStartBattleDirect()
+        {
+            if (_currentPhase != GamePhase.Setup) return;
+
             _playerUnitsAtBattleStart = BattleManager.Instance?.GetPlayerUnitCount() ?? 0;
             
             // Lobby mode: sync army BEFORE intro

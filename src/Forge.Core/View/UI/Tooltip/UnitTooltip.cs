@@ -93,6 +93,7 @@ namespace Forge.View.UI.Tooltip
         // Estado
         private Forge.Core.Logic.UnitEntity _currentUnit;
         private Forge.Core.Logic.UnitEntity _pendingUnit;
+        private Forge.Core.Systems.Lobby.PlayerUnitData _currentData; // unidade fora do campo (espelho do parceiro no Duo)
         private bool _isShowing;
         private bool _isAnimatingHide;
 
@@ -163,7 +164,7 @@ namespace Forge.View.UI.Tooltip
         {
             if (!_isShowing) return;
 
-            if (!IsUnitValidAndActive(_currentUnit))
+            if (_currentData == null && !IsUnitValidAndActive(_currentUnit))
             {
                 ForceHide();
                 return;
@@ -211,6 +212,7 @@ namespace Forge.View.UI.Tooltip
             _isShowing = false;
             _isAnimatingHide = false;
             _currentUnit = null;
+            _currentData = null;
             _pendingUnit = null;
         }
 
@@ -307,6 +309,7 @@ namespace Forge.View.UI.Tooltip
                 }
 
                 _currentUnit = unit;
+                _currentData = null;
                 _isShowing = true;
                 _container.gameObject.SetActive(true);
 
@@ -332,6 +335,32 @@ namespace Forge.View.UI.Tooltip
                 Debug.LogError($"[UnitTooltip] Erro no Show(): {ex.Message}");
                 ForceHide();
             }
+        }
+
+        /// <summary>Tooltip de uma unidade fora do campo (o espelho do parceiro no Duo), junto ao ponteiro.</summary>
+        public void Show(Forge.Core.Systems.Lobby.PlayerUnitData data, Vector2 screenPosition)
+        {
+            if (data == null || data.Stats == null || _config == null) return;
+
+            CancelPendingShow();
+            _isAnimatingHide = false;
+            _currentUnit = null;
+            _currentData = data;
+            _isShowing = true;
+            _container.gameObject.SetActive(true);
+
+            if (_elementBar != null) _elementBar.color = data.Element.GetColor();
+            if (_elementIcon != null) _elementIcon.sprite = data.Element.GetIcon();
+            if (_unitIcon != null) { _unitIcon.sprite = data.Stats.UnitSprite; _unitIcon.material = null; }
+            if (_unitNameText != null) _unitNameText.text = data.Stats.UnitName;
+            if (_stageStarsText != null) _stageStarsText.text = _config.GetStageStars(data.Stage);
+            if (_stageNameText != null) _stageNameText.text = data.Stage.GetStageName();
+            if (_hpText != null) _hpText.text = $"HP: {Mathf.RoundToInt(data.Stats.MaxHealth * data.Stage.GetHealthMultiplier() * data.CustomStatMultiplier)}";
+            if (_atkText != null) _atkText.text = $"ATK: {Mathf.RoundToInt(data.Stats.AttackDamage * data.Stage.GetStatMultiplier() * data.CustomStatMultiplier)}";
+            PopulateAbility(data.Stats);
+
+            _container.position = screenPosition;
+            _animator?.PlayShowAnimation();
         }
 
         public void Hide()

@@ -28,6 +28,9 @@ namespace Forge.Core.Systems.Online
 
         public static RankedTelemetry Instance { get; private set; }
 
+        /// <summary>Fila da partida ranqueada atual: Duo quando a run tem parceiro.</summary>
+        public RankedQueue CurrentQueue => SaveManager.Instance?.CurrentRun != null && SaveManager.Instance.CurrentRun.IsDuoRun ? RankedQueue.Duo : RankedQueue.Solo;
+
         public int MatchesPlayed => _matchesPlayed;
         public int MatchesWon => _matchesWon;
 

@@ -95,6 +95,12 @@ namespace Forge.View.UI.Lobby
         [Header("═══ UPDATE ═══")]
         [SerializeField] private float _updateInterval = 0.1f;
 
+        [Header("═══ DUO (LANE DO PARCEIRO) ═══")]
+        [SerializeField] private GameObject _duoPartnerLane;
+        [SerializeField] private TextMeshProUGUI _partnerNameText;
+        [SerializeField] private TextMeshProUGUI _partnerHealthText;
+        [SerializeField] private TextMeshProUGUI _partnerEnemyHealthText;
+
         private CanvasGroup _canvasGroup;
         private bool _isTracking;
         private float _lastUpdateTime;
@@ -124,6 +130,11 @@ namespace Forge.View.UI.Lobby
 
         public int PlayerAlive { get { return _playerAlive; } }
         public int EnemyAlive { get { return _enemyAlive; } }
+
+        // Duo: o progresso local que o DuoCombatSyncManager publica para o parceiro
+        public float CurrentPlayerHpPercent => _targetPlayerHP;
+        public float CurrentEnemyHpPercent => _targetEnemyHP;
+        public bool IsLocalCombatEnded => _isTracking && (_playerAlive == 0 || _enemyAlive == 0);
 
         private void Awake()
         {
@@ -236,6 +247,30 @@ namespace Forge.View.UI.Lobby
                 t.DOPunchScale(Vector3.one * 0.08f, 0.25f, 6, 0.4f)
                     .SetLink(t.gameObject);
             }
+        }
+
+        // ═══════════════════ DUO ═══════════════════
+
+        /// <summary>Duo: nome e advisor do parceiro na lane dele.</summary>
+        public void RefreshDuoPartnerVisuals()
+        {
+            bool isDuo = GameLoopManager.Instance != null && GameLoopManager.Instance.IsDuoMode;
+            if (_duoPartnerLane != null) _duoPartnerLane.SetActive(isDuo);
+            if (!isDuo || _partnerNameText == null) return;
+
+            var snapshot = DuoCoopSystem.Instance != null ? DuoCoopSystem.Instance.PartnerSnapshot : null;
+            AdvisorSO advisor = RankedMatchManager.Instance != null ? RankedMatchManager.Instance.PartnerAdvisor : null;
+            string partnerName = snapshot != null && !string.IsNullOrEmpty(snapshot.PartnerName) ? snapshot.PartnerName : "ui_duo_partner_label".Loc();
+            _partnerNameText.text = advisor != null ? $"{partnerName} ({advisor.LocalizedName})" : partnerName;
+        }
+
+        /// <summary>Duo: HP do time do parceiro e do oponente dele, lidos da sala durante o combate.</summary>
+        public void SetDuoLanePartnerProgress(float partnerHp, float partnerEnemyHp, bool finished, bool won)
+        {
+            if (_duoPartnerLane != null) _duoPartnerLane.SetActive(true);
+            string result = finished ? (won ? " ▲" : " ▼") : string.Empty;
+            if (_partnerHealthText != null) _partnerHealthText.text = string.Format("{0}%{1}", Mathf.RoundToInt(partnerHp * 100f), result);
+            if (_partnerEnemyHealthText != null) _partnerEnemyHealthText.text = string.Format("{0}%", Mathf.RoundToInt(partnerEnemyHp * 100f));
         }
 
         // ═══════════════════ IDENTITY ═══════════════════

@@ -194,7 +194,7 @@ namespace Forge.Core.Systems.Online
             }
         }
 
-        private PlayerData ConvertSnapshotToPlayerData(TeamSnapshot snapshot)
+        public PlayerData ConvertSnapshotToPlayerData(TeamSnapshot snapshot, bool isEnemy = true)
         {
             if (snapshot == null) return null;
 

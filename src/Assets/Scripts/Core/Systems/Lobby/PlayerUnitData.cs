@@ -21,6 +21,9 @@ namespace Forge.Core.Systems.Lobby
         public string EquippedCosmeticId = "";
         public float CustomScaleMultiplier = 1f;
         public float CustomStatMultiplier = 1f;
+        public bool IsSheng;
+        public ElementType ShengElement;
+        public int SlotIndex = -1;                 // slot do banco; -1 = pela posição
 
         public PlayerUnitData() { }
 

@@ -374,6 +374,22 @@ namespace Forge.Core.Systems.Online
 
         #endregion
 
+        #region Duo Co-op
+
+        // O mock não simula salas Duo: o Duo troca o mock pelo serviço real (OnlineServiceLocator.EnsureInitialized(false))
+        public Task<DuoRoomData> CreateDuoRoomAsync() => Task.FromResult<DuoRoomData>(null);
+        public Task<DuoRoomData> JoinDuoRoomAsync(string roomCode) => Task.FromResult<DuoRoomData>(null);
+        public Task LeaveDuoRoomAsync(string roomId, bool isHost) => Task.CompletedTask;
+        public Task<DuoRoomData> GetDuoRoomStateAsync(string roomId) => Task.FromResult<DuoRoomData>(null);
+        public Task SetDuoReadyStateAsync(string roomId, bool ready, bool combat, bool? isHost) => Task.CompletedTask;
+        public Task SetDuoAdvisorAsync(string roomId, string advisorId, bool isHost) => Task.CompletedTask;
+        public Task SubmitDuoPartnerSnapshotAsync(string roomId, TeamSnapshot snapshot, bool? isHost) => Task.CompletedTask;
+        public Task<TeamSnapshot> GetDuoPartnerSnapshotAsync(string roomId, bool isHost) => Task.FromResult<TeamSnapshot>(null);
+        public Task UpdateDuoCombatProgressAsync(string roomId, bool isHost, float myHp, float enemyHp, bool finished, bool won) => Task.CompletedTask;
+        public Task SendDuoQuickChatAsync(string roomId, bool isHost, string messageKey) => Task.CompletedTask;
+
+        #endregion
+
         #region Pool de Snapshots Mock
 
         /// <summary>

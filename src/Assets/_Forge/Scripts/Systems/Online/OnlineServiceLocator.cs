@@ -23,6 +23,30 @@ namespace Forge.Core.Systems.Online
             }
         }
 
+        /// <summary>
+        /// Servico do Duo Co-op. Os sistemas Duo usam "DuoService ?? Current": sem um servico proprio, o Duo usa o atual.
+        /// </summary>
+        public static IOnlineService DuoService { get; set; }
+
+        /// <summary>
+        /// Garante um servico configurado: sem servico, cria o mock ou o Firebase (e autentica). Pedido o real com o
+        /// mock em uso (o Duo nunca sincroniza pelo mock), o Firebase vira o DuoService.
+        /// </summary>
+        public static void EnsureInitialized(bool useMock)
+        {
+            if (_instance == null)
+            {
+                Current = useMock ? (IOnlineService)new MockOnlineService() : new FirebaseOnlineService();
+                _ = _instance.AuthenticateAnonymousAsync();
+            }
+            else if (!useMock && _instance is MockOnlineService && DuoService == null)
+            {
+                DuoService = new FirebaseOnlineService();
+                _ = DuoService.AuthenticateAnonymousAsync();
+                Debug.Log("<color=cyan>[OnlineServiceLocator]</color> DuoService configurado: FirebaseOnlineService");
+            }
+        }
+
         /// <summary>Verifica se o servico atual e valido e autenticado.</summary>
         public static bool IsOnline => _instance != null && _instance.IsAuthenticated;
 

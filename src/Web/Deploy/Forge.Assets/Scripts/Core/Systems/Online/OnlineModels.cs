@@ -87,5 +87,17 @@ namespace Forge.Core.Systems.Online
         // Cross-platform Account Linking
         System.Threading.Tasks.Task<string> GenerateTransferCodeAsync();
         System.Threading.Tasks.Task<bool> LinkAccountWithTransferCodeAsync(string code);
+
+        // Duo Co-op (sala por código; cada parceiro escreve o seu lado; isHost nulo = resolvido pelo PlayerId)
+        System.Threading.Tasks.Task<DuoRoomData> CreateDuoRoomAsync();
+        System.Threading.Tasks.Task<DuoRoomData> JoinDuoRoomAsync(string roomCode);
+        System.Threading.Tasks.Task LeaveDuoRoomAsync(string roomId, bool isHost);
+        System.Threading.Tasks.Task<DuoRoomData> GetDuoRoomStateAsync(string roomId);
+        System.Threading.Tasks.Task SetDuoReadyStateAsync(string roomId, bool ready, bool combat, bool? isHost);
+        System.Threading.Tasks.Task SetDuoAdvisorAsync(string roomId, string advisorId, bool isHost);
+        System.Threading.Tasks.Task SubmitDuoPartnerSnapshotAsync(string roomId, TeamSnapshot snapshot, bool? isHost);
+        System.Threading.Tasks.Task<TeamSnapshot> GetDuoPartnerSnapshotAsync(string roomId, bool isHost);
+        System.Threading.Tasks.Task UpdateDuoCombatProgressAsync(string roomId, bool isHost, float myHp, float enemyHp, bool finished, bool won);
+        System.Threading.Tasks.Task SendDuoQuickChatAsync(string roomId, bool isHost, string messageKey);
     }
 }
