@@ -140,6 +140,7 @@ namespace Forge.Player
             HonorScreens(canvas);
             RankedScreens(canvas);
             HudScreens(canvas);
+            DuoMatch(canvas);
             View(canvas, "Views/Gameplay/QuestNotification");
             View(canvas, "Views/MainMenu/OptionsMenu");
             // First-run tutorial (TutorialManager starts it on a profile that has not completed it); its spotlight targets

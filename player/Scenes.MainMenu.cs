@@ -37,6 +37,7 @@ namespace Forge.Player
             // Mods: the manager and the asset swapper share one persistent object (ModManager moves itself to the root)
             var mods = Root<ModManager>("ModManager");
             Set(Add<AssetSwapper>(mods.gameObject), "_advisorDatabase", Asset<AdvisorDatabaseSO>("Data/AdvisorDatabase"));
+            DuoSystems();
 
             // ═══ Screens ═══
             var canvas = Canvas();
@@ -61,6 +62,7 @@ namespace Forge.Player
             MainMenuVisuals(hubTabs);
             RankedTab(canvas, hubTabs);
             View(hubTabs.gameObject, "Views/MainMenu/Mods"); // the hub's Mods button, ModPanelUI and ModTemplateWizardUI
+            DuoLobby(hubTabs);
             View(canvas, "Views/MainMenu/AutoSaveIndicator");
             View(canvas, "Views/MainMenu/OptionsMenu");
         }
