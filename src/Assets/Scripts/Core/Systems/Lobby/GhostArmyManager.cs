@@ -245,48 +245,7 @@ namespace Forge.Core.Systems.Lobby
             }
 
             float marchTime = 0f;
-            bool allArrived = false;
-
-            while (!allArrived && marchTime < _invasionTimeout)
-            {
-                if (PauseManager.Instance != null && PauseManager.Instance.IsPaused)
-                {
-                    yield return null;
-                    continue;
-                }
-
-                marchTime += Time.deltaTime;
-                allArrived = true;
-
-                for (int i = 0; i < marching.Count; i++)
-                {
-                    UnitEntity unit = marching[i];
-                    if (unit == null) continue;
-
-                    if (marchTime < i * stagger)
-                    {
-                        allArrived = false;
-                        continue;
-                    }
-
-                    Vector3 target = _formationSlots[unit];
-                    Vector3 next = Vector3.MoveTowards(unit.transform.position, target, speed * Time.deltaTime);
-                    unit.transform.position = next;
-
-                    if ((next - target).sqrMagnitude > 0.0001f)
-                    {
-                        allArrived = false;
-                    }
-                }
-
-                yield return null;
-            }
-
-            // Garante a formação final mesmo se o timeout cortou a marcha
-            foreach (UnitEntity unit in marching)
-            {
-                if (unit != null) unit.transform.position = _formationSlots[unit];
-            }
+            yield return PlayerFormationManager.MarchUnits(marching, _formationSlots, speed, stagger, _invasionTimeout, t => marchTime = t);
 
             _invasionRoutine = null;
             Log($"Invasão concluída em {marchTime:F2}s ({marching.Count} unidade(s)).");

@@ -140,9 +140,27 @@ namespace Forge.Core.Systems.Combat.Formation
             float stagger = Mathf.Max(0f, config.StaggerDelay);
 
             float marchTime = 0f;
+            yield return MarchUnits(_marchOrder, _formationTargets, speed, stagger, _marchTimeout, t => marchTime = t);
+
+            _formationRoutine = null;
+            Log($"Formação concluída em {marchTime:F2}s ({_marchOrder.Count} unidade(s)).");
+
+            Action callback = _pendingCallback;
+            _pendingCallback = null;
+            callback?.Invoke();
+        }
+
+        /// <summary>
+        /// Marcha escalonada (pausável) de cada unidade até o seu alvo; no fim, ou no timeout, encaixa todas no alvo.
+        /// Compartilhada com a invasão do GhostArmyManager. Devolve o tempo de marcha em <paramref name="onDone"/>.
+        /// </summary>
+        internal static IEnumerator MarchUnits(List<UnitEntity> units, Dictionary<UnitEntity, Vector3> targets,
+            float speed, float stagger, float timeout, Action<float> onDone)
+        {
+            float marchTime = 0f;
             bool allArrived = false;
 
-            while (!allArrived && marchTime < _marchTimeout)
+            while (!allArrived && marchTime < timeout)
             {
                 if (PauseManager.Instance != null && PauseManager.Instance.IsPaused)
                 {
@@ -153,9 +171,9 @@ namespace Forge.Core.Systems.Combat.Formation
                 marchTime += Time.deltaTime;
                 allArrived = true;
 
-                for (int i = 0; i < _marchOrder.Count; i++)
+                for (int i = 0; i < units.Count; i++)
                 {
-                    UnitEntity unit = _marchOrder[i];
+                    UnitEntity unit = units[i];
                     if (unit == null || unit.IsDead) continue;
 
                     if (marchTime < i * stagger)
@@ -164,7 +182,7 @@ namespace Forge.Core.Systems.Combat.Formation
                         continue;
                     }
 
-                    Vector3 target = _formationTargets[unit];
+                    Vector3 target = targets[unit];
                     Vector3 next = Vector3.MoveTowards(unit.transform.position, target, speed * Time.deltaTime);
                     unit.transform.position = next;
 
@@ -178,17 +196,12 @@ namespace Forge.Core.Systems.Combat.Formation
             }
 
             // Garante a formação final mesmo se o timeout cortou a marcha
-            foreach (UnitEntity unit in _marchOrder)
+            foreach (UnitEntity unit in units)
             {
-                if (unit != null && !unit.IsDead) unit.transform.position = _formationTargets[unit];
+                if (unit != null && !unit.IsDead) unit.transform.position = targets[unit];
             }
 
-            _formationRoutine = null;
-            Log($"Formação concluída em {marchTime:F2}s ({_marchOrder.Count} unidade(s)).");
-
-            Action callback = _pendingCallback;
-            _pendingCallback = null;
-            callback?.Invoke();
+            onDone?.Invoke(marchTime);
         }
 
         /// <summary>
