@@ -34,6 +34,7 @@ namespace Forge.Player
             View(canvas, "Views/Gameplay/HonorRelicSelection");
             View(canvas, "Views/Gameplay/HonorResolution");
             View(canvas, "Views/Gameplay/HonorMatchEnd");
+            View(canvas, "Views/Gameplay/DraftSelection");   // before the run on a difficulty that drafts (PreRunMode.DraftSelection)
         }
     }
 }

@@ -49,7 +49,10 @@ namespace Forge.Tests
             Assert.True(ClickLevel(0, difficultySteps));
             Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.AdvisorSelection, 5f));
             Program.Execute("wait 1");
-            Program.Execute("click Canvas/AdvisorSelection/Panel/AdvisorHand/AdvisorCard(Clone)");
+            if (Engine.FindByPath("Canvas/DraftSelection/Panel", false) != null) // Hard drafts its advisor and three synergies
+                foreach (var path in new[] { "SynergyGrid/DraftSynergySlot(Clone)[0]", "SynergyGrid/DraftSynergySlot(Clone)[1]", "SynergyGrid/DraftSynergySlot(Clone)[2]", "StartButton" })
+                    Program.Execute("click Canvas/DraftSelection/Panel/" + path);
+            else Program.Execute("click Canvas/AdvisorSelection/Panel/AdvisorHand/AdvisorCard(Clone)");
             Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Shopping, 5f));
         }
 
