@@ -115,9 +115,14 @@ namespace Forge.Tests
             Assert.Equal(1, Hand.CardCount);
 
             int gold = Gold, value = UnitValueCalculator.CalculateSellValue(OnSlot(0));
+            var log = new List<string>();
+            Application.LogCallback listen = (message, _, _) => log.Add(message);
+            Application.logMessageReceived += listen;
             Drag("Bench/Slot0", "Canvas/Hand/SellZone", unit: true);
+            Application.logMessageReceived -= listen;
             Assert.Equal(2, value);          // bought for 3, half back
             Assert.Equal(gold + value, Gold);
+            Assert.Contains(log, l => l.Contains("▶ SFX_Sell"));   // the sale on the bus: GameplayAudioBridge's sell sound
             Assert.Equal(0, BattleManager.Instance.GetPlayerUnitCount());
             Assert.Empty(Engine.Exceptions);
         }

@@ -2,6 +2,7 @@ using Forge.Core.Data;
 using Forge.Core.Localization;
 using Forge.Core.Systems;
 using Forge.Core.Systems.Bench;
+using Forge.Core.Systems.Events;
 using Forge.Core.Infrastructure.Cursor;
 using Forge.Core.Interaction;
 using Forge.Core.Logic;
@@ -218,6 +219,7 @@ namespace Forge.View.UI.Shop
             // Play sell feedback
             string itemName = unitEntity.Stats?.UnitName ?? "Unidade";
             PlaySellFeedback(price, itemName);
+            BattleEventBus.Instance?.TriggerUnitSold(unitEntity, price);
 
             // Cleanup GameObject
             unitController.SetInteractive(false);
