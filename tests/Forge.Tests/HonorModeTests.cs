@@ -115,6 +115,7 @@ namespace Forge.Tests
             var profile = JsonUtility.FromJson<ProfileSaveData>(File.ReadAllText(Path.Combine(DataPath, "Saves", "profile_1.json")));
             Assert.Equal(2, profile.UnlockedHonorLevels);
             Assert.Equal(1, profile.LevelProgressions.Single(p => p.LevelId == "BambooGrove").MaxDifficultyUnlocked);
+            Assert.Contains("quest_unlock_honor", profile.CompletedProfileQuests);   // the unlock counted for the quest
             Assert.True(profile.HonorMatchHistory.Single().IsVictory);
             Assert.False(File.Exists(Path.Combine(DataPath, "Saves", "run_0.json")));
             Assert.Empty(Engine.Exceptions);
