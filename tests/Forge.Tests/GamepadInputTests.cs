@@ -76,6 +76,35 @@ namespace Forge.Tests
         }
 
         [Fact]
+        public void AnOptionIsChangedAndAProfileCreatedWithTheGamepadAlone()
+        {
+            Engine.LoadScene(Scenes.First);
+            Program.Execute("wait 1");
+            Pad("dpad/down", "dpad/down", "buttonSouth");     // Settings
+            Program.Execute("wait 1");
+            Assert.Equal("AudioButton", Selected.name);      // the options take the focus when they open
+            Pad("dpad/down", "dpad/left");                     // the master volume, one step down
+            Pad("dpad/up", "dpad/left", "dpad/left");          // back to the tabs, along to Apply
+            Assert.Equal("ApplyButton", Selected.name);
+            Pad("buttonSouth");
+            Program.Execute("wait 1");
+            Assert.Equal(0.9f, Forge.Core.Settings.GameSettings.Instance.Current.MasterVolume, 3);
+
+            Pad("buttonSouth");                                // Play (focused again on the title)
+            Program.Execute("wait 1");
+            Pad("buttonSouth");                                // the empty first slot: its icon panel takes the focus
+            Program.Execute("wait 1");
+            Assert.Same(Engine.FindByPath("Canvas/ProfilePanel/IconSelectionPanel/Grid").transform.GetChild(0).gameObject, Selected);
+            Pad("dpad/down", "buttonSouth", "dpad/down", "dpad/down");
+            Assert.Equal("ConfirmButton", Selected.name);
+            Pad("buttonSouth");
+            Program.Execute("wait 1");
+            var icons = Resources.Load<ProfileIconDatabaseSO>("ProfileIconDatabase").Icons;
+            Assert.Equal(icons[1].Id, SaveManager.Instance.CurrentProfile.ProfileIconId);
+            Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
         public void AGamepadBuysACardPlacesItOnTheBenchAndStartsTheBattle()
         {
             StartLobbyMatch();

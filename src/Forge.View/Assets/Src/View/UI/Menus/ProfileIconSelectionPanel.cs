@@ -60,7 +60,6 @@ namespace Forge.View.UI.Menus
 
         public void Show(Action<string> onConfirmCallback, Action onCancelCallback = null, string preselectedIconId = null, string customTitleLocKey = null)
         {
-            gameObject.SetActive(true);
             _onConfirmCallback = onConfirmCallback;
             _onCancelCallback = onCancelCallback;
             _selectedIconId = preselectedIconId;
@@ -70,6 +69,7 @@ namespace Forge.View.UI.Menus
             PopulateGrid();
             UpdateButtonStates();
 
+            gameObject.SetActive(true); // depois da grade: a navegação do painel coleta os ícones ao ativar
             _juicePanel.Open();
         }
 
@@ -91,6 +91,7 @@ namespace Forge.View.UI.Menus
             {
                 Destroy(child.gameObject);
             }
+            _gridContainer.DetachChildren(); // já fora da grade: a navegação do painel coleta só os ícones novos
             _instantiatedButtons.Clear();
 
             foreach (var def in _database.Icons)
