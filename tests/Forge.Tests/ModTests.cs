@@ -79,15 +79,18 @@ namespace Forge.Tests
             {
                 OpenModPanel();
                 Type("click " + Panel + "/CloseButton", "wait 1", "click Canvas/LobbyPanel/Mods/ModsButton", "wait 1"); // opened again, it still follows the list
-                Type("click " + Panel + "/GenerateTemplateButton", "wait 1", "click Canvas/LobbyPanel/Mods/ModTemplateWizard/GenerateButton");
+                const string Wizard = "Canvas/LobbyPanel/Mods/ModTemplateWizard";
+                var tamer = Resources.Load<AdvisorDatabaseSO>("Data/AdvisorDatabase").Advisors[2];
+                Type("click " + Panel + "/GenerateTemplateButton", "wait 1", "click " + Wizard + "/TamerDropdown",
+                    $"click {Wizard}/TamerDropdown/Dropdown List/Item 2: {tamer.LocalizedName}", "click " + Wizard + "/GenerateButton");
                 Settle(() => ListedNames().Length == 3);
 
                 Assert.Equal(new[] { "Classic", "Hand Made", "My First Tamer Mod" }, ListedNames().OrderBy(n => n));
                 Assert.Equal(new[] { "com.forge.classic", "com.me.handmade", "com.player123.my_first_tamer_mod" }, Mods.AvailableMods.Select(m => m.Id).OrderBy(i => i));
                 var generated = Mods.AvailableMods.Single(m => m.Id == "com.player123.my_first_tamer_mod");
                 Assert.Equal(ModType.Cosmetic, generated.DeclaredType);
-                Assert.Equal(new[] { AllAdvisors[0] }, generated.TargetIds);
-                Assert.True(File.Exists(Path.Combine(DataPath, "Mods", "my_first_tamer_mod", "Sprites", "Tamers", AllAdvisors[0] + ".png")));
+                Assert.Equal(new[] { tamer.name }, generated.TargetIds);   // the tamer chosen in the wizard's dropdown
+                Assert.True(File.Exists(Path.Combine(DataPath, "Mods", "my_first_tamer_mod", "Sprites", "Tamers", tamer.name + ".png")));
                 Assert.True(Engine.FindByPath(Panel + "/Hash").GetComponent<TMPro.TMP_Text>().color == Color.green);
                 Assert.Empty(Engine.Exceptions);
             }
