@@ -27,6 +27,7 @@ namespace Forge.Player
             foreach (var (field, path) in new[] { ("_rankedTabContainer", "Tab"), ("_rankedMainHubContainer", "Tab/Hub"), ("_txtRankedPlayerName", "Tab/Hub/RankedName"),
                          ("_txtRPDiff", "Tab/Hub/RPChange"), ("_txtRankedCoins", "Tab/Hub/Coins"), ("_btnPlayRanked", "Tab/Hub/FindMatchButton"),
                          ("_txtPlayRankedBtn", "Tab/Hub/FindMatchButton/Text"), ("_btnLeaderboard", "Tab/Hub/LeaderboardButton"),
+                         ("_imgCurrentRank", "Tab/Hub/TierIcon"), ("_txtRankName", "Tab/Hub/TierName"), ("_rankedProgressBar", "Tab/Hub/TierProgress"), ("_txtRankPoints", "Tab/Hub/TierPoints"),
                          ("_rankedRegistrationPanel", "Tab/Registration"), ("_rankedDisclaimerPanel", "Disclaimer"), ("_iconSelectionPanel", "IconSelection") })
             {
                 var type = typeof(LobbyPanelUI).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).FieldType;

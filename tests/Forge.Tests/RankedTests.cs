@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Forge.Core.Data.Online;
 using Forge.Core.Enums;
+using Forge.Core.Localization;
 using Forge.Core.Systems;
 using Forge.Core.Systems.MatchLobby;
 using Forge.Core.Systems.Online;
@@ -107,8 +108,16 @@ namespace Forge.Tests
             Assert.Contains($"\"RP\": {rp},", File.ReadAllText(Path.Combine(_shared, "rankedData", uid + ".json")));
 
             // Back in the hub, then the leaderboard lists both players
-            Run("click Canvas/RankedResult", "wait 3", "key D", "wait 1");
-            Assert.Contains(Hub + $"RP: {rp} RP", ScreenText.Describe());
+            Run("click Canvas/RankedResult", "wait 3", "key D", "wait 3");
+            hub = ScreenText.Describe();
+            Assert.Contains(Hub + $"RP: {rp} RP", hub);
+            // LobbyPanelUI's own standing: the tier, the RP within it and its progress bar, after the RP animation
+            var config = Resources.Load<RankSystemConfigSO>("RankSystemConfig");
+            var tier = config.CalculateTier(rp);
+            config.GetDivisionProgress(rp, tier, out int current, out int max, out float progress);
+            Assert.Contains(Hub + "TierName: " + config.GetTierDef(tier).DisplayNameLocKey.Loc(), hub);
+            Assert.Contains(Hub + $"TierPoints: {current} / {max} RP", hub);
+            Assert.Equal(progress, Engine.FindByPath(Hub + "TierProgress").GetComponent<Forge.View.UI.Juice.UIJuiceProgressBar>().Value, 3);
             Run("click " + Hub + "LeaderboardButton", "wait 1");
             var names = ScreenText.Describe().Split('\n').Where(l => l.StartsWith("Canvas/RankedLeaderboard/Entries/RankedLeaderboardEntry(Clone)/Name: ")).ToList();
             Assert.Equal(2, names.Count);
