@@ -1,3 +1,4 @@
+using System.Linq;
 using Forge.Core.Enums;
 using Forge.Core.Systems;
 using Forge.Core.Systems.Lobby;
@@ -22,6 +23,7 @@ namespace Forge.Tests
         static void Type(params string[] lines) { foreach (var line in lines) Program.Execute(line); }
         static bool Active(string path) => Engine.FindByPath(path, false) != null;
         static string Text(string path) => Engine.FindByPath(path).GetComponent<TMPro.TMP_Text>().text;
+        static string HandText() => string.Join("\n", ScreenText.Describe().Split('\n').Where(l => l.StartsWith("Canvas/Hand/")));
 
         /// <summary>Runs the player again on the same data folder, as a restart does, and opens the profile screen.</summary>
         void Restart()
@@ -160,6 +162,8 @@ namespace Forge.Tests
             Type("click Canvas/ShopPanel/ShopHand/ShopCard(Clone)", "click Canvas/ShopPanel/ShopHand/CloseButton");
             Assert.Equal(GamePhase.Setup, Loop.CurrentPhase);
             int gold = CurrencyManager.Instance.CurrentGold;
+            string hand = HandText();
+            Assert.Contains("/Visuals/Name: ", hand);
 
             Restart();
             Type($"click {Slots}[0]", "wait 1");
@@ -170,6 +174,8 @@ namespace Forge.Tests
             Assert.Equal(GameMode.Honor, Loop.CurrentGameMode);
             Assert.Equal(gold, CurrencyManager.Instance.CurrentGold);
             Assert.Single(Forge.View.UI.PlayerHandController.Instance.GetHandSnapshot());
+            Assert.Equal(hand, HandText());                       // the restored card shows as before saving
+            Assert.False(Active("Canvas/ShopPanel/ShopHand"));    // and the shop stays closed in Setup
 
             Restart();
             Type($"click {Slots}[0]", "wait 1", "click Canvas/LobbyPanel/PlayTab/ResumeRun/AbandonButton");

@@ -764,6 +764,7 @@ namespace Forge.Core.Systems
                 _shopSlots.Add(slotData);
                 if (!slotData.IsEmpty) CreateShopCard(slotData);
             }
+            SetShopVisible(_isShopVisible); // CreateShopCard mostra a loja; restaurada, ela fica como estava
 
             OnShopRefreshed?.Invoke(_shopSlots.Where(s => s.Unit != null).Select(s => s.Unit).ToList());
         }
