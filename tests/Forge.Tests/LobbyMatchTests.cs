@@ -1,8 +1,10 @@
 using System.Linq;
 using Forge.Core.Enums;
 using Forge.Core.Systems;
+using Forge.Core.Systems.Bench;
 using Forge.Core.Systems.Lobby;
 using Forge.Player;
+using Forge.View.UI;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
@@ -39,6 +41,12 @@ namespace Forge.Tests
             Assert.True(lobby.HumanPlayer.IsEliminated || lobby.Players.Count(p => !p.IsEliminated) == 1);
             Engine.RunSeconds(5f);
             Assert.Contains("MatchEndScreen/PlayAgainButton", ScreenText.Describe());
+
+            // Play Again: the new match starts with an empty board and hand, as the first did
+            Assert.True(SlotManager.Instance.GetOccupiedSlotCount() > 0 && PlayerHandController.Instance.CardCount > 0);
+            Program.Execute("click Canvas/MatchEndScreen/PlayAgainButton");
+            Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Shopping, 10f));
+            Assert.Equal((1, 0, 0), (Loop.CurrentWave, SlotManager.Instance.GetOccupiedSlotCount(), PlayerHandController.Instance.CardCount));
             Assert.Empty(Engine.Exceptions);
         }
     }

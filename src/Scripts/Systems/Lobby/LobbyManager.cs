@@ -591,6 +591,10 @@ namespace Forge.Core.Systems.Lobby
             EliminationTracker.Instance?.Reset();
             MatchmakingSystem.Instance?.ResetHistory();
 
+            // A partida nova começa com tabuleiro e mão vazios, como a primeira
+            Bench.SlotManager.Instance?.ClearAllSlots(true);
+            Forge.View.UI.PlayerHandController.Instance?.ClearHand();
+
             Log("Partida resetada");
         }
 
