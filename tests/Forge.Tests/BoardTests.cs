@@ -169,8 +169,9 @@ namespace Forge.Tests
         [Fact]
         public void AMegaCountsItsRoundsDownAndExpiresAtSetup()
         {
-            StartSetupWith(Unit("FireMega"));
-            Drag(HandCard, "Bench/Slot0");
+            StartSetupWith(Unit("FireMega"), Unit("WaterBaby"), Unit("WoodBaby"), Unit("EarthBaby"));
+            for (int slot = 0; slot < 4; slot++) Drag(HandCard, "Bench/Slot" + slot);   // no free slot left
+            for (int i = 0; i < Hand.MaxHandSize; i++) BattleEventBus.Instance.TriggerUnitPurchased(Unit("MetalBaby"), false);
             var ticks = new List<int>();
             int expired = 0;
             MegaTimerSystem.Instance.OnMegaCountdownTick += (_, rounds) => ticks.Add(rounds);
@@ -185,8 +186,14 @@ namespace Forge.Tests
                 Program.Execute("click Canvas/ShopPanel/ShopHand/CloseButton");
                 Program.Execute("wait 2");   // the regression animation
                 Assert.Equal(round < 4 ? 0 : 1, expired);
+                // the two that formed it, as a merge keeps them: the first regresses in its slot, the other finds no slot
+                if (round == 1) OnSlot(0).EvolutionData.MegaConstituents = new List<MegaConstituentSnapshot>
+                    { MegaConstituentSnapshot.FromCard(Unit("FireAdult")), MegaConstituentSnapshot.FromCard(Unit("WaterAdult")) };
             }
             Assert.Equal(new[] { 3, 2, 1 }, ticks);   // MegaEvolutionConfig: 3 rounds from the Setup that found it
+            Assert.Equal(Hand.MaxHandSize + 1, Hand.CardCount);   // back in the full hand, past its limit
+            Assert.Equal(Unit("WaterAdult"), Hand.CardsInHand.Last().UnitStats);
+            Assert.True(Hand.CardsInHand.Last().IsLockedThisTurn);   // the full hand's lock, as the call passes it
             Assert.Empty(Engine.Exceptions);
         }
     }

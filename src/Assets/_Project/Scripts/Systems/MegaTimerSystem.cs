@@ -391,7 +391,10 @@ namespace Forge.Core.Systems
                 snapshot.Stats, 
                 snapshot.IsShiny, 
                 savedUnit, 
-                true
+                true,
+                true,   // bypass hand limit
+                false,
+                ElementType.None
             ))
             {
                 Forge.Core.Systems.Events.BattleEventBus.Instance?.TriggerPlayerHandChanged(handController.CardCount);

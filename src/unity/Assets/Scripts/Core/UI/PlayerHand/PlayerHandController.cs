@@ -323,7 +323,8 @@ namespace Forge.View.UI
         #region Card Management - Public API
 
         /// <summary>Adds a card to the hand from UnitStatsSO.</summary>
-        public bool AddCardToHand(UnitStatsSO unitStats, bool isShiny = false, SavedUnit unitState = null, bool isLocked = false)
+        public bool AddCardToHand(UnitStatsSO unitStats, bool isShiny = false, SavedUnit unitState = null, bool isLocked = false,
+            bool bypassHandLimit = false, bool isSheng = false, ElementType shengElement = ElementType.None)
         {
             if (unitStats == null)
             {
@@ -335,11 +336,13 @@ namespace Forge.View.UI
                 LogError("Prefab ou HandManager não configurado!");
                 return false;
             }
-            if (IsHandFull)
+            if (IsHandFull && !bypassHandLimit)
             {
                 Log("Hand is full!");
                 return false;
             }
+            // Sheng variant: the card reads it from the unit state (ShopCardAdapter.IsSheng)
+            if (isSheng && unitState != null) { unitState.IsSheng = true; unitState.ShengElement = (int)shengElement; }
 
             // Instantiate the card prefab with shop theme for consistent visuals
             var card = Instantiate(_cardPrefab, _handManager.transform);
