@@ -29,6 +29,7 @@ namespace Forge.Player
             string line;
             while (!Engine.QuitRequested && (line = Console.ReadLine()) != null)
                 if (!Execute(line)) break;
+            if (!Engine.QuitRequested) Application.Quit(); // `quit` or the end of input closes the game, as Unity does (Application.quitting)
             return 0;
         }
 

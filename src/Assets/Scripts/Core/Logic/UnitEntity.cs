@@ -705,7 +705,7 @@ namespace Forge.Core.Logic
                         }
                         else if (e is Forge.Core.StatusEffects.StateOverrideStatusEffect so)
                         {
-                            if (so.State.ToString() == "Stun")
+                            if (so.State == Forge.Core.StatusEffects.OverrideState.Stun)
                             {
                                 isStunned = true;
                                 break; // Stun is highest priority

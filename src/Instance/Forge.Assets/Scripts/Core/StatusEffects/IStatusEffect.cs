@@ -12,7 +12,8 @@ namespace Forge.Core.StatusEffects
         Intangible,
         Invisible,
         Lifesteal,
-        NextAttackBoost
+        NextAttackBoost,
+        Stun
     }
 
     [System.Serializable]
