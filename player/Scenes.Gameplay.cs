@@ -56,7 +56,7 @@ namespace Forge.Player
             ground.layer = LayerMask.NameToLayer("Ground");
             Add<BoxCollider>(ground).size = new Vector3(40f, 0.1f, 40f);
             var arenaCenter = Root("ArenaCenter").transform;
-            arenaCenter.position = new Vector3(0f, 0f, 2f);
+            arenaCenter.position = new Vector3(8.5f, 0f, 2f);   // x: where FormationSolver lines both armies up (FormationConfigSO.ArenaCenterX)
             var benchFocus = Root("BenchFocus").transform;
             benchFocus.position = new Vector3(0f, 0f, -5f);
             var bench = Root<SlotManager>("Bench");

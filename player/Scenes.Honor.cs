@@ -21,7 +21,9 @@ namespace Forge.Player
             Set(Root<HonorLevelManager>("HonorLevelManager"), "_levelDatabase", Asset<HonorLevelDatabaseSO>("HonorMode/HonorLevelDatabase"));
             Root<PreWaveEventSystem>("PreWaveEventSystem");
             Add<Light>(Root("Directional Light")).type = LightType.Directional; // dimmed by the pre-wave events' weather
-            Set(Root<EventVisualManager>("EventVisualManager"), "_database", Asset<WeatherEffectDatabaseSO>("Events/Visuals/WeatherEffectDatabase"));
+            var eventVisuals = Root<EventVisualManager>("EventVisualManager");
+            Set(eventVisuals, "_database", Asset<WeatherEffectDatabaseSO>("Events/Visuals/WeatherEffectDatabase"));
+            Set(eventVisuals, "_arenaCenter", Roots.Find(r => r.name == "ArenaCenter").transform); // the hazards lie where the armies fight
             Root<RelicCombatIntegration>("RelicCombatIntegration");
         }
 

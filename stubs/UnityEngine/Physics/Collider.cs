@@ -1,6 +1,6 @@
 // Stand-in for Unity's Collider family (UnityEngine: Collider, BoxCollider, SphereCollider, CapsuleCollider, MeshCollider):
-// real shapes placed by their Transform (position, rotation, lossy scale), which Physics' queries and raycasts test against.
-// Contacts and collision/trigger messages are not simulated.
+// real shapes placed by their Transform (position, rotation, lossy scale), which Physics' queries, raycasts and trigger
+// messages test against. Collision contacts are not simulated.
 using System;
 using System.Collections.Generic;
 
@@ -28,6 +28,19 @@ namespace UnityEngine
         internal abstract bool Intersect(Ray ray, out float distance, out Vector3 normal);
 
         internal bool IsQueryable => !_destroyed && _enabled && _gameObject != null && _gameObject.IsLive;
+
+        /// <summary>The Rigidbody the collider belongs to (on its object or a parent), as Unity's attachedRigidbody.</summary>
+        internal Rigidbody Body => GetComponentInParent<Rigidbody>();
+
+        /// <summary>Whether two shapes touch: exact when one is a sphere (its centre against the other's nearest point), by their
+        /// world bounds otherwise.</summary>
+        internal static bool Overlap(Collider a, Collider b)
+        {
+            if (b is SphereCollider) { var t = a; a = b; b = t; }
+            if (!(a is SphereCollider s)) return a.bounds.Intersects(b.bounds);
+            var c = s.WorldCenter; float r = s.WorldRadius;
+            return (b.ClosestPoint(c) - c).sqrMagnitude <= r * r;
+        }
 
         /// <summary>The enabled colliders of live objects.</summary>
         internal static List<Collider> Live()
@@ -118,8 +131,8 @@ namespace UnityEngine
         public Vector3 center { get; set; } = Vector3.zero;
         public float radius { get; set; } = 0.5f;
 
-        Vector3 WorldCenter => transform.TransformPoint(center);
-        float WorldRadius { get { var s = AbsScale(transform); return Math.Abs(radius) * Math.Max(s.x, Math.Max(s.y, s.z)); } }
+        internal Vector3 WorldCenter => transform.TransformPoint(center);
+        internal float WorldRadius { get { var s = AbsScale(transform); return Math.Abs(radius) * Math.Max(s.x, Math.Max(s.y, s.z)); } }
 
         public override Bounds bounds => new Bounds(WorldCenter, Vector3.one * (2f * WorldRadius));
         internal override Vector3 ClosestPoint(Vector3 position)

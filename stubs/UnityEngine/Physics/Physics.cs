@@ -1,5 +1,5 @@
 // Stand-in for Unity's Physics, RaycastHit and QueryTriggerInteraction (UnityEngine): real ray and overlap queries over the
-// enabled colliders of live objects, nearest hit first, honouring layer masks and triggers.
+// enabled colliders of live objects, nearest hit first, honouring layer masks and triggers; trigger messages at each physics step.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -80,6 +80,39 @@ namespace UnityEngine
                 if ((c.ClosestPoint(position) - position).sqrMagnitude <= r2) result.Add(c);
             }
             return result.ToArray();
+        }
+
+        // ── Trigger messages ──
+        // The pairs (a trigger and another collider, one of them on a Rigidbody) that overlapped at the last physics step.
+        static HashSet<(Collider, Collider)> _touching = new HashSet<(Collider, Collider)>();
+
+        /// <summary>The physics step (after FixedUpdate): OnTriggerEnter/OnTriggerExit to the scripts of both objects when a pair
+        /// starts/stops overlapping. A pair whose collider was disabled, deactivated or destroyed is dropped without a message, as in Unity.</summary>
+        internal static void SendTriggerMessages()
+        {
+            var live = Collider.Live();
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (var a in live)
+            {
+                if (!a.isTrigger) continue;
+                foreach (var b in live)
+                {
+                    if (b == a || (b.isTrigger && b.GetInstanceID() < a.GetInstanceID())) continue; // two triggers: one pair
+                    Rigidbody ra = a.Body, rb = b.Body;
+                    if ((ra == null && rb == null) || ra == rb) continue;
+                    if (Collider.Overlap(a, b)) now.Add((a, b));
+                }
+            }
+            var before = _touching;
+            _touching = now;
+            foreach (var p in now) if (!before.Contains(p)) Send(p, "OnTriggerEnter");
+            foreach (var p in before) if (!now.Contains(p) && p.Item1.IsQueryable && p.Item2.IsQueryable) Send(p, "OnTriggerExit");
+        }
+
+        static void Send((Collider, Collider) pair, string message)
+        {
+            foreach (var b in pair.Item1.GetComponents<MonoBehaviour>()) StandIn.Lifecycle.Call(b, message, pair.Item2);
+            foreach (var b in pair.Item2.GetComponents<MonoBehaviour>()) StandIn.Lifecycle.Call(b, message, pair.Item1);
         }
     }
 }

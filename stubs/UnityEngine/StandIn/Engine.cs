@@ -89,6 +89,7 @@ namespace UnityEngine.StandIn
             foreach (var b in Behaviours.ToArray())
                 if (!b._started && !b._destroyed && b.isActiveAndEnabled) CallStart(b);
             foreach (var b in Behaviours.ToArray()) if (Ready(b)) Run(b._fixedUpdate, b);
+            Physics.SendTriggerMessages();
             foreach (var b in Behaviours.ToArray()) if (Ready(b)) Run(b._update, b);
             RunCoroutines(false);
             UnitySynchronizationContext.ExecuteTasks();
