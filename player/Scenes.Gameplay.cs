@@ -16,6 +16,7 @@ using Forge.Core.Systems;
 using Forge.Core.Systems.Bench;
 using Forge.Core.Systems.Combat;
 using Forge.Core.Systems.Combat.Formation;
+using Forge.Core.Systems.Combat.MatchSystems;
 using Forge.Core.Systems.Economy;
 using Forge.Core.Systems.Lobby;
 using Forge.Core.Systems.Synergy;
@@ -94,6 +95,7 @@ namespace Forge.Player
             var synergyDatabase = Asset<SynergyDatabaseSO>("Data/SynergyDatabase");
             Set(Root<SynergyPoolController>("SynergyPoolController"), "_database", synergyDatabase);
             Set(Root<TeamSynergySystem>("TeamSynergySystem"), "_database", synergyDatabase);
+            Root<SynergyBuffAnimator>("SynergyBuffAnimator");   // the battle intro's synergy buff sequence (BattleSequencer)
             Root<MasteryEffectHandler>("MasteryEffectHandler");
             Set(Root<AdvisorManager>("AdvisorManager"), "_advisorDatabase", Asset<AdvisorDatabaseSO>("Data/AdvisorDatabase"));
             Root<AdvisorPassivesController>("AdvisorPassivesController");

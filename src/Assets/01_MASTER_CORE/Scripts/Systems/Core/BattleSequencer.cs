@@ -129,7 +129,10 @@ namespace Forge.Core.Systems
         {
             GameLoopManager loop = GameLoopManager.Instance;
 
+            // Os bônus de HP máx. (sinergias) passam a contar na BattleIntro (StatModifierCalculator): quem estava com a vida cheia entra com a nova máxima
+            List<UnitEntity> fullHealth = BattleManager.Instance?.GetAllUnits().FindAll(u => u != null && !u.IsDead && u.CurrentHealth >= u.MaxHealth);
             loop.TransitionToPhase(GamePhase.BattleIntro);
+            fullHealth?.ForEach(u => u.SetCurrentHealthDirect(u.MaxHealth));
 
             if (PlayerFormationManager.Instance != null)
             {
