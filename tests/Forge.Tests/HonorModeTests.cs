@@ -145,7 +145,7 @@ namespace Forge.Tests
             PlayRound();
             Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Combat, 30f));
             Engine.Step();
-            var units = BattleManager.Instance.GetAllUnits().Where(u => u.Team == Team.Player).ToList();
+            var units = BattleManager.Instance.GetAllUnits().Where(u => u.Team == Team.Player && u.GetComponent<Forge.Core.Abilities.SummonedUnit>() == null).ToList();   // a summon comes after the start
             Assert.NotEmpty(units);
             foreach (var unit in units)
                 Assert.Equal(unit.MaxHealth * 0.3f, StatusEffectSystem.Instance.GetActiveShield(unit).MaxShield, 1);

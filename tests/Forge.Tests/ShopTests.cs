@@ -154,8 +154,8 @@ namespace Forge.Tests
             Assert.Equal(4, Loop.CurrentWave);
             Engine.Step(10);
             Assert.Contains("Canvas/ShopLevelUpOverlay/LevelText", ScreenText.Describe());
-            // the unlocks: the five Child creatures and the two cards sold from shop level 2
-            Assert.Equal(7, Engine.FindByPath("Canvas/ShopLevelUpOverlay/Icons").transform.childCount);
+            // the unlocks: the five Child creatures and the three cards sold from shop level 2
+            Assert.Equal(8, Engine.FindByPath("Canvas/ShopLevelUpOverlay/Icons").transform.childCount);
 
             Program.Execute("key Space");
             Program.Execute("wait 1");

@@ -64,6 +64,7 @@ namespace Forge.Core.Abilities
 
             if (unit != null && SummonStats != null)
             {
+                unit.SetTeam(context.Caster.Team);
                 unit.Initialize(SummonStats);
             }
 
