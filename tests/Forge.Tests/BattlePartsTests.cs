@@ -43,7 +43,9 @@ namespace Forge.Tests
             if (hard) Type("click Canvas/LobbyPanel/PlayTab/Carousel/Difficulty/NextButton");
             Type("click Canvas/LobbyPanel/PlayTab/Carousel/Content/Slot_0/HonorLevelCard(Clone)");
             Assert.True(Engine.RunUntil(() => Loop != null && Loop.CurrentPhase == GamePhase.AdvisorSelection, 8f));
-            Type("wait 1", "click Canvas/AdvisorSelection/Panel/AdvisorHand/AdvisorCard(Clone)");
+            if (hard) Type("wait 1", "click Canvas/DraftSelection/Panel/SynergyGrid/DraftSynergySlot(Clone)[0]", "click Canvas/DraftSelection/Panel/SynergyGrid/DraftSynergySlot(Clone)[1]",
+                "click Canvas/DraftSelection/Panel/SynergyGrid/DraftSynergySlot(Clone)[2]", "click Canvas/DraftSelection/Panel/StartButton");   // Hard drafts
+            else Type("wait 1", "click Canvas/AdvisorSelection/Panel/AdvisorHand/AdvisorCard(Clone)");
             Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Shopping, 5f));
         }
 
