@@ -3,6 +3,7 @@ using System.Linq;
 using Forge.Core.Data;
 using Forge.Core.Data.Events;
 using Forge.Core.Enums;
+using Forge.Core.Localization;
 using Forge.Core.Logic;
 using Forge.Core.Systems;
 using Forge.Core.Systems.Combat;
@@ -70,6 +71,8 @@ namespace Forge.Tests
         static bool AtRest => Loop.CurrentPhase == GamePhase.Shopping || Loop.CurrentPhase == GamePhase.OracleEvent
             || Loop.CurrentPhase == GamePhase.RelicSelection || Loop.CurrentPhase == GamePhase.GameOver;
 
+        static string Text(string path) => Engine.FindByPath(path).GetComponent<TMPro.TMP_Text>().text;
+
         static int RelicBarIcons => Object.FindObjectsByType<HonorRelicIcon>(FindObjectsSortMode.None).Length;
 
         [Fact]
@@ -115,8 +118,20 @@ namespace Forge.Tests
             var profile = JsonUtility.FromJson<ProfileSaveData>(File.ReadAllText(Path.Combine(DataPath, "Saves", "profile_1.json")));
             Assert.Equal(2, profile.UnlockedHonorLevels);
             Assert.Equal(1, profile.LevelProgressions.Single(p => p.LevelId == "BambooGrove").MaxDifficultyUnlocked);
-            Assert.True(profile.HonorMatchHistory.Single().IsVictory);
+            var entry = profile.HonorMatchHistory.Single();
+            Assert.True(entry.IsVictory);
             Assert.False(File.Exists(Path.Combine(DataPath, "Saves", "run_0.json")));
+
+            // The hub's History tab lists the run; its row opens the hall of fame
+            foreach (var line in new[] { "wait 3", "key E", "key E", "wait 1" }) Program.Execute(line);
+            string row = "Canvas/LobbyPanel/HistoryTab/List/MatchHistoryRow(Clone)";
+            Assert.Equal("ui_history_row_victory".Loc(), Text(row + "/Result"));
+            Assert.NotEmpty(entry.Units);
+            Assert.Equal(entry.Units.Count, Engine.FindByPath(row + "/Team").transform.childCount);
+            Program.Execute($"click {row}");
+            Program.Execute("wait 3");
+            Assert.Equal($"{"ui_honor_stats_rounds".Loc()} {entry.WavesPlayed}", Text("Canvas/LobbyPanel/HistoryTab/HallOfFame/Stats/Waves"));
+            Assert.Equal(Text(row + "/Timestamp"), Text("Canvas/LobbyPanel/HistoryTab/HallOfFame/Timestamp"));
             Assert.Empty(Engine.Exceptions);
         }
 

@@ -5,7 +5,6 @@ using Forge.Core.Domains.Tutorial;
 using Forge.Core.Enums;
 using Forge.Core.Localization;
 using Forge.Core.Systems;
-using Forge.Core.Systems.Lobby;
 using Forge.Player;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -13,12 +12,11 @@ using Xunit;
 
 namespace Forge.Tests
 {
-    /// <summary>The first-run tutorial in a new profile's first match, and the hub's glossary, guide and match history, as typed.</summary>
+    /// <summary>The first-run tutorial in a new profile's first match, and the hub's glossary and guide, as typed.</summary>
     public class TutorialGlossaryHistoryTests : GameTest
     {
         const string Bubble = "Canvas/Tutorial/View/Bubble";
         const string Glossary = "Canvas/LobbyPanel/GlossaryTab";
-        const string History = "Canvas/LobbyPanel/HistoryTab";
 
         static GameLoopManager Loop => GameLoopManager.Instance;
         static TutorialManager Tutorial => TutorialManager.Instance;
@@ -122,44 +120,6 @@ namespace Forge.Tests
             Type("key Escape", "wait 1");
             Assert.DoesNotContain("Canvas/GuidePanel", ScreenText.Describe());
             Assert.True(Active("Canvas/LobbyPanel/PlayTab"));
-        }
-
-        [Fact]
-        public void AFinishedMatchIsListedInTheHistoryAndOpensInTheHallOfFame()
-        {
-            OpenHub();
-            Type("key E", "key E", "wait 1");
-            Assert.True(Active($"{History}/Empty"));
-            Assert.Equal("ui_history_empty_honor".Loc(), Text($"{History}/Empty/Text"));
-
-            // A match played to its end with the profile loaded
-            StartLobbyMatch();
-            for (int round = 0; round < 20 && Loop.CurrentPhase != GamePhase.GameOver; round++)
-            {
-                Type("click Canvas/ShopPanel/ShopHand/ShopCard(Clone)", "click Canvas/ShopPanel/ShopHand/CloseButton",
-                    "down Canvas/Hand/HandCards/ShopCard(Clone)", "drag Bench/Slot" + round % 7, "up Bench/Slot" + round % 7,
-                    "click Canvas/SetupPanel/StartBattleButton");
-                Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Shopping || Loop.CurrentPhase == GamePhase.GameOver, 120f));
-            }
-            bool won = LobbyManager.Instance.HumanPlayer.IsAlive;
-            Type("wait 5", "click Canvas/MatchEndScreen/MainMenuButton", "wait 3", "key E", "key E", "wait 1");
-
-            var entry = SavedProfile().HonorMatchHistory.Single();
-            Assert.Equal(won, entry.IsVictory);
-            Assert.False(Active($"{History}/Empty"));
-            string row = $"{History}/List/MatchHistoryRow(Clone)";
-            Assert.Equal((won ? "ui_history_row_victory" : "ui_history_row_defeat").Loc(), Text($"{row}/Result"));
-            Assert.NotEmpty(entry.Units);
-            Assert.Equal(entry.Units.Count, Engine.FindByPath($"{row}/Team").transform.childCount);
-
-            Type($"click {row}", "wait 3");
-            Assert.True(Active($"{History}/HallOfFame"));
-            Assert.False(Active($"{History}/List"));
-            Assert.Equal($"{"ui_honor_stats_rounds".Loc()} {entry.WavesPlayed}", Text($"{History}/HallOfFame/Stats/Waves"));
-            Assert.Equal(Text($"{row}/Timestamp"), Text($"{History}/HallOfFame/Timestamp"));
-            Type($"click {History}/HallOfFame/CloseButton", "wait 1");
-            Assert.True(Active($"{History}/List"));
-            Assert.Empty(Engine.Exceptions);
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections;
 using DG.Tweening;
-using Forge.Core.Data;
 using Forge.Core.Localization;
 using Forge.Core.Systems.Lobby;
 using TMPro;
@@ -129,39 +128,12 @@ namespace Forge.View.UI.Lobby
                     }
                 }
             }
-            RecordMatchHistory(standings);
             SaveManager.Instance?.DeleteCurrentRun();
 
             if (standings?.Winner?.IsHuman == true)
                 ShowVictory(standings);
             else
                 ShowDefeat(standings, FindHumanPlacement(standings));
-        }
-
-        /// <summary>A partida vai para o histórico do perfil (aba Normal do Histórico), mais recente primeiro.</summary>
-        private void RecordMatchHistory(FinalStandings standings)
-        {
-            var profile = SaveManager.Instance?.CurrentProfile;
-            var human = LobbyManager.Instance?.HumanPlayer;
-            if (profile == null || human == null) return;
-
-            var advisor = Forge.Core.Systems.Economy.AdvisorManager.Instance?.CurrentAdvisor;
-            var entry = new MatchHistoryEntry
-            {
-                IsVictory = standings?.Winner?.IsHuman == true,
-                AdvisorId = advisor != null ? advisor.name : string.Empty,
-                WavesPlayed = standings?.TotalRounds ?? 0,
-                RoundsWon = human.TotalWins,
-                RoundsLost = human.TotalLosses,
-                TimestampUnix = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds()
-            };
-            foreach (var unit in human.Army)
-                entry.Units.Add(new HistoryUnitEntry { UnitStatsId = unit.Stats.name, SpeciesId = unit.SpeciesId, EvolutionStage = (int)unit.Stage, IsShiny = unit.IsShiny, EquippedCosmeticId = unit.EquippedCosmeticId });
-
-            profile.HonorMatchHistory.Insert(0, entry);
-            if (profile.HonorMatchHistory.Count > ProfileSaveData.MaxMatchHistoryPerMode)
-                profile.HonorMatchHistory.RemoveAt(profile.HonorMatchHistory.Count - 1);
-            SaveManager.Instance.SaveProfile(false);
         }
 
         public void HideImmediate()
