@@ -95,18 +95,16 @@ namespace Forge.Tests
         }
 
         [Fact]
-        public void ALevelRewardIsGrantedOnceIntoTheLevelProgressionAndUnlocksTheLevel()
+        public void ACompletedQuestUnlocksItsLevelInTheCarousel()
         {
             NewProfileInTheHub();
             Assert.NotEqual("", Text("Canvas/LobbyPanel/PlayTab/Carousel/Content/Slot_2/HonorLevelCard(Clone)/Requirement"));
             for (int wave = 1; wave <= 4; wave++) BattleEventBus.Instance.TriggerWaveCleared(wave);
             Assert.Single(Save.CurrentProfile.CompletedProfileQuests, "quest_clear_waves");
-            Assert.Equal("JadeTemple", Save.CurrentProfile.LevelProgressions.Single().LevelId);
 
             RestartIntoTheHub();
             Assert.Equal("level_jade_temple_name".Loc(), Text("Canvas/LobbyPanel/PlayTab/Carousel/Content/Slot_2/HonorLevelCard(Clone)/Name"));
             Assert.Equal("", Text("Canvas/LobbyPanel/PlayTab/Carousel/Content/Slot_2/HonorLevelCard(Clone)/Requirement"));
-            Assert.Single(Save.CurrentProfile.LevelProgressions);
         }
     }
 }

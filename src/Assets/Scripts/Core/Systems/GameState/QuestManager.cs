@@ -524,12 +524,6 @@ namespace Forge.Core.Systems.GameState
                             }
                         }
                         break;
-                    case QuestRewardType.UnlockLevel:
-                        if (!string.IsNullOrEmpty(reward.RewardId))
-                        {
-                            SaveManager.Instance?.UpdateLevelProgression(reward.RewardId, 0);
-                        }
-                        break;
                 }
             }
 
