@@ -21,11 +21,10 @@ namespace Forge.View.UI.GameState
     /// <summary>
     /// Tela de fim da run de Honra.
     /// - ShowDefeat(): selos esgotados (ou wave final perdida). A run termina: vai para o histórico
-    ///   do perfil (HonorMatchHistory) e o save da run é apagado. Botões: Tentar de novo (mesmo
-    ///   mapa/dificuldade) e Menu.
-    /// - ShowVictory(onContinue): wave de vitória vencida. Grava a progressão do mapa
-    ///   (UpdateLevelProgression, idempotente) e oferece Continuar (modo sem fim: chama onContinue)
-    ///   ou Menu (encerra a run como vitória). Mostra o agradecimento da Demo quando for o caso.
+    ///   do perfil (HonorMatchHistory) e o save da run é apagado. Botão: Menu.
+    /// - ShowVictory(onContinue): wave de vitória vencida (a progressão já foi gravada pelo RoundOrchestrator).
+    ///   Oferece Continuar (modo sem fim: chama onContinue) ou Menu (encerra a run como vitória).
+    ///   Mostra o agradecimento da Demo quando for o caso.
     /// Chamada pelo RoundOrchestrator.ProcessHonorResult.
     /// </summary>
     public class HonorMatchEndUI : MonoBehaviour
@@ -63,12 +62,10 @@ namespace Forge.View.UI.GameState
 
         [Header("═══ BUTTONS ═══")]
         [SerializeField] private Button _continueButton;
-        [SerializeField] private Button _retryButton;
         [SerializeField] private Button _mainMenuButton;
 
         [Header("═══ SCENES ═══")]
         [SerializeField] private string _mainMenuSceneName = "MainMenu";
-        [SerializeField] private string _gameplaySceneName = "Gameplay";
 
         [Header("═══ COLORS ═══")]
         [SerializeField] private Color _victoryColor = new Color(1f, 0.85f, 0.10f);
@@ -86,10 +83,6 @@ namespace Forge.View.UI.GameState
         private Action _onContinue;
         private Coroutine _sequence;
         private readonly List<GameObject> _spawnedIcons = new List<GameObject>();
-
-        // Mapa/dificuldade da run encerrada (para "Tentar de novo" depois do DeleteCurrentRun)
-        private int _finishedLevelIndex;
-        private int _finishedDifficultyIndex;
 
         /// <summary>Resumo da run mostrado na tela e gravado no histórico.</summary>
         private class RunSummary
@@ -123,7 +116,6 @@ namespace Forge.View.UI.GameState
             if (_canvasGroup == null) _canvasGroup = gameObject.AddComponent<CanvasGroup>();
 
             if (_continueButton != null) _continueButton.onClick.AddListener(OnContinueClicked);
-            if (_retryButton != null) _retryButton.onClick.AddListener(OnRetryClicked);
             if (_mainMenuButton != null) _mainMenuButton.onClick.AddListener(OnMainMenuClicked);
 
             HideImmediate();
@@ -155,7 +147,7 @@ namespace Forge.View.UI.GameState
             Show(summary);
         }
 
-        /// <summary>Vitória: grava a progressão do mapa e mostra a tela; Continuar chama <paramref name="onContinue"/>.</summary>
+        /// <summary>Vitória: mostra a tela; Continuar chama <paramref name="onContinue"/>.</summary>
         public void ShowVictory(Action onContinue)
         {
             if (_isShowing) return;
@@ -163,8 +155,6 @@ namespace Forge.View.UI.GameState
             _isVictory = true;
             _onContinue = onContinue;
             _runFinished = false;
-
-            SaveLevelProgression();
 
             RunSummary summary = CollectSummary();
             Debug.Log($"{LOG_PREFIX} Vitória na wave {summary.Waves}!");
@@ -219,7 +209,6 @@ namespace Forge.View.UI.GameState
             SetText(_damageText, "0");
 
             SetButtonVisible(_continueButton, _isVictory && _onContinue != null);
-            SetButtonVisible(_retryButton, !_isVictory);
             SetButtonVisible(_mainMenuButton, true);
 
             PopulateTeam(summary);
@@ -300,22 +289,6 @@ namespace Forge.View.UI.GameState
             callback?.Invoke();
         }
 
-        private void OnRetryClicked()
-        {
-            PrepareSceneExit();
-
-            // A run encerrada já foi apagada: a nova run usa o mesmo mapa e a mesma dificuldade
-            var save = SaveManager.Instance;
-            if (save != null && save.CurrentRun != null)
-            {
-                save.CurrentRun.CurrentHonorLevelIndex = _finishedLevelIndex;
-                save.CurrentRun.CurrentDifficultyIndex = _finishedDifficultyIndex;
-                save.CurrentRun.IsRunActive = true; // como o carrossel grava: a cena de jogo lê daqui o modo Honra
-            }
-
-            LoadScene(_gameplaySceneName);
-        }
-
         private void OnMainMenuClicked()
         {
             if (_isVictory && !_runFinished)
@@ -323,47 +296,19 @@ namespace Forge.View.UI.GameState
                 FinishRun(true, CollectSummary());
             }
 
-            PrepareSceneExit();
-            LoadScene(_mainMenuSceneName);
-        }
-
-        private void PrepareSceneExit()
-        {
             StopSequence();
             Time.timeScale = 1f;
             PauseManager.Instance?.ForceResume();
-        }
-
-        private void LoadScene(string sceneName)
-        {
-            if (string.IsNullOrEmpty(sceneName))
-            {
-                Debug.LogError($"{LOG_PREFIX} Nome de cena vazio no Inspector!");
-                return;
-            }
 
             if (LoadingManager.Instance != null)
-                LoadingManager.Instance.LoadScene(sceneName);
+                LoadingManager.Instance.LoadScene(_mainMenuSceneName);
             else
-                UnityEngine.SceneManagement.SceneManager.LoadScene(sceneName);
+                UnityEngine.SceneManagement.SceneManager.LoadScene(_mainMenuSceneName);
         }
 
         // ═══════════════════════════════════════════════════════════
-        // PROGRESSÃO E HISTÓRICO
+        // HISTÓRICO
         // ═══════════════════════════════════════════════════════════
-
-        /// <summary>Libera a próxima dificuldade do mapa atual (UpdateLevelProgression nunca diminui).</summary>
-        private void SaveLevelProgression()
-        {
-            var save = SaveManager.Instance;
-            var levels = HonorLevelManager.Instance != null ? HonorLevelManager.Instance.LevelDatabase : null;
-            if (save == null || save.CurrentProfile == null || save.CurrentRun == null || levels == null) return;
-
-            var level = levels.GetLevelSafe(save.CurrentRun.CurrentHonorLevelIndex);
-            if (level == null) return;
-
-            save.UpdateLevelProgression(level.LevelName, save.CurrentRun.CurrentDifficultyIndex + 1);
-        }
 
         /// <summary>Encerra a run: para o timer, grava o histórico do perfil e apaga o save da run.</summary>
         private void FinishRun(bool victory, RunSummary summary)
@@ -377,8 +322,6 @@ namespace Forge.View.UI.GameState
             if (save == null) return;
 
             var run = save.CurrentRun;
-            _finishedLevelIndex = run != null ? run.CurrentHonorLevelIndex : 0;
-            _finishedDifficultyIndex = run != null ? run.CurrentDifficultyIndex : 0;
 
             var profile = save.CurrentProfile;
             if (profile != null)
@@ -390,8 +333,8 @@ namespace Forge.View.UI.GameState
                     AdvisorId = AdvisorManager.Instance != null && AdvisorManager.Instance.CurrentAdvisor != null
                         ? AdvisorManager.Instance.CurrentAdvisor.name
                         : string.Empty,
-                    HonorLevelIndex = _finishedLevelIndex,
-                    DifficultyIndex = _finishedDifficultyIndex,
+                    HonorLevelIndex = run != null ? run.CurrentHonorLevelIndex : 0,
+                    DifficultyIndex = run != null ? run.CurrentDifficultyIndex : 0,
                     WavesPlayed = summary.Waves,
                     TotalKills = summary.Kills,
                     PlayTime = summary.PlayTime,
