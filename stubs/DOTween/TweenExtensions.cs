@@ -1,4 +1,4 @@
-// Stand-in for DOTween's TweenExtensions (DG.Tweening): controlling a tween (kill, complete, play, pause, restart, rewind,
+// Stand-in for DOTween's TweenExtensions (DG.Tweening): controlling a tween (kill, complete, play, pause, restart,
 // goto), asking its state, and waiting for it in a coroutine. Like DOTween's, they ignore null or killed tweens, and
 // tweens nested in a Sequence (which only their Sequence drives).
 using UnityEngine;
@@ -43,11 +43,6 @@ namespace DG.Tweening
             if (Controllable(t)) t.DoRestart(includeDelay, changeDelayTo);
         }
 
-        public static void Rewind(this Tween t, bool includeDelay = true)
-        {
-            if (Controllable(t)) t.DoRewind(includeDelay);
-        }
-
         /// <summary>Sends the tween to a time (loops included) without firing OnStart or step callbacks; plays on if asked.</summary>
         public static void Goto(this Tween t, float to, bool andPlay = false)
         {
@@ -56,9 +51,7 @@ namespace DG.Tweening
 
         public static bool IsActive(this Tween t) => t != null && t.active;
         public static bool IsPlaying(this Tween t) => t != null && t.active && t.isPlaying;
-        public static bool IsComplete(this Tween t) => t != null && t.active && t.isComplete;
 
-        public static float Elapsed(this Tween t, bool includeLoops = true) => t != null && t.active ? t.ElapsedTime(includeLoops) : 0f;
         public static float Duration(this Tween t, bool includeLoops = true) => t != null && t.active ? t.DurationTime(includeLoops) : 0f;
         public static float ElapsedPercentage(this Tween t, bool includeLoops = true) => t != null && t.active ? t.ElapsedRatio(includeLoops) : 0f;
 

@@ -177,12 +177,6 @@ namespace DG.Tweening
             return s;
         }
 
-        public static Sequence PrependCallback(this Sequence s, TweenCallback callback)
-        {
-            if (Unlocked(s) && callback != null) s.DoInsertCallback(callback, 0f);
-            return s;
-        }
-
         // ── From ──
         /// <summary>Makes it a FROM tween: the target jumps to the end value now and tweens back to its current value.</summary>
         public static T From<T>(this T t, bool isRelative = false) where T : Tweener

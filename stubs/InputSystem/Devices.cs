@@ -165,7 +165,7 @@ namespace UnityEngine.InputSystem
             leftStickButton = Button("leftStickPress");
             rightStickButton = Button("rightStickPress");
             dpad = new DpadControl(Button("dpad/up"), Button("dpad/down"), Button("dpad/left"), Button("dpad/right"));
-            leftStick = new StickControl(() => State.Stick("leftStick"));
+            leftStick = new StickControl(() => Vector2.zero);
         }
 
         ButtonControl Button(string name) =>

@@ -7,8 +7,8 @@ namespace UnityEngine.InputSystem
     /// <summary>
     /// Feeds gamepad input. Buttons are named by their Gamepad control paths or property names: buttonSouth, buttonEast, buttonWest,
     /// buttonNorth, leftShoulder, rightShoulder, leftTrigger, rightTrigger, start (startButton), select (selectButton),
-    /// leftStickPress (leftStickButton), rightStickPress (rightStickButton), dpad/up, dpad/down, dpad/left, dpad/right;
-    /// sticks: leftStick, rightStick. Feeding connects a gamepad (Gamepad.current) at once; Engine.Reset unplugs it.
+    /// leftStickPress (leftStickButton), rightStickPress (rightStickButton), dpad/up, dpad/down, dpad/left, dpad/right
+    /// (the sticks stay centred). Feeding connects a gamepad (Gamepad.current) at once; Engine.Reset unplugs it.
     /// </summary>
     public static class StandInGamepad
     {
@@ -18,26 +18,9 @@ namespace UnityEngine.InputSystem
             var name = GamepadFeed.ButtonName(button);
             var state = GamepadFeed.Connect().State;
             int next = Time.frameCount + 1;
-            state.Enqueue(next, name, true, default);
-            state.Enqueue(next + 1, name, false, default);
+            state.Enqueue(next, name, true);
+            state.Enqueue(next + 1, name, false);
         }
-
-        /// <summary>Holds the button down from the next frame on, or releases it at the next frame.</summary>
-        public static void Hold(string button, bool down)
-        {
-            var name = GamepadFeed.ButtonName(button);
-            GamepadFeed.Connect().State.Enqueue(Time.frameCount + 1, name, down, default);
-        }
-
-        /// <summary>Sets a stick's deflection (each axis -1..1) from the next frame on; Vector2.zero lets it go.</summary>
-        public static void SetStick(string stick, Vector2 value)
-        {
-            var name = GamepadFeed.StickName(stick);
-            GamepadFeed.Connect().State.Enqueue(Time.frameCount + 1, name, false, value);
-        }
-
-        /// <summary>Unplugs the gamepad: Gamepad.current is null until the next feed.</summary>
-        public static void Disconnect() => GamepadFeed.Disconnect();
     }
 
     /// <summary>The fed gamepad and its state, frame-stamped so that reads in any order within a frame agree.</summary>
@@ -53,7 +36,6 @@ namespace UnityEngine.InputSystem
             { "startButton", "start" }, { "selectButton", "select" },
             { "leftStickButton", "leftStickPress" }, { "rightStickButton", "rightStickPress" },
         };
-        static readonly string[] Sticks = { "leftStick", "rightStick" };
 
         static Gamepad _current;
         // A hidden object that Engine.Reset destroys like every other: once it is gone, the gamepad is unplugged.
@@ -77,8 +59,6 @@ namespace UnityEngine.InputSystem
             return _current ?? (_current = new Gamepad());
         }
 
-        internal static void Disconnect() => _current = null;
-
         static void CheckReset()
         {
             if (_tokenMade && _resetToken == null) { _tokenMade = false; _resetToken = null; _current = null; }
@@ -99,29 +79,21 @@ namespace UnityEngine.InputSystem
             throw new ArgumentException($"Unknown gamepad button '{button}'. Known: {string.Join(", ", Buttons)}.");
         }
 
-        internal static string StickName(string stick)
-        {
-            var s = Normalize(stick);
-            foreach (var b in Sticks) if (string.Equals(b, s, StringComparison.OrdinalIgnoreCase)) return b;
-            throw new ArgumentException($"Unknown gamepad stick '{stick}'. Known: {string.Join(", ", Sticks)}.");
-        }
-
         internal sealed class State
         {
             sealed class Button { public bool Held; public int DownFrame = -1, UpFrame = -1; }
-            struct Change { public int Frame; public string Control; public bool Down; public Vector2 Value; }
+            struct Change { public int Frame; public string Control; public bool Down; }
 
             readonly Dictionary<string, Button> _buttons = new Dictionary<string, Button>();
-            readonly Dictionary<string, Vector2> _sticks = new Dictionary<string, Vector2>();
             readonly List<Change> _pending = new List<Change>();
             int _updatedFrame = -1;
             int _syncedFrame = -1;
 
-            internal void Enqueue(int frame, string control, bool down, Vector2 value)
+            internal void Enqueue(int frame, string control, bool down)
             {
                 int i = _pending.Count;
                 while (i > 0 && _pending[i - 1].Frame > frame) i--;
-                _pending.Insert(i, new Change { Frame = frame, Control = control, Down = down, Value = value });
+                _pending.Insert(i, new Change { Frame = frame, Control = control, Down = down });
             }
 
             /// <summary>Applies the changes due by this frame, each at its own frame.</summary>
@@ -134,12 +106,6 @@ namespace UnityEngine.InputSystem
                 {
                     var c = _pending[0];
                     _pending.RemoveAt(0);
-                    if (c.Control.EndsWith("Stick"))
-                    {
-                        _sticks.TryGetValue(c.Control, out var old);
-                        if (old != c.Value) { _sticks[c.Control] = c.Value; _updatedFrame = c.Frame; }
-                        continue;
-                    }
                     var b = Get(c.Control);
                     if (b.Held == c.Down) continue;
                     b.Held = c.Down;
@@ -157,7 +123,6 @@ namespace UnityEngine.InputSystem
             internal bool Held(string name) { Sync(); return Get(name).Held; }
             internal bool PressedThisFrame(string name) { Sync(); return Get(name).DownFrame == Time.frameCount; }
             internal bool ReleasedThisFrame(string name) { Sync(); return Get(name).UpFrame == Time.frameCount; }
-            internal Vector2 Stick(string name) { Sync(); return _sticks.TryGetValue(name, out var v) ? v : Vector2.zero; }
             internal bool UpdatedThisFrame() { Sync(); return _updatedFrame == Time.frameCount; }
         }
     }

@@ -118,8 +118,6 @@ namespace TMPro
         }
 
         // ═══ List ═══
-        public bool IsExpanded => m_Dropdown != null;
-
         /// <summary>Builds the list from the template: a copy named "Dropdown List" beside it, with one "Item i: text" per option.</summary>
         public void Show()
         {

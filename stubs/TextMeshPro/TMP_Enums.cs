@@ -1,4 +1,4 @@
-// Stand-in for TextMeshPro's enums (TMPro): TextAlignmentOptions, FontStyles, TextWrappingModes, TextOverflowModes and TMP_VertexDataUpdateFlags, with Unity's values.
+// Stand-in for TextMeshPro's enums (TMPro): TextAlignmentOptions, FontStyles, TextWrappingModes and TMP_VertexDataUpdateFlags, with Unity's values.
 using System;
 
 namespace TMPro
@@ -33,17 +33,6 @@ namespace TMPro
         Normal = 1,
         PreserveWhitespace = 2,
         PreserveWhitespaceNoWrap = 3,
-    }
-
-    public enum TextOverflowModes
-    {
-        Overflow = 0,
-        Ellipsis = 1,
-        Masking = 2,
-        Truncate = 3,
-        ScrollRect = 4,
-        Page = 5,
-        Linked = 6,
     }
 
     [Flags]

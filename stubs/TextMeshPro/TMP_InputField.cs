@@ -1,8 +1,7 @@
-// Stand-in for TextMeshPro's TMP_InputField (TMPro): the text is set by code or typed into the focused field; setting it validates it
-// against the content type and character limit, shows it in the text component and fires onValueChanged. Focus comes from
-// ActivateInputField or selection; while focused, typed text is appended, Return submits (onSubmit, onEndEdit) and Escape restores the text and leaves.
+// Stand-in for TextMeshPro's TMP_InputField (TMPro): the text is set by code or typed into the focused field; setting it shows it
+// in the text component and fires onValueChanged. Focus comes from ActivateInputField or selection; while focused, typed text is
+// appended, Return submits (onSubmit) and Escape restores the text and leaves.
 using System;
-using System.Text;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -12,22 +11,16 @@ namespace TMPro
 {
     public class TMP_InputField : Selectable
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
-
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class SelectionEvent : UnityEvent<string> { }
 
         [SerializeField] protected TMP_Text m_TextComponent;
         [SerializeField] protected Graphic m_Placeholder;
-        [SerializeField] ContentType m_ContentType = ContentType.Standard;
-        [SerializeField] int m_CharacterLimit;
         [SerializeField] protected string m_Text = "";
         [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-        [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
         [SerializeField] SubmitEvent m_OnSubmit = new SubmitEvent();
         [SerializeField] SelectionEvent m_OnSelect = new SelectionEvent();
-        [SerializeField] SelectionEvent m_OnDeselect = new SelectionEvent();
 
         [NonSerialized] bool m_Focused;
         [NonSerialized] string m_OriginalText = "";
@@ -39,31 +32,15 @@ namespace TMPro
             set => SetText(value, true);
         }
 
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
-
         protected void SetText(string value, bool sendCallback)
         {
             if (m_Text == value) return;
             if (value == null) value = "";
             value = value.Replace("\0", string.Empty).Replace("\n", "").Replace("\t", "");
-            value = Validate(value);
-            if (m_CharacterLimit > 0 && value.Length > m_CharacterLimit) value = value.Substring(0, m_CharacterLimit);
             if (m_Text == value) { UpdateLabel(); return; }
             m_Text = value;
             UpdateLabel();
             if (sendCallback) m_OnValueChanged.Invoke(m_Text);
-        }
-
-        public int characterLimit
-        {
-            get => m_CharacterLimit;
-            set { m_CharacterLimit = Math.Max(0, value); if (m_CharacterLimit > 0 && m_Text != null && m_Text.Length > m_CharacterLimit) text = m_Text.Substring(0, m_CharacterLimit); }
-        }
-
-        public ContentType contentType
-        {
-            get => m_ContentType;
-            set { m_ContentType = value; UpdateLabel(); }
         }
 
         // ═══ Parts ═══
@@ -72,10 +49,8 @@ namespace TMPro
 
         // ═══ Events ═══
         public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
         public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
         public SelectionEvent onSelect { get => m_OnSelect; set => m_OnSelect = value; }
-        public SelectionEvent onDeselect { get => m_OnDeselect; set => m_OnDeselect = value; }
 
         // ═══ Focus ═══
         public bool isFocused => m_Focused;
@@ -89,13 +64,11 @@ namespace TMPro
             m_OnSelect.Invoke(m_Text);
         }
 
-        /// <summary>Takes the focus away: onEndEdit, then onDeselect, fire when the field had it.</summary>
+        /// <summary>Takes the focus away.</summary>
         public void DeactivateInputField(bool clearSelection = false)
         {
             if (!m_Focused) return;
             m_Focused = false;
-            m_OnEndEdit.Invoke(m_Text);
-            m_OnDeselect.Invoke(m_Text);
             if (clearSelection && EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject)
                 EventSystem.current.SetSelectedGameObject(null);
         }
@@ -151,36 +124,8 @@ namespace TMPro
         void UpdateLabel()
         {
             if (m_Text == null) m_Text = "";
-            if (m_TextComponent != null)
-            {
-                bool masked = m_ContentType == ContentType.Password || m_ContentType == ContentType.Pin;
-                m_TextComponent.text = masked ? new string('*', m_Text.Length) : m_Text;
-            }
+            if (m_TextComponent != null) m_TextComponent.text = m_Text;
             if (m_Placeholder != null) m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
-        }
-
-        /// <summary>Keeps the characters the content type accepts, as Unity's character validation does.</summary>
-        string Validate(string value)
-        {
-            if (m_ContentType == ContentType.Standard || m_ContentType == ContentType.Autocorrected || m_ContentType == ContentType.Password || m_ContentType == ContentType.Custom)
-                return value;
-            var sb = new StringBuilder(value.Length);
-            foreach (char c in value)
-            {
-                bool ok;
-                switch (m_ContentType)
-                {
-                    case ContentType.IntegerNumber: ok = char.IsDigit(c) || (c == '-' && sb.Length == 0); break;
-                    case ContentType.DecimalNumber: ok = char.IsDigit(c) || (c == '-' && sb.Length == 0) || ((c == '.' || c == ',') && sb.ToString().IndexOfAny(new[] { '.', ',' }) < 0); break;
-                    case ContentType.Pin: ok = char.IsDigit(c); break;
-                    case ContentType.Alphanumeric: ok = char.IsLetterOrDigit(c); break;
-                    case ContentType.Name: ok = char.IsLetter(c) || c == ' ' || c == '\'' || c == '-'; break;
-                    case ContentType.EmailAddress: ok = char.IsLetterOrDigit(c) || "@.!#$%&'*+-/=?^_`{|}~".IndexOf(c) >= 0; break;
-                    default: ok = true; break;
-                }
-                if (ok) sb.Append(c);
-            }
-            return sb.ToString();
         }
     }
 }

@@ -23,12 +23,8 @@ namespace TMPro
         [SerializeField] protected FontStyles m_fontStyle = FontStyles.Normal;
         [SerializeField] protected TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;
         [SerializeField] protected TextWrappingModes m_TextWrappingMode = TextWrappingModes.Normal;
-        [SerializeField] protected TextOverflowModes m_overflowMode = TextOverflowModes.Overflow;
         [SerializeField] protected bool m_isRichText = true;
         [SerializeField] protected Vector4 m_margin;
-        [SerializeField] protected float m_characterSpacing;
-        [SerializeField] protected float m_lineSpacing;
-        [SerializeField] protected int m_maxVisibleCharacters = 99999;
 
         [NonSerialized] TMP_TextInfo m_textInfo;
         [NonSerialized] object m_builtState;
@@ -45,7 +41,6 @@ namespace TMPro
         public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
 
         public bool richText { get => m_isRichText; set => m_isRichText = value; }
-        public int maxVisibleCharacters { get => m_maxVisibleCharacters; set => m_maxVisibleCharacters = value; }
 
         // ═══ Colour ═══
         /// <summary>The alpha of the text colour (Graphic.color).</summary>
@@ -68,8 +63,6 @@ namespace TMPro
             }
         }
         public Material fontSharedMaterial { get => m_sharedMaterial; set => m_sharedMaterial = value; }
-        /// <summary>Plain holder: the same material as fontSharedMaterial (no per-instance copy is made).</summary>
-        public Material fontMaterial { get => m_sharedMaterial; set => m_sharedMaterial = value; }
 
         public float fontSize { get => m_fontSize; set => m_fontSize = value; }
         public float fontSizeMin { get => m_fontSizeMin; set => m_fontSizeMin = value; }
@@ -86,29 +79,14 @@ namespace TMPro
             get => m_TextWrappingMode == TextWrappingModes.Normal || m_TextWrappingMode == TextWrappingModes.PreserveWhitespace;
             set => m_TextWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
         }
-        public TextOverflowModes overflowMode { get => m_overflowMode; set => m_overflowMode = value; }
         /// <summary>Left, top, right, bottom.</summary>
         public Vector4 margin { get => m_margin; set => m_margin = value; }
-        public float characterSpacing { get => m_characterSpacing; set => m_characterSpacing = value; }
-        public float lineSpacing { get => m_lineSpacing; set => m_lineSpacing = value; }
 
         // ═══ Estimated sizes ═══
         /// <summary>Width of the text on one line per paragraph, margins included.</summary>
         public float preferredWidth => Measure(m_text, float.PositiveInfinity).x + m_margin.x + m_margin.z;
         /// <summary>Height of the text wrapped at the current width, margins included.</summary>
         public float preferredHeight => Measure(m_text, WrapWidth()).y + m_margin.y + m_margin.w;
-        public float renderedWidth => Measure(m_text, WrapWidth()).x;
-        public bool isTextOverflowing
-        {
-            get
-            {
-                var rt = transform as RectTransform;
-                if (rt == null) return false;
-                var r = rt.rect;
-                var size = Measure(m_text, WrapWidth());
-                return size.y > r.height - m_margin.y - m_margin.w + 0.01f || (!enableWordWrapping && size.x > r.width - m_margin.x - m_margin.z + 0.01f);
-            }
-        }
 
         public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
         public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity);
@@ -174,7 +152,7 @@ namespace TMPro
                 float x0 = (h & 0x2) != 0 ? left + (innerW - lw) * 0.5f : (h & 0x4) != 0 ? left + innerW - lw : left;
                 float x = x0 + xOf[i];
                 float yTop = y0 - line * lineH, yBottom = yTop - fs;
-                bool visible = !char.IsWhiteSpace(g.character) && !char.IsControl(g.character) && i < m_maxVisibleCharacters;
+                bool visible = !char.IsWhiteSpace(g.character) && !char.IsControl(g.character);
                 if (char.IsWhiteSpace(g.character)) { info.spaceCount++; inWord = false; }
                 else if (!inWord) { words++; inWord = true; }
 
@@ -206,9 +184,6 @@ namespace TMPro
             info.lineCount = lines;
         }
 
-        /// <summary>TMP draws its own mesh, not the Graphic's quad: nothing to build here (textInfo is laid out on demand).</summary>
-        protected override void UpdateGeometry() { }
-
         /// <summary>Plain holder: the edited vertices stay in textInfo; nothing is drawn.</summary>
         public virtual void UpdateVertexData() { }
         public virtual void UpdateVertexData(TMP_VertexDataUpdateFlags flags) { }
@@ -220,11 +195,11 @@ namespace TMPro
         {
             var rt = transform as RectTransform;
             var size = rt != null ? rt.rect.size : Vector2.zero;
-            return (m_text, m_fontSize, m_isRichText, m_TextWrappingMode, m_textAlignment, m_margin, color, (size, m_maxVisibleCharacters, m_characterSpacing, m_lineSpacing));
+            return (m_text, m_fontSize, m_isRichText, m_TextWrappingMode, m_textAlignment, m_margin, color, size);
         }
 
-        float Advance(float fs) => fs * GlyphAdvance + m_characterSpacing * 0.01f * fs;
-        float LineStep(float fs) => fs * LineHeight + m_lineSpacing * 0.01f * fs;
+        float Advance(float fs) => fs * GlyphAdvance;
+        float LineStep(float fs) => fs * LineHeight;
 
         float WrapWidth()
         {

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Forge.Core.Audio;
 using Forge.Core.Enums;
 using Forge.Core.Settings;
@@ -123,7 +124,8 @@ namespace Forge.Tests
             Assert.Null(music.CurrentPlaylist);                   // the intro fades the music out
             Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Combat, 20f));
             Assert.Equal("Combat", music.CurrentPlaylist.name);
-            Assert.True(Engine.RunUntil(() => AudioManager.Instance.ActiveSourceCount > 0, 20f));   // combat SFX through the bridge
+            Assert.True(Engine.RunUntil(() => UnityEngine.Object.FindObjectsByType<PooledAudioSource>(UnityEngine.FindObjectsSortMode.None)
+                .Any(p => p.Source.isPlaying && p.CurrentCueId == "SFX_Hit"), 20f));   // combat hits sound through the bridge
         }
     }
 }

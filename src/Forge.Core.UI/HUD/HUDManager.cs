@@ -39,10 +39,7 @@ namespace Forge.View.UI.Core
         [SerializeField] private float _damageShakeDuration = 0.4f;
         [SerializeField] private float _damageShakeStrength = 18f;
 
-        private bool _isHUDVisible = true;
         private bool _subscribedToLoop;
-
-        public bool IsHUDVisible => _isHUDVisible;
 
         // ═══════════════════════════════════════════════════════════
         // LIFECYCLE
@@ -107,8 +104,6 @@ namespace Forge.View.UI.Core
         /// <summary>true = HUD visível; false = HUD escondido (cinemática).</summary>
         public void ToggleCinematicHUD(bool visible)
         {
-            _isHUDVisible = visible;
-
             foreach (var group in _hudGroups)
             {
                 if (group == null) continue;

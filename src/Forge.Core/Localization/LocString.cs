@@ -45,9 +45,6 @@ namespace Forge.Core.Localization
         /// <summary>Chave de tradução (vazia quando o texto é só inline).</summary>
         public string Key => _key ?? string.Empty;
 
-        /// <summary>Texto inline do asset, usado quando a chave não tem tradução.</summary>
-        public string Fallback => _fallback ?? string.Empty;
-
         /// <summary>True quando existe uma chave de tradução.</summary>
         public bool HasKey => !string.IsNullOrEmpty(_key);
 

@@ -32,8 +32,6 @@ namespace Forge.Core.Systems
 
         private bool _isLoading;
 
-        public bool IsLoading => _isLoading;
-
         // ═══════════════════════════════════════════════════════════
         // LIFECYCLE
         // ═══════════════════════════════════════════════════════════

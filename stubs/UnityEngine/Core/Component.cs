@@ -64,8 +64,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal Action _update, _lateUpdate, _fixedUpdate, _onGUI;
-        public bool useGUILayout { get; set; } = true;
-        public bool runInEditMode { get; set; }
 
         // ── Coroutines ──
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
@@ -77,13 +75,10 @@ namespace UnityEngine
         public void StopAllCoroutines() => Engine.StopAllCoroutines(this);
 
         // ── Invoke ──
-        public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddInvoke(this, methodName, time, repeatRate);
+        public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time);
         public void CancelInvoke() => Engine.CancelInvoke(this, null);
         public void CancelInvoke(string methodName) => Engine.CancelInvoke(this, methodName);
         public bool IsInvoking() => Engine.IsInvoking(this, null);
         public bool IsInvoking(string methodName) => Engine.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

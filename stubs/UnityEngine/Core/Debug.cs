@@ -11,8 +11,6 @@ namespace UnityEngine
         static readonly Regex Tags = new Regex(@"</?(color|b|i|size|material|quad|u|s|sup|sub|mark|align|alpha|font|voffset|cspace|line-height|indent|margin|noparse|nobr|lowercase|uppercase|smallcaps|rotate|sprite|link|style|width|pos|space)(=[^>]*)?>", RegexOptions.IgnoreCase);
         /// <summary>Stand-in switch: when false nothing is written to standard output (the event still fires).</summary>
         public static bool WriteToConsole = true;
-        public static bool isDebugBuild => true;
-        public static bool developerConsoleVisible { get; set; }
 
         internal static void Write(LogType type, object message, string stack = "")
         {
@@ -32,10 +30,8 @@ namespace UnityEngine
         public static void LogFormat(Object context, string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "");
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }

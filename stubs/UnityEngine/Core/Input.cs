@@ -178,7 +178,7 @@ namespace UnityEngine
     public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
     public struct Touch
     {
-        public int fingerId; public Vector2 position; public Vector2 deltaPosition; public TouchPhase phase; public int tapCount;
+        public Vector2 position; public Vector2 deltaPosition; public TouchPhase phase; public int tapCount;
     }
 
     public static class Input
@@ -191,15 +191,10 @@ namespace UnityEngine
         public static bool GetKeyUp(string name) => System.Enum.TryParse(name, true, out KeyCode k) && GetKeyUp(k);
         public static bool GetMouseButton(int button) => InputState.MouseHeld[button];
         public static bool GetMouseButtonDown(int button) => InputState.MouseDown[button];
-        public static bool GetMouseButtonUp(int button) => InputState.MouseUp[button];
         public static bool anyKey => InputState.Held.Count > 0 || InputState.MouseHeld.Any(b => b);
-        public static bool anyKeyDown => InputState.Down.Count > 0 || InputState.MouseDown.Any(b => b);
         public static Vector3 mousePosition => InputState.MousePosition;
         public static Vector2 mouseScrollDelta => InputState.Scroll;
-        public static bool mousePresent => true;
-        public static string inputString => "";
         public static int touchCount => 0;
-        public static bool touchSupported => false;
         public static Touch GetTouch(int index) => default;
         public static string[] GetJoystickNames() => new string[0];
 
@@ -214,8 +209,5 @@ namespace UnityEngine
             }
         }
         public static float GetAxis(string axisName) => GetAxisRaw(axisName);
-        public static bool GetButtonDown(string buttonName) => buttonName == "Submit" ? GetKeyDown(KeyCode.Return) : buttonName == "Cancel" ? GetKeyDown(KeyCode.Escape) : buttonName == "Jump" && GetKeyDown(KeyCode.Space);
-        public static bool GetButton(string buttonName) => buttonName == "Submit" ? GetKey(KeyCode.Return) : buttonName == "Cancel" ? GetKey(KeyCode.Escape) : buttonName == "Jump" && GetKey(KeyCode.Space);
-        public static bool GetButtonUp(string buttonName) => buttonName == "Submit" ? GetKeyUp(KeyCode.Return) : buttonName == "Cancel" ? GetKeyUp(KeyCode.Escape) : buttonName == "Jump" && GetKeyUp(KeyCode.Space);
     }
 }

@@ -103,7 +103,6 @@ namespace UnityEngine
             return r;
         }
         public static void UnloadAsset(Object assetToUnload) { }
-        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
 
         static Object AsType(Object asset, Type t)
         {

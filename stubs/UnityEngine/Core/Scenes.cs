@@ -12,13 +12,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(string name) { _name = name; }
         public string name => _name ?? "";
         public bool IsValid() => !string.IsNullOrEmpty(_name);
-        public bool isLoaded => IsValid();
-        public int buildIndex => -1;
-        public GameObject[] GetRootGameObjects()
-        {
-            var n = name;
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(Engine.RootGameObjects(), g => g.scene.name == n));
-        }
         public override bool Equals(object o) => o is Scene s && s.name == name;
         public override int GetHashCode() => name.GetHashCode();
         public static bool operator ==(Scene a, Scene b) => a.name == b.name;
@@ -33,7 +26,6 @@ namespace UnityEngine.SceneManagement
         static AsyncOperation _pending;
 
         public static Scene GetActiveScene() => new Scene(Engine.ActiveScene);
-        public static int sceneCount => 1;
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => Engine.RequestScene(sceneName);
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);

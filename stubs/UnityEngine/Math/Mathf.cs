@@ -116,12 +116,6 @@ namespace UnityEngine
         public static float Repeat(float t, float length)
             => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
 
-        public static float PingPong(float t, float length)
-        {
-            t = Repeat(t, length * 2f);
-            return length - Math.Abs(t - length);
-        }
-
         /// <summary>Shortest signed difference between two angles in degrees, in (-180, 180].</summary>
         public static float DeltaAngle(float current, float target)
         {

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Rect (UnityEngine): a real 2D rectangle (edges, centre, containment, overlap), written from the game's callers.
+// Stand-in for Unity's Rect (UnityEngine): a real 2D rectangle (edges, centre, containment), written from the game's callers.
 using System;
 using System.Globalization;
 
@@ -24,9 +24,6 @@ namespace UnityEngine
         }
 
         public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-
-        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax)
-            => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
 
         public Vector2 position
         {
@@ -89,9 +86,6 @@ namespace UnityEngine
 
         public bool Contains(Vector3 point)
             => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-
-        public bool Overlaps(Rect other)
-            => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
         public static bool operator ==(Rect lhs, Rect rhs)
             => lhs.x == rhs.x && lhs.y == rhs.y && lhs.width == rhs.width && lhs.height == rhs.height;

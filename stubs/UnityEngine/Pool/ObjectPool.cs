@@ -39,7 +39,6 @@ namespace UnityEngine.Pool
 
         /// <summary>Objects created by the pool and not destroyed by it, active or inactive.</summary>
         public int CountAll { get; private set; }
-        public int CountActive => CountAll - CountInactive;
         public int CountInactive => _stack.Count;
 
         public T Get()

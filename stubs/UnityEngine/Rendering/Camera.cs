@@ -81,7 +81,6 @@ namespace UnityEngine
         public Vector3 WorldToViewportPoint(Vector3 position) => ViewToViewport(WorldToView(position));
         public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreen(WorldToViewportPoint(position));
         public Vector3 ViewportToWorldPoint(Vector3 position) => ViewToWorld(ViewportToView(position));
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewport(position));
 
         /// <summary>The ray from the near plane through the viewport point (along the view direction when orthographic).</summary>
         public Ray ViewportPointToRay(Vector3 position)

@@ -137,7 +137,6 @@ namespace UnityEngine
         }
 
         public bool isPlaying => Settle();
-        public bool isStopped => !Settle() && particleCount == 0;
         /// <summary>Never paused: nothing here pauses a system.</summary>
         public bool isPaused => false;
         /// <summary>True while this system or a child plays or still has particles.</summary>

@@ -36,7 +36,7 @@ namespace UnityEngine.StandIn
         internal static string ActiveScene = "";
         static bool _inEndOfFrame;
 
-        sealed class InvokeEntry { public MonoBehaviour Target; public string Method; public float Due; public float Repeat; }
+        sealed class InvokeEntry { public MonoBehaviour Target; public string Method; public float Due; }
 
         // ═══ Setup ═══
         /// <summary>Destroys every object and resets time, input, caches and the random seed.</summary>
@@ -366,8 +366,8 @@ namespace UnityEngine.StandIn
         }
 
         // ═══ Invoke ═══
-        internal static void AddInvoke(MonoBehaviour b, string method, float time, float repeat) =>
-            Invokes.Add(new InvokeEntry { Target = b, Method = method, Due = Time.time + Math.Max(0f, time), Repeat = repeat });
+        internal static void AddInvoke(MonoBehaviour b, string method, float time) =>
+            Invokes.Add(new InvokeEntry { Target = b, Method = method, Due = Time.time + Math.Max(0f, time) });
         internal static void CancelInvoke(MonoBehaviour b, string method) => Invokes.RemoveAll(i => i.Target == b && (method == null || i.Method == method));
         internal static bool IsInvoking(MonoBehaviour b, string method) => Invokes.Any(i => i.Target == b && (method == null || i.Method == method));
 
@@ -376,7 +376,7 @@ namespace UnityEngine.StandIn
             foreach (var inv in Invokes.ToArray())
             {
                 if (inv.Due > Time.time || !Invokes.Contains(inv)) continue;
-                if (inv.Repeat > 0f) inv.Due += inv.Repeat; else Invokes.Remove(inv);
+                Invokes.Remove(inv);
                 if (!inv.Target._destroyed) Lifecycle.Call(inv.Target, inv.Method);
             }
         }
@@ -392,7 +392,6 @@ namespace UnityEngine.StandIn
             foreach (var go in RootGameObjects().ToArray()) if (!go._dontDestroyOnLoad) DestroyNow(go);
             var previous = ActiveScene;
             ActiveScene = name;
-            Time.OnSceneLoaded();
             if (SceneBuilder != null) SceneBuilder(name);
             else Debug.LogWarning($"[StandIn] No builder for scene '{name}'.");
             SceneManager.RaiseLoaded(previous, name);
@@ -400,7 +399,6 @@ namespace UnityEngine.StandIn
 
         // ═══ Input (typed by the player, or by a test) ═══
         public static void PressKey(KeyCode key) => InputState.Press(key);
-        public static void HoldKey(KeyCode key, bool down) => InputState.Hold(key, down);
         public static void SetMousePosition(Vector2 position) => InputState.MousePosition = position;
         /// <summary>Types text on the keyboard: at the next frame it goes into the focused IMGUI text field.</summary>
         public static void TypeText(string text) => InputState.PendingText += text;
@@ -436,7 +434,6 @@ namespace UnityEngine.StandIn
             for (int i = 0; i < 3; i++) MouseHeld[i] = MouseDown[i] = MouseUp[i] = false;
         }
         internal static void Press(KeyCode k) => PendingPress.Add(k);
-        internal static void Hold(KeyCode k, bool down) { if (down) { Held.Add(k); Down.Add(k); } else { Held.Remove(k); Up.Add(k); } }
         internal static void BeginFrame()
         {
             foreach (var k in PendingRelease) { Held.Remove(k); Up.Add(k); }

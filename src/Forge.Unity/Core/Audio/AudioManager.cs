@@ -62,12 +62,6 @@ namespace Forge.Core.Audio
         /// <summary>Player de música (crossfade/playlists). Usado diretamente pelo MegaMusicController.</summary>
         public MusicPlayer Music => _musicPlayer;
 
-        /// <summary>True entre PauseSFX() e ResumeSFX().</summary>
-        public bool IsSFXPaused => _isSFXPaused;
-
-        /// <summary>Fontes do pool tocando agora.</summary>
-        public int ActiveSourceCount => _activeSources.Count;
-
         // ═══════════════════════════════════════════════════════════
         // LIFECYCLE
         // ═══════════════════════════════════════════════════════════

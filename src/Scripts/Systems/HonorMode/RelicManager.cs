@@ -168,16 +168,6 @@ namespace Forge.Core.Systems.HonorMode
             return AddRelic(relic);
         }
 
-        /// <summary>Remove uma cópia da relíquia (ex.: remoção de relíquia amaldiçoada).</summary>
-        public bool RemoveRelic(HonorRelicSO relic)
-        {
-            if (relic == null || !_activeRelics.Remove(relic)) return false;
-
-            Log($"Relíquia removida: {relic.RelicName} — {RelicCount}/{MaxRelics}");
-            OnRelicRemoved?.Invoke(relic);
-            return true;
-        }
-
         /// <summary>Limpa a coleção para uma nova run.</summary>
         public void ResetForNewRun()
         {

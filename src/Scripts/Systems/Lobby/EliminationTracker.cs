@@ -28,9 +28,6 @@ namespace Forge.Core.Systems.Lobby
 
         private readonly List<EliminationRecord> _records = new List<EliminationRecord>();
 
-        /// <summary>Quantidade de eliminações registradas nesta partida.</summary>
-        public int EliminationCount => _records.Count;
-
         private void Awake()
         {
             if (Instance != null && Instance != this)
@@ -72,13 +69,6 @@ namespace Forge.Core.Systems.Lobby
             });
 
             Log($"{player.PlayerName} eliminado no round {round} → {placement}º lugar");
-        }
-
-        /// <summary>Round em que o jogador foi eliminado (0 = não eliminado / desconhecido).</summary>
-        public int GetEliminationRound(PlayerData player)
-        {
-            var record = _records.FirstOrDefault(r => r.Player == player);
-            return record?.Round ?? 0;
         }
 
         /// <summary>Ouro permanente da colocação (1 = primeiro lugar).</summary>

@@ -541,11 +541,6 @@ namespace Forge.Core.Systems.Lobby
             return index >= 0 ? index + 1 : 0;
         }
 
-        public PlayerData GetPlayerById(int playerId)
-        {
-            return _players.FirstOrDefault(p => p != null && p.PlayerId == playerId);
-        }
-
         public AIPersonalitySO GetAIPersonality(PlayerData player)
         {
             if (player == null || player.IsHuman) return null;

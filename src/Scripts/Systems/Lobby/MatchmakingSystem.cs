@@ -30,8 +30,6 @@ namespace Forge.Core.Systems.Lobby
             public bool IsResolved;
             public int Round;
 
-            public bool Involves(PlayerData player) => player != null && (PlayerA == player || PlayerB == player);
-
             /// <summary>True se o jogador luta de verdade neste confronto (não como fantasma).</summary>
             public bool IsRealParticipant(PlayerData player) =>
                 player != null && (PlayerA == player || (!IsGhostMatch && PlayerB == player));
@@ -91,8 +89,6 @@ namespace Forge.Core.Systems.Lobby
 
         /// <summary>Disparado após GeneratePairings com os confrontos do round.</summary>
         public event Action<List<MatchPairing>> OnPairingsGenerated;
-
-        public IReadOnlyList<MatchPairing> CurrentPairings => _currentPairings;
 
         private void Awake()
         {

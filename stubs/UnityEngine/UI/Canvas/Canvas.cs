@@ -23,24 +23,18 @@ namespace UnityEngine
     {
         [SerializeField] RenderMode m_RenderMode = RenderMode.ScreenSpaceOverlay;
         [SerializeField] Camera m_Camera;
-        [SerializeField] float m_PlaneDistance = 100f;
-        [SerializeField] bool m_PixelPerfect;
         [SerializeField] bool m_OverrideSorting;
         [SerializeField] int m_SortingOrder;
         [SerializeField] string m_SortingLayerName = "Default";
-        [SerializeField] int m_TargetDisplay;
         [SerializeField] float m_ScaleFactor = 1f;
         [SerializeField] float m_ReferencePixelsPerUnit = 100f;
 
         public RenderMode renderMode { get => m_RenderMode; set { m_RenderMode = value; DriveRootRect(); } }
         public Camera worldCamera { get => m_Camera; set => m_Camera = value; }
-        public float planeDistance { get => m_PlaneDistance; set => m_PlaneDistance = value; }
-        public bool pixelPerfect { get => m_PixelPerfect; set => m_PixelPerfect = value; }
         public bool overrideSorting { get => m_OverrideSorting; set => m_OverrideSorting = value; }
         public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
         public string sortingLayerName { get => m_SortingLayerName; set => m_SortingLayerName = value ?? "Default"; }
         public int sortingLayerID { get => 0; set { } }
-        public int targetDisplay { get => m_TargetDisplay; set => m_TargetDisplay = value; }
         public float referencePixelsPerUnit { get => isRootCanvas ? m_ReferencePixelsPerUnit : rootCanvas.referencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
 
         /// <summary>The scale applied to the root canvas (set by CanvasScaler); a nested canvas reports its root's.</summary>
@@ -79,11 +73,6 @@ namespace UnityEngine
                 return i;
             }
         }
-
-        public Rect pixelRect => new Rect(0f, 0f, Screen.width, Screen.height);
-
-        /// <summary>Rebuilds the graphics whose mesh is out of date (their OnPopulateMesh runs).</summary>
-        public static void ForceUpdateCanvases() => Graphic.RebuildDirtyGraphics();
 
         void OnEnable() => DriveRootRect();
         void LateUpdate() => DriveRootRect();
@@ -133,24 +122,6 @@ namespace UnityEngine
                 catch (Exception e) { StandIn.Engine.ReportException(e, b); }
             }
         }
-
-        /// <summary>The product of the alphas of the enabled groups on this object and above (up to one that ignores its parents).</summary>
-        internal static float InheritedAlpha(Transform from)
-        {
-            float a = 1f;
-            for (var t = from; t != null; t = t.parent)
-            {
-                bool stop = false;
-                foreach (var g in t.GetComponents<CanvasGroup>())
-                {
-                    if (!g.enabled) continue;
-                    a *= g.alpha;
-                    if (g.ignoreParentGroups) stop = true;
-                }
-                if (stop) break;
-            }
-            return a;
-        }
     }
 
     [DisallowMultipleComponent]
@@ -158,19 +129,12 @@ namespace UnityEngine
     {
         [SerializeField] Color m_Color = Color.white;
         [SerializeField] bool m_Cull;
-        [SerializeField] bool m_CullTransparentMesh;
 
         public bool cull { get => m_Cull; set => m_Cull = value; }
-        public bool cullTransparentMesh { get => m_CullTransparentMesh; set => m_CullTransparentMesh = value; }
-        public bool hasMoved => false;
-        public int absoluteDepth { get { var g = GetComponent<Graphic>(); return g != null ? g.depth : -1; } }
 
         public void SetColor(Color color) => m_Color = color;
         public Color GetColor() => m_Color;
         public void SetAlpha(float alpha) { var c = m_Color; c.a = alpha; m_Color = c; }
-        public float GetAlpha() => m_Color.a;
-        /// <summary>This renderer's alpha times the alphas of the CanvasGroups above it.</summary>
-        public float GetInheritedAlpha() => m_Color.a * CanvasGroup.InheritedAlpha(transform);
         public void Clear() { }
     }
 }

@@ -22,9 +22,6 @@ namespace UnityEngine.EventSystems
         /// <summary>True when the GameObject and the component are active.</summary>
         public virtual bool IsActive() => isActiveAndEnabled;
 
-        /// <summary>True once the native object is destroyed (Unity's null rule).</summary>
-        public bool IsDestroyed() => this == null;
-
         internal void SendCanvasGroupChanged() => OnCanvasGroupChanged();
     }
 }

@@ -64,8 +64,6 @@ namespace UnityEngine.Events
         internal InvokableCallList Calls => _calls;
         List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
 
-        /// <summary>Serialized (inspector) listeners.</summary>
-        public int GetPersistentEventCount() => m_PersistentCalls.Count;
         internal void InvokePersistent() { foreach (var call in m_PersistentCalls.ToArray()) call.Invoke(); }
         public void RemoveAllListeners() => _calls.Clear();
 

@@ -19,7 +19,6 @@ namespace UnityEngine.UI
         [SerializeField] protected Vector2 m_ReferenceResolution = new Vector2(800, 600);
         [SerializeField] protected ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
         [SerializeField] protected float m_MatchWidthOrHeight;
-        [SerializeField] protected Unit m_PhysicalUnit = Unit.Points;
         [SerializeField] protected float m_FallbackScreenDPI = 96;
         [SerializeField] protected float m_DefaultSpriteDPI = 96;
         [SerializeField] protected float m_DynamicPixelsPerUnit = 1;
@@ -38,11 +37,6 @@ namespace UnityEngine.UI
                 m_ReferenceResolution = new Vector2(value.x > -min && value.x < min ? min * Mathf.Sign(value.x) : value.x, value.y > -min && value.y < min ? min * Mathf.Sign(value.y) : value.y);
             }
         }
-        public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set => m_ScreenMatchMode = value; }
-        public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set => m_MatchWidthOrHeight = value; }
-        public Unit physicalUnit { get => m_PhysicalUnit; set => m_PhysicalUnit = value; }
-        public float fallbackScreenDPI { get => m_FallbackScreenDPI; set => m_FallbackScreenDPI = value; }
-        public float defaultSpriteDPI { get => m_DefaultSpriteDPI; set => m_DefaultSpriteDPI = Mathf.Max(1, value); }
         public float dynamicPixelsPerUnit { get => m_DynamicPixelsPerUnit; set => m_DynamicPixelsPerUnit = value; }
 
         protected override void OnEnable() { base.OnEnable(); Handle(); }

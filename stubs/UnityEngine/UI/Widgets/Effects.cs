@@ -6,7 +6,6 @@ namespace UnityEngine.UI
     {
         [SerializeField] Color m_EffectColor = new Color(0f, 0f, 0f, 0.5f);
         [SerializeField] Vector2 m_EffectDistance = new Vector2(1f, -1f);
-        [SerializeField] bool m_UseGraphicAlpha = true;
 
         protected Shadow() { }
 
@@ -21,7 +20,6 @@ namespace UnityEngine.UI
                 if (graphic != null) graphic.SetVerticesDirty();
             }
         }
-        public bool useGraphicAlpha { get => m_UseGraphicAlpha; set { m_UseGraphicAlpha = value; if (graphic != null) graphic.SetVerticesDirty(); } }
 
         public override void ModifyMesh(VertexHelper vh) { }
     }

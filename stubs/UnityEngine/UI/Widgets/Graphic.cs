@@ -6,8 +6,6 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4, MaxUpdateValue = 5 }
-
     public interface IMeshModifier
     {
         void ModifyMesh(VertexHelper verts);
@@ -18,15 +16,12 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(CanvasRenderer))]
     public abstract class Graphic : UIBehaviour
     {
-        static readonly List<Graphic> s_Enabled = new List<Graphic>();
         static Material s_DefaultUI;
 
         [SerializeField] protected Material m_Material;
         [SerializeField] Color m_Color = Color.white;
         [SerializeField] bool m_RaycastTarget = true;
         [SerializeField] Vector4 m_RaycastPadding;
-
-        [NonSerialized] bool m_VertsDirty, m_MaterialDirty, m_LayoutDirty;
 
         protected Graphic() { }
 
@@ -54,9 +49,6 @@ namespace UnityEngine.UI
             get => m_Material != null ? m_Material : defaultMaterial;
             set { if (m_Material == value) return; m_Material = value; SetMaterialDirty(); }
         }
-        public virtual Material materialForRendering => material;
-        /// <summary>The texture drawn (none: the stand-in draws nothing).</summary>
-        public virtual Texture mainTexture => null;
 
         public RectTransform rectTransform => transform as RectTransform;
 
@@ -95,35 +87,11 @@ namespace UnityEngine.UI
             }
         }
 
-        // ── Dirty flags and the mesh ──
+        // ── Dirty flags and the mesh: nothing is drawn, so nothing is rebuilt ──
         public virtual void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); SetMaterialDirty(); }
-        public virtual void SetLayoutDirty() => m_LayoutDirty = true;
-        public virtual void SetVerticesDirty() => m_VertsDirty = true;
-        public virtual void SetMaterialDirty() => m_MaterialDirty = true;
-
-        public virtual void Rebuild(CanvasUpdate update)
-        {
-            if (update != CanvasUpdate.PreRender) return;
-            if (m_VertsDirty) { UpdateGeometry(); m_VertsDirty = false; }
-            if (m_MaterialDirty) { UpdateMaterial(); m_MaterialDirty = false; }
-        }
-        public virtual void LayoutComplete() { }
-        public virtual void GraphicUpdateComplete() { }
-
-        protected virtual void UpdateMaterial() { }
-
-        /// <summary>Fills a VertexHelper through OnPopulateMesh and the mesh modifiers on this object (the result is not drawn).</summary>
-        protected virtual void UpdateGeometry()
-        {
-            using (var vh = new VertexHelper())
-            {
-                var r = rectTransform;
-                if (r != null && r.rect.width >= 0f && r.rect.height >= 0f) OnPopulateMesh(vh);
-                else vh.Clear();
-                foreach (var m in GetComponents<IMeshModifier>())
-                    if (!(m is Behaviour b) || b.isActiveAndEnabled) m.ModifyMesh(vh);
-            }
-        }
+        public virtual void SetLayoutDirty() { }
+        public virtual void SetVerticesDirty() { }
+        public virtual void SetMaterialDirty() { }
 
         /// <summary>Unity's default: one quad covering the rect, in this graphic's colour.</summary>
         protected virtual void OnPopulateMesh(VertexHelper vh)
@@ -139,19 +107,8 @@ namespace UnityEngine.UI
             vh.AddTriangle(2, 3, 0);
         }
 
-        internal static void RebuildDirtyGraphics()
-        {
-            foreach (var g in s_Enabled.ToArray())
-            {
-                if (g == null || !g.IsActive()) continue;
-                try { g.Rebuild(CanvasUpdate.PreRender); }
-                catch (Exception e) { StandIn.Engine.ReportException(e, g); }
-            }
-        }
-
         public virtual void SetNativeSize() { }
         public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : Rect.zero;
-        public Vector2 PixelAdjustPoint(Vector2 point) => point;
 
         // ── Colour fades act on the CanvasRenderer (not on color), at once: nothing is drawn in between ──
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true);
@@ -201,14 +158,7 @@ namespace UnityEngine.UI
         protected override void OnEnable()
         {
             base.OnEnable();
-            if (!s_Enabled.Contains(this)) s_Enabled.Add(this);
             SetAllDirty();
-        }
-
-        protected override void OnDisable()
-        {
-            s_Enabled.Remove(this);
-            base.OnDisable();
         }
 
         protected override void OnRectTransformDimensionsChange() { if (gameObject.activeInHierarchy) { SetVerticesDirty(); SetLayoutDirty(); } }
@@ -240,20 +190,10 @@ namespace UnityEngine.UI
         [Serializable] public class CullStateChangedEvent : UnityEvent<bool> { }
 
         [SerializeField] bool m_Maskable = true;
-        [SerializeField] CullStateChangedEvent m_OnCullStateChanged = new CullStateChangedEvent();
-        [NonSerialized] bool m_IsMaskingGraphic;
 
         protected MaskableGraphic() { }
 
         public bool maskable { get => m_Maskable; set { if (m_Maskable == value) return; m_Maskable = value; SetMaterialDirty(); } }
-        public bool isMaskingGraphic { get => m_IsMaskingGraphic; set => m_IsMaskingGraphic = value; }
-        public CullStateChangedEvent onCullStateChanged { get => m_OnCullStateChanged; set => m_OnCullStateChanged = value; }
-
-        public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
-        public virtual void Cull(Rect clipRect, bool validRect) { }
-        public virtual void SetClipRect(Rect clipRect, bool validRect) { }
-        public virtual void RecalculateClipping() { }
-        public virtual void RecalculateMasking() => SetMaterialDirty();
     }
 
     [ExecuteAlways]

@@ -9,15 +9,10 @@ namespace UnityEngine.UI
     [DisallowMultipleComponent]
     public class Mask : UIBehaviour, ICanvasRaycastFilter
     {
-        [SerializeField] bool m_ShowMaskGraphic = true;
-
         protected Mask() { }
 
         public RectTransform rectTransform => transform as RectTransform;
-        public bool showMaskGraphic { get => m_ShowMaskGraphic; set => m_ShowMaskGraphic = value; }
         public Graphic graphic => GetComponent<Graphic>();
-
-        public virtual bool MaskEnabled() => IsActive() && graphic != null;
 
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera)
         {
@@ -33,12 +28,10 @@ namespace UnityEngine.UI
     public class RectMask2D : UIBehaviour, ICanvasRaycastFilter
     {
         [SerializeField] Vector4 m_Padding;
-        [SerializeField] Vector2Int m_Softness;
 
         protected RectMask2D() { }
 
         public Vector4 padding { get => m_Padding; set => m_Padding = value; }
-        public Vector2Int softness { get => m_Softness; set => m_Softness = new Vector2Int(Mathf.Max(0, value.x), Mathf.Max(0, value.y)); }
         public RectTransform rectTransform => transform as RectTransform;
         public Rect canvasRect => rectTransform.rect;
 

@@ -106,9 +106,7 @@ namespace UnityEngine.UI
         protected Selectable() { }
 
         public Navigation navigation { get => m_Navigation; set { if (m_Navigation.Equals(value)) return; m_Navigation = value; OnSetProperty(); } }
-        public Transition transition { get => m_Transition; set { if (m_Transition == value) return; m_Transition = value; OnSetProperty(); } }
         public ColorBlock colors { get => m_Colors; set { if (m_Colors.Equals(value)) return; m_Colors = value; OnSetProperty(); } }
-        public SpriteState spriteState { get => m_SpriteState; set { if (m_SpriteState.Equals(value)) return; m_SpriteState = value; OnSetProperty(); } }
         public Graphic targetGraphic { get => m_TargetGraphic; set { if (m_TargetGraphic == value) return; m_TargetGraphic = value; OnSetProperty(); } }
         public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
 

@@ -27,7 +27,6 @@ namespace UnityEngine.UI
         protected Slider() { }
 
         public RectTransform fillRect { get => m_FillRect; set { if (m_FillRect == value) return; m_FillRect = value; UpdateVisuals(); } }
-        public RectTransform handleRect { get => m_HandleRect; set { if (m_HandleRect == value) return; m_HandleRect = value; UpdateVisuals(); } }
         public Direction direction { get => m_Direction; set { if (m_Direction == value) return; m_Direction = value; UpdateVisuals(); } }
         public float minValue { get => m_MinValue; set { if (m_MinValue == value) return; m_MinValue = value; Set(m_Value); UpdateVisuals(); } }
         public float maxValue { get => m_MaxValue; set { if (m_MaxValue == value) return; m_MaxValue = value; Set(m_Value); UpdateVisuals(); } }

@@ -42,9 +42,6 @@ namespace Forge.View.TwoD
         private bool _hasApplied;
         private Camera _camera;
 
-        /// <summary>Ordem-base aplicada no último frame (sem o deslocamento de cada renderer).</summary>
-        public int CurrentSortingOrder => _lastAppliedOrder;
-
         private void Awake()
         {
             RefreshRenderers();

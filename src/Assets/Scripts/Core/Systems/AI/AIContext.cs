@@ -50,7 +50,6 @@ namespace Forge.Core.Systems.AI
 
         // ==================== DERIVED ====================
 
-        public int OpenSlots => Mathf.Max(0, MaxUnits - ArmySize);
         public bool HasOpenSlots => ArmySize < MaxUnits;
 
         public bool IsLowHealth => HealthPercentage <= LOW_HEALTH_THRESHOLD;
@@ -64,9 +63,6 @@ namespace Forge.Core.Systems.AI
 
         /// <summary>Ouro a partir do qual os juros já estão no teto.</summary>
         public int InterestCapGold => InterestThreshold * MaxInterest;
-
-        /// <summary>Juros que o ouro atual renderia no próximo round.</summary>
-        public int ProjectedInterest => MaxInterest > 0 ? Mathf.Min(Gold / InterestThreshold, MaxInterest) : 0;
 
         // ==================== UPDATE ====================
 
