@@ -50,7 +50,6 @@ namespace Forge.Core.Systems.HonorMode
         private readonly List<ActiveBlessing> _activeBlessings = new List<ActiveBlessing>();
         private readonly List<string> _seenOracleIds = new List<string>();
         private HonorOracleEventSO _currentOracle;
-        private GameLoopManager _subscribedLoop;
         private bool _combatSinceLastTick;
         private bool _resetSinceMatchStart;
 
@@ -92,35 +91,23 @@ namespace Forge.Core.Systems.HonorMode
 
         private void Start()
         {
-            TrySubscribe();
-        }
-
-        private void Update()
-        {
-            if (_subscribedLoop == null) TrySubscribe();
+            if (GameLoopManager.Instance != null)
+            {
+                GameLoopManager.Instance.OnBattleEnded += HandleBattleEnded;
+                GameLoopManager.Instance.OnWaveChanged += HandleWaveChanged;
+                GameLoopManager.Instance.OnMatchStarted += HandleMatchStarted;
+            }
         }
 
         private void OnDestroy()
         {
-            if (_subscribedLoop != null)
+            if (GameLoopManager.Instance != null)
             {
-                _subscribedLoop.OnBattleEnded -= HandleBattleEnded;
-                _subscribedLoop.OnWaveChanged -= HandleWaveChanged;
-                _subscribedLoop.OnMatchStarted -= HandleMatchStarted;
-                _subscribedLoop = null;
+                GameLoopManager.Instance.OnBattleEnded -= HandleBattleEnded;
+                GameLoopManager.Instance.OnWaveChanged -= HandleWaveChanged;
+                GameLoopManager.Instance.OnMatchStarted -= HandleMatchStarted;
             }
             if (Instance == this) Instance = null;
-        }
-
-        private void TrySubscribe()
-        {
-            var loop = GameLoopManager.Instance;
-            if (loop == null || loop == _subscribedLoop) return;
-
-            _subscribedLoop = loop;
-            loop.OnBattleEnded += HandleBattleEnded;
-            loop.OnWaveChanged += HandleWaveChanged;
-            loop.OnMatchStarted += HandleMatchStarted;
         }
 
         // ═══════════════════════════════════════════════════════════
@@ -224,7 +211,7 @@ namespace Forge.Core.Systems.HonorMode
                 if (relics < req.MinRelicCount) return false;
             }
 
-            if (req.RequiredElement != ElementType.None && CountTeamElement(req.RequiredElement) == 0) return false;
+            if (req.RequiredElement != ElementType.None && RelicManager.CountPlayerUnits(req.RequiredElement) == 0) return false;
 
             if (req.RequiredAdvisor != AdvisorType.None)
             {
@@ -233,17 +220,6 @@ namespace Forge.Core.Systems.HonorMode
             }
 
             return true;
-        }
-
-        private static int CountTeamElement(ElementType element)
-        {
-            if (BattleManager.Instance == null) return 0;
-            int count = 0;
-            foreach (var unit in BattleManager.Instance.GetAllUnits())
-            {
-                if (unit != null && !unit.IsDead && unit.Team == Team.Player && unit.Element == element) count++;
-            }
-            return count;
         }
 
         private static ElementType GetDominantTeamElement()

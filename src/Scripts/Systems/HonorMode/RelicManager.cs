@@ -36,7 +36,6 @@ namespace Forge.Core.Systems.HonorMode
 
         private readonly List<HonorRelicSO> _activeRelics = new List<HonorRelicSO>();
         private HonorRelicSO[] _resourceRelics;
-        private GameLoopManager _subscribedLoop;
         private bool _resetSinceMatchStart;
         private bool _evaluatingCondition;
 
@@ -96,34 +95,21 @@ namespace Forge.Core.Systems.HonorMode
 
         private void Start()
         {
-            TrySubscribe();
-        }
-
-        private void Update()
-        {
-            // GameLoopManager pode nascer depois (ordem de criação da cena)
-            if (_subscribedLoop == null) TrySubscribe();
+            if (GameLoopManager.Instance != null)
+            {
+                GameLoopManager.Instance.OnPhaseChanged += HandlePhaseChanged;
+                GameLoopManager.Instance.OnMatchStarted += HandleMatchStarted;
+            }
         }
 
         private void OnDestroy()
         {
-            if (_subscribedLoop != null)
+            if (GameLoopManager.Instance != null)
             {
-                _subscribedLoop.OnPhaseChanged -= HandlePhaseChanged;
-                _subscribedLoop.OnMatchStarted -= HandleMatchStarted;
-                _subscribedLoop = null;
+                GameLoopManager.Instance.OnPhaseChanged -= HandlePhaseChanged;
+                GameLoopManager.Instance.OnMatchStarted -= HandleMatchStarted;
             }
             if (Instance == this) Instance = null;
-        }
-
-        private void TrySubscribe()
-        {
-            var loop = GameLoopManager.Instance;
-            if (loop == null || loop == _subscribedLoop) return;
-
-            _subscribedLoop = loop;
-            loop.OnPhaseChanged += HandlePhaseChanged;
-            loop.OnMatchStarted += HandleMatchStarted;
         }
 
         // ═══════════════════════════════════════════════════════════
@@ -389,7 +375,8 @@ namespace Forge.Core.Systems.HonorMode
             return max > 0f ? current / max : 1f;
         }
 
-        private static int CountPlayerUnits(ElementType element)
+        /// <summary>Unidades vivas do jogador em campo (ElementType.None = todas); também usado pelos requisitos do Oráculo.</summary>
+        internal static int CountPlayerUnits(ElementType element)
         {
             if (BattleManager.Instance == null) return 0;
 

@@ -2,11 +2,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using DG.Tweening;
 using Forge.Core.Enums;
 using Forge.Core.Logic;
 using Forge.Core.Systems.Synergy;
-using Forge.View.UI;
+using Forge.View.UI.Combat.BattleAnalytics;
 using Forge.View.UI.Setup;
 
 namespace Forge.Core.Systems.Combat.MatchSystems
@@ -108,7 +107,9 @@ namespace Forge.Core.Systems.Combat.MatchSystems
             if (panel != null)
                 panel.PlayBuffApplicationSequence(synergy.SynergyId);
 
-            CollectContributors(system, synergy, _buffedUnits);
+            // Unidades do jogador em campo que contribuem para a sinergia
+            EventBuffAnimator.CollectPlayerUnits(ElementType.None, _buffedUnits);
+            _buffedUnits.RemoveAll(u => !system.DoesUnitContributeToSynergy(u, synergy));
 
             string synergyName = synergy.SynergyName != null ? synergy.SynergyName.Value : synergy.SynergyId;
             string tierName = state.CurrentTier.TierName != null ? state.CurrentTier.TierName.Value : string.Empty;
@@ -116,30 +117,9 @@ namespace Forge.Core.Systems.Combat.MatchSystems
             string text = string.IsNullOrEmpty(tierName) ? $"{kanji}{synergyName}" : $"{kanji}{synergyName} · {tierName}";
             if (state.CurrentTier.IsMastery) text = $"★ {text} ★";
 
-            foreach (var unit in _buffedUnits)
-            {
-                var t = unit.transform;
-                t.DOPunchScale(Vector3.one * _unitPunchStrength, _unitPunchDuration, 6, 0.6f)
-                    .SetLink(unit.gameObject);
-
-                FloatingTextManager.Instance?.SpawnPermanentBuffText(text, t.position + Vector3.up * _textHeight, synergy.ThemeColor);
-            }
+            EventBuffAnimator.PunchUnits(_buffedUnits, text, synergy.ThemeColor, _unitPunchStrength, _unitPunchDuration, _textHeight);
 
             Log($"{synergy.SynergyId}: tier {state.CurrentTierIndex + 1} em {_buffedUnits.Count} unidade(s)");
-        }
-
-        private static void CollectContributors(TeamSynergySystem system, SynergyDefinitionSO synergy, List<UnitEntity> result)
-        {
-            result.Clear();
-            if (BattleManager.Instance == null) return;
-
-            foreach (var unit in BattleManager.Instance.GetAllUnits())
-            {
-                if (unit == null || unit.IsDead || unit.Team != Team.Player) continue;
-                if (!unit.gameObject.activeInHierarchy) continue;
-                if (system.DoesUnitContributeToSynergy(unit, synergy))
-                    result.Add(unit);
-            }
         }
 
         private TeamSynergyPanel ResolvePanel()

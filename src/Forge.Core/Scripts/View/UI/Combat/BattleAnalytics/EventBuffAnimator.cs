@@ -117,19 +117,24 @@ namespace Forge.View.UI.Combat.BattleAnalytics
         private void PlayOnUnits(List<UnitEntity> units, string text, Color color, bool isDebuff)
         {
             float strength = isDebuff ? -_unitPunchStrength * 0.5f : _unitPunchStrength;
+            PunchUnits(units, text, color, strength, _unitPunchDuration, _textHeight);
+        }
 
+        /// <summary>"Punch" de escala em cada unidade e texto flutuante acima dela (também usado pelo SynergyBuffAnimator).</summary>
+        internal static void PunchUnits(List<UnitEntity> units, string text, Color color, float strength, float duration, float textHeight)
+        {
             foreach (var unit in units)
             {
                 var t = unit.transform;
-                t.DOPunchScale(Vector3.one * strength, _unitPunchDuration, 6, 0.6f)
+                t.DOPunchScale(Vector3.one * strength, duration, 6, 0.6f)
                     .SetLink(unit.gameObject);
 
-                FloatingTextManager.Instance?.SpawnPermanentBuffText(text, t.position + Vector3.up * _textHeight, color);
+                FloatingTextManager.Instance?.SpawnPermanentBuffText(text, t.position + Vector3.up * textHeight, color);
             }
         }
 
         /// <summary>Unidades do jogador em campo (ElementType.None = todas).</summary>
-        private static void CollectPlayerUnits(ElementType element, List<UnitEntity> result)
+        internal static void CollectPlayerUnits(ElementType element, List<UnitEntity> result)
         {
             result.Clear();
             if (BattleManager.Instance == null) return;
