@@ -6,6 +6,7 @@ using Forge.Core.Systems;
 using Forge.Core.Systems.Events;
 using Forge.Core.Systems.GameState;
 using Forge.Core.Systems.HonorMode;
+using Forge.View.UI.Combat.BattleAnalytics;
 using UnityEngine;
 
 namespace Forge.Player
@@ -20,6 +21,7 @@ namespace Forge.Player
             Root<HonorEventSystem>("HonorEventSystem");
             Set(Root<HonorLevelManager>("HonorLevelManager"), "_levelDatabase", Asset<HonorLevelDatabaseSO>("HonorMode/HonorLevelDatabase"));
             Root<PreWaveEventSystem>("PreWaveEventSystem");
+            Root<EventBuffAnimator>("EventBuffAnimator");   // the battle intro's event buff sequence (BattleSequencer)
             Add<Light>(Root("Directional Light")).type = LightType.Directional; // dimmed by the pre-wave events' weather
             var eventVisuals = Root<EventVisualManager>("EventVisualManager");
             Set(eventVisuals, "_database", Asset<WeatherEffectDatabaseSO>("Events/Visuals/WeatherEffectDatabase"));

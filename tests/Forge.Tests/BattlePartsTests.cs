@@ -88,10 +88,12 @@ namespace Forge.Tests
         }
 
         [Fact]
-        public void AHazardOfThePreWaveEventSlowsAUnitWhileItStandsInIt()
+        public void ThePreWaveEventsBuffsPlayInTheIntroAndItsHazardSlowsAUnitWhileItStandsInIt()
         {
-            StartHonorRun(hard: false);   // wave 1: the Monsoon, whose puddles the battle intro lays on the arena
-            var unit = StartBattleWith(GamePhase.BattleIntro, "WoodBaby").Single();
+            StartHonorRun(hard: false);   // wave 1: the Monsoon (Water +20 % ATK), whose puddles the battle intro lays on the arena
+            string played = null;
+            Application.logMessageReceived += (text, stack, type) => { if (text.Contains("[EventBuffAnimator]")) played = played ?? text; };
+            var unit = StartBattleWith(GamePhase.BattleIntro, "WoodBaby", "WaterBaby").Single(u => u.Stats.Element == ElementType.Wood);
             Assert.True(Engine.RunUntil(() => Object.FindObjectsByType<EnvironmentHazard>(FindObjectsSortMode.None).Length == 2, 10f));
             float speed = StatModifierCalculator.GetTotalMoveSpeed(unit);
             unit.transform.position = Object.FindFirstObjectByType<EnvironmentHazard>().transform.position;   // into a puddle
@@ -100,6 +102,8 @@ namespace Forge.Tests
             unit.transform.position += Vector3.right * 3f;   // and out of it
             Engine.Step(2);
             Assert.Equal(speed, StatModifierCalculator.GetTotalMoveSpeed(unit), 3);
+            Assert.True(Engine.RunUntil(() => played != null, 10f));
+            Assert.Contains("Monsoon: Water → 1 unidade(s)", played);
             Assert.Empty(Engine.Exceptions);
         }
 
