@@ -82,7 +82,7 @@ namespace Forge.Tests
             Drag(HandCard, "Bench/Slot1");   // the totem, on a free slot
             var building = SlotManager.Instance.GetSlotByIndex(1).NonUnitOccupant?.GetComponent<BuildingEntity>();
             Assert.NotNull(building);
-            Assert.Equal("Totem da Seiva", building.DisplayName);
+            Assert.Equal("Sap Totem", building.DisplayName);
             Assert.Equal(0, Hand.CardCount);
 
             int gold = Gold;

@@ -35,7 +35,7 @@ namespace Forge.Tests
             Program.Execute("click Bench/Slot1");     // a press picks a piece up: the tooltip waits for it to settle under the pointer
             Program.Execute("wait 1");
             Assert.Null(Text("Canvas/UnitTooltip/Container/Name"));
-            Assert.Equal("Totem da Seiva", Text("Canvas/NonUnitTooltip/Container/Name"));
+            Assert.Equal("Sap Totem", Text("Canvas/NonUnitTooltip/Container/Name"));
 
             // Only in the preparation phases: the battle hides it, and its intro plays the versus screen
             Program.Execute("click Canvas/SetupPanel/StartBattleButton");

@@ -115,10 +115,10 @@ namespace Forge.Tests
         {
             OpenHub();
             Type("click Canvas/LobbyPanel/TopBar/GuideButton", "wait 1");
-            Assert.Equal(new[] { "A rodada", "Evolução" }, new[] { 0, 1 }.Select(i => Text($"Canvas/GuidePanel/TabBar/GuideTabButton(Clone)[{i}]/Label")));
-            Assert.Equal("Loja", Text("Canvas/GuidePanel/Content/GuideSectionCard(Clone)[0]/Title"));
+            Assert.Equal(new[] { "The Round", "Evolution" }, new[] { 0, 1 }.Select(i => Text($"Canvas/GuidePanel/TabBar/GuideTabButton(Clone)[{i}]/Label")));
+            Assert.Equal("Shop", Text("Canvas/GuidePanel/Content/GuideSectionCard(Clone)[0]/Title"));
             Type("click Canvas/GuidePanel/TabBar/GuideTabButton(Clone)[1]", "wait 1");
-            Assert.Equal("Fusão", Text("Canvas/GuidePanel/Content/GuideSectionCard(Clone)[0]/Title"));
+            Assert.Equal("Fusion", Text("Canvas/GuidePanel/Content/GuideSectionCard(Clone)[0]/Title"));
             Type("key Escape", "wait 1");
             Assert.DoesNotContain("Canvas/GuidePanel", ScreenText.Describe());
             Assert.True(Active("Canvas/LobbyPanel/PlayTab"));

@@ -464,7 +464,7 @@ namespace Forge.View.UI.GameState
                 }
             }
             var difficulty = HonorEventSystem.Instance != null ? HonorEventSystem.Instance.CurrentDifficultyConfig : null;
-            summary.DifficultyName = difficulty != null ? difficulty.DifficultyName : string.Empty;
+            summary.DifficultyName = difficulty != null ? difficulty.DifficultyName.Loc() : string.Empty;
 
             // Time do jogador no tabuleiro, com dano da run e MVP
             UnitEntity mvp = null;
