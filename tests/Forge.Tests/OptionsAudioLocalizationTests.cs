@@ -1,10 +1,23 @@
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Forge.Core.Audio;
+using Forge.Core.Data;
+using Forge.Core.Data.Cosmetics;
+using Forge.Core.Data.Events;
+using Forge.Core.Data.GameMode;
+using Forge.Core.Data.HonorMode;
+using Forge.Core.Data.Online;
+using Forge.Core.Data.Quests;
+using Forge.Core.Domains.Tutorial;
 using Forge.Core.Enums;
+using Forge.Core.Localization;
 using Forge.Core.Settings;
 using Forge.Core.Systems;
 using Forge.Player;
 using Forge.View.UI.Menus;
+using ForgeBattle.Core.Domains.Guide.Data;
+using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -124,6 +137,42 @@ namespace Forge.Tests
             Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Combat, 20f));
             Assert.Equal("Combat", music.CurrentPlaylist.name);
             Assert.True(Engine.RunUntil(() => AudioManager.Instance.ActiveSourceCount > 0, 20f));   // combat SFX through the bridge
+        }
+
+        [Fact]
+        public void EveryKeyTheShippedDataNamesHasAnEntryInBothTablesAndTheHubShowsNoRawKey()
+        {
+            OpenHub();
+            // The key fields of the shipped data, and the keys the code builds from their ids
+            var keys = Resources.LoadAll<UnitStatsSO>("Units").Select(u => u.UnitName.Key)
+                .Concat(Resources.LoadAll<CardDefSO>("Cards").SelectMany(c => new[] { c.DisplayName.Key, c.Description.Key }))
+                .Concat(Resources.LoadAll<GuideEntrySO>("Guide/Entries").SelectMany(g => g.Sections.SelectMany(s => new[] { s.Title.Key, s.Body.Key }).Append(g.TabLabel.Key)))
+                .Concat(Resources.LoadAll<TutorialStepSO>("Tutorial/Steps").SelectMany(t => new[] { t.TitleLocKey, t.BodyLocKey }).Where(k => !string.IsNullOrEmpty(k)))
+                .Concat(Resources.LoadAll<QuestSO>("Quests").SelectMany(q => q.Objectives.Select(o => "quest_action_" + o.ActionType.ToString().ToLower()).Append(q.TitleLocKey).Append(q.DescriptionLocKey)))
+                .Concat(Resources.LoadAll<CosmeticSO>("Cosmetics").Select(c => c.CosmeticNameLocKey))
+                .Concat(Resources.LoadAll<HonorLevelConfigSO>("HonorMode/Levels").Select(l => l.LevelNameLocKey))
+                .Concat(Resources.LoadAll<HonorDifficultyConfigSO>("HonorMode/Difficulties").SelectMany(d => new[] { d.DifficultyName, d.TooltipDescription }))
+                .Concat(Resources.Load<RankSystemConfigSO>("RankSystemConfig").Tiers.Select(t => t.DisplayNameLocKey)).ToList();
+            var oracle = Resources.Load<HonorOracleEventSO>("HonorMode/Oracles/CrossroadsOfFate");
+            var rawKey = new Regex(@"\[[a-z][a-z0-9]*_[a-z0-9_]+\]");
+            foreach (var lang in new[] { "en-US", "pt-BR" })
+            {
+                LocalizationManager.Instance.SetLanguage(lang);   // the tables as the game loads them: every file of the language merged
+                Assert.Empty(keys.Where(k => !LocalizationManager.Instance.HasKey(k)));
+                var texts = Resources.LoadAll<HonorRelicSO>("Relics").SelectMany(r => new[] { r.LocalizedName, r.LocalizedDescription })
+                    .Concat(Resources.LoadAll<OracleBlessingSO>("HonorMode/Blessings").SelectMany(b => new[] { b.LocalizedName, b.LocalizedDescription }))
+                    .Concat(oracle.Choices.SelectMany((c, i) => new[] { oracle.GetLocalizedTitle(oracle.EventId, i), oracle.GetLocalizedFlavorText(oracle.EventId, i) }))
+                    .Append(oracle.LocalizedTitle).Append(oracle.LocalizedDescription);
+                Assert.Empty(texts.Where(t => rawKey.IsMatch(t)));
+
+                // The code's own keys on a screen: the carousel's difficulty tooltip and the quest tab
+                Type("click Canvas/LobbyPanel/PlayTab/Carousel/Difficulty/NextButton", "click Canvas/LobbyPanel/PlayTab/Carousel/Difficulty/Name", "wait 1");
+                string tooltip = ScreenText.Describe();
+                Assert.Contains("DifficultyTooltip/Panel/Description", tooltip);
+                Type("key Q", "wait 1");
+                Assert.DoesNotMatch(rawKey, tooltip + ScreenText.Describe());
+                Type("key E", "wait 1");
+            }
         }
     }
 }
