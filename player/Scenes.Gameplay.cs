@@ -44,13 +44,12 @@ namespace Forge.Player
         {
             // ═══ Persistent services (the menu scene also holds them; duplicates destroy themselves) ═══
             Root<SaveManager>("SaveManager");
-            Root<GameSettings>("GameSettings");
+            // LocalizationManager on the settings' object: one persistent instance, in the saved language before a scene's UI reads the tables
+            Set(Add<LocalizationManager>(Root<GameSettings>("GameSettings").gameObject), "_config", Asset<LocalizationConfig>("Config/LocalizationConfig"));
             Set(Root<AudioManager>("AudioManager"), "_showDebugLogs", true);   // its own switch: logs the playlists and sounds it plays
             Root<InputReader>("InputReader");
             Root<CursorManager>("CursorManager");
             JuiceSounds();
-            // ═══ Scene services (one per scene) ═══
-            Set(Root<LocalizationManager>("LocalizationManager"), "_config", Asset<LocalizationConfig>("Config/LocalizationConfig"));
 
             // ═══ Board ═══
             var ground = Root("Ground");

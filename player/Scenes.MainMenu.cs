@@ -22,7 +22,8 @@ namespace Forge.Player
         {
             // ═══ Persistent services (DontDestroyOnLoad: they live on into the Gameplay scene) ═══
             Root<SaveManager>("SaveManager");
-            Root<GameSettings>("GameSettings");
+            // LocalizationManager on the settings' object: one persistent instance, in the saved language before a scene's UI reads the tables
+            Set(Add<LocalizationManager>(Root<GameSettings>("GameSettings").gameObject), "_config", Asset<LocalizationConfig>("Config/LocalizationConfig"));
             Set(Root<AudioManager>("AudioManager"), "_showDebugLogs", true);   // its own switch: logs the playlists and sounds it plays
             Root<InputReader>("InputReader");
             Root<CursorManager>("CursorManager");
@@ -31,7 +32,6 @@ namespace Forge.Player
             Root<CosmeticManager>("CosmeticManager");
             Set(Root<QuestManager>("QuestManager"), "_questDatabase", Asset<QuestDatabaseSO>("Data/QuestDatabase"));
             // ═══ Scene services (one per scene) ═══
-            Set(Root<LocalizationManager>("LocalizationManager"), "_config", Asset<LocalizationConfig>("Config/LocalizationConfig"));
             Set(Root<SceneMusicStarter>("SceneMusicStarter"), "_sceneMusic", Asset<MusicPlaylistSO>("Audio/Music/MainMenu"));
             RankedSystems();
             // Mods: the manager and the asset swapper share one persistent object (ModManager moves itself to the root)

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Forge.Core.Abilities;
 using Forge.Core.Data;
@@ -8,6 +9,7 @@ using Forge.Core.Systems.Bench;
 using Forge.Core.Systems.Combat;
 using Forge.Core.Systems.Effects;
 using Forge.Core.Systems.Events;
+using Forge.Core.Systems.Lobby;
 using Forge.Player;
 using Forge.View.UI;
 using UnityEngine;
@@ -35,20 +37,6 @@ namespace Forge.Tests
             return BattleManager.Instance.GetAllUnits().Where(u => u.Team == Team.Player).ToArray();
         }
 
-        /// <summary>An Honor run on the first map from the hub's carousel, to its first shop (Hard is unlocked by a won Normal run).</summary>
-        static void StartHonorRun(bool hard)
-        {
-            OpenHub();
-            if (hard) SaveManager.Instance.UpdateLevelProgression("BambooGrove", 1);
-            if (hard) Type("click Canvas/LobbyPanel/PlayTab/Carousel/Difficulty/NextButton");
-            Type("click Canvas/LobbyPanel/PlayTab/Carousel/Content/Slot_0/HonorLevelCard(Clone)");
-            Assert.True(Engine.RunUntil(() => Loop != null && Loop.CurrentPhase == GamePhase.AdvisorSelection, 8f));
-            if (hard) Type("wait 1", "click Canvas/DraftSelection/Panel/SynergyGrid/DraftSynergySlot(Clone)[0]", "click Canvas/DraftSelection/Panel/SynergyGrid/DraftSynergySlot(Clone)[1]",
-                "click Canvas/DraftSelection/Panel/SynergyGrid/DraftSynergySlot(Clone)[2]", "click Canvas/DraftSelection/Panel/StartButton");   // Hard drafts
-            else Type("wait 1", "click Canvas/AdvisorSelection/Panel/AdvisorHand/AdvisorCard(Clone)");
-            Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Shopping, 5f));
-        }
-
         [Fact]
         public void TheOptionsAndTheSpeedButtonSetTheBattleSpeedAndTheTimerCounts()
         {
@@ -74,8 +62,10 @@ namespace Forge.Tests
         {
             StartLobbyMatch();
             string played = null;
-            Application.logMessageReceived += (text, stack, type) => { if (text.Contains("[SynergyBuffAnimator]")) played = played ?? text; };
+            Application.LogCallback listen = (text, stack, type) => { if (text.Contains("[SynergyBuffAnimator]")) played = played ?? text; };
+            Application.logMessageReceived += listen;
             StartBattleWith(GamePhase.Combat, "WoodBaby", "WoodBaby");
+            Application.logMessageReceived -= listen;
             Assert.Contains("Sequência de buffs: 1 sinergia(s) ativa(s)", played);
         }
 
@@ -90,9 +80,10 @@ namespace Forge.Tests
         [Fact]
         public void ThePreWaveEventsBuffsPlayInTheIntroAndItsHazardSlowsAUnitWhileItStandsInIt()
         {
-            StartHonorRun(hard: false);   // wave 1: the Monsoon (Water +20 % ATK), whose puddles the battle intro lays on the arena
+            StartHonorRun();   // wave 1: the Monsoon (Water +20 % ATK), whose puddles the battle intro lays on the arena
             string played = null;
-            Application.logMessageReceived += (text, stack, type) => { if (text.Contains("[EventBuffAnimator]")) played = played ?? text; };
+            Application.LogCallback listen = (text, stack, type) => { if (text.Contains("[EventBuffAnimator]")) played = played ?? text; };
+            Application.logMessageReceived += listen;
             var unit = StartBattleWith(GamePhase.BattleIntro, "WoodBaby", "WaterBaby").Single(u => u.Stats.Element == ElementType.Wood);
             Assert.True(Engine.RunUntil(() => Object.FindObjectsByType<EnvironmentHazard>(FindObjectsSortMode.None).Length == 2, 10f));
             float speed = StatModifierCalculator.GetTotalMoveSpeed(unit);
@@ -103,12 +94,13 @@ namespace Forge.Tests
             Engine.Step(2);
             Assert.Equal(speed, StatModifierCalculator.GetTotalMoveSpeed(unit), 3);
             Assert.True(Engine.RunUntil(() => played != null, 10f));
+            Application.logMessageReceived -= listen;
             Assert.Contains("Monsoon: Water → 1 unidade(s)", played);
             Assert.Empty(Engine.Exceptions);
         }
 
         [Fact]
-        public void ASummonerCallsItsSummonAndATrapActsWhenAnAllyIsHit()
+        public void AnEnemySummonersSummonFightsOnItsSideAndATrapActsWhenAnAllyIsHit()
         {
             StartLobbyMatch();
             Assert.Contains(Resources.Load<CardDefSO>("Cards/ArmadilhaSismica"), Resources.Load<ShopRosterSO>("Config/ShopRoster").AvailableCards);
@@ -116,8 +108,11 @@ namespace Forge.Tests
             Type("click Canvas/ShopPanel/ShopHand/CloseButton", "down Canvas/Hand/HandCards/ShopCard(Clone)", "drag Bench/Slot1", "up Bench/Slot1");
             var trap = Object.FindFirstObjectByType<TrapEntity>();
             Assert.Equal(2, trap.RemainingCharges);
-            StartBattleWith(GamePhase.Combat, "MetalBabySmith");
-            Assert.True(Engine.RunUntil(() => BattleManager.Instance.GetAllUnits().Any(u => u.GetComponent<SummonedUnit>() != null && u.Team == Team.Player), 5f));
+            foreach (var cpu in LobbyManager.Instance.Players.Where(p => !p.IsHuman))   // every opponent fields a summoner
+                cpu.SetArmy(new List<PlayerUnitData> { new PlayerUnitData(Resources.Load<UnitStatsSO>("Units/MetalBabySmith"), Vector3.zero) });
+            StartBattleWith(GamePhase.Combat, "FireBaby");
+            Assert.True(Engine.RunUntil(() => BattleManager.Instance.GetAllUnits().Any(u => u.GetComponent<SummonedUnit>() != null), 5f));
+            Assert.All(BattleManager.Instance.GetAllUnits().Where(u => u.GetComponent<SummonedUnit>() != null), u => Assert.Equal(Team.Enemy, u.Team));
             Assert.True(Engine.RunUntil(() => trap == null || trap.RemainingCharges < 2, 20f), "the trap never acted");
             Assert.Empty(Engine.Exceptions);
         }
@@ -125,7 +120,9 @@ namespace Forge.Tests
         [Fact]
         public void OnTheDeathPenaltyDifficultyTheTooltipShowsAUnitsBond()
         {
-            StartHonorRun(hard: true);
+            OpenHub();
+            SaveManager.Instance.UpdateLevelProgression("BambooGrove", 1);   // a won Normal run unlocks Hard
+            StartHonorRun(difficultySteps: 1);
             Assert.True(HonorEventSystem.Instance.IsDeathPenaltyEnabled);
             PlayerHandController.Instance.AddCardToHand(Resources.Load<UnitStatsSO>("Units/FireBaby"), false, new SavedUnit { UnitStatsId = "FireBaby", BondLevel = 3 });
             Type("click Canvas/ShopPanel/ShopHand/CloseButton", "down Canvas/Hand/HandCards/ShopCard(Clone)", "drag Bench/Slot0", "up Bench/Slot0", "wait 0.5",

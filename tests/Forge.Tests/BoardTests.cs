@@ -93,7 +93,7 @@ namespace Forge.Tests
         }
 
         [Fact]
-        public void AUnitMovesReturnsToTheHandAndIsSoldForItsValue()
+        public void AUnitMovesReturnsToTheHandAndIsSoldForItsValueWithTheSellSound()
         {
             StartSetupWith(Unit("FireBaby"), Unit("WaterBaby"));
             Drag(HandCard, "Bench/Slot0");
@@ -172,7 +172,7 @@ namespace Forge.Tests
         }
 
         [Fact]
-        public void AMegaCountsItsRoundsDownAndExpiresAtSetup()
+        public void AMegaCountsItsRoundsDownExpiresAtSetupAndAConstituentReturnsLockedPastAFullHand()
         {
             StartSetupWith(Unit("FireMega"), Unit("WaterBaby"), Unit("WoodBaby"), Unit("EarthBaby"));
             for (int slot = 0; slot < 4; slot++) Drag(HandCard, "Bench/Slot" + slot);   // no free slot left
@@ -198,7 +198,7 @@ namespace Forge.Tests
             Assert.Equal(new[] { 3, 2, 1 }, ticks);   // MegaEvolutionConfig: 3 rounds from the Setup that found it
             Assert.Equal(Hand.MaxHandSize + 1, Hand.CardCount);   // back in the full hand, past its limit
             Assert.Equal(Unit("WaterAdult"), Hand.CardsInHand.Last().UnitStats);
-            Assert.True(Hand.CardsInHand.Last().IsLockedThisTurn);   // the full hand's lock, as the call passes it
+            Assert.True(Hand.CardsInHand.Last().IsLockedThisTurn);   // locked: MegaTimerSystem's call passes true as its 4th argument, isLocked
             Assert.Empty(Engine.Exceptions);
         }
     }

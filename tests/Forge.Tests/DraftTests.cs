@@ -14,22 +14,6 @@ namespace Forge.Tests
         const string Draft = "Canvas/DraftSelection/Panel/";
         static GameLoopManager Loop => GameLoopManager.Instance;
 
-        /// <summary>From the hub: abandons a saved run, raises the difficulty to Hard and starts the first map, up to the draft.</summary>
-        static void StartHardRun()
-        {
-            OpenHub();
-            if (Engine.FindByPath("Canvas/LobbyPanel/PlayTab/ResumeRun", false) != null)
-                Program.Execute("click Canvas/LobbyPanel/PlayTab/ResumeRun/AbandonButton");
-            Program.Execute("click Canvas/LobbyPanel/PlayTab/Carousel/Difficulty/NextButton");
-            for (int i = 0; i < 2 && Loop == null; i++)
-            {
-                Program.Execute("click Canvas/LobbyPanel/PlayTab/Carousel/Content/Slot_0/HonorLevelCard(Clone)");
-                Engine.RunUntil(() => Loop != null, 2f);
-            }
-            Assert.True(Engine.RunUntil(() => Loop != null && Loop.CurrentPhase == GamePhase.AdvisorSelection, 5f));
-            Program.Execute("wait 1");
-        }
-
         static string Screen => ScreenText.Describe();
         static string[] Pool => SynergyPoolController.Instance.GetActivePool().Select(s => s.SynergyId).ToArray();
 
@@ -38,7 +22,7 @@ namespace Forge.Tests
         {
             OpenHub();
             SaveManager.Instance.UpdateLevelProgression("BambooGrove", 1); // a victory on Normal unlocks Hard
-            StartHardRun();
+            StartHonorRun(difficultySteps: 1, pick: false);
             Assert.Contains(Draft + "SynergyCount: 0/3", Screen);
             Assert.DoesNotContain("AdvisorSelection/Panel/AdvisorHand/AdvisorCard(Clone)", Screen);
 
@@ -58,7 +42,7 @@ namespace Forge.Tests
             Assert.Equal(3, Screen.Split('\n').Count(l => l.StartsWith("Canvas/TeamSynergyPanel/Rows/") && l.Contains("/NameText: ")));
             Assert.Equal("Guardia", Forge.Core.Systems.Economy.AdvisorManager.Instance.CurrentAdvisor.AdvisorId);
 
-            StartHardRun();
+            StartHonorRun(difficultySteps: 1, pick: false);
             Assert.Contains(Draft + "SynergyCount: 3/3", Screen);
             Assert.Contains(Draft + "Advisor/Name: Guardiã", Screen);
             Program.Execute($"click {Draft}StartButton");

@@ -76,7 +76,7 @@ namespace Forge.Tests
         }
 
         [Fact]
-        public void AnOptionIsChangedAndAProfileCreatedWithTheGamepadAlone()
+        public void AnOptionIsChangedAndAProfileCreatedAndLoadedAgainWithTheGamepadAlone()
         {
             Engine.LoadScene(Scenes.First);
             Program.Execute("wait 1");
@@ -101,6 +101,16 @@ namespace Forge.Tests
             Program.Execute("wait 1");
             var icons = Resources.Load<ProfileIconDatabaseSO>("ProfileIconDatabase").Icons;
             Assert.Equal(icons[1].Id, SaveManager.Instance.CurrentProfile.ProfileIconId);
+
+            Pad("buttonEast");                                 // from the hub back to the title
+            Program.Execute("wait 1");
+            Pad("buttonSouth");                                // Play: the profiles again, without the icon panel
+            Program.Execute("wait 1");
+            Pad("dpad/down");
+            Assert.Same(Engine.FindByPath("Canvas/ProfilePanel/Slots").transform.GetChild(0).gameObject, Selected);
+            Pad("buttonSouth");                                // the profile just created
+            Program.Execute("wait 1");
+            Assert.True(Engine.FindByPath("Canvas/LobbyPanel", false) != null);
             Assert.Empty(Engine.Exceptions);
         }
 

@@ -28,35 +28,6 @@ namespace Forge.Tests
         static GameLoopManager Loop => GameLoopManager.Instance;
         int _nextSlot;
 
-        /// <summary>Opens the hub's carousel (a profile in the first slot), raises the difficulty, clicks a map's card; true if a run started.</summary>
-        static bool ClickLevel(int level, int difficultySteps = 0)
-        {
-            OpenHub();
-            if (Engine.FindByPath("Canvas/LobbyPanel/PlayTab/ResumeRun", false) != null)
-                Program.Execute("click Canvas/LobbyPanel/PlayTab/ResumeRun/AbandonButton"); // the hub offers the last run first
-            for (int i = 0; i < difficultySteps; i++) Program.Execute("click " + Carousel + "Difficulty/NextButton");
-            // A click on a card centres its map; a click on the centred card starts it
-            for (int i = 0; i < 2 && Loop == null; i++)
-            {
-                Program.Execute($"click {Carousel}Content/Slot_{level}/HonorLevelCard(Clone)");
-                Engine.RunUntil(() => Loop != null, 2f); // through the loading screen
-            }
-            return Loop != null;
-        }
-
-        /// <summary>Starts a run from the carousel and passes the advisor pick to the first shop.</summary>
-        static void StartRun(int difficultySteps = 0)
-        {
-            Assert.True(ClickLevel(0, difficultySteps));
-            Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.AdvisorSelection, 5f));
-            Program.Execute("wait 1");
-            if (Engine.FindByPath("Canvas/DraftSelection/Panel", false) != null) // Hard drafts its advisor and three synergies
-                foreach (var path in new[] { "SynergyGrid/DraftSynergySlot(Clone)[0]", "SynergyGrid/DraftSynergySlot(Clone)[1]", "SynergyGrid/DraftSynergySlot(Clone)[2]", "StartButton" })
-                    Program.Execute("click Canvas/DraftSelection/Panel/" + path);
-            else Program.Execute("click Canvas/AdvisorSelection/Panel/AdvisorHand/AdvisorCard(Clone)");
-            Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Shopping, 5f));
-        }
-
         /// <summary>A round as typed: buys what the gold allows, places the new cards on free slots, starts the battle.</summary>
         void PlayRound()
         {
@@ -79,9 +50,9 @@ namespace Forge.Tests
         static int RelicBarIcons => Object.FindObjectsByType<HonorRelicIcon>(FindObjectsSortMode.None).Length;
 
         [Fact]
-        public void RunFromTheCarouselMeetsEventRelicAndOracleAndSavesItsVictory()
+        public void RunFromTheCarouselMeetsEventRelicAndOracleSavesItsVictoryAndTheHistoryOpensItsHallOfFame()
         {
-            StartRun();
+            StartHonorRun();
             Assert.True(Loop.IsHonorMode);
             Assert.Equal("RunConfig", HonorEventSystem.Instance.RunConfig.name);
             Assert.Equal("Monsoon", PreWaveEventSystem.Instance.CurrentEvent.name);
@@ -121,7 +92,6 @@ namespace Forge.Tests
             var profile = JsonUtility.FromJson<ProfileSaveData>(File.ReadAllText(Path.Combine(DataPath, "Saves", "profile_1.json")));
             Assert.Equal(2, profile.UnlockedHonorLevels);
             Assert.Equal(1, profile.LevelProgressions.Single(p => p.LevelId == "BambooGrove").MaxDifficultyUnlocked);
-            Assert.Contains("quest_unlock_honor", profile.CompletedProfileQuests);   // the unlock counted for the quest
             var entry = profile.HonorMatchHistory.Single();
             Assert.True(entry.IsVictory);
             Assert.False(File.Exists(Path.Combine(DataPath, "Saves", "run_0.json")));
@@ -137,6 +107,31 @@ namespace Forge.Tests
             Assert.Equal($"{"ui_honor_stats_rounds".Loc()} {entry.WavesPlayed}", Text("Canvas/LobbyPanel/HistoryTab/HallOfFame/Stats/Waves"));
             Assert.Equal(Text(row + "/Timestamp"), Text("Canvas/LobbyPanel/HistoryTab/HallOfFame/Timestamp"));
             Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void WinningAMapRaisesTheUnlockWithTheNextLevelsIndexAndItsQuestCountsIt()
+        {
+            OpenHub();
+            SaveManager.Instance.UpdateLevelProgression("BambooGrove", 1); // EmberPeak (level 1) opens
+            StartHonorRun(level: 1);
+            var unlocked = new System.Collections.Generic.List<int>();
+            BattleEventBus.Instance.OnHonorLevelUnlocked += unlocked.Add;
+            while (!HonorRunStats.Instance.HasAchievedVictory)
+            {
+                Assert.True(Engine.RunUntil(() => AtRest, 60f), "the wave did not come back to rest");
+                var (phase, wave) = (Loop.CurrentPhase, Loop.CurrentWave);
+                if (phase == GamePhase.RelicSelection) Program.Execute("click Canvas/HonorRelicSelection/Cards/RelicCard(Clone)");
+                else if (phase == GamePhase.OracleEvent)
+                {
+                    Engine.RunSeconds(2f); // the oracle's entrance
+                    Program.Execute("click Canvas/HonorOracle/Cards/OracleCard(Clone)");
+                }
+                else Loop.DevSkipWave();   // the developer console's "skipwave": the wave won
+                Assert.True(Engine.RunUntil(() => Loop.CurrentPhase != phase || Loop.CurrentWave != wave, 60f));
+            }
+            Assert.Equal(new[] { 2 }, unlocked);   // Jade Temple's index, not the difficulty the win unlocks (1)
+            Assert.Contains("quest_unlock_honor", SaveManager.Instance.CurrentProfile.CompletedProfileQuests);
         }
 
         [Fact]
@@ -159,7 +154,7 @@ namespace Forge.Tests
         [Fact]
         public void StartWithShieldRelicShieldsThePlayerUnitsWhenCombatStarts()
         {
-            StartRun();
+            StartHonorRun();
             Assert.True(RelicManager.Instance.AddRelicById("dawn_shield")); // as an oracle gift or quest reward grants it
             PlayRound();
             Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Combat, 30f));
@@ -173,7 +168,7 @@ namespace Forge.Tests
         [Fact]
         public void OracleBlessingExpiresAfterItsCombatsWhileAPermanentOneStays()
         {
-            StartRun();
+            StartHonorRun();
             var oracle = HonorEventSystem.Instance.RunConfig.AvailableOracles[0];
             OracleManager.Instance.ProcessOracleChoice(oracle.Choices[0]); // Fúria Passageira: 1 combate
             OracleManager.Instance.ProcessOracleChoice(oracle.Choices[1]); // Pele de Ferro: permanente
@@ -193,7 +188,7 @@ namespace Forge.Tests
         {
             OpenHub();
             SaveManager.Instance.UpdateLevelProgression("BambooGrove", 1);
-            StartRun(difficultySteps: 1);
+            StartHonorRun(difficultySteps: 1);
             Assert.True(HonorEventSystem.Instance.IsDeathPenaltyEnabled);
 
             // Two returned bench units (hand cards with their state), bond 0 and full bond

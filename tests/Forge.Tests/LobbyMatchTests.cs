@@ -18,7 +18,7 @@ namespace Forge.Tests
         static bool AtRest => Loop.CurrentPhase == GamePhase.Shopping || Loop.CurrentPhase == GamePhase.GameOver;
 
         [Fact]
-        public void WholeMatchReachesGameOverWithStandingsForEveryPlayer()
+        public void WholeMatchReachesGameOverWithStandingsForEveryPlayerAndPlayAgainStartsEmpty()
         {
             StartLobbyMatch();
             Assert.Equal(4, LobbyManager.Instance.Players.Count);

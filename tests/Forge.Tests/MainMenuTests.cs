@@ -154,7 +154,7 @@ namespace Forge.Tests
         }
 
         [Fact]
-        public void AMatchLeftMidwayIsOfferedInTheHubToResumeOrAbandon()
+        public void AMatchLeftMidwayIsOfferedInTheHubToResumeWithItsHandShownAndTheShopClosedOrToAbandon()
         {
             Engine.LoadScene(Scenes.First);
             CreateProfile(slotIndex: 0, iconIndex: 0);

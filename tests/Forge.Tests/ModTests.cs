@@ -68,7 +68,7 @@ namespace Forge.Tests
         }
 
         [Fact]
-        public void TheHubListsAWizardModAHandMadeFolderAndABuiltInModButNotAManifestWithoutId()
+        public void TheHubListsAWizardModForTheDropdownsTamerAHandMadeFolderAndABuiltInModButNotAManifestWithoutId()
         {
             WriteMod("handmade", "{\"Id\":\"com.me.handmade\",\"Name\":\"Hand Made\",\"Version\":\"1\"}");
             WriteMod("noid", "{\"Name\":\"No Id\"}");

@@ -109,10 +109,21 @@ namespace Forge.Tests
             Type("wait 1");
             Assert.Equal("Jogar", Text("Canvas/MainPanel/PlayButton/Text"));     // a panel listening to OnLanguageChanged
 
-            // The Gameplay scene has its own LocalizationManager: the saved language is applied to it as it loads
+            // The LocalizationManager lives on into the Gameplay scene, in the saved language
             StartLobbyMatch();
             Assert.Equal("Loja Nv. 1", Text("Canvas/ShopPanel/ShopHand/ShopLevelText"));
             Assert.Equal("Pausado", Text("Canvas/PauseMenu/Panel/Content/Title"));
+        }
+
+        [Fact]
+        public void WithPortugueseSavedTheHonorTimelineReadsPortugueseAsTheRunOpens()
+        {
+            OpenHub();
+            var data = Settings;
+            data.LanguageCode = "pt-BR";
+            GameSettings.Instance.Save(data);   // as the Options' Apply does
+            StartHonorRun(pick: false);
+            Assert.Equal("ONDA 1 - COMBATE", Text("Canvas/HonorTimeline/CurrentWave"));   // set in OnEnable, as the scene loads
         }
 
         [Fact]
@@ -141,7 +152,7 @@ namespace Forge.Tests
         }
 
         [Fact]
-        public void EveryKeyTheShippedDataNamesHasAnEntryInBothTablesAndTheHubShowsNoRawKey()
+        public void EveryKeyTheShippedDataAndViewsNameHasAnEntryInBothTablesAndTheHubShowsNoRawKey()
         {
             OpenHub();
             // The key fields of the shipped data, and the keys the code builds from their ids
@@ -153,7 +164,9 @@ namespace Forge.Tests
                 .Concat(Resources.LoadAll<CosmeticSO>("Cosmetics").Select(c => c.CosmeticNameLocKey))
                 .Concat(Resources.LoadAll<HonorLevelConfigSO>("HonorMode/Levels").Select(l => l.LevelNameLocKey))
                 .Concat(Resources.LoadAll<HonorDifficultyConfigSO>("HonorMode/Difficulties").SelectMany(d => new[] { d.DifficultyName, d.TooltipDescription }))
-                .Concat(Resources.Load<RankSystemConfigSO>("RankSystemConfig").Tiers.Select(t => t.DisplayNameLocKey)).ToList();
+                .Concat(Resources.Load<RankSystemConfigSO>("RankSystemConfig").Tiers.Select(t => t.DisplayNameLocKey))
+                .Concat(new[] { "Views", "Prefabs" }.SelectMany(folder => Resources.LoadAll<GameObject>(folder))
+                    .SelectMany(view => view.GetComponentsInChildren<LocalizedText>(true).Select(t => t.LocalizationKey))).ToList();
             var oracle = Resources.Load<HonorOracleEventSO>("HonorMode/Oracles/CrossroadsOfFate");
             var rawKey = new Regex(@"\[[a-z][a-z0-9]*_[a-z0-9_]+\]");
             foreach (var lang in new[] { "en-US", "pt-BR" })

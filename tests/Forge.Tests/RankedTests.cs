@@ -63,7 +63,7 @@ namespace Forge.Tests
         }
 
         [Fact]
-        public void PlayerMeetsTheSnapshotAnotherPlayerUploadedThenSeesTheRPChangeAndTheLeaderboard()
+        public void PlayerMeetsTheSnapshotAnotherPlayerUploadedThenSeesTheRPChangeItsTierAndBarAndTheLeaderboard()
         {
             // Bob (his own data folder and Firebase user) plays his first battle, which uploads his team, then abandons
             Register("bob", "Bob");

@@ -37,6 +37,37 @@ namespace Forge.Tests
             Forge.Player.Program.Execute("wait 1");
         }
 
+        /// <summary>Opens the hub's carousel (a profile in the first slot), raises the difficulty, clicks a map's card; true if a run started.</summary>
+        protected static bool ClickLevel(int level, int difficultySteps = 0)
+        {
+            OpenHub();
+            if (Engine.FindByPath("Canvas/LobbyPanel/PlayTab/ResumeRun", false) != null)
+                Forge.Player.Program.Execute("click Canvas/LobbyPanel/PlayTab/ResumeRun/AbandonButton"); // the hub offers the last run first
+            for (int i = 0; i < difficultySteps; i++) Forge.Player.Program.Execute("click Canvas/LobbyPanel/PlayTab/Carousel/Difficulty/NextButton");
+            // A click on a card centres its map; a click on the centred card starts it
+            for (int i = 0; i < 2 && Forge.Core.Systems.GameLoopManager.Instance == null; i++)
+            {
+                Forge.Player.Program.Execute($"click Canvas/LobbyPanel/PlayTab/Carousel/Content/Slot_{level}/HonorLevelCard(Clone)");
+                Engine.RunUntil(() => Forge.Core.Systems.GameLoopManager.Instance != null, 2f); // through the loading screen
+            }
+            return Forge.Core.Systems.GameLoopManager.Instance != null;
+        }
+
+        /// <summary>Starts a run on a map from the carousel to its pick (the advisor hand; on Hard the draft), then, unless told not to,
+        /// picks as typed (the first advisor, or the draft's first three synergies) up to the first shop.</summary>
+        protected static void StartHonorRun(int difficultySteps = 0, int level = 0, bool pick = true)
+        {
+            Assert.True(ClickLevel(level, difficultySteps));
+            Assert.True(Engine.RunUntil(() => Forge.Core.Systems.GameLoopManager.Instance.CurrentPhase == Forge.Core.Enums.GamePhase.AdvisorSelection, 5f));
+            Forge.Player.Program.Execute("wait 1");
+            if (!pick) return;
+            if (Engine.FindByPath("Canvas/DraftSelection/Panel", false) != null) // Hard drafts its advisor and three synergies
+                foreach (var path in new[] { "SynergyGrid/DraftSynergySlot(Clone)[0]", "SynergyGrid/DraftSynergySlot(Clone)[1]", "SynergyGrid/DraftSynergySlot(Clone)[2]", "StartButton" })
+                    Forge.Player.Program.Execute("click Canvas/DraftSelection/Panel/" + path);
+            else Forge.Player.Program.Execute("click Canvas/AdvisorSelection/Panel/AdvisorHand/AdvisorCard(Clone)");
+            Assert.True(Engine.RunUntil(() => Forge.Core.Systems.GameLoopManager.Instance.CurrentPhase == Forge.Core.Enums.GamePhase.Shopping, 5f));
+        }
+
         public void Dispose()
         {
             Engine.Reset();

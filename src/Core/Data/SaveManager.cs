@@ -249,8 +249,6 @@ namespace Forge.Core.Systems
             if (maxDifficultyUnlocked > progression.MaxDifficultyUnlocked)
             {
                 progression.MaxDifficultyUnlocked = maxDifficultyUnlocked;
-                // Nova dificuldade liberada (e os mapas que a pedem): as quests de desbloqueio de Honra contam
-                Forge.Core.Systems.Events.BattleEventBus.Instance?.TriggerHonorLevelUnlocked(maxDifficultyUnlocked);
             }
 
             WriteProfile();

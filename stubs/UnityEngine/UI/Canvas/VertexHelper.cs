@@ -40,12 +40,6 @@ namespace UnityEngine.UI
         public void Clear() { m_Verts.Clear(); m_Indices.Clear(); }
         public void Dispose() => Clear();
 
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0, Vector4 uv1, Vector4 uv2, Vector4 uv3, Vector3 normal, Vector4 tangent) =>
-            m_Verts.Add(new UIVertex { position = position, color = color, uv0 = uv0, uv1 = uv1, uv2 = uv2, uv3 = uv3, normal = normal, tangent = tangent });
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0, Vector4 uv1, Vector3 normal, Vector4 tangent) =>
-            AddVert(position, color, uv0, uv1, default(Vector4), default(Vector4), normal, tangent);
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0) =>
-            AddVert(position, color, uv0, default(Vector4), UIVertex.simpleVert.normal, UIVertex.simpleVert.tangent);
         public void AddVert(UIVertex v) => m_Verts.Add(v);
 
         public void AddTriangle(int idx0, int idx1, int idx2) { m_Indices.Add(idx0); m_Indices.Add(idx1); m_Indices.Add(idx2); }

@@ -93,22 +93,10 @@ namespace UnityEngine.UI
         public virtual void SetVerticesDirty() { }
         public virtual void SetMaterialDirty() { }
 
-        /// <summary>Unity's default: one quad covering the rect, in this graphic's colour.</summary>
-        protected virtual void OnPopulateMesh(VertexHelper vh)
-        {
-            var r = GetPixelAdjustedRect();
-            Color32 c = color;
-            vh.Clear();
-            vh.AddVert(new Vector3(r.xMin, r.yMin), c, new Vector4(0f, 0f, 0f, 0f));
-            vh.AddVert(new Vector3(r.xMin, r.yMax), c, new Vector4(0f, 1f, 0f, 0f));
-            vh.AddVert(new Vector3(r.xMax, r.yMax), c, new Vector4(1f, 1f, 0f, 0f));
-            vh.AddVert(new Vector3(r.xMax, r.yMin), c, new Vector4(1f, 0f, 0f, 0f));
-            vh.AddTriangle(0, 1, 2);
-            vh.AddTriangle(2, 3, 0);
-        }
+        /// <summary>Overridden by graphics that build their own mesh (UIRadarChart); nothing draws, so nothing calls it.</summary>
+        protected virtual void OnPopulateMesh(VertexHelper vh) { }
 
         public virtual void SetNativeSize() { }
-        public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : Rect.zero;
 
         // ── Colour fades act on the CanvasRenderer (not on color), at once: nothing is drawn in between ──
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true);

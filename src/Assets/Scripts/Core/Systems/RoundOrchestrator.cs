@@ -502,6 +502,7 @@ namespace Forge.Core.Systems
                         save.CurrentProfile.UnlockedHonorLevels = currentLevelIndex + 2; 
                         save.SaveProfile();
                         Debug.Log($"<color=green>[RoundOrchestrator]</color> New Honor Level Unlocked! Total Unlocked: {save.CurrentProfile.UnlockedHonorLevels}");
+                        BattleEventBus.Instance?.TriggerHonorLevelUnlocked(currentLevelIndex + 1);
                     }
 
                     // Unlock the NEXT Difficulty for the CURRENT Level

@@ -19,7 +19,7 @@ namespace Forge.Core.Settings
     /// - SetCombatSpeed(i): grava a velocidade de combate escolhida no HUD.
     ///
     /// Singleton persistente (DontDestroyOnLoad); a cena inicial deve conter um.
-    /// Ao carregar cada cena, reaplica o que depende de objetos da cena (idioma, câmera, GameLoopManager).
+    /// Ao carregar cada cena, reaplica o que depende de objetos da cena (câmera, GameLoopManager).
     /// </summary>
     public class GameSettings : MonoBehaviour
     {
@@ -82,8 +82,6 @@ namespace Forge.Core.Settings
 
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
-            // O LocalizationManager é da cena (não persiste): o da nova cena começa no idioma padrão
-            ApplyLanguage();
             ApplySceneSettings();
         }
 

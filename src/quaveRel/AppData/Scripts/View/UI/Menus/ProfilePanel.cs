@@ -89,6 +89,7 @@ namespace Forge.View.UI.Menus
             SetButtonsInteractable(true);
             UpdateLocalizations();
             RefreshSlots();
+            if (_iconSelectionPanel != null) _iconSelectionPanel.gameObject.SetActive(false);
             _juicePanel.Open();
         }
 

@@ -342,7 +342,11 @@ namespace Forge.View.UI
                 return false;
             }
             // Sheng variant: the card reads it from the unit state (ShopCardAdapter.IsSheng)
-            if (isSheng && unitState != null) { unitState.IsSheng = true; unitState.ShengElement = (int)shengElement; }
+            if (isSheng && unitState != null)
+            {
+                unitState.IsSheng = true;
+                unitState.ShengElement = (int)shengElement;
+            }
 
             // Instantiate the card prefab with shop theme for consistent visuals
             var card = Instantiate(_cardPrefab, _handManager.transform);

@@ -13,7 +13,7 @@ using Xunit;
 namespace Forge.Tests
 {
     /// <summary>The first-run tutorial in a new profile's first match, and the hub's glossary and guide, as typed.</summary>
-    public class TutorialGlossaryHistoryTests : GameTest
+    public class TutorialGlossaryGuideTests : GameTest
     {
         const string Bubble = "Canvas/Tutorial/View/Bubble";
         const string Glossary = "Canvas/LobbyPanel/GlossaryTab";
@@ -25,15 +25,6 @@ namespace Forge.Tests
         static string Text(string path) => Engine.FindByPath(path).GetComponent<TMPro.TMP_Text>().text;
         static bool Active(string path) => Engine.FindByPath(path, false) != null;
         ProfileSaveData SavedProfile() => JsonUtility.FromJson<ProfileSaveData>(File.ReadAllText(Path.Combine(DataPath, "Saves", "profile_1.json")));
-
-        /// <summary>From the hub's carousel through the advisor pick to the first shop.</summary>
-        static void StartHonorRun()
-        {
-            Type("click Canvas/LobbyPanel/PlayTab/Carousel/Content/Slot_0/HonorLevelCard(Clone)");
-            Assert.True(Engine.RunUntil(() => Loop != null && Loop.CurrentPhase == GamePhase.AdvisorSelection, 10f));
-            Type("wait 1", "click Canvas/AdvisorSelection/Panel/AdvisorHand/AdvisorCard(Clone)");
-            Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Shopping, 10f));
-        }
 
         static void SaveAndQuitToTheHub() =>
             Type("key Escape", "wait 1", "click Canvas/PauseMenu/Panel/Content/QuitButton", "wait 1",
