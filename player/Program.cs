@@ -53,7 +53,10 @@ namespace Forge.Player
             {
                 case "quit": case "exit": return false;
                 case "help": Console.WriteLine(Help); break;
-                case "wait": Engine.RunSeconds(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture)); break;
+                case "wait":
+                    if (float.TryParse(arg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float seconds)) Engine.RunSeconds(seconds);
+                    else Console.WriteLine("not a number of seconds: " + arg);
+                    break;
                 case "key":
                     if (Enum.TryParse(arg, true, out KeyCode key)) { Engine.PressKey(key); Engine.Step(2); }
                     else Console.WriteLine("unknown key: " + arg);
