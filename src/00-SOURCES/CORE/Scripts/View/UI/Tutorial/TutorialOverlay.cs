@@ -47,6 +47,7 @@ namespace Forge.View.UI.Tutorial
         private Tween _fadeTween;
         private Tween _spotlightTween;
         private Tween _pulseTween;
+        private Coroutine _spotlightRoutine;
         private bool _isVisible;
         private Vector2 _targetSpotlightCenter;
         private Vector2 _targetSpotlightSize;
@@ -207,7 +208,8 @@ namespace Forge.View.UI.Tutorial
         private void AnimateSpotlight(Vector2 center, Vector2 size)
         {
             _spotlightTween?.Kill();
-            StartCoroutine(TweenSpotlightTo(center, size, _spotlightMoveDuration));
+            if (_spotlightRoutine != null) StopCoroutine(_spotlightRoutine);
+            _spotlightRoutine = StartCoroutine(TweenSpotlightTo(center, size, _spotlightMoveDuration));
 
             if (_pulseHighlight && _pulseRing != null)
             {
@@ -227,6 +229,7 @@ namespace Forge.View.UI.Tutorial
         public void ClearSpotlight()
         {
             _hasSpotlight = false;
+            if (_spotlightRoutine != null) { StopCoroutine(_spotlightRoutine); _spotlightRoutine = null; }
             _pulseTween?.Kill();
             if (_pulseRing != null) _pulseRing.gameObject.SetActive(false);
             SetSpotlightShaderParams(Vector2.zero, Vector2.zero);
