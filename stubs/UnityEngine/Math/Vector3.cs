@@ -63,6 +63,12 @@ namespace UnityEngine
 
         public static float Dot(Vector3 lhs, Vector3 rhs) => lhs.x * rhs.x + lhs.y * rhs.y + lhs.z * rhs.z;
 
+        public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
+        {
+            float sqrMag = Dot(planeNormal, planeNormal);
+            return sqrMag < 1e-10f ? vector : vector - planeNormal * (Dot(vector, planeNormal) / sqrMag);
+        }
+
         public static Vector3 Cross(Vector3 lhs, Vector3 rhs) => new Vector3(
             lhs.y * rhs.z - lhs.z * rhs.y,
             lhs.z * rhs.x - lhs.x * rhs.z,

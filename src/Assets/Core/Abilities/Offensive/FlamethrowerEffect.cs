@@ -60,7 +60,7 @@ namespace Forge.Core.Abilities
             {
                 if (unit == null || unit.IsDead || unit.Team == context.Caster.Team) continue;
 
-                Vector3 toUnit = (unit.transform.position - casterPos).normalized;
+                Vector3 toUnit = Vector3.ProjectOnPlane(unit.transform.position - casterPos, Vector3.up).normalized;
                 float angle = Vector3.Angle(casterFwd, toUnit);
                 float dist = Vector3.Distance(casterPos, unit.transform.position);
 
