@@ -13,7 +13,7 @@ namespace Forge.Core.Systems.Player
             // Sistemas e nomes reservados
             "admin", "mod", "system", "forge", "dev", "evrinex",
             // Palavrões em inglês
-            "fuck", "shit", "bitch", "asshole", "cunt", "dick", "fag", "nigger", "nigga", "slut", "whore",
+            "fuck", "shit", "bitch", "asshole", "cunt", "dick", "fag", "faggot", "nigger", "nigga", "slut", "whore",
             // Palavrões em português
             "porra", "caralho", "buceta", "fode", "puta", "viado", "cu", "mierda", "puto", "pendejo"
         };
@@ -33,9 +33,10 @@ namespace Forge.Core.Systems.Player
             }
 
             string lowerName = name.ToLowerInvariant();
+            string lettersOnly = Regex.Replace(lowerName, "[0-9]", "");
             foreach (var word in BlockedWords)
             {
-                if (lowerName.Contains(word))
+                if (word.Length <= 3 ? lettersOnly == word : lowerName.Contains(word))
                 {
                     errorMessage = "ui_ranked_register_error_profanity";
                     return false;
