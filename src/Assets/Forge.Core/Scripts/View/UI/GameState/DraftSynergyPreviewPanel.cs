@@ -163,6 +163,7 @@ namespace Forge.View.UI.GameState
             if (_masterySection == null) return;
 
             SynergyTierDefinition masteryTier = null;
+            if (synergy.Tiers != null)
             foreach (var tier in synergy.Tiers)
             {
                 if (tier.IsMastery)
