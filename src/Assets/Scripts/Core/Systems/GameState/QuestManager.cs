@@ -369,16 +369,7 @@ namespace Forge.Core.Systems.GameState
                     }
                 }
 
-                if (runModified)
-                {
-                    for (int i = saveManager.CurrentRun.ActiveRunQuests.Count - 1; i >= 0; i--)
-                    {
-                        if (saveManager.CurrentRun.ActiveRunQuests[i].IsCompleted)
-                        {
-                            saveManager.CurrentRun.ActiveRunQuests.RemoveAt(i);
-                        }
-                    }
-                }
+                // Completed run quests stay in the list so StartQuest does not restart them this run.
             }
 
             if (profileModified)
