@@ -31,6 +31,10 @@ namespace Forge.Core.Data.Platform
 
         public uint GetEffectiveSteamAppId()
         {
+            if (Application.isEditor && UseDevAppIdInEditor)
+            {
+                return DevSteamAppId;
+            }
             return SteamAppId;
         }
         
