@@ -377,6 +377,7 @@ namespace Forge.View.UI.Online
             _btnChatDanger = CreateButton("Btn_Danger", _quickChatBar, "ui_quick_chat_btn_danger".Loc(), new Color(0.75f, 0.22f, 0.22f));
 
             var cdOverlayGo = CreateUIElement("CooldownOverlay", _quickChatBar);
+            cdOverlayGo.AddComponent<LayoutElement>().ignoreLayout = true;
             SetStretch(cdOverlayGo);
             _cooldownOverlay = cdOverlayGo.AddComponent<Image>();
             _cooldownOverlay.color = new Color(0f, 0f, 0f, 0.65f);
