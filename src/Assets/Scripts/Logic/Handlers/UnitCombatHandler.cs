@@ -106,6 +106,7 @@ namespace Forge.Core.Logic.Handlers
             if (CurrentTarget != null && CurrentTarget.IsDead)
             {
                 OnTargetDied?.Invoke();
+                if (_forcedTarget != null && _forcedTarget.IsDead) _forcedTarget = null;
                 ClearTarget();
             }
         }
