@@ -139,6 +139,7 @@ namespace Forge.View.UI.Juice.Systems
             {
                 if (_graphics[i] != null)
                 {
+                    _graphics[i].DOKill();
                     if (instant)
                     {
                         _graphics[i].color = _originalColors[i];
@@ -154,6 +155,7 @@ namespace Forge.View.UI.Juice.Systems
             {
                 if (_childTransforms[i] != null)
                 {
+                    _childTransforms[i].DOKill();
                     if (instant)
                     {
                         _childTransforms[i].localScale = _originalScales[i];
@@ -204,6 +206,7 @@ namespace Forge.View.UI.Juice.Systems
                 }
                 else
                 {
+                    _graphics[i].DOKill();
                     _graphics[i].color = targetColor;
                 }
             }
@@ -225,6 +228,7 @@ namespace Forge.View.UI.Juice.Systems
                 }
                 else
                 {
+                    _childTransforms[i].DOKill();
                     _childTransforms[i].localScale = targetScale;
                 }
             }
