@@ -36,6 +36,7 @@ namespace Forge.View.UI.Events
         private WuXingEventSO _currentEvent;
         private Tween _pulseTween;
         private Tween _glowTween;
+        private Tween _hideTween;
         private bool _isVisible;
         private bool _isHovered;
 
@@ -77,6 +78,9 @@ namespace Forge.View.UI.Events
         public void Show(WuXingEventSO eventData)
         {
             if (eventData == null) return;
+
+            _hideTween?.Kill();
+            _hideTween = null;
 
             _currentEvent = eventData;
             gameObject.SetActive(true);
@@ -211,6 +215,7 @@ namespace Forge.View.UI.Events
             });
 
             seq.SetLink(gameObject);
+            _hideTween = seq;
         }
 
         private void StartPulseAnimation()
