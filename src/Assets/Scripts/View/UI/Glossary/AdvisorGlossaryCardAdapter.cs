@@ -368,6 +368,7 @@ namespace Forge.View.UI.Glossary
                 if (target != null)
                 {
                     target.DOKill();
+                    DOTween.Kill(this, true);
                     target.DOPunchScale(Vector3.one * 0.1f, 0.2f, 10, 1f).SetTarget(this);
                 }
             }
