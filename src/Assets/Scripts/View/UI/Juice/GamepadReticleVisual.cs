@@ -231,19 +231,21 @@ namespace Forge.View.UI.Juice
 
         public void PlayActionPulse()
         {
+            _fadeTween?.Complete();
             transform.DOKill(true);
-            transform.DOPunchScale(Vector3.one * 0.25f, 0.22f, 15, 0.8f).SetTarget(this);
+            transform.DOPunchScale(Vector3.one * 0.25f, 0.22f, 15, 0.8f).SetTarget(transform);
             if (_pointerRoot != null)
             {
                 _pointerRoot.DOKill(true);
-                _pointerRoot.DOPunchPosition(Vector3.down * 0.35f, 0.2f, 10, 0.5f).SetTarget(this);
+                _pointerRoot.DOPunchPosition(Vector3.down * 0.35f, 0.2f, 10, 0.5f).SetTarget(_pointerRoot);
             }
         }
 
         public void PlayInvalidShake()
         {
+            _moveTween?.Complete();
             transform.DOKill(true);
-            transform.DOShakePosition(0.25f, 0.18f).SetTarget(this);
+            transform.DOShakePosition(0.25f, 0.18f).SetTarget(transform);
             SetState(ReticleState.Invalid);
         }
 
