@@ -452,7 +452,7 @@ namespace Forge.View.UI.Juice
             // Check bottom edge - se não cabe embaixo, mostrar acima
             if (position.y - tooltipSize.y < margin)
             {
-                position.y = position.y + tooltipSize.y + 20f; // +20 para offset do cursor
+                position.y = position.y + 20f; // +20 para offset do cursor
                 pivot.y = 0f;
             }
 
