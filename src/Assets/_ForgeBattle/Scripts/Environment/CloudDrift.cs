@@ -47,7 +47,7 @@ namespace ForgeBattle.Environment
             transform.position = currentPos;
 
             // 3. Limites de teletransporte suave para continuidade
-            if (Vector3.Dot(transform.position - _spawner.transform.position, _driftDirection) > _boundary)
+            if (_spawner != null && Vector3.Dot(transform.position - _spawner.transform.position, _driftDirection) > _boundary)
             {
                 // Teletransporta para o lado oposto para simular looping
                 transform.position -= _driftDirection * (2f * _boundary);
