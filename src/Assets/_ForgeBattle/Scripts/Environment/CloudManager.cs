@@ -34,7 +34,8 @@ namespace ForgeBattle.Environment
             if (ActiveProfile != _lastProfile && ActiveProfile != null)
             {
                 ApplyProfileToShader(ActiveProfile);
-                _spawner.UpdateActiveClouds(ActiveProfile);
+                if (_lastProfile == null) _spawner.Spawn(ActiveProfile);
+                else _spawner.UpdateActiveClouds(ActiveProfile);
                 _lastProfile = ActiveProfile;
             }
             else if (Application.isEditor && !Application.isPlaying && ActiveProfile != null)
