@@ -148,8 +148,9 @@ namespace Forge.View.UI.Cosmetics
                 if (mannequin.HatRect != null)
                 {
                     mannequin.HatRect.DOKill();
-                    mannequin.HatRect.localScale = Vector3.one * 1.5f;
-                    mannequin.HatRect.DOScale(1f, 0.4f).SetEase(Ease.OutBounce);
+                    float targetScale = _currentSelectedCosmetic.GetSettingsForStage(mannequin.TargetStage).ScaleMultiplier;
+                    mannequin.HatRect.localScale = Vector3.one * 1.5f * targetScale;
+                    mannequin.HatRect.DOScale(targetScale, 0.4f).SetEase(Ease.OutBounce);
                 }
             }
         }
