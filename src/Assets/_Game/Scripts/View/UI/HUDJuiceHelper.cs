@@ -24,6 +24,7 @@ namespace Forge.View.UI.Core
                 var cg = panel.GetComponent<CanvasGroup>();
                 if (cg != null)
                 {
+                    cg.DOKill();
                     if (immediate)
                     {
                         cg.alpha = 1f;
@@ -67,6 +68,7 @@ namespace Forge.View.UI.Core
                 {
                     cg.blocksRaycasts = false;
                     cg.interactable = false;
+                    cg.DOKill();
                     cg.DOFade(0f, 0.2f).OnComplete(() =>
                     {
                         if (deactivate)
