@@ -33,6 +33,7 @@ namespace Forge.Core.StatusEffects
             _currentShield = Mathf.Min(_currentShield, _maxShield);
             
             float remainingDamage = incomingDamage - absorbed;
+            float overflowDamage = Mathf.Max(0, remainingDamage - _currentShield);
             
             // Se a shield quebrou (recebeu mais dano que a shield suporta)
             if (remainingDamage >= _currentShield)
@@ -41,7 +42,8 @@ namespace Forge.Core.StatusEffects
                 RemainingDuration = 0;
             }
             
-            return Mathf.Max(0, remainingDamage - _currentShield);
+            _currentShield = Mathf.Max(0, _currentShield - remainingDamage);
+            return overflowDamage;
         }
 
         private void Explode(UnitEntity owner)
