@@ -132,7 +132,7 @@ namespace Forge.Core.Abilities.VFX
         {
             if (!_initialized) return;
             
-            if (_hasHit && !_config.IsPiercing)
+            if (_hasHit)
             {
                 return;
             }
@@ -296,7 +296,7 @@ namespace Forge.Core.Abilities.VFX
             }
             
             if (_config.IsHeal) target.Heal(damage);
-            else target.TakeDamage(damage, _config.Caster.gameObject, isCrit);
+            else target.TakeDamage(damage, _config.Caster != null ? _config.Caster.gameObject : null, isCrit);
             
             // Status Effects (Bleed, Burn, etc.)
             if (_config.ApplyStatus && Random.value < _config.StatusChance)
@@ -330,12 +330,13 @@ namespace Forge.Core.Abilities.VFX
         private void ApplyStatusEffect(UnitEntity target)
         {
             if (StatusEffectSystem.Instance == null) return;
+            GameObject caster = _config.Caster != null ? _config.Caster.gameObject : null;
             
             StatusEffects.IStatusEffect effect = _config.StatusType switch
             {
-                StatusType.Burn => new StatusEffects.DamageOverTimeStatusEffect("debuff_burn", "debuff_burn", _config.StatusDuration, (_config.StatusValue <= 1f ? target.MaxHealth * _config.StatusValue : _config.StatusValue), _config.Caster.gameObject, false, 1f, 0f),
-                StatusType.Poison => new StatusEffects.DamageOverTimeStatusEffect("debuff_poison", "debuff_poison", _config.StatusDuration, (_config.StatusValue <= 1f ? target.MaxHealth * _config.StatusValue : _config.StatusValue), _config.Caster.gameObject, false, 1f, 0f),
-                StatusType.Bleed => new StatusEffects.DamageOverTimeStatusEffect("debuff_bleed", "debuff_bleed", _config.StatusDuration, (_config.StatusValue <= 1f ? target.MaxHealth * _config.StatusValue : _config.StatusValue), _config.Caster.gameObject, false, 1f, 0f),
+                StatusType.Burn => new StatusEffects.DamageOverTimeStatusEffect("debuff_burn", "debuff_burn", _config.StatusDuration, (_config.StatusValue <= 1f ? target.MaxHealth * _config.StatusValue : _config.StatusValue), caster, false, 1f, 0f),
+                StatusType.Poison => new StatusEffects.DamageOverTimeStatusEffect("debuff_poison", "debuff_poison", _config.StatusDuration, (_config.StatusValue <= 1f ? target.MaxHealth * _config.StatusValue : _config.StatusValue), caster, false, 1f, 0f),
+                StatusType.Bleed => new StatusEffects.DamageOverTimeStatusEffect("debuff_bleed", "debuff_bleed", _config.StatusDuration, (_config.StatusValue <= 1f ? target.MaxHealth * _config.StatusValue : _config.StatusValue), caster, false, 1f, 0f),
                 StatusType.Slow => new StatusEffects.StatModifierStatusEffect("debuff_slow", "debuff_slow", _config.StatusDuration, false, new StatusEffects.StatModData[] { new StatusEffects.StatModData { Stat = Enums.StatType.Speed, Value = -_config.StatusValue } }),
                 StatusType.Stun => new StatusEffects.CrowdControlStatusEffect("debuff_stun", "debuff_stun", _config.StatusDuration, StatusEffects.CCType.Stun, null),
                 StatusType.Root => new StatusEffects.CrowdControlStatusEffect("debuff_root", "debuff_root", _config.StatusDuration, StatusEffects.CCType.Root, null),
@@ -368,7 +369,7 @@ namespace Forge.Core.Abilities.VFX
                 {
                     // Falloff
                     float falloff = 1f - (dist / _config.ExplosionRadius * 0.5f);
-                    unit.TakeDamage(explosionDamage * falloff, _config.Caster.gameObject, false);
+                    unit.TakeDamage(explosionDamage * falloff, _config.Caster != null ? _config.Caster.gameObject : null, false);
                 }
             }
             
