@@ -102,8 +102,10 @@ namespace Forge.Core.Systems.AI
         }
         
         public List<UnitStatsSO> Reroll(string targetSpeciesId, ElementType targetElement, int biasedSlots, int currentRound) {
-            _rerollCount++;
-            return GenerateShopBiasedTo(targetSpeciesId, targetElement, biasedSlots, currentRound);
+            int count = _rerollCount + 1;
+            var shop = GenerateShopBiasedTo(targetSpeciesId, targetElement, biasedSlots, currentRound);
+            _rerollCount = count;
+            return shop;
         }
         
         public void RemoveFromShop(UnitStatsSO unit)
