@@ -44,7 +44,8 @@ namespace Forge.Core.Systems.AI
             while (true)
             {
                 var bestPair = FindBestAbsorptionPair();
-                if (bestPair == null)
+                if (bestPair == null ||
+                    CalculateAbsorptionScore(bestPair.Value.absorber, bestPair.Value.sacrifice) < 0f)
                 {
                     break;
                 }
