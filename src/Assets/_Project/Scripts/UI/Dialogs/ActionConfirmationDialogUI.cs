@@ -69,7 +69,7 @@ namespace Forge.View.UI.Dialogs
                 GameLoopManager.Instance.OnPhaseChanged += HandlePhaseChanged;
 
             if (_backdrop != null) _backdrop.gameObject.SetActive(false);
-            gameObject.SetActive(false);
+            if (_currentRequest == null) gameObject.SetActive(false);
         }
 
         private void OnDestroy()
