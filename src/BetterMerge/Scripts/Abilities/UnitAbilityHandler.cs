@@ -158,6 +158,7 @@ namespace Forge.Core.Abilities
                 if (ability.Trigger == AbilityTrigger.OnLowHealth &&
                     healthPercent <= ability.LowHealthThreshold)
                 {
+                    if (_cooldowns.ContainsKey(ability) || IsSilenced()) continue;
                     var context = AbilityContext.Create(_owner, ability, AbilityTrigger.OnLowHealth);
                     TryQueueAbility(ability, context);
                     _lowHealthTriggered = true;
