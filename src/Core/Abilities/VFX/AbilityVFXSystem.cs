@@ -292,7 +292,7 @@ namespace Forge.Core.Abilities.VFX
                     yield break;
                 }
 
-                currentPos += toTarget.normalized * speed * Time.deltaTime;
+                currentPos = Vector3.MoveTowards(currentPos, targetPos, speed * Time.deltaTime);
                 yield return null;
             }
         }
