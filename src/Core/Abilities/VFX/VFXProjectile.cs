@@ -113,7 +113,7 @@ namespace Forge.Core.Abilities.VFX
             Vector3 direction = (_targetPos - transform.position).normalized;
             if (direction.sqrMagnitude > 0.001f)
             {
-                transform.position += direction * _speed * Time.deltaTime;
+                transform.position = Vector3.MoveTowards(transform.position, _targetPos, _speed * Time.deltaTime);
 
                 if (_rotateToDirection)
                 {
