@@ -145,12 +145,25 @@ namespace Forge.Core.Systems
             OnProfileLoaded?.Invoke();
         }
 
-        /// <summary>Carrega o perfil do slot e a run salva dele (se houver) e o torna ativo.</summary>
-        public void LoadProfile(int slot)
+        /// <summary>Carrega o perfil do slot e a run salva dele (se houver) e o torna ativo. False se um perfil ilegível não pôde ser copiado: nada muda.</summary>
+        public bool LoadProfile(int slot)
         {
             var profile = ReadJson<ProfileSaveData>(ProfilePath(slot));
             if (profile == null)
             {
+                string existingPath = ProfilePath(slot);
+                if (File.Exists(existingPath))
+                {
+                    try
+                    {
+                        File.Copy(existingPath, existingPath + ".corrupt", true);
+                    }
+                    catch (Exception e)
+                    {
+                        Debug.LogError($"{LOG_PREFIX} Perfil do slot {slot} ilegível e sem cópia ({e.Message}). Carregamento cancelado.");
+                        return false;
+                    }
+                }
                 Debug.LogWarning($"{LOG_PREFIX} Slot {slot} sem perfil salvo. Criando perfil novo.");
                 profile = new ProfileSaveData(slot);
             }
@@ -166,6 +179,7 @@ namespace Forge.Core.Systems
             Log($"Perfil do slot {slot} carregado ({profile.PlayerName}). Run ativa: {CurrentRun.IsRunActive}.");
 
             OnProfileLoaded?.Invoke();
+            return true;
         }
 
         /// <summary>Apaga perfil e run do slot. Se for o perfil ativo, nenhum perfil fica carregado.</summary>

@@ -214,9 +214,10 @@ namespace Forge.View.UI.Menus
             {
                 SaveManager.Instance.CreateNewProfile(slot, iconId);
             }
-            else
+            else if (!SaveManager.Instance.LoadProfile(slot))
             {
-                SaveManager.Instance.LoadProfile(slot);
+                SetButtonsInteractable(true);
+                return;
             }
 
             MainMenuController.Instance.GoToLobby();
