@@ -213,7 +213,10 @@ namespace Forge.Core.Data
                 TotalAbsorptions = this.TotalAbsorptions,
                 BondLevel = this.BondLevel,
                 LastBondIncrementWave = this.LastBondIncrementWave,
-                EvolutionHistoryStatsIds = new List<string>(this.EvolutionHistoryStatsIds)
+                EvolutionHistoryStatsIds = new List<string>(this.EvolutionHistoryStatsIds),
+                MegaActivatedAtRound = this.MegaActivatedAtRound,
+                MegaDurationRounds = this.MegaDurationRounds,
+                MegaConstituents = new List<MegaConstituentSnapshot>(this.MegaConstituents)
             };
         }
     }
