@@ -801,6 +801,13 @@ namespace Forge.View.Animation
             if (stats.ModelPrefab != null)
             {
                 newVisual = Instantiate(stats.ModelPrefab, visualParent);
+                SpriteRenderer modelSr = newVisual.GetComponentInChildren<SpriteRenderer>();
+                if (modelSr != null)
+                {
+                    _spriteRenderer = modelSr; // Refresh pointer
+                    _defaultColor = _spriteRenderer.color;
+                    _currentTintColor = _defaultColor;
+                }
             }
             else if (stats.UnitSprite != null)
             {
@@ -833,6 +840,14 @@ namespace Forge.View.Animation
                 HealthBarUI bar = newVisual.GetComponentInChildren<HealthBarUI>();
                 if (bar != null)
                 {
+                    if (_healthBar != null && _healthBar != bar)
+                    {
+                        Canvas oldCanvas = _healthBar.GetComponentInParent<Canvas>();
+                        if (oldCanvas != null && oldCanvas.transform.parent == transform)
+                        {
+                            Destroy(oldCanvas.gameObject);
+                        }
+                    }
                     _healthBar = bar;
                     
                     // Reaproveita a instância do prefab (sem Destroy/Instantiate) e move o Canvas para a raiz da unidade
