@@ -87,6 +87,7 @@ namespace Forge.Core.VFX
         // ─── ESTADO INTERNO ────────────────────────────────────────
         private Coroutine _lifeCoroutine;
         private Vector3 _originalScale;
+        private Vector3 _originalAreaScale;
         private bool _isPlaying = false;
         private Transform _referenceTransform;
 
@@ -110,6 +111,7 @@ namespace Forge.Core.VFX
         private void Awake()
         {
             _originalScale = transform.localScale;
+            _originalAreaScale = AreaScaleRoot != null ? AreaScaleRoot.localScale : _originalScale;
             AutoPopulate();
             CacheSortingOrders();
         }
@@ -359,6 +361,7 @@ namespace Forge.Core.VFX
         
         private void ApplyScale(VFXPlayParams p)
         {
+            if (AreaScaleRoot != null) AreaScaleRoot.localScale = _originalAreaScale;
             if (p.OverrideScale.HasValue)
             {
                 transform.localScale = p.OverrideScale.Value;
@@ -373,24 +376,25 @@ namespace Forge.Core.VFX
             
             float ratio = (p.AbilityRange / DesignedForRange) * p.ScaleMultiplier;
             Transform scaleTarget = AreaScaleRoot != null ? AreaScaleRoot : transform;
+            Vector3 baseScale = AreaScaleRoot != null ? _originalAreaScale : _originalScale;
             
             switch (ScaleMode)
             {
                 case VFXScaleMode.ByRangeXZOnly:
                     scaleTarget.localScale = new Vector3(
-                        _originalScale.x * ratio, 
-                        _originalScale.y, 
-                        _originalScale.z * ratio);
+                        baseScale.x * ratio, 
+                        baseScale.y, 
+                        baseScale.z * ratio);
                     break;
                 case VFXScaleMode.ByRange:
                 case VFXScaleMode.ByRangeUniform:
-                    scaleTarget.localScale = _originalScale * ratio;
+                    scaleTarget.localScale = baseScale * ratio;
                     break;
                 case VFXScaleMode.ByRangeXOnly:
                     scaleTarget.localScale = new Vector3(
-                        _originalScale.x * ratio, 
-                        _originalScale.y, 
-                        _originalScale.z);
+                        baseScale.x * ratio, 
+                        baseScale.y, 
+                        baseScale.z);
                     break;
                 case VFXScaleMode.ParticleLifetime:
                     // Alcance = Velocidade × Lifetime
@@ -408,10 +412,10 @@ namespace Forge.Core.VFX
                         }
                     }
                     // Não mexe na escala no_ParticleLifetime_
-                    scaleTarget.localScale = _originalScale;
+                    scaleTarget.localScale = baseScale;
                     break;
                 case VFXScaleMode.Fixed:
-                    scaleTarget.localScale = _originalScale;
+                    scaleTarget.localScale = baseScale;
                     break;
                 default:
                     break;
@@ -558,8 +562,11 @@ namespace Forge.Core.VFX
             // Espera duração
             yield return new WaitForSeconds(duration);
             
-            // Para emissão
+            // Para emissão (sem parar esta rotina; Play e UpdateDuration ainda a param)
+            var lifeCoroutine = _lifeCoroutine;
+            _lifeCoroutine = null;
             Stop();
+            _lifeCoroutine = lifeCoroutine;
             
             // Espera partículas morrer (max 2s)
             float timeout = 0f;
