@@ -93,6 +93,10 @@ namespace Forge.Core.Systems.Bench
             if (_dropParticles != null)
             {
                 _dropParticles.Play();
+                if (_hoverParticles != null)
+                {
+                    _hoverParticles.Stop();
+                }
             }
             else if (_hoverParticles != null)
             {
