@@ -168,16 +168,16 @@ namespace Forge.Tests
             int Delta(int trophies, int seals, RankedEndReason reason, bool placement, RankTier tier) =>
                 config.CalculateRPDelta(trophies, 20, seals, reason, placement, tier);
 
-            Assert.Equal(10, Delta(5, 10, RankedEndReason.SealsLost, false, RankTier.Gold2));   // 8 + full-health bonus
-            Assert.Equal(35, Delta(8, 0, RankedEndReason.SealsLost, false, RankTier.Gold2));
-            Assert.Equal(38, Delta(13, 7, RankedEndReason.TrophiesReached, false, RankTier.Gold2)); // + extra trophy + 70% seals
-            Assert.Equal(-8, Delta(2, 10, RankedEndReason.SealsLost, false, RankTier.Gold2));    // no bonus on a loss
-            Assert.Equal(-15, Delta(0, 10, RankedEndReason.RoundsExpired, false, RankTier.Gold2));
-            Assert.Equal(5, Delta(5, 10, RankedEndReason.SealsLost, false, RankTier.Master));    // gains halved at the top
-            Assert.Equal(-12, Delta(2, 10, RankedEndReason.SealsLost, false, RankTier.Master));  // losses one and a half
-            Assert.Equal(45, Delta(8, 0, RankedEndReason.SealsLost, true, RankTier.Gold2));      // placement win bonus
+            Assert.Equal(10, Delta(9, 10, RankedEndReason.SealsLost, false, RankTier.Gold2));   // 8 + full-health bonus
+            Assert.Equal(4, Delta(8, 0, RankedEndReason.SealsLost, false, RankTier.Gold2));     // 8 of the 12 trophies: a good run, not a full win
+            Assert.Equal(18, Delta(13, 7, RankedEndReason.TrophiesReached, false, RankTier.Gold2)); // + extra trophy + 70% seals
+            Assert.Equal(-3, Delta(2, 10, RankedEndReason.SealsLost, false, RankTier.Gold2));    // no bonus on a loss
+            Assert.Equal(-6, Delta(0, 10, RankedEndReason.RoundsExpired, false, RankTier.Gold2));
+            Assert.Equal(5, Delta(9, 10, RankedEndReason.SealsLost, false, RankTier.Master));    // gains halved at the top
+            Assert.Equal(-9, Delta(0, 10, RankedEndReason.SealsLost, false, RankTier.Master));   // losses one and a half
+            Assert.Equal(14, Delta(8, 0, RankedEndReason.SealsLost, true, RankTier.Gold2));      // placement win bonus
             Assert.Equal(0, Delta(2, 10, RankedEndReason.SealsLost, true, RankTier.Gold2));      // placement losses are free
-            Assert.Equal(-20, Delta(12, 10, RankedEndReason.Abandoned, false, RankTier.Gold2));
+            Assert.Equal(-10, Delta(12, 10, RankedEndReason.Abandoned, false, RankTier.Gold2));  // the configured abandon penalty
             Assert.Equal(-3, Delta(12, 10, RankedEndReason.Abandoned, true, RankTier.Gold2));
         }
 

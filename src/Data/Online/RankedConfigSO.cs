@@ -142,31 +142,26 @@ namespace Forge.Core.Data.Online
             if (endReason == RankedEndReason.Abandoned)
             {
                 if (!isPlacementMatch)
-                    return -20; // Penalidade fixa para rage quit
+                    return RPAbandon; // Penalidade configurada para rage quit
                 return -3; // Leniente em placement
             }
 
             int delta = 0;
 
             // ── RP BASE por trofeus conquistados ──────────────────────────
-            if (trophiesClaimed >= 8 || endReason == RankedEndReason.TrophiesReached)
-                delta = 35;
-            else if (trophiesClaimed == 7)
-                delta = 25;
-            else if (trophiesClaimed == 6)
-                delta = 15;
-            else if (trophiesClaimed == 5)
-                delta = 8;
-            else if (trophiesClaimed == 4)
-                delta = 3;
-            else if (trophiesClaimed == 3)
-                delta = -2;
-            else if (trophiesClaimed == 2)
-                delta = -8;
-            else if (trophiesClaimed == 1)
-                delta = -12;
+            float trophyRatio = (float)trophiesClaimed / maxTrophies;
+            if (trophiesClaimed >= maxTrophies || endReason == RankedEndReason.TrophiesReached)
+                delta = RPWinFull;
+            else if (trophyRatio >= 0.75f)
+                delta = RPWinNear;
+            else if (trophyRatio >= 0.5f)
+                delta = RPWinGood;
+            else if (trophyRatio >= 0.25f)
+                delta = RPNeutral;
+            else if (trophyRatio >= 0.1f)
+                delta = RPLossMinor;
             else
-                delta = -15; // Wipe inicial (pior penalidade)
+                delta = RPLossStomp; // Wipe inicial (pior penalidade)
 
             // ── BÔNUS OPCIONAIS (apenas sobre delta positivo) ─────────────
             if (delta > 0)
