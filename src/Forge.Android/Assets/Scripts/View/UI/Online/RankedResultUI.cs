@@ -501,6 +501,7 @@ namespace Forge.View.UI.Online
         private void OnContinueClicked()
         {
             if (!_isSequenceFinished) return;
+            _isSequenceFinished = false;
 
             _breathingTween?.Kill();
             ClearParticles();
