@@ -273,7 +273,11 @@ namespace Forge.View.UI.Core
         {
             if (_breakdownCanvasGroup != null)
             {
-                yield return StartCoroutine(FadeCanvasGroup(_breakdownCanvasGroup, _breakdownCanvasGroup.alpha, 0f, _breakdownFadeDuration));
+                IEnumerator fade = FadeCanvasGroup(_breakdownCanvasGroup, _breakdownCanvasGroup.alpha, 0f, _breakdownFadeDuration);
+                while (fade.MoveNext())
+                {
+                    yield return fade.Current;
+                }
             }
 
             HideBreakdownImmediate();
