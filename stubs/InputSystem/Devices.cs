@@ -1,4 +1,5 @@
 // Stand-in for Unity's Input System devices (UnityEngine.InputSystem): Keyboard and Mouse always exist (a desktop) and read the engine stand-in's InputState; Gamepad.current is null until StandInGamepad feeds a gamepad input.
+using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.StandIn;
 
@@ -147,7 +148,10 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightStickButton { get; }
         public DpadControl dpad { get; }
         public StickControl leftStick { get; }
+        /// <summary>Every control of the pad: its buttons (the d-pad's included) and its stick.</summary>
+        public IReadOnlyList<InputControl> allControls => _allControls;
 
+        readonly List<InputControl> _allControls = new List<InputControl>();
         internal readonly GamepadFeed.State State = new GamepadFeed.State();
 
         internal Gamepad()
@@ -166,10 +170,16 @@ namespace UnityEngine.InputSystem
             rightStickButton = Button("rightStickPress");
             dpad = new DpadControl(Button("dpad/up"), Button("dpad/down"), Button("dpad/left"), Button("dpad/right"));
             leftStick = new StickControl(() => Vector2.zero);
+            _allControls.Add(dpad);
+            _allControls.Add(leftStick);
         }
 
-        ButtonControl Button(string name) =>
-            new ButtonControl(() => State.Held(name), () => State.PressedThisFrame(name), () => State.ReleasedThisFrame(name));
+        ButtonControl Button(string name)
+        {
+            var button = new ButtonControl(() => State.Held(name), () => State.PressedThisFrame(name), () => State.ReleasedThisFrame(name));
+            _allControls.Add(button);
+            return button;
+        }
 
         internal override bool UpdatedThisFrame() => State.UpdatedThisFrame();
     }

@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 using Forge.Core.Systems;
 
 namespace Forge.Core.InputManagement
@@ -65,7 +66,7 @@ namespace Forge.Core.InputManagement
         {
             bool previous = _isUsingGamepad;
 
-            if (Gamepad.current != null && Gamepad.current.wasUpdatedThisFrame)
+            if (Gamepad.current != null && Gamepad.current.wasUpdatedThisFrame && WasGamepadPressedThisFrame(Gamepad.current))
             {
                 _isUsingGamepad = true;
             }
@@ -88,6 +89,15 @@ namespace Forge.Core.InputManagement
                 _currentDeviceType = _isUsingGamepad ? InputDeviceType.Gamepad : InputDeviceType.MouseKeyboard;
                 OnDeviceChanged?.Invoke(_currentDeviceType);
             }
+        }
+
+        internal static bool WasGamepadPressedThisFrame(Gamepad pad)
+        {
+            foreach (InputControl control in pad.allControls)
+            {
+                if (control is ButtonControl button && button.wasPressedThisFrame) return true;
+            }
+            return false;
         }
 
         private void ProcessNavigationInput()
