@@ -25,6 +25,7 @@ namespace Forge.Core.Localization
         [SerializeField] private string _defaultLanguage = "en-US";
         
         private string _activeLanguage;
+        private int _loadVersion;
         
         // Dicionário de traduções com pre-allocation
         private readonly Dictionary<string, string> _translations = new Dictionary<string, string>(512);
@@ -110,6 +111,7 @@ namespace Forge.Core.Localization
                 return;
             }
             _activeLanguage = languageCode;
+            _loadVersion++;
             LoadAllTranslations(languageCode);
             LoadModTranslationsAsync(languageCode);
         }
@@ -257,17 +259,24 @@ namespace Forge.Core.Localization
         private async Task LoadModTranslationsAsync(string langCode)
         {
             if (ModManager.Instance == null) return;
+            int version = _loadVersion;
 
             // Cada mod deve ter sua própria pasta Loc: ex: mods/DLC_Bestiário/Loc/{langCode}/strings.json
             string relativePath = $"{RESOURCES_BASE_PATH}/{langCode}/strings.json";
             
             Stream stream = await ModManager.Instance.GetAssetStreamAsync(relativePath, ModType.Cosmetic);
+            if (version != _loadVersion)
+            {
+                stream?.Dispose();
+                return;
+            }
             
             if (stream != null)
             {
                 using (var reader = new StreamReader(stream))
                 {
                     string json = await reader.ReadToEndAsync();
+                    if (version != _loadVersion) return;
                     
                     try
                     {
