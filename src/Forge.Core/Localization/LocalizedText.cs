@@ -18,6 +18,7 @@ namespace Forge.Core.Localization
         
         private TextMeshProUGUI _textComponent;
         private TMP_FontAsset _originalFont;  // cached source font (copy identification)
+        private object[] _formatArgs;
 
         public string LocalizationKey => _localizationKey;
 
@@ -49,6 +50,7 @@ namespace Forge.Core.Localization
         public void SetKey(string key)
         {
             _localizationKey = key;
+            _formatArgs = null;
             Refresh();
         }
 
@@ -59,6 +61,7 @@ namespace Forge.Core.Localization
         public void SetFormatted(string key, params object[] args)
         {
             _localizationKey = key;
+            _formatArgs = args;
 
             if (_textComponent == null) _textComponent = GetComponent<TextMeshProUGUI>();
             if (_textComponent == null || string.IsNullOrEmpty(key)) return;
@@ -79,7 +82,9 @@ namespace Forge.Core.Localization
             if (string.IsNullOrEmpty(_localizationKey)) return;
 
             _textComponent.text = LocalizationManager.Instance != null
-                ? LocalizationManager.Instance.Get(_localizationKey)
+                ? (_formatArgs != null
+                    ? LocalizationManager.Instance.Get(_localizationKey, _formatArgs)
+                    : LocalizationManager.Instance.Get(_localizationKey))
                 : $"[{_localizationKey}]";
 
             // Apply font override for the active locale (e.g. Chinese auto-swaps to CJK font)
