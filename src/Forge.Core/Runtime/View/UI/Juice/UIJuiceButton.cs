@@ -204,6 +204,7 @@ namespace Forge.View.UI.Juice
         // Current Tweens
         private Sequence _stateSequence;
         private Sequence _idleSequence;
+        private Sequence _floatSequence;
 
         // Disabled Effects
         private Sequence _disabledHoverSequence;
@@ -379,6 +380,7 @@ namespace Forge.View.UI.Juice
             _isPressed = false;
             _isSelected = false;
             _currentState = ButtonState.Normal;
+            _wasInteractable = true;
 
             UpdateSelectionIndicator(false);
             ResetToOriginal();
@@ -629,7 +631,7 @@ namespace Forge.View.UI.Juice
                 TriggerHapticFeedback(HapticType.Medium);
 
             // Executa a ação do atalho na submissão
-            ExecuteTargetButtonBindings();
+            if (_button == null) ExecuteTargetButtonBindings();
 
             DOVirtual.DelayedCall(_pressDuration + 0.05f, () =>
             {
@@ -726,6 +728,8 @@ namespace Forge.View.UI.Juice
         /// <summary>Executado quando o botão é clicado</summary>
         private void OnButtonClicked()
         {
+            ExecuteTargetButtonBindings();
+
             // Dispara o link da URL externa (caso ativado no inspetor)
             if (_openUrlOnClick && !string.IsNullOrEmpty(_urlToOpen))
             {
@@ -1064,6 +1068,7 @@ namespace Forge.View.UI.Juice
             if (_enableIdleFloat && !_isInLayoutGroup)
             {
                 var floatSeq = DOTween.Sequence();
+                _floatSequence = floatSeq;
                 floatSeq.Append(
                     _rectTransform.DOAnchorPosY(_originalPosition.y + _floatAmount, _floatDuration / 2)
                         .SetEase(Ease.InOutSine));
@@ -1080,6 +1085,8 @@ namespace Forge.View.UI.Juice
         {
             _idleSequence?.Kill();
             _idleSequence = null;
+            _floatSequence?.Kill();
+            _floatSequence = null;
         }
 
         #endregion
@@ -1239,7 +1246,7 @@ namespace Forge.View.UI.Juice
             }
 
             // Dispara bindings de atalho
-            ExecuteTargetButtonBindings();
+            if (_button == null) ExecuteTargetButtonBindings();
 
             // Propaga o clique para o evento padrão do botão
             if (_button != null)
