@@ -149,6 +149,7 @@ namespace Forge.View.UI.Juice
             KillTween(ref _bobTween);
             KillTween(ref _fadeTween);
             KillTween(ref _scaleTween);
+            if (!_isVisible && _canvasGroup != null) _canvasGroup.alpha = 0f;
         }
 
         private void OnDestroy()
