@@ -792,7 +792,8 @@ namespace Forge.Core.Systems.Online
 
                             // Clean up: delete the transfer code and the old account document
                             await docRef.DeleteAsync();
-                            await _db.Collection("rankedData").Document(oldPlayerId).DeleteAsync();
+                            if (oldPlayerId != PlayerId)
+                                await _db.Collection("rankedData").Document(oldPlayerId).DeleteAsync();
 
                             Debug.Log($"<color=cyan>[FirebaseOnlineService]</color> Account successfully linked and migrated from {oldPlayerId}!");
                             return true;
