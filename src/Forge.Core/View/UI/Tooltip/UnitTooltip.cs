@@ -357,6 +357,12 @@ namespace Forge.View.UI.Tooltip
             if (_stageNameText != null) _stageNameText.text = data.Stage.GetStageName();
             if (_hpText != null) _hpText.text = $"HP: {Mathf.RoundToInt(data.Stats.MaxHealth * data.Stage.GetHealthMultiplier() * data.CustomStatMultiplier)}";
             if (_atkText != null) _atkText.text = $"ATK: {Mathf.RoundToInt(data.Stats.AttackDamage * data.Stage.GetStatMultiplier() * data.CustomStatMultiplier)}";
+            if (_defText != null) _defText.text = string.Empty;
+            if (_spdText != null) _spdText.text = $"ASPD: {data.Stats.AttackSpeed:F1}";
+            if (_absorptionCountText != null) _absorptionCountText.text = string.Empty;
+            if (_recipesContainer != null) _recipesContainer.gameObject.SetActive(false);
+            if (_bondSection != null) _bondSection.gameObject.SetActive(false);
+            if (_sellValueText != null) _sellValueText.text = string.Empty;
             PopulateAbility(data.Stats);
 
             _container.position = screenPosition;
