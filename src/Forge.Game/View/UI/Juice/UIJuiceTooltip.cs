@@ -124,7 +124,9 @@ namespace Forge.View.UI.Juice
             _originalPosition = _rectTransform.anchoredPosition;
 
             // Start hidden
-            SetHiddenState();
+            _canvasGroup.alpha = 0f;
+            _canvasGroup.blocksRaycasts = false;
+            _canvasGroup.interactable = false;
         }
 
         private void Start()
@@ -133,6 +135,11 @@ namespace Forge.View.UI.Juice
             if (_autoRegister && !string.IsNullOrEmpty(_tooltipId))
             {
                 UIJuiceTooltipManager.Instance?.RegisterTooltip(_tooltipId, this);
+            }
+
+            if (!_isVisible)
+            {
+                SetHiddenState();
             }
         }
 
@@ -208,6 +215,8 @@ namespace Forge.View.UI.Juice
 
             // Set starting state
             _canvasGroup.alpha = 0f;
+            _canvasGroup.blocksRaycasts = _stayVisibleOnHover;
+            _canvasGroup.interactable = _stayVisibleOnHover;
             _rectTransform.localScale = _originalScale * StartScale;
 
             var targetPos = _rectTransform.anchoredPosition;
