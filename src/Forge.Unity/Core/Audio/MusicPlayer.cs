@@ -27,6 +27,7 @@ namespace Forge.Core.Audio
         private bool _isFading;
 
         private float _masterMusicVolume = 1f;
+        private float _currentTrackVolume = 0.7f;
         private bool _isAppPaused;
         private bool _wasPlayingBeforePause;
 
@@ -150,6 +151,14 @@ namespace Forge.Core.Audio
             {
                 if (_volumeRoutine != null) StopCoroutine(_volumeRoutine);
                 if (_crossfadeRoutine != null) StopCoroutine(_crossfadeRoutine);
+                var other = (_activeSource == _sourceA) ? _sourceB : _sourceA;
+                if (other != null && other.isPlaying)
+                {
+                    SaveTrackTime(other);
+                    other.volume = 0f;
+                    other.Stop();
+                    other.clip = null;
+                }
                 _crossfadeRoutine = StartCoroutine(FadeOutRoutine(_activeSource, fadeDuration));
             }
         }
@@ -160,7 +169,7 @@ namespace Forge.Core.Audio
             
             if (!_isFading && _activeSource != null)
             {
-                float playlistVol = _currentPlaylist != null ? _currentPlaylist.PlaylistVolume : 0.7f;
+                float playlistVol = _currentTrackVolume;
                 float targetVol = _masterMusicVolume * playlistVol; 
                 
                 if (_volumeRoutine != null) StopCoroutine(_volumeRoutine);
@@ -185,6 +194,7 @@ namespace Forge.Core.Audio
         {
             // Calcula o volume final (1) do slider e (2) da faixa/playlist
             float finalVolume = targetVolume * _masterMusicVolume;
+            _currentTrackVolume = targetVolume;
 
             var outgoing = _activeSource;
             _activeSource = (_activeSource == _sourceA) ? _sourceB : _sourceA;
