@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using DG.Tweening;
 using Forge.Core.Localization;
 using Forge.Core.Systems;
@@ -59,6 +60,8 @@ namespace Forge.View.UI.Menus
         private static readonly Color ColorDestructive = new Color(0.88f, 0.27f, 0.27f, 1f);
         private static readonly Color ColorNeutral     = new Color(0.65f, 0.65f, 0.70f, 1f);
         private static readonly Color ColorWarning     = new Color(1.00f, 0.42f, 0.42f, 1f);
+
+        private readonly Dictionary<RectTransform, Vector3> _originalScales = new Dictionary<RectTransform, Vector3>();
 
         // ─── LIFECYCLE ────────────────────────────────────────────
         private void Awake()
@@ -228,10 +231,12 @@ namespace Forge.View.UI.Menus
             cg.alpha          = 0f;
             cg.interactable   = false;
             cg.blocksRaycasts = false;
-            var originalScale = rt != null ? rt.localScale : Vector3.one;
+            DG.Tweening.DOTween.Kill(cg);
+            if (rt != null) DG.Tweening.DOTween.Kill(rt);
+            var originalScale = rt != null ? GetOriginalScale(rt) : Vector3.one;
             if (rt != null) rt.localScale = originalScale * 0.88f;
 
-            var seq = DG.Tweening.DOTween.Sequence().SetUpdate(true);
+            var seq = DG.Tweening.DOTween.Sequence().SetUpdate(true).SetTarget(cg);
             seq.Append(DG.Tweening.DOTweenModuleUI.DOFade(cg, 1f, _fadeInDuration)
                                 .SetEase(DG.Tweening.Ease.OutCubic).SetUpdate(true));
             if (rt != null)
@@ -261,7 +266,17 @@ namespace Forge.View.UI.Menus
             if (rt != null)
                 seq.Join(DG.Tweening.ShortcutExtensions.DOScale(rt, originalScale * 0.88f, _fadeOutDuration)
                                    .SetEase(DG.Tweening.Ease.InBack).SetUpdate(true));
-            seq.OnComplete(() => onComplete?.Invoke()).SetLink(cg.gameObject);
+            seq.OnComplete(() => onComplete?.Invoke()).SetLink(cg.gameObject).SetTarget(cg);
+        }
+
+        private Vector3 GetOriginalScale(RectTransform rt)
+        {
+            if (!_originalScales.TryGetValue(rt, out var scale))
+            {
+                scale = rt.localScale;
+                _originalScales[rt] = scale;
+            }
+            return scale;
         }
 
         private static void SetCGHidden(CanvasGroup cg)
