@@ -55,11 +55,13 @@ namespace Forge.View.UI.GameState
         private bool _isSkipping;
 
         private Tween _victoryTween;
+        private Vector3 _trophyIconRestPosition;
 
         private void Awake()
         {
             if (Instance != null && Instance != this) { Destroy(gameObject); return; }
             Instance = this;
+            if (_rankedTrophyIcon != null) _trophyIconRestPosition = _rankedTrophyIcon.transform.localPosition;
 
             if (_mainCanvasGroup != null)
             {
@@ -171,6 +173,7 @@ namespace Forge.View.UI.GameState
                     _rankedTrophyIcon.SetActive(true);
                     var iconTransform = _rankedTrophyIcon.transform;
                     iconTransform.DOKill();
+                    iconTransform.localPosition = _trophyIconRestPosition;
                     iconTransform.localScale = Vector3.one * 3.2f;
                     iconTransform.localRotation = Quaternion.Euler(0f, 0f, -25f);
 
@@ -181,7 +184,7 @@ namespace Forge.View.UI.GameState
                     }
                     iconCanvasGroup.alpha = 0f;
 
-                    var iconSequence = DOTween.Sequence();
+                    var iconSequence = DOTween.Sequence().SetTarget(iconTransform);
                     iconSequence.AppendInterval(0.1f);
                     iconSequence.Append(iconCanvasGroup.DOFade(1f, 0.12f));
                     iconSequence.Join(iconTransform.DOScale(Vector3.one, 0.35f).SetEase(Ease.OutBack, 3f));
