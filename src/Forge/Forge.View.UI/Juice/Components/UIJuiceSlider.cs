@@ -171,7 +171,7 @@ namespace Forge.View.UI.Juice
                 case MoveDirection.Left:
                     ApplyStep(-1f);
                     eventData.Use();
-                    _isHolding = true;
+                    _isHolding = false;
                     _holdDirection = -1f;
                     _holdTimer = 0f;
                     break;
@@ -179,7 +179,7 @@ namespace Forge.View.UI.Juice
                 case MoveDirection.Right:
                     ApplyStep(1f);
                     eventData.Use();
-                    _isHolding = true;
+                    _isHolding = false;
                     _holdDirection = 1f;
                     _holdTimer = 0f;
                     break;
