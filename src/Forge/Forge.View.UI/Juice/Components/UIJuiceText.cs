@@ -100,7 +100,11 @@ namespace Forge.View.UI.Juice
 
         public void Play()
         {
-            if (!IsJuiceEnabled) return;
+            if (!IsJuiceEnabled)
+            {
+                if (_textComponent != null) _textComponent.text = _fullText;
+                return;
+            }
             Stop();
 
             // Ensure object is active and valid before starting animation
@@ -466,6 +470,7 @@ namespace Forge.View.UI.Juice
                 timer += delta;
                 float t = Mathf.Clamp01(timer / totalDuration) * totalDuration;
                 
+                _textComponent.ForceMeshUpdate();
                 for (int i = 0; i < charCount; i++)
                 {
                     float charStartTime = i * _charDelay;
@@ -531,8 +536,7 @@ namespace Forge.View.UI.Juice
             var charInfo = textInfo.characterInfo[index];
             if (!charInfo.isVisible) return;
             
-            // Force mesh update to get current vertices
-            _textComponent.ForceMeshUpdate();
+            // Current vertices are refreshed once per frame by the caller
             
             int matIndex = charInfo.materialReferenceIndex;
             int vertexIndex = charInfo.vertexIndex;
