@@ -405,7 +405,7 @@ namespace Forge.Core.Abilities
                     effect = new StatModifierStatusEffect("buff_attack", "Attack", duration, true, new StatModData { Stat = StatType.Attack, Value = value });
                     break;
                 case StatusType.Weakness:
-                    effect = new StatModifierStatusEffect("debuff_weakness", "debuff_weak", duration, false, new StatModData { Stat = StatType.Attack, Value = value });
+                    effect = new StatModifierStatusEffect("debuff_weakness", "debuff_weak", duration, false, new StatModData { Stat = StatType.Attack, Value = -value });
                     break;
                 case StatusType.Stun:
                     effect = new CrowdControlStatusEffect("debuff_stun", "debuff_stun", duration, CCType.Stun);
@@ -437,7 +437,7 @@ namespace Forge.Core.Abilities
                     effect = new CrowdControlStatusEffect("debuff_taunt", "debuff_taunt", duration, CCType.Taunt, context.Caster);
                     break;
                 case StatusType.Vulnerable:
-                    effect = new StatModifierStatusEffect("debuff_vulnerable", "debuff_vulnerable", duration, false, new StatModData { Stat = StatType.Defense, Value = value });
+                    effect = new StatModifierStatusEffect("debuff_vulnerable", "debuff_vulnerable", duration, false, new StatModData { Stat = StatType.Defense, Value = -value });
                     break;
 
                 default:
