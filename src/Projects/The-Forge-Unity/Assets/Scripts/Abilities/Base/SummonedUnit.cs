@@ -64,6 +64,8 @@ namespace Forge.Core.Abilities
                 float inheritDuration = _isPermanent ? 999f : _duration;
                 
                 float atkBonus = ownerAtk * _statInheritance;
+                float summonAtk = Systems.Effects.StatModifierCalculator.GetTotalAttackDamage(_entity);
+                float atkPercent = summonAtk > 0f ? atkBonus / summonAtk : 0f;
                 
                 // Apply attack inheritance as a temp buff
                 var atkBuff = new StatModifierStatusEffect(
@@ -71,7 +73,7 @@ namespace Forge.Core.Abilities
                     "Attack Boost", 
                     inheritDuration, 
                     isBuff: true,
-                    new[] { new StatModData { Stat = Enums.StatType.Attack, Value = atkBonus / 100f } } // Convert flat bonus to percentage modifier
+                    new[] { new StatModData { Stat = Enums.StatType.Attack, Value = atkPercent } } // Convert flat bonus to percentage modifier
                 );
                 
                 Systems.Combat.StatusEffectSystem.Instance.ApplyEffect(_entity, atkBuff);
