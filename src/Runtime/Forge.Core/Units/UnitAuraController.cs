@@ -353,8 +353,10 @@ namespace Forge.Core.Units
                     _currentSecondaryColor = Color.Lerp(
                         _currentSecondaryColor,
                         _targetSecondaryColor,
-                        (_currentPrimaryColor - Color.clear).maxColorComponent / 
-                        (_targetPrimaryColor - Color.clear).maxColorComponent
+                        (_targetPrimaryColor - Color.clear).maxColorComponent > 0f
+                            ? (_currentPrimaryColor - Color.clear).maxColorComponent / 
+                              (_targetPrimaryColor - Color.clear).maxColorComponent
+                            : 1f
                     );
                     ApplyShaderProperties();
                 },
@@ -603,7 +605,7 @@ namespace Forge.Core.Units
                 // Reduce emission slightly for secondary systems
                 if (subEmission.enabled)
                 {
-                    subEmission.rateOverTime = subEmission.rateOverTime.constant * 0.6f;
+                    subEmission.rateOverTime = emission.rateOverTime.constant * 0.6f;
                 }
             }
 
@@ -727,7 +729,7 @@ namespace Forge.Core.Units
 
             // Add occasional bursts
             var emission = _activeParticleSystem.emission;
-            emission.burstCount = 0;
+            emission.burstCount = 1;
             
             // Add instantaneous bursts for crystalline appearance
             var burst = new ParticleSystem.Burst(
@@ -838,7 +840,7 @@ namespace Forge.Core.Units
         
         private void PlayEvolutionPulse(EvolutionStage newStage)
         {
-            if (_auraRenderer == null) return;
+            if (_auraRenderer == null || _auraMatInstance == null) return;
             
             // Pulse effect via shader parameters
             float originalGlow = _auraMatInstance.GetFloat(GlowIntensityID);
@@ -854,7 +856,9 @@ namespace Forge.Core.Units
                 0.2f
             ));
             
-            seq.Append(_auraRenderer.transform.DOScale(Vector3.one * _baseScale, 0.4f).SetEase(Ease.OutElastic));
+            float stageMultiplier = _unitEntity.CurrentStage.GetStatMultiplier();
+            float restScale = (_baseScale + (stageMultiplier - 1f) * _scalePerStage) * Mathf.Max(_currentIntensity, 0.1f);
+            seq.Append(_auraRenderer.transform.DOScale(Vector3.one * restScale, 0.4f).SetEase(Ease.OutElastic));
             seq.Join(DOTween.To(
                 () => _auraMatInstance.GetFloat(GlowIntensityID),
                 x => _auraMatInstance.SetFloat(GlowIntensityID, x),
