@@ -47,6 +47,8 @@ namespace Forge.Core.Systems.GameState
 
         public void LoadLevel(int index)
         {
+            _currentConfig = null;
+
             // ─── Ranked Mode: Use RankedLevelAsset from config ───
             if (GameLoopManager.Instance != null && GameLoopManager.Instance.IsRankedMode)
             {
