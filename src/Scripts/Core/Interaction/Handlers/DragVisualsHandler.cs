@@ -124,7 +124,7 @@ namespace Forge.Core.Interaction.Handlers
         {
             if (_spriteRenderer != null)
             {
-                DOTween.To(() => _spriteRenderer.color, x => _spriteRenderer.color = x, _originalColor, 0.2f);
+                DOTween.To(() => _spriteRenderer.color, x => _spriteRenderer.color = x, _originalColor, 0.2f).SetTarget(_spriteRenderer);
             }
         }
         
@@ -136,7 +136,7 @@ namespace Forge.Core.Interaction.Handlers
             if (_spriteRenderer == null) return;
             if (DOTween.IsTweening(_spriteRenderer)) return;
             
-            DOTween.To(() => _spriteRenderer.color, x => _spriteRenderer.color = x, targetColor, _colorFadeSpeed);
+            DOTween.To(() => _spriteRenderer.color, x => _spriteRenderer.color = x, targetColor, _colorFadeSpeed).SetTarget(_spriteRenderer);
         }
         
         /// <summary>
@@ -175,7 +175,8 @@ namespace Forge.Core.Interaction.Handlers
             
             DOTween.Sequence()
                 .Append(DOTween.To(() => _spriteRenderer.color, x => _spriteRenderer.color = x, flashColor, 0.1f))
-                .Append(DOTween.To(() => _spriteRenderer.color, x => _spriteRenderer.color = x, _originalColor, 0.15f));
+                .Append(DOTween.To(() => _spriteRenderer.color, x => _spriteRenderer.color = x, _originalColor, 0.15f))
+                .SetTarget(_spriteRenderer);
         }
         
         /// <summary>
