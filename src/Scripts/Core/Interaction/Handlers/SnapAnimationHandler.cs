@@ -124,7 +124,7 @@ namespace Forge.Core.Interaction.Handlers
         /// </summary>
         private void OnSequenceKilled()
         {
-            if (_isSnapping)
+            if (_isSnapping && _activeSequence != null)
             {
                 _activeSequence = null;
                 ForceComplete();
@@ -152,9 +152,10 @@ namespace Forge.Core.Interaction.Handlers
         {
             if (_activeSequence != null)
             {
-                if (_activeSequence.IsActive())
-                    _activeSequence.Kill();
+                var sequence = _activeSequence;
                 _activeSequence = null;
+                if (sequence.IsActive())
+                    sequence.Kill();
             }
         }
         
