@@ -127,7 +127,7 @@ namespace Forge.Core.Logic.Handlers
                 float pierce = StatModifierCalculator.GetArmorPenetration(attacker);
                 if (pierce > 0f)
                 {
-                    float unmitigatedDamage = amount - finalDamage;
+                    float unmitigatedDamage = finalDamage * defense / 100f;
                     finalDamage += unmitigatedDamage * pierce;
                 }
             }
