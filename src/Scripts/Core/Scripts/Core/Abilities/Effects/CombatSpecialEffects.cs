@@ -279,6 +279,13 @@ namespace Forge.Core.Abilities
                 OnHitCallback = () => 
                 {
                     PlayEffectVFX(context, target);
+                    if (ApplyStatusOnHit && target != null && Random.value < StatusChance && StatusEffectsOnHit != null)
+                    {
+                        foreach (var applyEffect in StatusEffectsOnHit)
+                        {
+                            applyEffect?.Apply(context, target);
+                        }
+                    }
                     if (SpawnZoneOnImpact && ZoneToSpawn != null)
                     {
                         ZoneToSpawn.Position = Abilities.ZonePosition.AtTarget;
@@ -621,6 +628,7 @@ namespace Forge.Core.Abilities
             foreach (var b in toRemove)
             {
                 StatusEffectSystem.Instance.RemoveEffect(target, b.EffectId);
+                if (!ConvertBuffsToDebuffs) continue;
                 
                 // Apply as debuff instead (Attack -30%)
                 var corruptedDebuff = new StatModifierStatusEffect("debuff_corruption", "Corruption", Duration, false, 
