@@ -108,6 +108,7 @@ namespace Forge.View.UI.Core
 
             // Inicia show com delay
             float delay = customDelay ?? _defaultShowDelay;
+            CancelShow();
             _showCoroutine = StartCoroutine(ShowAfterDelay(delay));
         }
 
