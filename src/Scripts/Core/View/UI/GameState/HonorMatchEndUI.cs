@@ -217,7 +217,7 @@ namespace Forge.View.UI.GameState
             _canvasGroup.interactable = true;
             _canvasGroup.blocksRaycasts = true;
             yield return DOTween.To(() => _canvasGroup.alpha, a => _canvasGroup.alpha = a, 1f, _fadeDuration)
-                .SetEase(Ease.OutQuad).SetUpdate(true).SetLink(gameObject).WaitForCompletion();
+                .SetEase(Ease.OutQuad).SetUpdate(true).SetTarget(gameObject).SetLink(gameObject).WaitForCompletion();
 
             AnimateCounter(_wavesText, summary.Waves);
             AnimateCounter(_roundsWonText, summary.RoundsWon);
@@ -270,7 +270,7 @@ namespace Forge.View.UI.GameState
             {
                 value = x;
                 if (text != null) text.text = x.ToString();
-            }, target, _counterDuration).SetEase(Ease.OutQuad).SetUpdate(true).SetLink(gameObject);
+            }, target, _counterDuration).SetEase(Ease.OutQuad).SetUpdate(true).SetTarget(gameObject).SetLink(gameObject);
         }
 
         // ═══════════════════════════════════════════════════════════
