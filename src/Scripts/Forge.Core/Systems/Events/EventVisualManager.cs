@@ -55,6 +55,8 @@ namespace Forge.Core.Systems.Events
         private Data.Events.EventVisualEffectSO _pendingEffect;
 
         private Coroutine _activeCoroutine;
+        private Coroutine _lightingCoroutine;
+        private Coroutine _fogCoroutine;
         private bool _isActive;
         private bool _isSubscribed;
 
@@ -96,6 +98,7 @@ namespace Forge.Core.Systems.Events
         private void OnDestroy()
         {
             Unsubscribe();
+            if (Instance != this) return;
             DestroyAllTrackedObjects();
             RestoreOriginalSceneState();
             if (Instance == this) Instance = null;
@@ -195,6 +198,8 @@ namespace Forge.Core.Systems.Events
         {
             if (effect == null) return;
             if (_activeCoroutine != null) StopCoroutine(_activeCoroutine);
+            if (effect.ChangeLighting && _lightingCoroutine != null) StopCoroutine(_lightingCoroutine);
+            if (effect.EnableFog && _fogCoroutine != null) StopCoroutine(_fogCoroutine);
             _currentEffect = effect;
             _activeCoroutine = StartCoroutine(ActivateSequence(effect));
         }
@@ -202,6 +207,7 @@ namespace Forge.Core.Systems.Events
         public void ClearVisualEffect()
         {
             if (_activeCoroutine != null) StopCoroutine(_activeCoroutine);
+            StopTransitions();
             _activeCoroutine = StartCoroutine(ClearSequence());
         }
 
@@ -234,15 +240,16 @@ namespace Forge.Core.Systems.Events
 
             // 1. Iluminação e névoa
             if (effect.ChangeLighting)
-                yield return StartCoroutine(TransitionLighting(
+                yield return _lightingCoroutine = StartCoroutine(TransitionLighting(
                     effect.AmbientColor, effect.DirectionalColor,
                     effect.LightIntensityMultiplier, effect.LightingTransitionDuration));
 
             if (effect.EnableFog)
-                yield return StartCoroutine(TransitionFogIn(
+                yield return _fogCoroutine = StartCoroutine(TransitionFogIn(
                     effect.FogColor, effect.FogDensity / 1000f, effect.FogTransitionDuration));
 
             // 2. Camadas de clima (via database)
+            FadeOutAndDestroyWeatherInstances();
             var validLayers = effect.GetValidLayers();
             if (validLayers.Count > 0)
             {
@@ -284,8 +291,8 @@ namespace Forge.Core.Systems.Events
             var lightDuration = _currentEffect?.LightingTransitionDuration ?? 1.5f;
             var fogDuration = _currentEffect?.FogTransitionDuration ?? 1.5f;
 
-            StartCoroutine(RestoreLighting(lightDuration));
-            StartCoroutine(RestoreFog(fogDuration));
+            _lightingCoroutine = StartCoroutine(RestoreLighting(lightDuration));
+            _fogCoroutine = StartCoroutine(RestoreFog(fogDuration));
 
             yield return new WaitForSeconds(Mathf.Max(lightDuration, fogDuration));
 
@@ -318,6 +325,7 @@ namespace Forge.Core.Systems.Events
             var parent = _weatherContainer != null ? _weatherContainer : transform;
             var instance = Instantiate(entry.Prefab, parent);
             instance.name = $"[WEATHER] {layer.EffectName}";
+            ApplyLayerSettings(instance, layer);
 
             _activeWeatherInstances.Add(instance);
 
@@ -708,6 +716,14 @@ namespace Forge.Core.Systems.Events
                 yield return null;
             }
             onLerp(1f);
+        }
+
+        private void StopTransitions()
+        {
+            if (_lightingCoroutine != null) StopCoroutine(_lightingCoroutine);
+            if (_fogCoroutine != null) StopCoroutine(_fogCoroutine);
+            _lightingCoroutine = null;
+            _fogCoroutine = null;
         }
 
         private void DestroyAllTrackedObjects()
