@@ -132,7 +132,7 @@ namespace Forge.View.CameraSystems {
                 return Vector3.zero; // Fallback
             }
             if (_staticTarget != null) return _staticTarget.position;
-            return _curTargetPos;
+            return _curTargetPos - _targetProfile.TargetOffset;
         }
 
         // Calcula o centróide de todas as unidades vivas e ativas
