@@ -163,8 +163,7 @@ namespace Forge.Core.Systems.Bench
             // Invoca o evento principal (feedback visual se houver)
             OnEntitySpawned?.Invoke(interaction);
 
-            // 4. Notificar via sistema de eventos de batalha global
-            Systems.Events.BattleEventBus.Instance?.TriggerEntitySpawned(_unitPrefab.gameObject);
+            // 4. O sistema de eventos de batalha global já foi notificado por UnitEntity.Initialize
             
             Log($"Unit spawn complete: {stats.UnitName} on slot {slot.SlotId}");
         }
