@@ -78,7 +78,8 @@ namespace Forge.Core.Systems
 
             foreach (var collider in Physics.OverlapSphere(worldPosition, _mergeDetectionRadius, _unitLayer))
             {
-                UnitEntity unit = collider.GetComponent<UnitEntity>() ?? collider.GetComponentInParent<UnitEntity>();
+                UnitEntity unit = collider.GetComponent<UnitEntity>();
+                if (unit == null) unit = collider.GetComponentInParent<UnitEntity>();
                 if (unit != null && !unit.IsDead && unit.Team == Team.Player)
                 {
                     float dist = Vector3.Distance(worldPosition, unit.transform.position);
