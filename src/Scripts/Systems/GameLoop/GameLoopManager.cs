@@ -110,8 +110,10 @@ namespace Forge.Core.Systems
             if (SaveManager.Instance?.CurrentRun != null && SaveManager.Instance.CurrentRun.IsRankedRun) _gameMode = GameMode.Ranked;
             
             // Initialize services
-            _sequencer = GetComponent<BattleSequencer>() ?? gameObject.AddComponent<BattleSequencer>();
-            _orchestrator = GetComponent<RoundOrchestrator>() ?? gameObject.AddComponent<RoundOrchestrator>();
+            _sequencer = GetComponent<BattleSequencer>();
+            if (_sequencer == null) _sequencer = gameObject.AddComponent<BattleSequencer>();
+            _orchestrator = GetComponent<RoundOrchestrator>();
+            if (_orchestrator == null) _orchestrator = gameObject.AddComponent<RoundOrchestrator>();
         }
 
         private void Start()
