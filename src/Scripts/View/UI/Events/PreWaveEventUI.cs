@@ -95,7 +95,11 @@ namespace Forge.View.UI.Events
         public WuXingEventSO CurrentEventData => _currentEventData;
         public EventSentiment CurrentSentiment => _currentSentiment;
 
-        private void Awake() => ForceHideImmediate();
+        private void Awake()
+        {
+            if (_currentEventData == null)
+                ForceHideImmediate();
+        }
 
         private void OnDisable()
         {
