@@ -109,6 +109,7 @@ namespace Forge.View.UI
         private bool _originalPositionCached;
         private bool _isHoveringHand;
         private bool _soldCardThisFrame;
+        private float _newCardPeekEndTime;
         
         #endregion
 
@@ -261,7 +262,7 @@ namespace Forge.View.UI
                 _isHoveringHand = true;
                 TransitionToShoppingPeek();
             }
-            else if (!mouseInHand && _currentState == HandState.ShoppingPeek)
+            else if (!mouseInHand && _currentState == HandState.ShoppingPeek && Time.time >= _newCardPeekEndTime)
             {
                 _isHoveringHand = false;
                 TransitionToShoppingHidden();
@@ -461,6 +462,7 @@ namespace Forge.View.UI
             if (_currentPhase == GamePhase.Shopping)
             {
                 _isHoveringHand = false;
+                ShowAllCards();
                 
                 // If a card was bought, stay in peek/show state so new card isn't hidden
                 if (_soldCardThisFrame)
@@ -599,6 +601,7 @@ namespace Forge.View.UI
             if (_currentPhase != GamePhase.Shopping) return;
             
             TransitionToShoppingPeek();
+            _newCardPeekEndTime = Time.time + 2f;
             CancelInvoke(nameof(ReturnToHiddenAfterPeek));
             Invoke(nameof(ReturnToHiddenAfterPeek), 2f);
         }
