@@ -252,7 +252,7 @@ namespace Forge.View.UI.Juice
                 int index = i;
                 SetupInitialState(index);
 
-                float delay = i * _staggerDelay;
+                float delay = Mathf.Max(0f, _initialDelay) + i * _staggerDelay;
                 AnimateItemIn(_staggerSequence, index, delay);
             }
 
