@@ -53,6 +53,7 @@ namespace Forge.View.UI.Juice
         
         private float _displayValue;
         private Tween _fillTween;
+        private Tween _shakeTween;
         private Sequence _glowSequence;
         private Sequence _pulseSequence;
         private bool _isInitialized = false;
@@ -110,6 +111,7 @@ namespace Forge.View.UI.Juice
         {
             base.OnDisable();
             _fillTween?.Kill();
+            UpdateFillImmediate();
             _glowSequence?.Kill();
             _pulseSequence?.Kill();
         }
@@ -162,7 +164,8 @@ namespace Forge.View.UI.Juice
         public void DoShake(float strength = 5f, float duration = 0.3f)
         {
             _rectTransform.DOKill();
-            _rectTransform.DOShakeAnchorPos(duration, strength, 10, 90f, false, true, ShakeRandomnessMode.Harmonic)
+            _shakeTween?.Kill(true);
+            _shakeTween = _rectTransform.DOShakeAnchorPos(duration, strength, 10, 90f, false, true, ShakeRandomnessMode.Harmonic)
                           .SetTarget(this);
         }
         
