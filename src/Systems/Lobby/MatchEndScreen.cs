@@ -170,7 +170,7 @@ namespace Forge.View.UI.Lobby
             if (_victoryTitleText != null)
             {
                 _victoryTitleText.transform.localScale = Vector3.one * 4.0f;
-                _victoryTitleText.transform.DOScale(1f, _titleSlamDuration).SetEase(Ease.OutElastic, 0.8f, 0.3f).SetLink(gameObject);
+                _victoryTitleText.transform.DOScale(1f, _titleSlamDuration).SetEase(Ease.OutElastic, 0.8f, 0.3f).SetLink(gameObject).SetId(gameObject);
                 FlashGlow();
             }
 
@@ -182,7 +182,7 @@ namespace Forge.View.UI.Lobby
             if (_victoryIcon != null)
             {
                 _victoryIcon.transform.localScale = Vector3.zero;
-                _victoryIcon.transform.DOScale(1f, 0.3f).SetEase(Ease.OutBack, 2f).SetLink(gameObject);
+                _victoryIcon.transform.DOScale(1f, 0.3f).SetEase(Ease.OutBack, 2f).SetLink(gameObject).SetId(gameObject);
             }
 
             yield return Wait(0.3f);
@@ -218,7 +218,7 @@ namespace Forge.View.UI.Lobby
                 DOTween.Sequence()
                     .Append(_defeatTitleText.transform.DOScale(1f, 0.35f).SetEase(Ease.OutQuad))
                     .Append(_defeatTitleText.transform.DOShakePosition(0.2f, 5f, 18, 90f, false, true, ShakeRandomnessMode.Harmonic))
-                    .SetLink(gameObject);
+                    .SetLink(gameObject).SetId(gameObject);
             }
 
             yield return Wait(0.45f);
@@ -229,7 +229,7 @@ namespace Forge.View.UI.Lobby
             {
                 _placementText.alpha = 1f;
                 _placementText.transform.localScale = Vector3.zero;
-                _placementText.transform.DOScale(1f, 0.4f).SetEase(Ease.OutBack, 1.5f).SetLink(gameObject);
+                _placementText.transform.DOScale(1f, 0.4f).SetEase(Ease.OutBack, 1.5f).SetLink(gameObject).SetId(gameObject);
             }
 
             yield return Wait(0.4f);    
@@ -259,11 +259,11 @@ namespace Forge.View.UI.Lobby
                 _backgroundOverlay.color = c;
                 DOTween.To(() => _backgroundOverlay.color.a,
                            a => { var c = _backgroundOverlay.color; c.a = a; _backgroundOverlay.color = c; },
-                           0.92f, _bgFadeDuration).SetEase(Ease.OutQuad).SetLink(gameObject);
+                           0.92f, _bgFadeDuration).SetEase(Ease.OutQuad).SetLink(gameObject).SetId(gameObject);
             }
 
             yield return DOTween.To(() => _canvasGroup.alpha, x => _canvasGroup.alpha = x,
-                                    1f, _bgFadeDuration).SetEase(Ease.OutQuad).SetLink(gameObject).WaitForCompletion();
+                                    1f, _bgFadeDuration).SetEase(Ease.OutQuad).SetLink(gameObject).SetId(gameObject).WaitForCompletion();
             yield return Wait(0.15f);
         }
 
@@ -283,7 +283,7 @@ namespace Forge.View.UI.Lobby
             int losses = human?.TotalLosses    ?? 0;
 
             if (_statsRow != null)
-                _statsRow.transform.DOScale(1f, 0.35f).SetEase(Ease.OutBack).SetLink(gameObject);
+                _statsRow.transform.DOScale(1f, 0.35f).SetEase(Ease.OutBack).SetLink(gameObject).SetId(gameObject);
 
             yield return Wait(0.3f);
 
@@ -305,7 +305,7 @@ namespace Forge.View.UI.Lobby
             {
                 val = x;
                 if (text != null) text.text = x.ToString();
-            }, target, _counterDuration).SetEase(Ease.OutQuad).SetLink(gameObject);
+            }, target, _counterDuration).SetEase(Ease.OutQuad).SetLink(gameObject).SetId(gameObject);
         }
 
         private void ClearStandings()
@@ -422,7 +422,7 @@ namespace Forge.View.UI.Lobby
                 .AppendInterval(delay)
                 .Join(DOTween.To(() => cg.alpha, a => cg.alpha = a, 1f, 0.2f))
                 .Join(btn.transform.DOScale(1f, 0.25f).SetEase(Ease.OutBack))
-                .SetLink(gameObject);
+                .SetLink(gameObject).SetId(gameObject);
         }
 
         private void OnPlayAgain()
@@ -463,7 +463,7 @@ namespace Forge.View.UI.Lobby
             DOTween.Sequence()
                 .Append(FadeImage(_victoryGlow, new Color(_victoryColor.r, _victoryColor.g, _victoryColor.b, 0.5f), 0.12f))
                 .Append(FadeImage(_victoryGlow, new Color(_victoryColor.r, _victoryColor.g, _victoryColor.b, 0.15f), 0.30f))
-                .SetLink(gameObject);
+                .SetLink(gameObject).SetId(gameObject);
         }
 
         private void StartGlowPulse()
@@ -472,7 +472,7 @@ namespace Forge.View.UI.Lobby
             DOTween.Sequence()
                 .Append(FadeImage(_victoryGlow, new Color(_victoryColor.r, _victoryColor.g, _victoryColor.b, 0.30f), 1.1f).SetEase(Ease.InOutSine))
                 .Append(FadeImage(_victoryGlow, new Color(_victoryColor.r, _victoryColor.g, _victoryColor.b, 0.06f), 1.1f).SetEase(Ease.InOutSine))
-                .SetLoops(-1).SetLink(gameObject);
+                .SetLoops(-1).SetLink(gameObject).SetId(gameObject);
         }
 
         private void FadeTextIn(TextMeshProUGUI text, float duration)
@@ -480,7 +480,7 @@ namespace Forge.View.UI.Lobby
             if (text == null) return;
             text.alpha = 0f;
             DOTween.To(() => text.alpha, x => text.alpha = x, 1f, duration)
-                   .SetEase(Ease.OutQuad).SetLink(gameObject);
+                   .SetEase(Ease.OutQuad).SetLink(gameObject).SetId(gameObject);
         }
 
         public void Hide()
@@ -488,7 +488,7 @@ namespace Forge.View.UI.Lobby
             if (!_isShowing) return;
             StopAndKill();
             DOTween.To(() => _canvasGroup.alpha, x => _canvasGroup.alpha = x, 0f, 0.3f)
-                   .SetEase(Ease.InQuad).SetLink(gameObject)
+                   .SetEase(Ease.InQuad).SetLink(gameObject).SetId(gameObject)
                    .OnComplete(() =>
                    {
                        _canvasGroup.interactable   = false;
@@ -505,7 +505,7 @@ namespace Forge.View.UI.Lobby
         }
 
         private Tween FadeImage(Image img, Color target, float dur)
-            => DOTween.To(() => img.color, x => img.color = x, target, dur).SetLink(gameObject);
+            => DOTween.To(() => img.color, x => img.color = x, target, dur).SetLink(gameObject).SetId(gameObject);
 
         private void HideTransform(Transform t) { if (t != null) t.localScale = Vector3.zero; }
 
