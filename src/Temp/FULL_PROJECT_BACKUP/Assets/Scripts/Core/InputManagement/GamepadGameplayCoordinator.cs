@@ -99,7 +99,7 @@ namespace Forge.Core.InputManagement
             if (!_isUsingGamepad)
             {
                 // Check if gamepad was pressed to auto-switch
-                if ((InputReader.Instance != null && InputReader.Instance.IsUsingGamepad) || Gamepad.current != null)
+                if (InputReader.Instance != null ? InputReader.Instance.IsUsingGamepad : Gamepad.current != null)
                 {
                     _isUsingGamepad = true;
                     if (_currentPhase == GamePhase.Setup)
