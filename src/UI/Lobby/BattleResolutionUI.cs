@@ -96,6 +96,8 @@ namespace Forge.View.UI.Lobby
         private bool _isPlaying;
         private bool _isFastForwarding;
         private HashSet<Tween> _activeTweens = new HashSet<Tween>();
+        private Color _playerPortraitColor = Color.white;
+        private Color _opponentPortraitColor = Color.white;
 
         private void Awake()
         {
@@ -115,6 +117,9 @@ namespace Forge.View.UI.Lobby
             {
                 _canvasGroup = gameObject.AddComponent<CanvasGroup>();
             }
+
+            if (_playerPortrait != null) _playerPortraitColor = _playerPortrait.color;
+            if (_opponentPortrait != null) _opponentPortraitColor = _opponentPortrait.color;
 
             HideImmediate();
         }
@@ -339,6 +344,8 @@ namespace Forge.View.UI.Lobby
             {
                 _healthBarsSection.SetActive(false);
             }
+            if (_playerPortrait != null) _playerPortrait.color = _playerPortraitColor;
+            if (_opponentPortrait != null) _opponentPortrait.color = _opponentPortraitColor;
         }
 
         #region Animations
