@@ -105,7 +105,7 @@ namespace Forge.Core.Systems.Bench
         /// </summary>
         public void ValidateOccupant()
         {
-            if (_occupant != null && _occupant.gameObject == null)
+            if (!ReferenceEquals(_occupant, null) && (_occupant == null || _occupant.gameObject == null))
             {
                 _occupant = null;
                 OnOccupantChanged?.Invoke(null);
