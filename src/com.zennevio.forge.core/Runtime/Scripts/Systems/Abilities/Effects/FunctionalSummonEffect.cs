@@ -175,7 +175,7 @@ namespace Forge.Core.Abilities
 
         UnitStatsSO ApplyStatInheritance(UnitStatsSO baseSO, AbilityContext context)
         {
-            if (StatInheritance <= 0f || context.Caster == null) return baseSO;
+            if ((StatInheritance <= 0f && !InheritElement) || context.Caster == null) return baseSO;
 
             // Create runtime clone of base stats
             var runtime = Object.Instantiate(baseSO);
