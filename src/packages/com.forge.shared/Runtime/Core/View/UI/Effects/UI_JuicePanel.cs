@@ -189,9 +189,9 @@ namespace Forge.View.UI.Juice
                 return;
             }
 
-            gameObject.SetActive(true);
             _isOpen = true;
             _isAnimating = true;
+            gameObject.SetActive(true);
 
             _panelSequence?.Kill();
             _panelSequence = DOTween.Sequence();
@@ -455,6 +455,10 @@ namespace Forge.View.UI.Juice
         private void SetClosedStateImmediate()
         {
             // Sempre começa em estado fechado (valores independentes da animação)
+            _rectTransform.localScale = _originalScale;
+            _rectTransform.anchoredPosition = _originalPosition;
+            _rectTransform.localEulerAngles = Vector3.zero;
+
             // Tamanho na escala inicial
             if (_openAnimation == AnimationType.Scale ||
                 _openAnimation == AnimationType.ScaleBounce ||
