@@ -1173,6 +1173,7 @@ namespace Forge.View.UI.Juice
                 }
                 else
                 {
+                    _childGraphics[i].DOKill();
                     _childGraphics[i].color = targetColor;
                 }
             }
