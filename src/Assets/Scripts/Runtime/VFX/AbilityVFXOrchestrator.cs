@@ -586,7 +586,7 @@ namespace Forge.Core.VFX
                 }
 
                 ctrl.transform.rotation = Quaternion.LookRotation(diff.normalized);
-                ctrl.transform.position += diff.normalized * speed * Time.deltaTime;
+                ctrl.transform.position = Vector3.MoveTowards(currentPos, targetPos, speed * Time.deltaTime);
 
                 elapsed += Time.deltaTime;
                 yield return null; // 1-frame in projectile routine — intentional for smooth per-frame movement
