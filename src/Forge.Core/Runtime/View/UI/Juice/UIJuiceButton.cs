@@ -311,7 +311,7 @@ namespace Forge.View.UI.Juice
             if (InputReader.Instance == null)
             {
                 bool gamepadUsed = Gamepad.current != null && 
-                    (Gamepad.current.wasUpdatedThisFrame || 
+                    (InputReader.WasGamepadPressedThisFrame(Gamepad.current) || 
                      Gamepad.current.dpad.ReadValue().sqrMagnitude > 0.1f || 
                      Gamepad.current.leftStick.ReadValue().sqrMagnitude > 0.1f);
 
@@ -344,7 +344,7 @@ namespace Forge.View.UI.Juice
                                           !eventSystem.currentSelectedGameObject.activeInHierarchy;
                                           
                     bool gamepadNavigated = Gamepad.current != null && 
-                        (Gamepad.current.wasUpdatedThisFrame || 
+                        (InputReader.WasGamepadPressedThisFrame(Gamepad.current) || 
                          Gamepad.current.dpad.ReadValue().sqrMagnitude > 0.1f || 
                          Gamepad.current.leftStick.ReadValue().sqrMagnitude > 0.1f);
 
