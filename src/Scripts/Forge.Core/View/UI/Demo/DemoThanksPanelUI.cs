@@ -120,7 +120,8 @@ namespace Forge.View.UI.Demo
             }
 
             // Garante renderização por cima dos outros popups
-            Canvas panelCanvas = uiObj.GetComponent<Canvas>() ?? uiObj.GetComponentInChildren<Canvas>();
+            Canvas panelCanvas = uiObj.GetComponent<Canvas>();
+            if (panelCanvas == null) panelCanvas = uiObj.GetComponentInChildren<Canvas>();
             if (panelCanvas != null)
             {
                 panelCanvas.overrideSorting = true;

@@ -248,7 +248,8 @@ namespace Forge.View.UI.Online
 
         private void BuildRuntimeHierarchy()
         {
-            var rt = GetComponent<RectTransform>() ?? gameObject.AddComponent<RectTransform>();
+            var rt = GetComponent<RectTransform>();
+            if (rt == null) rt = gameObject.AddComponent<RectTransform>();
             rt.anchorMin = new Vector2(1f, 1f);
             rt.anchorMax = new Vector2(1f, 1f);
             rt.pivot = new Vector2(1f, 1f);

@@ -76,7 +76,8 @@ namespace Forge.View.UI.Online
         {
             if (_mainCanvasGroup == null)
             {
-                _mainCanvasGroup = GetComponent<CanvasGroup>() ?? gameObject.AddComponent<CanvasGroup>();
+                _mainCanvasGroup = GetComponent<CanvasGroup>();
+                if (_mainCanvasGroup == null) _mainCanvasGroup = gameObject.AddComponent<CanvasGroup>();
             }
 
             if (_fullScreenBackdrop == null)

@@ -1070,12 +1070,14 @@ namespace Forge.View.UI
             // Initialize based on card kind
             if (cardDef.Kind == Forge.Core.Enums.CardKind.Building)
             {
-                var building = nonUnitGO.GetComponent<Forge.Core.Logic.BuildingEntity>() ?? nonUnitGO.AddComponent<Forge.Core.Logic.BuildingEntity>();
+                var building = nonUnitGO.GetComponent<Forge.Core.Logic.BuildingEntity>();
+                if (building == null) building = nonUnitGO.AddComponent<Forge.Core.Logic.BuildingEntity>();
                 building.Initialize(cardDef, slot);
             }
             else if (cardDef.Kind == Forge.Core.Enums.CardKind.Trap)
             {
-                var trap = nonUnitGO.GetComponent<Forge.Core.Logic.TrapEntity>() ?? nonUnitGO.AddComponent<Forge.Core.Logic.TrapEntity>();
+                var trap = nonUnitGO.GetComponent<Forge.Core.Logic.TrapEntity>();
+                if (trap == null) trap = nonUnitGO.AddComponent<Forge.Core.Logic.TrapEntity>();
                 trap.Initialize(cardDef, slot);
             }
 
