@@ -626,6 +626,7 @@ namespace Forge.View.UI.Lobby
             RectTransform container = isPlayerSide ? _playerBarContainer : _enemyBarContainer;
             if (container != null)
             {
+                container.DOKill(true);
                 container.DOShakeAnchorPos(_shakeDuration, _shakeIntensity, _shakeVibrato, 90f, false, true, ShakeRandomnessMode.Harmonic)
                     .SetLink(container.gameObject);
             }
