@@ -45,12 +45,15 @@ namespace Forge.Tests
         }
 
         [Fact]
-        public void AHandCardDroppedOnAFreeSlotSpawnsItsUnitAndLockedSlotsWaitToBeUnlocked()
+        public void AHandCardDroppedOnAFreeSlotSpawnsItsUnitAnnouncedOnceAndLockedSlotsWaitToBeUnlocked()
         {
             StartSetupWith(Unit("FireBaby"), Unit("WaterBaby"));
+            var spawned = new List<GameObject>();
+            BattleEventBus.Instance.OnEntitySpawned += spawned.Add;
 
             Drag(HandCard, "Bench/Slot0");
             Assert.Equal(Unit("FireBaby"), OnSlot(0).Stats);
+            Assert.Same(OnSlot(0).gameObject, Assert.Single(spawned));
             Assert.Equal(Team.Player, OnSlot(0).Team);
             Assert.Equal(1, BattleManager.Instance.GetPlayerUnitCount());
             Assert.Equal(1, Hand.CardCount);

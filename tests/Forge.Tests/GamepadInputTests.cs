@@ -142,6 +142,20 @@ namespace Forge.Tests
         }
 
         [Fact]
+        public void InSetupTheMouseTakesOverFromThePadWhileThePadStaysConnected()
+        {
+            StartLobbyMatch();
+            Pad("dpad/up", "dpad/up", "buttonSouth", "start");   // a card bought with the pad, the shop closed
+            var navigator = GamepadGameplayCoordinator.Instance.GetComponent<GamepadCardNavigator>();
+            Assert.True(navigator.IsActive);
+
+            Engine.SetMousePosition(new Vector2(240, 320));   // not where the other test leaves the pointer, so it moves
+            Engine.Step(3);
+            Assert.False(InputReader.Instance.IsUsingGamepad);
+            Assert.False(navigator.IsActive);
+        }
+
+        [Fact]
         public void OnAnOccupiedSlotACardMergesAfterConfirmationAndACarriedUnitSwapsPlaces()
         {
             StartLobbyMatch();

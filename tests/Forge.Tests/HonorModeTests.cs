@@ -14,6 +14,7 @@ using Forge.Core.Systems.HonorMode;
 using Forge.Player;
 using Forge.View.UI;
 using Forge.View.UI.Demo;
+using Forge.View.UI.Events;
 using Forge.View.UI.GameState;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -46,6 +47,24 @@ namespace Forge.Tests
             || Loop.CurrentPhase == GamePhase.RelicSelection || Loop.CurrentPhase == GamePhase.GameOver;
 
         static string Text(string path) => Engine.FindByPath(path).GetComponent<TMPro.TMP_Text>().text;
+
+        /// <summary>The waves won one after another, as the developer console's "skipwave" does, with the relic and oracle picks, to the run's victory.</summary>
+        static void SkipWavesToVictory()
+        {
+            while (!HonorRunStats.Instance.HasAchievedVictory)
+            {
+                Assert.True(Engine.RunUntil(() => AtRest, 60f), "the wave did not come back to rest");
+                var (phase, wave) = (Loop.CurrentPhase, Loop.CurrentWave);
+                if (phase == GamePhase.RelicSelection) Program.Execute("click Canvas/HonorRelicSelection/Cards/RelicCard(Clone)");
+                else if (phase == GamePhase.OracleEvent)
+                {
+                    Engine.RunSeconds(2f); // the oracle's entrance
+                    Program.Execute("click Canvas/HonorOracle/Cards/OracleCard(Clone)");
+                }
+                else Loop.DevSkipWave();
+                Assert.True(Engine.RunUntil(() => Loop.CurrentPhase != phase || Loop.CurrentWave != wave, 60f));
+            }
+        }
 
         static int RelicBarIcons => Object.FindObjectsByType<HonorRelicIcon>(FindObjectsSortMode.None).Length;
 
@@ -117,21 +136,33 @@ namespace Forge.Tests
             StartHonorRun(level: 1);
             var unlocked = new System.Collections.Generic.List<int>();
             BattleEventBus.Instance.OnHonorLevelUnlocked += unlocked.Add;
-            while (!HonorRunStats.Instance.HasAchievedVictory)
-            {
-                Assert.True(Engine.RunUntil(() => AtRest, 60f), "the wave did not come back to rest");
-                var (phase, wave) = (Loop.CurrentPhase, Loop.CurrentWave);
-                if (phase == GamePhase.RelicSelection) Program.Execute("click Canvas/HonorRelicSelection/Cards/RelicCard(Clone)");
-                else if (phase == GamePhase.OracleEvent)
-                {
-                    Engine.RunSeconds(2f); // the oracle's entrance
-                    Program.Execute("click Canvas/HonorOracle/Cards/OracleCard(Clone)");
-                }
-                else Loop.DevSkipWave();   // the developer console's "skipwave": the wave won
-                Assert.True(Engine.RunUntil(() => Loop.CurrentPhase != phase || Loop.CurrentWave != wave, 60f));
-            }
+            SkipWavesToVictory();
             Assert.Equal(new[] { 2 }, unlocked);   // Jade Temple's index, not the difficulty the win unlocks (1)
             Assert.Contains("quest_unlock_honor", SaveManager.Instance.CurrentProfile.CompletedProfileQuests);
+        }
+
+        [Fact]
+        public void ContinuePressedWhileTheVictoryScreenFadesInLeavesNoScreenOverTheGame()
+        {
+            StartHonorRun();
+            SkipWavesToVictory();
+            var screen = Engine.FindByPath("Canvas/HonorMatchEnd").GetComponent<CanvasGroup>();
+            Assert.True(Engine.RunUntil(() => screen.alpha > 0f, 5f));
+            Program.Execute("click Canvas/HonorMatchEnd/ContinueButton");
+            Engine.RunSeconds(1f);
+            Assert.Equal(0f, screen.alpha);
+        }
+
+        [Fact]
+        public void TheEventIndicatorShowsTheEventThatTheNextWaveTriggersAgain()
+        {
+            StartHonorRun();
+            Loop.DevSkipWave();   // wave 2 clears wave 1's Monsoon and triggers Monsoon again
+            Assert.True(Engine.RunUntil(() => Loop.CurrentWave == 2 && AtRest, 60f));
+            Engine.RunSeconds(1f);
+            var indicator = ActiveEventIndicator.Instance;
+            Assert.True(indicator.gameObject.activeSelf && indicator.IsVisible);
+            Assert.Equal(PreWaveEventSystem.Instance.CurrentEvent, indicator.CurrentEvent);
         }
 
         [Fact]

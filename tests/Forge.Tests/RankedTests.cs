@@ -8,6 +8,7 @@ using Forge.Core.Localization;
 using Forge.Core.Systems;
 using Forge.Core.Systems.MatchLobby;
 using Forge.Core.Systems.Online;
+using Forge.Core.Systems.Player;
 using Forge.Player;
 using Forge.View.UI.Online;
 using UnityEngine;
@@ -159,6 +160,14 @@ namespace Forge.Tests
             Assert.Contains($"RankedResult/RPDelta: +{RankedProgressionSystem.Instance.CurrentRP} RP", result);
             Assert.Equal(1, RankedProgressionSystem.Instance.Wins);
             Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void ANameHoldingAShortBlockedWordRegistersWhileThatWordWithDigitsIsRefused()
+        {
+            Register("marcus", "Marcus");
+            Assert.True(RankedIdentityController.Instance.HasRegisteredIdentity());
+            Assert.False(LocalProfanityFilter.IsValidName("Mod99", out _));
         }
 
         [Fact]
