@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Forge.Tests
 {
-    /// <summary>Battle (J9), synergies (J10) and advisors (J11) in the Gameplay scene.</summary>
+    /// <summary>Battle, synergies and advisors in the Gameplay scene.</summary>
     public class BattleTests : GameTest
     {
         static GameLoopManager Loop => GameLoopManager.Instance;

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Forge.Tests
 {
-    /// <summary>Hand, board, selling and merging (jobs J6, J7, J8) in the lobby match, through typed commands.</summary>
+    /// <summary>Hand, board, selling and merging in the lobby match, through typed commands.</summary>
     public class BoardTests : GameTest
     {
         const string HandCard = "Canvas/Hand/HandCards/ShopCard(Clone)";

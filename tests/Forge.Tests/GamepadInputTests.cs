@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Forge.Tests
 {
-    /// <summary>Input devices, gamepad menu navigation and cursor (J16), gamepad control in a match (J17): typed gamepad input.</summary>
+    /// <summary>Input devices, gamepad menu navigation and cursor, gamepad control in a match: typed gamepad input.</summary>
     public class GamepadInputTests : GameTest
     {
         static GameLoopManager Loop => GameLoopManager.Instance;

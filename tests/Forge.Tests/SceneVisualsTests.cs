@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Forge.Tests
 {
-    /// <summary>The scenes' visual systems (issue 18, VFX, camera and environment) where a rule of the battle rests on them.</summary>
+    /// <summary>The scenes' visual systems (VFX, camera and environment) where a rule of the battle rests on them.</summary>
     public class SceneVisualsTests : GameTest
     {
         [Fact]

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Forge.Tests
 {
-    /// <summary>Shop, gold and shop levels (jobs J3, J4, J5) in the lobby match, through typed commands.</summary>
+    /// <summary>Shop, gold and shop levels in the lobby match, through typed commands.</summary>
     public class ShopTests : GameTest
     {
         const string ShopCard = "Canvas/ShopPanel/ShopHand/ShopCard(Clone)";

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Forge.Tests
 {
-    /// <summary>Results that came out wrong (issue 24): a stun override in combat, and closing the player.</summary>
+    /// <summary>Results that came out wrong: a stun override in combat, and closing the player.</summary>
     public class WrongResultsTests : GameTest
     {
         static GameLoopManager Loop => GameLoopManager.Instance;

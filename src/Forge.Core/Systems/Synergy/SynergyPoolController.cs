@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Forge.Core.Systems.Synergy
 {
     /// <summary>
-    /// PHASE 3.3: Gerencia a pool de sinergias que o jogador tem ativas em uma partida.
+    /// Gerencia a pool de sinergias que o jogador tem ativas em uma partida.
     /// </summary>
     public class SynergyPoolController : MonoBehaviour
     {

@@ -420,7 +420,7 @@ namespace Forge.Core.Logic
             // Load visuals after initialization
             LoadVisuals();
 
-            // Trigger Batch C: Entity Spawned
+            // Entity Spawned
             Core.Systems.Events.BattleEventBus.Instance?.TriggerEntitySpawned(this.gameObject);
 
             OnInitialized?.Invoke();

@@ -416,7 +416,7 @@ namespace Forge.View.UI.Shop
             stats.Add(new CraftCards.CardStat { statName = "HP", value = Mathf.RoundToInt(unit.MaxHealth * finalHpMult), icon = theme?.GetStatIcon("HP") });
             stats.Add(new CraftCards.CardStat { statName = "ATK", value = Mathf.RoundToInt(unit.AttackDamage * finalAtkMult), icon = theme?.GetStatIcon("ATK") });
             
-            // 🆕 REFINAMENTO AAA (Fase 4 Hotfix): Stats Elementais
+            // Stats Elementais
             if (unit.Element != ElementType.None)
             {
                 // Tenta buscar o EvolvedState (runtime) primeiro, para mostrar os pontos atuais (ex: 36), se for suportado
