@@ -122,6 +122,23 @@ namespace Forge.Tests
         }
 
         [Fact]
+        public void AnEnabledModWhoseDependencyFolderIsGoneIsNotActiveAfterARestart()
+        {
+            WriteMod("base", "{\"Id\":\"base\",\"Name\":\"Base\",\"Version\":\"1\"}");
+            WriteMod("addon", "{\"Id\":\"addon\",\"Name\":\"Addon\",\"Version\":\"1\",\"Dependencies\":[{\"ModId\":\"base\"}]}");
+            OpenModPanel();
+            ClickToggle("Base");
+            ClickToggle("Addon");
+
+            Directory.Delete(Path.Combine(DataPath, "Mods", "base"), true);
+            Program.Start(seed: 1, dataPath: DataPath);
+            Engine.LoadScene(Scenes.First);
+            Settle(() => Mods.AvailableMods.Count == 1);
+            Type("wait 1");
+            Assert.Empty(Mods.ActiveMods);
+        }
+
+        [Fact]
         public void AnEnabledModSwapsTheAdvisorPortraitShownInCombat()
         {
             WriteMod("portraits", "{\"Id\":\"com.me.portraits\",\"Name\":\"Portraits\",\"Version\":\"1\"}", 64, 32, null, AllAdvisors);
