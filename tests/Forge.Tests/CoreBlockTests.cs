@@ -1,3 +1,4 @@
+using System.IO;
 using Forge.Core.Data;
 using Forge.Core.Enums;
 using Forge.Core.Systems;
@@ -52,6 +53,18 @@ namespace Forge.Tests
             reloaded.DeleteCurrentRun();
             reloaded.LoadProfile(1);
             Assert.False(reloaded.HasActiveRun());
+        }
+
+        [Fact]
+        public void ADamagedProfileIsCopiedAsideWhenItsSlotIsLoaded()
+        {
+            var save = new GameObject("SaveManager").AddComponent<SaveManager>();
+            save.CreateNewProfile(1, "icon_a");
+            string path = Path.Combine(DataPath, "Saves", "profile_1.json");
+            File.WriteAllText(path, "{\"PersistentGold\": 4");   // cut short
+
+            Assert.True(save.LoadProfile(1));
+            Assert.Equal("{\"PersistentGold\": 4", File.ReadAllText(path + ".corrupt"));
         }
     
 
