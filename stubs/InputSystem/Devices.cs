@@ -148,7 +148,7 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightStickButton { get; }
         public DpadControl dpad { get; }
         public StickControl leftStick { get; }
-        /// <summary>Every control of the pad: its buttons (the d-pad's included) and its stick.</summary>
+        /// <summary>The pad's controls that a press reaches: its buttons, the d-pad's included.</summary>
         public IReadOnlyList<InputControl> allControls => _allControls;
 
         readonly List<InputControl> _allControls = new List<InputControl>();
@@ -170,8 +170,6 @@ namespace UnityEngine.InputSystem
             rightStickButton = Button("rightStickPress");
             dpad = new DpadControl(Button("dpad/up"), Button("dpad/down"), Button("dpad/left"), Button("dpad/right"));
             leftStick = new StickControl(() => Vector2.zero);
-            _allControls.Add(dpad);
-            _allControls.Add(leftStick);
         }
 
         ButtonControl Button(string name)
