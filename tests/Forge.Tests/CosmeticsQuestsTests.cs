@@ -40,14 +40,19 @@ namespace Forge.Tests
             Type("wait 1", "click Canvas/MainPanel/PlayButton", "wait 1", $"click {Slot0}", "wait 1");
         }
 
-        [Fact]
-        public void AQuestCompletedInAMatchUnlocksAHatThatStaysEquippedAfterARestart()
+        static void NewProfileInTheShopOfAnHonorMatch()
         {
             NewProfileInTheHub();
             Type("click Canvas/LobbyPanel/PlayTab/Carousel/Content/Slot_0/HonorLevelCard(Clone)");
             Assert.True(Engine.RunUntil(() => Loop != null && Loop.CurrentPhase == GamePhase.AdvisorSelection, 10f));
             Type("wait 1", "click Canvas/AdvisorSelection/Panel/AdvisorHand/AdvisorCard(Clone)");
             Assert.True(Engine.RunUntil(() => Loop.CurrentPhase == GamePhase.Shopping, 10f));
+        }
+
+        [Fact]
+        public void AQuestCompletedInAMatchUnlocksAHatThatStaysEquippedAfterARestart()
+        {
+            NewProfileInTheShopOfAnHonorMatch();
 
             // "Buy 2 units": the first purchase advances it, the second completes it, grants the hat and shows the toast
             Type("click Canvas/ShopPanel/ShopHand/ShopCard(Clone)", "wait 1");
@@ -79,6 +84,23 @@ namespace Forge.Tests
             Type("key E", "wait 1");
             Assert.Equal("ui_cosmetic_equipped".Loc(), Text($"{Cosmetics}/Grid/CosmeticCard(Clone)[0]/Status"));
             Assert.Empty(Engine.Exceptions);
+        }
+
+        [Fact]
+        public void AQuestToastHiddenWhileItShowsStaysHiddenAndTheNextCompletedQuestIsShown()
+        {
+            NewProfileInTheShopOfAnHonorMatch();
+            Type("click Canvas/ShopPanel/ShopHand/ShopCard(Clone)", "wait 1", "click Canvas/ShopPanel/ShopHand/ShopCard(Clone)");
+            var toast = Engine.FindByPath("Canvas/QuestNotification");
+            toast.SetActive(false);
+            toast.SetActive(true);
+            Type("wait 1");
+            Assert.Equal(0f, toast.GetComponent<CanvasGroup>().alpha);
+
+            for (int wave = 1; wave <= 3; wave++) BattleEventBus.Instance.TriggerWaveCleared(wave);
+            Type("wait 1");
+            Assert.Equal("quest_clear_waves_title".Loc(), Text("Canvas/QuestNotification/Title"));
+            Assert.True(toast.GetComponent<CanvasGroup>().alpha > 0.9f);
         }
 
         [Fact]

@@ -84,6 +84,8 @@ namespace Forge.View.UI.Quests
             }
 
             _currentTween?.Kill();
+            _isDisplaying = false;
+            _canvasGroup.alpha = 0f;
         }
 
         /// <summary>
@@ -210,6 +212,7 @@ namespace Forge.View.UI.Quests
             _currentTween?.Kill();
 
             var sequence = DOTween.Sequence();
+            _currentTween = sequence;
 
             if (_scrollEffect != null)
             {
