@@ -370,7 +370,6 @@ namespace Forge.View.UI.Juice
         {
             if (_toggle != null && _toggle.interactable)
             {
-                _toggle.isOn = !_toggle.isOn;
                 _selectionArrow?.PlaySubmitPunch();
             }
         }
