@@ -178,6 +178,29 @@ namespace Forge.Tests
         }
 
         [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ARoomThatExpiresOrThatItsHostClosesShowsWhyOnTheDuoPanel(bool expires)
+        {
+            if (expires)
+            {
+                OpenDuoPanel("Hana");
+                Run("click " + Duo + "SelectAction/CreateRoomButton", "wait 1", "wait 121");
+            }
+            else
+            {
+                string code = Partner(p => p.CreateDuoRoomAsync()).RoomCode;
+                OpenDuoPanel("Kenji");
+                Run("click " + Duo + "SelectAction/JoinRoomButton", "type " + code, "click " + Duo + "SelectAction/JoinRow/ConfirmButton", "wait 1");
+                Partner(p => p.LeaveDuoRoomAsync(code, true));
+                Run("wait 2");
+            }
+            string screen = Screen;
+            Assert.Contains(Duo + (expires ? "Error: The room expired." : "Error: The host closed the room."), screen);
+            Assert.Contains(Duo + "SelectAction/CreateRoomButton", screen);
+        }
+
+        [Theory]
         [InlineData(true)]   // the partner left the match (its game marks the room)
         [InlineData(false)]  // the room is gone: five failed polls in a row
         public void APartnerWhoLeavesIsReportedAndTheBattleDoesNotStart(bool partnerLeft)

@@ -408,14 +408,14 @@ namespace Forge.View.UI.Online
 
         private void HandleRoomError(string error)
         {
-            ShowError(error);
             ResetToSelectAction();
+            ShowError(error);
         }
 
         private void HandleRoomExpired()
         {
-            ShowError("ui_duo_expired".Loc());
             ResetToSelectAction();
+            ShowError("ui_duo_expired".Loc());
         }
 
         private void HandleTimerTick(float secondsRemaining)
